@@ -1,0 +1,659 @@
+using System;
+using System.Collections.Generic;
+using CG.Ship.Modules;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.UI;
+
+namespace VoidDrones.Content
+{
+    internal class DroneControllerMonitor : MonoBehaviour
+	{
+		private void Start()
+		{
+			this.bay = base.GetComponent<DroneBayModule>();
+			try
+			{
+				this.built = this.Build();
+			}
+			catch (Exception ex)
+			{
+				Plugin.Log.LogError((object)("Controller monitor not available: " + ex));
+			}
+		}
+
+        /// <summary>
+        /// Cameras are detached from the texture before it is released, so no camera renders into a
+        /// freed target.
+        /// </summary>
+        private void OnDestroy()
+        {
+            if (this.rig != null)
+            {
+                foreach (Camera camera in this.rig.GetComponentsInChildren<Camera>(true))
+                {
+                    camera.targetTexture = null;
+                }
+                UnityEngine.Object.Destroy(this.rig);
+            }
+            if (this.texture != null)
+            {
+                this.texture.Release();
+                UnityEngine.Object.Destroy(this.texture);
+            }
+        }
+
+		private void LateUpdate()
+		{
+			if (!this.built || this.display == null)
+			{
+				return;
+			}
+			bool flag = Plugin.ControllerMonitor.Value && this.bay != null && this.bay.Weapon != null && this.bay.Weapon.IsPowered && this.bay.Variant != null && !this.bay.SeatedLocally && this.Near();
+			if (flag != this.shown)
+			{
+				this.SetShown(flag);
+			}
+			if (!flag)
+			{
+				return;
+			}
+			// This is reapplied every frame because other code may turn the original screen
+			// renderers back on while the monitor is shown.
+			foreach (Renderer renderer in this.originals)
+			{
+				if (renderer != null && !renderer.forceRenderingOff)
+				{
+					renderer.forceRenderingOff = true;
+				}
+			}
+			ControllerVariant variant = this.bay.Variant;
+			this.preview.texture = (Plugin.MenuPreview.Value ? DroneMenuPreview.Request(variant.Type.Type) : null);
+			this.preview.enabled = (this.preview.texture != null);
+			// Menu text is rebuilt at most four times a second, since TextMeshPro auto-sizing is
+			// costly. Static and scanlines still animate every frame.
+			if (Time.unscaledTime >= this.nextTextUpdate)
+			{
+				this.nextTextUpdate = Time.unscaledTime + 0.25f;
+				if (DroneWeaponMenu.Font == null)
+				{
+					DroneWeaponMenu.Style();
+				}
+				if (DroneWeaponMenu.Font != null && this.text.font != DroneWeaponMenu.Font)
+				{
+					this.text.font = DroneWeaponMenu.Font;
+				}
+				// The bay is treated as deployed while DroneController.ByBay has an entry under
+				// the weapon's Photon view ID.
+				bool flag2 = DroneController.ByBay.ContainsKey(this.bay.Weapon.photonView.ViewID);
+				this.text.text = (flag2 ? "<size=80%><color=#4DE6FF><b>DRONE DEPLOYED</b></color></size>\n" : "") + DroneWeaponMenu.MenuText(this.bay, DroneWeaponSwap.Options(variant), false, -1);
+			}
+			this.Animate();
+		}
+
+		private void SetShown(bool show)
+		{
+			this.shown = show;
+			this.display.SetActive(show);
+			this.rig.SetActive(show);
+			foreach (Renderer renderer in this.originals)
+			{
+				if (renderer != null)
+				{
+					renderer.forceRenderingOff = show;
+				}
+			}
+			if (show && !this.loggedShown)
+			{
+				this.loggedShown = true;
+				Camera camera = DroneControllerMonitor.ViewCamera();
+				Plugin.Log.LogInfo((object)("Controller monitor shown on " + base.name + ", camera " + ((camera != null) ? Vector3.Distance(camera.transform.position, this.display.transform.position).ToString("F1") + " m away" : "none")));
+			}
+		}
+
+		/// <summary>
+		/// Falls back to the first enabled camera that draws to the screen. Render-texture cameras,
+		/// such as these rigs, are skipped, because they would make every monitor look near.
+		/// </summary>
+		private static Camera ViewCamera()
+		{
+			if (Camera.main != null)
+			{
+				return Camera.main;
+			}
+			foreach (Camera camera in Camera.allCameras)
+			{
+				if (camera.enabled && camera.targetTexture == null)
+				{
+					return camera;
+				}
+			}
+			return null;
+		}
+
+		private bool Near()
+		{
+			Camera camera = DroneControllerMonitor.ViewCamera();
+			if (camera == null)
+			{
+				return false;
+			}
+			float num = Plugin.ControllerMonitorRange.Value;
+			// The check compares squared distances, which avoids a square root. The range is the
+			// configured value in metres.
+			return (camera.transform.position - this.display.transform.position).sqrMagnitude < num * num;
+		}
+
+		private void Animate()
+		{
+			float num = Mathf.Clamp01(Plugin.MenuStatic.Value);
+			this.noise.enabled = (num > 0f);
+			// Static opacity flickers ±25% around the configured amount, and the random offset
+			// reshuffles the tiled noise each frame.
+			this.noise.color = new Color(1f, 1f, 1f, num * UnityEngine.Random.Range(0.75f, 1.25f));
+			this.noise.uvRect = new Rect(UnityEngine.Random.value, UnityEngine.Random.value, 2f, 1.5f);
+			this.scanlines.uvRect = new Rect(0f, Mathf.Repeat(Time.unscaledTime * 0.6f, 1f), 1f, 160f);
+			// Background brightness jitters by up to ±24% at full static, scaled down linearly
+			// with the static setting.
+			float num2 = 1f + (UnityEngine.Random.value - 0.5f) * 0.12f * num * 4f;
+			Color screenColour = DroneWeaponMenu.ScreenColour;
+			this.background.color = new Color(screenColour.r * num2, screenColour.g * num2, screenColour.b * num2, 1f);
+		}
+
+		private bool Build()
+		{
+			MeshFilter meshFilter = this.FindScreen();
+			Mesh mesh = (meshFilter != null) ? meshFilter.sharedMesh : null;
+			MeshRenderer meshRenderer = (meshFilter != null) ? meshFilter.GetComponent<MeshRenderer>() : null;
+			if (mesh == null || meshRenderer == null || meshRenderer.sharedMaterial == null)
+			{
+				Plugin.Log.LogWarning((object)"Controller monitor: no Screen_On mesh found on the controller");
+				return false;
+			}
+			bool isReadable = mesh.isReadable;
+			Vector2[] array = isReadable ? mesh.uv : new Vector2[]
+			{
+				Vector2.zero,
+				Vector2.one
+			};
+			Vector3[] array2 = isReadable ? mesh.vertices : new Vector3[2];
+			int[] triangles = isReadable ? mesh.triangles : new int[0];
+            if (isReadable && (array == null || array.Length != array2.Length || array.Length == 0))
+			{
+				Plugin.Log.LogWarning((object)("Controller monitor: screen mesh " + mesh.name + " has no UVs"));
+				return false;
+			}
+            Vector2 vector = array[0];
+            Vector2 vector2 = array[0];
+			foreach (Vector2 vector3 in array)
+			{
+				vector = Vector2.Min(vector, vector3);
+				vector2 = Vector2.Max(vector2, vector3);
+			}
+			// The UV span is kept at least 0.0001 so that a flat or single-point UV set cannot
+			// cause a division by zero below.
+			Vector2 vector4 = Vector2.Max(vector2 - vector, new Vector2(0.0001f, 0.0001f));
+			Vector2[] array4 = new Vector2[array.Length];
+			for (int l = 0; l < array.Length; l++)
+			{
+				// UVs are rescaled so that the screen's own UV island covers the whole texture,
+				// from 0 to 1.
+				Vector2 vector5 = new Vector2((array[l].x - vector.x) / vector4.x, (array[l].y - vector.y) / vector4.y);
+				if (Plugin.ControllerMonitorFlipX.Value)
+				{
+					vector5.x = 1f - vector5.x;
+				}
+				if (Plugin.ControllerMonitorFlipY.Value)
+				{
+					vector5.y = 1f - vector5.y;
+				}
+				array4[l] = vector5;
+			}
+			Vector2 vector6 = isReadable ? DroneControllerMonitor.MetresPerUv(meshFilter.transform, array2, array, triangles) : DroneControllerMonitor.BoundsSize(meshFilter.transform, mesh.bounds);
+			float num = vector6.x * vector4.x;
+			float num2 = vector6.y * vector4.y;
+			// Falls back to 0.625 when the size could not be measured, and is then clamped to
+			// 0.2–3 so the texture never becomes extreme.
+			float num3 = (num > 0.01f && num2 > 0.01f) ? (num2 / num) : 0.625f;
+			num3 = Mathf.Clamp(num3, 0.2f, 3f);
+			Mesh mesh2 = mesh;
+			if (isReadable)
+			{
+				// The copy is edited instead of the shared mesh, so other objects that use the
+				// original mesh keep their UVs.
+				mesh2 = UnityEngine.Object.Instantiate<Mesh>(mesh);
+				mesh2.name = mesh.name + "_VoidDronesMonitor";
+				mesh2.uv = array4;
+			}
+			Transform transform = meshFilter.transform.parent;
+			// Climbs past parents whose names contain "Screen", so the display does not sit under
+			// a screen object that may be hidden or toggled. It stops at this object.
+			while (transform != null && transform != base.transform && transform.name.IndexOf("Screen", StringComparison.OrdinalIgnoreCase) >= 0)
+			{
+				transform = transform.parent;
+			}
+			if (transform == null)
+			{
+				transform = base.transform;
+			}
+			Vector3 vector7 = this.ScreenNormal(meshFilter, array2, triangles, isReadable);
+			this.display = new GameObject("VoidDrones_ControllerMonitor")
+			{
+				layer = meshFilter.gameObject.layer
+			};
+			this.display.transform.SetParent(transform, false);
+			// Offset 1 mm along the outward normal to avoid z-fighting with the original screen,
+			// which is also hidden while the display shows.
+			this.display.transform.SetPositionAndRotation(meshFilter.transform.position + vector7 * 0.001f, meshFilter.transform.rotation);
+			Vector3 lossyScale = transform.lossyScale;
+			Vector3 lossyScale2 = meshFilter.transform.lossyScale;
+			// Matches the source screen's world scale under the new parent, using NonZero to avoid
+			// dividing by a zero scale.
+			this.display.transform.localScale = new Vector3(lossyScale2.x / DroneControllerMonitor.NonZero(lossyScale.x), lossyScale2.y / DroneControllerMonitor.NonZero(lossyScale.y), lossyScale2.z / DroneControllerMonitor.NonZero(lossyScale.z));
+			this.display.AddComponent<MeshFilter>().sharedMesh = mesh2;
+			MeshRenderer meshRenderer2 = this.display.AddComponent<MeshRenderer>();
+			meshRenderer2.shadowCastingMode = ShadowCastingMode.Off;
+			this.originals.Add(meshRenderer);
+			Bounds bounds = meshRenderer.bounds;
+			bounds.Expand(0.02f);
+            List<string> list = new List<string>
+			{
+				meshRenderer.name
+			};
+			foreach (Renderer renderer in base.GetComponentsInChildren<Renderer>(true))
+			{
+				if (!(renderer == meshRenderer) && !(renderer == meshRenderer2) && renderer is MeshRenderer && renderer.bounds.Intersects(bounds))
+				{
+					Bounds bounds2 = renderer.bounds;
+					// This is the renderer's thickness along the screen normal. Thin parts (under
+					// 3 cm) lying close to the screen plane (under 4 cm) are treated as screen
+					// layers and hidden together with it.
+					float num4 = Mathf.Abs(vector7.x) * bounds2.size.x + Mathf.Abs(vector7.y) * bounds2.size.y + Mathf.Abs(vector7.z) * bounds2.size.z;
+					float num5 = Mathf.Abs(Vector3.Dot(bounds2.center - bounds.center, vector7));
+					if (renderer.name.IndexOf("Screen_Active", StringComparison.OrdinalIgnoreCase) >= 0 || (num4 < 0.03f && num5 < 0.04f))
+					{
+						this.originals.Add(renderer);
+						list.Add(renderer.name);
+					}
+				}
+			}
+            int num6 = 1024;
+            // The texture height follows the screen's height-to-width ratio, so 0.625 gives
+            // 1024x640.
+            int num7 = Mathf.RoundToInt(1024f * num3);
+			this.texture = new RenderTexture(num6, num7, 24, RenderTextureFormat.ARGB32)
+			{
+				name = "VoidDrones_ControllerMonitor"
+			};
+			this.texture.Create();
+			Material sharedMaterial = meshRenderer.sharedMaterial;
+			string slots;
+			meshRenderer2.sharedMaterial = DroneControllerMonitor.OnScreen(sharedMaterial, this.texture, out slots);
+			this.BuildRig(num3);
+			this.display.SetActive(false);
+			this.rig.SetActive(false);
+			Plugin.Log.LogInfo((object)(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
+			{
+				meshFilter.name,
+				isReadable ? "" : " (mesh not readable: own UVs)",
+				num,
+				num2,
+				num6,
+				num7
+			}) + string.Format("UVs {0:F2}-{1:F2}, material {2} [{3}; {4}], ", new object[]
+			{
+				vector,
+				vector2,
+				sharedMaterial.name,
+				sharedMaterial.shader.name,
+				slots
+			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", list), transform.name)));
+			return true;
+		}
+
+		private static float NonZero(float value)
+		{
+			if (Mathf.Abs(value) >= 0.0001f)
+			{
+				return value;
+			}
+			return 0.0001f;
+		}
+
+		private Vector3 ScreenNormal(MeshFilter screen, Vector3[] vertices, int[] triangles, bool readable)
+		{
+			Vector3 vector = Vector3.zero;
+			if (readable)
+			{
+				for (int i = 0; i + 2 < triangles.Length; i += 3)
+				{
+					Vector3 a = screen.transform.TransformPoint(vertices[triangles[i]]);
+					Vector3 b = screen.transform.TransformPoint(vertices[triangles[i + 1]]);
+					Vector3 c = screen.transform.TransformPoint(vertices[triangles[i + 2]]);
+					// The first triangle with a non-degenerate area gives the normal. If every
+					// triangle is degenerate, or the mesh is unreadable, the thinnest bounds axis
+					// is used instead.
+					vector = Vector3.Cross(b - a, c - a);
+					if (vector.sqrMagnitude >= 1E-10f)
+					{
+						break;
+					}
+				}
+			}
+			if (vector.sqrMagnitude < 1E-10f)
+			{
+				Vector3 size = screen.sharedMesh.bounds.size;
+				int num;
+				if (size.x <= size.y && size.x <= size.z)
+				{
+					num = 0;
+				}
+				else if (size.y <= size.z)
+				{
+					num = 1;
+				}
+				else
+				{
+					num = 2;
+				}
+				int num2 = num;
+				vector = screen.transform.TransformDirection((num2 == 0) ? Vector3.right : ((num2 == 1) ? Vector3.up : Vector3.forward));
+			}
+			vector.Normalize();
+			Transform transform = null;
+			foreach (Transform transform2 in base.GetComponentsInChildren<Transform>(true))
+			{
+				if (transform2.name == "SeatedPoint")
+				{
+					transform = transform2;
+					break;
+				}
+			}
+			// The normal is flipped to face a point 1.2 m above the seat, or one metre behind the
+			// controller when there is no SeatedPoint, so the overlay is pushed out of the visible
+			// face.
+			Vector3 position = (transform != null) ? (transform.position + transform.up * 1.2f) : (screen.transform.position - base.transform.forward);
+			if (!(Vector3.Dot(position - screen.transform.position, vector) >= 0f))
+			{
+				return -vector;
+			}
+			return vector;
+		}
+
+		/// <summary>
+		/// Returns the two largest scaled extents, treated as the flat screen's width and height.
+		/// The thinnest axis counts as depth.
+		/// </summary>
+		private static Vector2 BoundsSize(Transform transform, Bounds bounds)
+		{
+			Vector3 vector = Vector3.Scale(bounds.size, transform.lossyScale);
+			vector = new Vector3(Mathf.Abs(vector.x), Mathf.Abs(vector.y), Mathf.Abs(vector.z));
+			if (vector.x <= vector.y && vector.x <= vector.z)
+			{
+				return new Vector2(vector.z, vector.y);
+			}
+			if (vector.y <= vector.z)
+			{
+				return new Vector2(vector.x, vector.z);
+			}
+			return new Vector2(vector.x, vector.y);
+		}
+
+		/// <summary>
+		/// Solves the UV-to-world Jacobian of the first triangle whose UVs are not degenerate. The
+		/// result is metres per UV unit along U and V, and zero when no triangle qualifies.
+		/// </summary>
+		private static Vector2 MetresPerUv(Transform transform, Vector3[] vertices, Vector2[] uvs, int[] triangles)
+		{
+			for (int i = 0; i + 2 < triangles.Length; i += 3)
+			{
+				Vector3 a = transform.TransformPoint(vertices[triangles[i]]);
+				Vector3 vector = transform.TransformPoint(vertices[triangles[i + 1]]) - a;
+				Vector3 vector2 = transform.TransformPoint(vertices[triangles[i + 2]]) - a;
+				Vector2 vector3 = uvs[triangles[i + 1]] - uvs[triangles[i]];
+				Vector2 vector4 = uvs[triangles[i + 2]] - uvs[triangles[i]];
+				float num = vector3.x * vector4.y - vector3.y * vector4.x;
+				if (Mathf.Abs(num) >= 1E-08f)
+				{
+					Vector3 vector5 = (vector * vector4.y - vector2 * vector3.y) / num;
+					Vector3 vector6 = (vector2 * vector3.x - vector * vector4.x) / num;
+					return new Vector2(vector5.magnitude, vector6.magnitude);
+				}
+			}
+            return Vector2.zero;
+        }
+
+        private static Material OnScreen(Material original, Texture menu, out string slots)
+        {
+            Material material = new Material(original)
+            {
+                name = original.name + "_VoidDronesMonitor"
+            };
+            List<string> list = new List<string>();
+            Texture mainTexture = original.mainTexture;
+            foreach (string text in original.GetTexturePropertyNames())
+            {
+                Texture texture = original.GetTexture(text);
+                // Main or main-named colour, emissive and unlit slots are replaced with the menu
+                // texture, and their tiling is reset so the rescaled UVs map it 1:1.
+                bool flag = text.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Main", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Emissive", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (texture != null && (texture == mainTexture || flag))
+                {
+                    material.SetTexture(text, menu);
+                    material.SetTextureScale(text, Vector2.one);
+                    material.SetTextureOffset(text, Vector2.zero);
+                    list.Add(text);
+                }
+            }
+            string[] array = new string[]
+            {
+                "_UnlitColorMap_ST",
+                "_EmissiveColorMap_ST",
+                "_MainTex_ST",
+                "_BaseColorMap_ST"
+            };
+            foreach (string text2 in array)
+            {
+                if (material.HasProperty(text2))
+                {
+                    material.SetVector(text2, new Vector4(1f, 1f, 0f, 0f));
+                }
+            }
+            slots = ((list.Count > 0) ? string.Join(", ", list) : "no texture slots");
+            return material;
+        }
+
+		private void BuildRig(float aspect)
+		{
+			// The canvas is always 820 wide, and its height follows the physical screen's aspect,
+			// so 0.625 gives 512.5.
+			float num = 820f * aspect;
+			this.rig = new GameObject(string.Format("VoidDrones_ControllerMonitorRig_{0}", DroneControllerMonitor.rigCount))
+			{
+				layer = 31
+			};
+			// The rig is kept across scene loads, so OnDestroy must destroy it explicitly.
+			UnityEngine.Object.DontDestroyOnLoad(this.rig);
+			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * (float)DroneControllerMonitor.rigCount++);
+			GameObject gameObject = new GameObject("Camera")
+			{
+				layer = 31
+			};
+			gameObject.transform.SetParent(this.rig.transform, false);
+			Camera camera = gameObject.AddComponent<Camera>();
+			camera.targetTexture = this.texture;
+			// int.MinValue sets only bit 31, so this camera renders only layer 31, which the rig's
+			// objects are put on.
+			camera.cullingMask = int.MinValue;
+			camera.clearFlags = CameraClearFlags.SolidColor;
+			camera.backgroundColor = DroneWeaponMenu.ScreenColour;
+			camera.nearClipPlane = 0.05f;
+			camera.farClipPlane = 5f;
+			HDAdditionalCameraData hdadditionalCameraData = gameObject.AddComponent<HDAdditionalCameraData>();
+			hdadditionalCameraData.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
+			hdadditionalCameraData.backgroundColorHDR = DroneWeaponMenu.ScreenColour;
+			// Restricting volumes to layer 31 keeps the ship's post-processing off the menu; only
+			// the fixed-exposure volume below applies.
+			hdadditionalCameraData.volumeLayerMask = int.MinValue;
+			GameObject gameObject2 = new GameObject("Volume")
+			{
+				layer = 31
+			};
+			gameObject2.transform.SetParent(this.rig.transform, false);
+			BoxCollider boxCollider = gameObject2.AddComponent<BoxCollider>();
+			boxCollider.isTrigger = true;
+			boxCollider.size = Vector3.one * 50f;
+			Volume volume = gameObject2.AddComponent<Volume>();
+			volume.isGlobal = false;
+			volume.priority = 1000f;
+			volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
+			Exposure exposure = volume.profile.Add<Exposure>(true);
+			exposure.mode.Override(ExposureMode.Fixed);
+			// A fixed exposure of 0 keeps HDRP auto-exposure from brightening or darkening the
+			// menu texture as the scene light changes.
+			exposure.fixedExposure.Override(0f);
+			GameObject gameObject3 = new GameObject("Canvas", new Type[]
+			{
+				typeof(RectTransform)
+			})
+			{
+				layer = 31
+			};
+			gameObject3.transform.SetParent(this.rig.transform, false);
+			Canvas canvas = gameObject3.AddComponent<Canvas>();
+			canvas.renderMode = RenderMode.ScreenSpaceCamera;
+			canvas.worldCamera = camera;
+			canvas.planeDistance = 1f;
+			CanvasScaler canvasScaler = gameObject3.AddComponent<CanvasScaler>();
+			canvasScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+			canvasScaler.referenceResolution = new Vector2(820f, num);
+			canvasScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
+			canvasScaler.matchWidthOrHeight = 0f;
+			RectTransform rectTransform = (RectTransform)gameObject3.transform;
+			this.background = DroneControllerMonitor.NewImage<Image>("Screen", rectTransform);
+			DroneControllerMonitor.Stretch(this.background.rectTransform);
+			this.background.color = DroneWeaponMenu.ScreenColour;
+			// A canvas height under 656 (aspect below 0.8) counts as a wide screen: the preview
+			// goes to the left of the text rather than above it.
+			bool flag = num < 656f;
+			this.preview = DroneControllerMonitor.NewImage<RawImage>("DronePreview", rectTransform);
+			this.text = new GameObject("Text", new Type[]
+			{
+				typeof(RectTransform)
+			}).AddComponent<TextMeshProUGUI>();
+			this.text.rectTransform.SetParent(rectTransform, false);
+			if (flag)
+			{
+				// The preview keeps a 1.6:1 ratio within the canvas height minus 40 of margin,
+				// capped at 344.4 wide. For example, at a height of 512.5 the width is min(344.4,
+				// 756) = 344.4.
+				float num2 = Mathf.Min(344.4f, (num - 40f) * 1.6f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0f, 0.5f), new Vector2(20f, 0f), new Vector2(num2, num2 / 1.6f));
+				this.text.rectTransform.anchorMin = Vector2.zero;
+				this.text.rectTransform.anchorMax = Vector2.one;
+				this.text.rectTransform.offsetMin = new Vector2(40f + num2, 20f);
+				this.text.rectTransform.offsetMax = new Vector2(-20f, -20f);
+			}
+			else
+			{
+				float num3 = Mathf.Min(num * 0.38f, 487.5f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(num3 * 1.6f, num3));
+				this.text.rectTransform.anchorMin = Vector2.zero;
+				this.text.rectTransform.anchorMax = Vector2.one;
+				this.text.rectTransform.offsetMin = new Vector2(20f, 20f);
+				this.text.rectTransform.offsetMax = new Vector2(-20f, -(40f + num3));
+			}
+			this.text.alignment = TextAlignmentOptions.TopLeft;
+			this.text.enableAutoSizing = true;
+			this.text.fontSizeMin = 8f;
+			this.text.fontSizeMax = 30f;
+			this.text.color = new Color(0.85f, 0.95f, 1f, 0.95f);
+			this.text.richText = true;
+			this.text.raycastTarget = false;
+			if (DroneWeaponMenu.Font != null)
+			{
+				this.text.font = DroneWeaponMenu.Font;
+			}
+			this.noise = DroneControllerMonitor.NewImage<RawImage>("Static", rectTransform);
+			DroneControllerMonitor.Stretch(this.noise.rectTransform);
+			this.noise.texture = DroneRangeOverlay.CreateNoiseTexture();
+			this.scanlines = DroneControllerMonitor.NewImage<RawImage>("Scanlines", rectTransform);
+			DroneControllerMonitor.Stretch(this.scanlines.rectTransform);
+			this.scanlines.texture = DroneWeaponMenu.ScanlineTexture;
+			this.scanlines.color = new Color(1f, 1f, 1f, 0.35f);
+			// Objects created after the explicit layer assignments, such as the text and images,
+			// get layer 31 here; without this the rig camera would not see them.
+			foreach (Transform transform in this.rig.GetComponentsInChildren<Transform>(true))
+			{
+				transform.gameObject.layer = 31;
+			}
+		}
+
+		private MeshFilter FindScreen()
+		{
+			MeshFilter meshFilter = null;
+			foreach (MeshFilter meshFilter2 in base.GetComponentsInChildren<MeshFilter>(true))
+			{
+				// Skips this component's own display mesh. When several candidates match, a
+				// "VoidDrones_"-prefixed one wins over the others.
+				if (!(meshFilter2.sharedMesh == null) && meshFilter2.name.IndexOf("Screen_On", StringComparison.OrdinalIgnoreCase) >= 0 && !meshFilter2.name.EndsWith("_VoidDronesMonitor") && (meshFilter == null || meshFilter2.name.StartsWith("VoidDrones_")))
+				{
+					meshFilter = meshFilter2;
+				}
+			}
+			return meshFilter;
+		}
+
+		private static void Place(RectTransform rect, Vector2 anchor, Vector2 position, Vector2 size)
+		{
+			rect.anchorMax = (rect.anchorMin = (rect.pivot = anchor));
+			rect.anchoredPosition = position;
+			rect.sizeDelta = size;
+		}
+
+		private static T NewImage<T>(string name, Transform parent) where T : Graphic
+		{
+			T t = new GameObject(name, new Type[]
+			{
+				typeof(RectTransform)
+			}).AddComponent<T>();
+			t.rectTransform.SetParent(parent, false);
+			t.raycastTarget = false;
+			return t;
+		}
+
+		private static void Stretch(RectTransform rect)
+		{
+			rect.anchorMin = Vector2.zero;
+			rect.anchorMax = Vector2.one;
+			rect.offsetMin = (rect.offsetMax = Vector2.zero);
+		}
+
+        /// <summary>
+        /// Rigs sit far below the play area so their cameras and canvases never share space with
+        /// gameplay geometry; each rig is offset further along X by rigCount.
+        /// </summary>
+        private static readonly Vector3 RigOrigin = new Vector3(0f, -30000f, 0f);
+        private const int Layer = 31;
+        private const float CanvasWidth = 820f;
+        private static int rigCount;
+        private DroneBayModule bay;
+        private bool built;
+        private bool shown;
+        private bool loggedShown;
+        private float nextTextUpdate;
+        private GameObject display;
+        private GameObject rig;
+        private RenderTexture texture;
+        private Image background;
+        private RawImage preview;
+        private RawImage noise;
+        private RawImage scanlines;
+        private TextMeshProUGUI text;
+        private readonly List<Renderer> originals = new List<Renderer>();
+	}
+
+}
