@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using CG.Game;
 using CG.Space;
+using CG.Ship.Modules;
 using UnityEngine;
 
 namespace VoidDrones

@@ -26,9 +26,9 @@ namespace VoidDrones {
         public override string[] CommandAliases() => new[] { "drones" };
 
         public override string Description() =>
-            "Void Drones debug info: ship, nearby, modules, weapons, enemies, fx [N]; unlock [on|off] (unlock all items for testing); loot";
+            "Void Drones debug info: ship, nearby, modules, weapons, enemies, fx [N]; carrier; park [N|stop]; unlock [on|off] (unlock all items for testing); loot";
 
-        public override string[] UsageExamples() => new[] { "/drones ship", "/drones nearby", "/drones modules", "/drones weapons", "/drones enemies", "/drones fx", "/drones fx 3", "/drones find beamcaster", "/drones model drone", "/drones unlock", "/drones unlock off", "/drones loot" };
+        public override string[] UsageExamples() => new[] { "/drones ship", "/drones nearby", "/drones modules", "/drones weapons", "/drones enemies", "/drones fx", "/drones fx 3", "/drones find beamcaster", "/drones model drone", "/drones carrier", "/drones park", "/drones park stop", "/drones unlock", "/drones unlock off", "/drones loot" };
 
         public override void Execute(string arguments) {
             // Lower-cased once so every sub-command match below is case-insensitive; a null
@@ -64,6 +64,14 @@ namespace VoidDrones {
                 Messaging.Echo($"/drones recon: {ReconSweep.StartSweep(ship, ship != null && ship.Sector != null ? ship.Sector.Id : -1)}", toChat: true);
                 return;
             }
+            if (sub == "carrier") {
+                Messaging.Echo($"/drones carrier: {HollowCarrierEvent.Spawn(ClientGame.Current?.PlayerShip)}", toChat: true);
+                return;
+            }
+            if (sub == "park" || sub.StartsWith("park ")) {
+                Messaging.Echo($"/drones park: {ParkTest.Command(sub.Substring(4).Trim())}", toChat: true);
+                return;
+            }
             if (sub == "unlock" || sub.StartsWith("unlock ")) {
                 // Substring(6) skips "unlock", so "/drones unlock" passes an empty argument and
                 // "/drones unlock off" passes "off".
@@ -89,7 +97,7 @@ namespace VoidDrones {
                 case "weapons": report = DescribeWeapons(); break;
                 case "enemies": report = DescribeShipPrefabs(); break;
                 default:
-                    Messaging.Echo("Usage: /drones ship | nearby | modules | weapons | enemies | fx [N] | find <text> | model <drone|bay|guid> | layout | recon | unlock [on|off] | loot", toChat: true);
+                    Messaging.Echo("Usage: /drones ship | nearby | modules | weapons | enemies | fx [N] | find <text> | model <drone|bay|guid> | layout | recon | carrier | park [N|stop] | unlock [on|off] | loot", toChat: true);
                     return;
             }
             Plugin.Log.LogInfo(report);

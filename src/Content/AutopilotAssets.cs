@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CG.Ship.Modules;
 using CG.Ship.Object;
+using Client.Player.Interactions;
 using HarmonyLib;
 using ResourceAssets;
 using UI.Core;

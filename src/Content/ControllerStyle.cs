@@ -925,7 +925,7 @@ namespace VoidDrones.Content
         /// without a metallic property are only painted when they use a carryable shader and
         /// are not lamps, emissives, decals, diodes or glass.
         /// </summary>
-        public static bool MakePaint(Material material, Color silver, float metallic, float smoothness, bool killGlow = false)
+        public static bool MakePaint(Material material, Color silver, float metallic, float smoothness, bool killGlow = false, bool keepGrain = false)
         {
             if (material == null)
             {
@@ -956,9 +956,10 @@ namespace VoidDrones.Content
             {
                 material.SetColor("_Color", silver);
             }
-            if (material.HasProperty("_BaseColorMap"))
+            if (!keepGrain && material.HasProperty("_BaseColorMap"))
             {
-                // Clears the albedo texture so the flat colour is not tinted by it.
+                // Clears the albedo texture so the flat colour is not tinted by it; keepGrain
+                // keeps it, so its grain shows under the colour.
                 material.SetTexture("_BaseColorMap", null);
             }
             if (killGlow && material.HasProperty("_EmissiveColor")

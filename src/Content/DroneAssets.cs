@@ -19,7 +19,7 @@ namespace VoidDrones.Content
         public const int PlayerFaction = 1;
 
         /// <summary>The game ship the drones are cloned from.</summary>
-        private static readonly GUIDUnion BaseShipGuid = new GUIDUnion("caf734f4de3916d44b51b44013e63fca");
+        internal static readonly GUIDUnion BaseShipGuid = new GUIDUnion("caf734f4de3916d44b51b44013e63fca");
 
         /// <summary>Colour properties that take the palette's tint.</summary>
         private static readonly HashSet<string> TintProperties = new HashSet<string>
@@ -151,7 +151,7 @@ namespace VoidDrones.Content
         /// <summary>Replaces every renderer material (except on VFX graphs) with a copy, made once per material:
         /// particle materials are desaturated, all others tinted with the palette.</summary>
         /// <returns>The number of materials recoloured.</returns>
-        private static int Recolor(GameObject root, DronePalette palette)
+        internal static int Recolor(GameObject root, DronePalette palette)
         {
             // One copy per source material: renderers sharing a material share the same copy, and
             // the returned count is distinct materials, not slots.
@@ -489,7 +489,7 @@ namespace VoidDrones.Content
 
         /// <summary>Disables animators, animations, AI state FX, target trackers, lens flares and rotating/spinning parts,
         /// and logs every component type on the template.</summary>
-        private static void FreezeAnimatedParts(GameObject root)
+        internal static void FreezeAnimatedParts(GameObject root)
         {
             var log = new List<string>();
             var components = new SortedDictionary<string, int>();

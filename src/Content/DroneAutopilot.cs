@@ -20,6 +20,7 @@ using CG.SpaceObjects;
 using Gameplay.NPC.AI;
 using Gameplay.SpacePlatforms;
 using Gameplay.Ship;
+using Gameplay.Carryables;
 using HarmonyLib;
 using Photon.Pun;
 using ResourceAssets;

@@ -87,9 +87,10 @@ namespace VoidDrones.Content
             List<GUIDUnion[]> chains,
             List<(string Purchaser, int Tier, CraftableDataList List)> fabricatorLists)
         {
-            // Recipes are assigned to a type only by asset name prefix, so a recipe matching two
-            // prefixes becomes a variant of both types.
-            var own = recipes.FindAll(r => r.Def.Asset.name.StartsWith(type.RecipePrefix));
+            // Recipes are assigned to a type by asset name prefix, so a recipe matching two
+            // prefixes becomes a variant of both types; a type with OnlyWeapon keeps just that one.
+            var own = recipes.FindAll(r => r.Def.Asset.name.StartsWith(type.RecipePrefix)
+                && (type.OnlyWeapon == null || Contains(r.Title, type.OnlyWeapon) || Contains(r.Def.Asset.name, type.OnlyWeapon)));
             if (own.Count == 0)
             {
                 Plugin.Log.LogError("No " + type.Label + " turret recipes found; " + type.ControllerName + " not registered");
@@ -194,7 +195,7 @@ namespace VoidDrones.Content
                     Variants.Values.Where(v => v.Type.Type == type.Type && v.Tier == top.Tier)
                         .Select(v => v.BaseRecipeGuid));
                 DroneLoot.AddRule(top.Guid, string.Format("any {0} Mk{1} turret", type.Label, top.Tier + 1), fed.Contains);
-                DroneUnlocks.Offer(fabricatorLists, top.Guid, mirrorName);
+                DroneUnlocks.Offer(fabricatorLists, top.Guid, mirrorName, top.Tier);
             }
 
             Plugin.Log.LogInfo("Registered " + type.ControllerName + ": " + own.Count + " weapon variants (" + string.Join(", ", own.Select(r => r.Title)) + "), "

@@ -180,6 +180,13 @@ namespace VoidDrones.Content
 
         private static readonly string[] EffectShaderParts = { "Beam", "Shield", "Glow", "Flare", "VFX" };
 
+        /// <summary>Switches off the lens flare effects on a drone model, the glow on its nose.</summary>
+        public static void HideNoseFlare(GameObject root)
+        {
+            foreach (var effect in root.GetComponentsInChildren<UnityEngine.VFX.VisualEffect>(true))
+                if (effect.visualEffectAsset != null && effect.visualEffectAsset.name.Contains("LensFlare")) effect.enabled = false;
+        }
+
         public void OnPhotonInstantiate(PhotonMessageInfo info)
         {
             var data = InstantiationDataParser.ParseInstantiationData(info.photonView.InstantiationData);

@@ -60,11 +60,11 @@ internal static class DroneEquipment
     };
 
     /// <summary>
-    /// Only Air changes the mine text; every other type gets the Beamcaster wording.
+    /// Only Kinetic changes the mine text; every other type gets the Beamcaster wording.
     /// </summary>
     public static string DescriptionOf(Equipment equipment, DroneType type = DroneType.Energy) => equipment switch
     {
-        Equipment.Mine => type == DroneType.Air ? "hunts the nearest enemy, firing Litany Minigun bursts"
+        Equipment.Mine => type == DroneType.Kinetic ? "hunts the nearest enemy, firing Litany Minigun bursts"
             : "hunts the nearest enemy, firing Beamcaster shots",
         Equipment.Missile => "homes on your target, or the nearest enemy",
         Equipment.ClusterMissile => "a salvo of small missiles spread over the enemies ahead",
@@ -132,9 +132,9 @@ internal static class DroneEquipment
     }
 
     /// <summary>
-    /// A bay without a variant is treated as an Air drone.
+    /// A bay without a variant is treated as an Energy drone.
     /// </summary>
-    public static Equipment Selected(DroneBayModule bay) => Selected(bay.Weapon.photonView.ViewID, bay.Variant?.Type.Type ?? DroneType.Air);
+    public static Equipment Selected(DroneBayModule bay) => Selected(bay.Weapon.photonView.ViewID, bay.Variant?.Type.Type ?? DroneType.Energy);
 
     public static void Select(DroneBayModule bay, Equipment equipment)
     {

@@ -86,7 +86,7 @@ namespace VoidDrones.Content
             // A craft counts as down at zero hit points or once its destruction has begun,
             // whichever comes first.
             if (craft.HitPoints > 0f && !craft.IsBeingDestroyed) return;
-            if (craft.faction == Faction.Player) return;
+            if (craft.faction == DroneAssets.PlayerFaction) return;
             // Supply drops and crates are not ship kills.
             if (target.name.IndexOf("SupplyDrop", System.StringComparison.OrdinalIgnoreCase) >= 0
                 || target.name.IndexOf("Crate", System.StringComparison.OrdinalIgnoreCase) >= 0)

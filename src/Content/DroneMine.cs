@@ -208,6 +208,8 @@ namespace VoidDrones.Content
         private static bool raySearched;
         private static Gameplay.CompositeWeapons.WeaponProjectile bulletPrefab;
         private static FMODUnity.EventReference burstSound;
+        /// <summary>The firing loop of the burst under way, so an exploding mine can stop it.</summary>
+        private FMOD.Studio.EventInstance burstLoop;
         private static bool bulletSearched;
         private const float ChargeTime = 0.6f;
         private const float BurstInterval = 0.08f;
@@ -253,14 +255,14 @@ namespace VoidDrones.Content
                 // Use the first firing emitter the barrel carries.
                 string fireSound = "none";
                 if (audioFx != null)
-                    foreach (string field in new[] { "fireLoopStudioEventEmitter", "onFire", "fireLoop" })
+                    foreach (string fieldName in new[] { "fireLoopStudioEventEmitter", "onFire", "fireLoop" })
                     {
-                        FMODUnity.StudioEventEmitter emitter = Traverse.Create(audioFx).Field<FMODUnity.StudioEventEmitter>(field).Value;
+                        FMODUnity.StudioEventEmitter emitter = Traverse.Create(audioFx).Field<FMODUnity.StudioEventEmitter>(fieldName).Value;
                         if (emitter != null && !emitter.EventReference.IsNull)
                         {
                             burstSound = emitter.EventReference;
                             FMODUnity.RuntimeManager.GetEventDescription(burstSound).getPath(out string path);
-                            fireSound = field + " " + path;
+                            fireSound = fieldName + " " + path;
                             break;
                         }
                     }
@@ -357,6 +359,7 @@ namespace VoidDrones.Content
                 // even if the target disappears partway through.
                 sound.setParameterByName("NumberOfBarrels", 1f, false);
                 sound.start();
+                burstLoop = sound;
             }
             // At least one round is fired even if the count is set to zero or below.
             for (int i = 0, count = Mathf.Max(1, Plugin.MineBurstCount.Value); i < count && target != null; i++)
@@ -366,6 +369,14 @@ namespace VoidDrones.Content
             }
             if (sound.isValid()) { sound.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT); sound.release(); }
             firing = false;
+        }
+
+        /// <summary>Stops the firing loop BurstRoutine started, which would otherwise outlive a mine
+        /// destroyed mid-burst.</summary>
+        public void StopBurstSound()
+        {
+            if (burstLoop.isValid()) { burstLoop.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT); burstLoop.release(); }
+            burstLoop = default;
         }
 
         private void FireBullet(OrbitObject target, Gameplay.CompositeWeapons.CompositeWeaponModule weapon, float damage, bool localOwned)

@@ -229,7 +229,7 @@ namespace VoidDrones.Content
         private static string MineLine(DroneController drone)
         {
             string key = KeyLabel(Plugin.MineDropKey.Value);
-            string name = DroneMineAssets.NameFor(drone.Type).ToUpperInvariant();
+            string name = DroneEquipment.NameOf(DroneEquipment.Selected(drone.BayViewId, drone.Type), drone.Type).ToUpperInvariant();
             float remaining = DroneCooldowns.Remaining(CooldownKind.Mine, drone.BayViewId);
             if (remaining > 0f)
                 return $"<color=#{ColorUtility.ToHtmlStringRGB(CooldownColour)}>[{key}] {name}  RECHARGING {remaining:0}s</color>";

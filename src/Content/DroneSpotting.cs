@@ -131,6 +131,14 @@ internal static class DroneSpotting
         Plugin.Log.LogInfo($"Spotted {target.name} from drone {drone.View.ViewID}");
     }
 
+    /// <summary>What the drone is aimed at, on the ray Spot casts from the active camera, or null.</summary>
+    public static OrbitObject AimedFrom(DroneController drone)
+    {
+        Camera camera = CinemachineBrainUpdater.Instance != null ? CinemachineBrainUpdater.Instance.GetCamera() : Camera.main;
+        PlayerControlledShip ship = ClientGame.Current?.PlayerShip;
+        return camera == null || ship == null || drone == null ? null : Aimed(camera.transform.position, camera.transform.forward, drone, ship);
+    }
+
     /// <summary>The target the drone is pointing at: the nearest orbit object on its
     /// aim ray, not the ship, not a drone, not a projectile, and not part of its own
     /// ship (a ship is a pile of parented colliders).</summary>

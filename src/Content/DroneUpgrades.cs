@@ -12,7 +12,6 @@ using UI.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using VoidDrones.Logic;
 using VoidManager.Utilities;
 using Logger = VoidManager.Utilities.Logger;
 

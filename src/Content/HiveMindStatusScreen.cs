@@ -7,7 +7,7 @@ using CG.Space;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using VoidDrones.Gameplay.Ship.VoidJump;
+using Gameplay.Ship.VoidJump;
 using Object = UnityEngine.Object;
 
 namespace VoidDrones.Content;
@@ -23,6 +23,7 @@ public class HiveMindStatusScreen : MonoBehaviour
 {
     TextScreenRig rig;
     GameObject screen;
+    HiveMindCommandMap map;
     CellModule module;
     float nextUpdate;
     bool built;
@@ -113,6 +114,11 @@ public class HiveMindStatusScreen : MonoBehaviour
         Backing("VoidDrones_HiveMindStatusFrame", panel, local - normal * 0.003f, normal, up,
                 horizontal * 1.06f, vertical * 1.12f, Solid(new Color(0.01f, 0.01f, 0.012f, 1f), 0f));
 
+        if (Plugin.HiveMindMap.Value)
+        {
+            map = new HiveMindCommandMap();
+            map.Build(gameObject, panel, box, normal, up, along, width, height, centre, vertical, material);
+        }
         built = true;
         Plugin.Log.LogInfo($"Hive Mind status screen: {horizontal:0.00} x {vertical:0.00} (decal space) "
                            + $"above the tiles");
@@ -248,6 +254,7 @@ public class HiveMindStatusScreen : MonoBehaviour
     void OnDestroy()
     {
         rig?.Destroy();
+        map?.Destroy();
     }
 
     void Backing(string name, Transform parent, Vector3 localPosition, Vector3 normal, Vector3 up,
@@ -301,6 +308,7 @@ public class HiveMindStatusScreen : MonoBehaviour
     {
         if (!built) return;
         if (rig.Active) rig.Animate();
+        map?.Animate();
         // Text refreshes at most four times a second on unscaled time, so pausing or slowing the
         // game does not stop the display; the animation above still runs every frame while the rig
         // is active.
@@ -316,6 +324,7 @@ public class HiveMindStatusScreen : MonoBehaviour
         // hide with it.
         screen.SetActive(powered);
         rig.Active = near & powered;
+        map?.Update(powered, near);
         if (!rig.Active) return;
 
         // 64 is squared too: the first-use hint is offered only within 8 units, closer than the

@@ -528,7 +528,7 @@ namespace VoidDrones.Content
                         // here.
                         bool lit = material.GetColor("_EmissiveColor").maxColorComponent > 0.01f;
                         bool lightMap = material.HasProperty("_EmissiveColorMap") && material.GetTexture("_EmissiveColorMap") != null;
-                        if (lit) ControllerStyle.MakeGlow(material, Purple, force: true);
+                        if (lit) ControllerStyle.MakeGlow(material, Purple, emissionOnly: true);
                         if (lit || lightMap) { keeper.AddGlow(material, true); glows++; }
                     }
                     continue;
@@ -548,15 +548,15 @@ namespace VoidDrones.Content
                     else if (Has(name, "Paneling") || Has(name, "Gold") || Has(name, "Brass") || Has(name, "Props")
                         || Has(name, "Crome") || Has(name, "SFM_wall"))
                     {
-                        if (ControllerStyle.MakeSilver(material)) silvers++;
+                        if (ControllerStyle.MakeSilver(material, false)) silvers++;
                     }
                     else if (Has(name, "Reactor_Panels") || Has(name, "Cables") || Has(name, "GreyDark") || Has(name, "Metal_Black") || Has(name, "PaintedRed"))
                     {
                         // Black metalwork; the base plate keeps the game's grain.
                         bool plate = path.Contains("LoadingBar_Panel") && !path.EndsWith("Automechanic_LoadingBar");
-                        if (ControllerStyle.MakePaint(material, ControllerStyle.Black, metallic: 0.6f, smooth: 0.55f, keepGrain: plate)) paints++;
+                        if (ControllerStyle.MakePaint(material, ControllerStyle.Black, metallic: 0.6f, smoothness: 0.55f, keepGrain: plate)) paints++;
                         // The icons panel glows purple too.
-                        if (path.Contains("IconsPanel") && ControllerStyle.MakeGlow(material, Purple, force: true))
+                        if (path.Contains("IconsPanel") && ControllerStyle.MakeGlow(material, Purple, emissionOnly: true))
                         {
                             glows++;
                             keeper.AddGlow(material);

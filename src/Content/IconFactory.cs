@@ -109,6 +109,42 @@ namespace VoidDrones.Content
             return d;
         });
 
+        /// <summary>Equipment marks, one silhouette per fit, for the controller's equipment tiles.</summary>
+        public static Sprite EquipmentIcon(Equipment equipment) => Get("Equipment" + equipment, 0, (x, y) =>
+        {
+            switch (equipment)
+            {
+                case Equipment.Mine:
+                    // A ball with four spikes.
+                    return Mathf.Min(Mathf.Min(Ring(x, y, 0.5f, 0.5f, 0.14f), Mathf.Min(Seg(x, y, 0.5f, 0.64f, 0.5f, 0.78f), Seg(x, y, 0.5f, 0.36f, 0.5f, 0.22f))),
+                        Mathf.Min(Seg(x, y, 0.36f, 0.5f, 0.22f, 0.5f), Seg(x, y, 0.64f, 0.5f, 0.78f, 0.5f)));
+                case Equipment.ClusterMissile:
+                    return Mathf.Min(Mathf.Min(Missile(x, y, 0.32f, 0.44f, 0.12f, 0.03f), Missile(x, y, 0.5f, 0.56f, 0.12f, 0.03f)), Missile(x, y, 0.68f, 0.44f, 0.12f, 0.03f));
+                case Equipment.EnergyMissile:
+                    // The missile with a bolt beside it.
+                    return Mathf.Min(Missile(x, y, 0.44f, 0.5f, 0.2f, 0.045f), Mathf.Min(Mathf.Min(Seg(x, y, 0.72f, 0.72f, 0.62f, 0.52f),
+                        Seg(x, y, 0.62f, 0.52f, 0.72f, 0.5f)), Seg(x, y, 0.72f, 0.5f, 0.64f, 0.3f)));
+                case Equipment.HeavyTorpedo:
+                    return Missile(x, y, 0.5f, 0.5f, 0.22f, 0.08f);
+                case Equipment.RepairPlate:
+                    // A plate with a cross on it.
+                    return Mathf.Min(Mathf.Min(Mathf.Min(Seg(x, y, 0.28f, 0.28f, 0.72f, 0.28f), Seg(x, y, 0.72f, 0.28f, 0.72f, 0.72f)),
+                        Mathf.Min(Seg(x, y, 0.72f, 0.72f, 0.28f, 0.72f), Seg(x, y, 0.28f, 0.72f, 0.28f, 0.28f))),
+                        Mathf.Min(Seg(x, y, 0.5f, 0.38f, 0.5f, 0.62f), Seg(x, y, 0.38f, 0.5f, 0.62f, 0.5f)));
+                case Equipment.ShieldDevice:
+                    return Mathf.Min(Mathf.Min(Mathf.Min(Seg(x, y, 0.3f, 0.72f, 0.7f, 0.72f), Seg(x, y, 0.3f, 0.72f, 0.3f, 0.46f)),
+                        Mathf.Min(Seg(x, y, 0.7f, 0.72f, 0.7f, 0.46f), Seg(x, y, 0.3f, 0.46f, 0.5f, 0.24f))), Seg(x, y, 0.7f, 0.46f, 0.5f, 0.24f));
+                default:
+                    return Missile(x, y, 0.5f, 0.5f, 0.2f, 0.045f);
+            }
+        });
+
+        /// <summary>An upright missile: a capsule outline with two fins at its tail.</summary>
+        private static float Missile(float x, float y, float cx, float cy, float half, float width) =>
+            Mathf.Min(Mathf.Abs(Seg(x, y, cx, cy - half, cx, cy + half) - width),
+                Mathf.Min(Seg(x, y, cx - width, cy - half + width, cx - width * 2.2f, cy - half - width),
+                          Seg(x, y, cx + width, cy - half + width, cx + width * 2.2f, cy - half - width)));
+
         private static Sprite Get(string key, int tier, System.Func<float, float, float> glyph)
         {
             // A cached sprite that Unity has destroyed compares equal to null, so it is redrawn

@@ -356,7 +356,7 @@ namespace VoidDrones.Content
                 {
                     Plugin.Log.LogInfo($"Recon Sweep: not in {sector.Name} ({sector.Id}), no sector objective (starting area)");
                 }
-                else if (sector != null && sector.Id >= 0 && Plugin.ReconChance.Value > 0f &&
+                else if (sector != null && sector.Id >= 0 && Plugin.ReconEnabled.Value && Plugin.ReconChance.Value > 0f &&
                          UnityEngine.Random.value < Plugin.ReconChance.Value)
                 {
                     // The delay is at least 5 seconds whatever the setting; the log shows the
@@ -371,7 +371,11 @@ namespace VoidDrones.Content
                 string zone = ControllerAvailability(ship);
                 // At most one sweep per sector visit, and none unless a drone controller can be
                 // had.
-                if (sweepsThisSector == 0 && zone != null)
+                if (!Plugin.ReconEnabled.Value)
+                {
+                    Plugin.Log.LogInfo("Recon Sweep cancelled: switched off");
+                }
+                else if (sweepsThisSector == 0 && zone != null)
                 {
                     Plugin.Log.LogInfo($"Recon Sweep: drone controller {zone}");
                     StartSweep(ship, sectorId);
@@ -432,6 +436,7 @@ namespace VoidDrones.Content
             // The first wave spawns at the mean site position; count is at least 1, so the
             // division is safe.
             ReconInterceptors.SpawnWave(centroid / run.Sites.Count, "guarding the anomalies");
+            CalamityTime.AddBonus(Plugin.ReconCalamityTime.Value, "Recon Sweep");
             Messaging.Notification("Recon Sweep: signal anomalies detected. Send in the drones.", false);
             Plugin.Log.LogInfo($"Recon Sweep {id} started: {count} anomalies");
             return $"Recon Sweep {id} started with {count} anomalies";
@@ -494,6 +499,15 @@ namespace VoidDrones.Content
                 }
             }
         }
+
+        /// <summary>A boss sector is one whose objective asset name contains "Boss".</summary>
+        public static bool IsBossSector(GameSessionSector sector) =>
+            (sector?.SectorObjective?.Objective?.Asset != null ? sector.SectorObjective.Objective.Asset.name : "").IndexOf("Boss", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>True while a sweep is scheduled or running in the sector.</summary>
+        public static bool BusyIn(int sectorId) =>
+            (sectorId == lastSectorId && startAt > 0f)
+            || Runs.Values.Any(run => run.SectorId == sectorId && MissionManager.Instance != null && MissionManager.Instance.IsMissionActive(run.Id));
 
         /// <summary>
         /// Leaving the sector cancels the active recon runs that were started in
@@ -819,9 +833,11 @@ namespace VoidDrones.Content
                     return;
                 }
                 ReconSweep.HostUpdate();
+                HollowCarrierEvent.HostUpdate();
                 DroneUnlocks.Update();
                 AutopilotVoice.Update();
                 DroneNameTags.Update();
+                DroneSupport.Update();
                 if (Time.unscaledTime >= nextPlayerCheck)
                 {
                     nextPlayerCheck = Time.unscaledTime + 2f;

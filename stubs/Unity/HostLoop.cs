@@ -9,6 +9,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float time;
+        public static float fixedTime;
         public static float deltaTime = 1f / 60f;
         public static float fixedDeltaTime = 0.02f;
         public static float unscaledTime;
@@ -31,6 +32,7 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.fixedTime = Time.time;
             var behaviours = Behaviours();
             foreach (var b in behaviours) if (Live(b)) b.RunStart();
             foreach (var b in behaviours) if (Live(b)) b.Call("FixedUpdate");
@@ -41,6 +43,8 @@ namespace UnityEngine
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
             Time.frameCount++;
+            DestroyDue();
+            InputSystem.InputDevice.EndFrameAll();
         }
 
         /// <summary>Runs frames until the given seconds have passed.</summary>
@@ -61,8 +65,23 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Live behaviours, ordered by [DefaultExecutionOrder] (then by creation).</summary>
         private static List<MonoBehaviour> Behaviours() =>
-            Objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            Objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).OrderBy(Order).ToList();
+
+        private static int Order(MonoBehaviour b) =>
+            ((DefaultExecutionOrder)Attribute.GetCustomAttribute(b.GetType(), typeof(DefaultExecutionOrder)))?.order ?? 0;
+
+        internal static readonly List<(Object target, float at)> PendingDestroys = new List<(Object, float)>();
+
+        private static void DestroyDue()
+        {
+            foreach (var due in PendingDestroys.Where(p => p.at <= Time.time).ToList())
+            {
+                PendingDestroys.Remove(due);
+                due.target.DestroyNow();
+            }
+        }
 
         private static bool Live(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
 

@@ -10,10 +10,12 @@ namespace UnityEngine
     public class Object
     {
         private static int nextId;
-        private readonly int instanceId = ++nextId;
+        private int instanceId = ++nextId;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        private string nameValue = "";
+        public virtual string name { get => nameValue; set => nameValue = value; }
+        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => instanceId;
 
@@ -31,11 +33,45 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj) => obj?.DestroyNow();
-        public static void Destroy(Object obj, float delay) => obj?.DestroyNow();
+        /// <summary>Destroys the object once the delay has passed (at the end of that frame).</summary>
+        public static void Destroy(Object obj, float delay)
+        {
+            if (obj is null) return;
+            if (delay <= 0f) obj.DestroyNow();
+            else HostLoop.PendingDestroys.Add((obj, Time.time + delay));
+        }
         public static void DestroyImmediate(Object obj) => obj?.DestroyNow();
         public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() => destroyed = true;
+
+        /// <summary>A field-by-field copy under a new instance id (what Instantiate makes of an asset or a component).</summary>
+        internal Object ShallowCopy()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.instanceId = ++nextId;
+            copy.destroyed = false;
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiation.Copy(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiation.Copy(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiation.Copy(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiation.Copy(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiation.Copy(original, parent, false, (position, rotation));
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+
+        /// <summary>Live game objects and their components of the type; those on inactive game objects only when asked.</summary>
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            HostLoop.LiveObjects.ToList()
+                .Where(o => includeInactive || o.activeInHierarchy)
+                .SelectMany(o => new Object[] { o }.Concat(o.components))
+                .OfType<T>()
+                .Where(o => !o.destroyed)
+                .ToArray();
     }
 
     public class Component : Object
@@ -44,7 +80,11 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
+
+        /// <summary>A component's name is its game object's.</summary>
+        public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
         public string tag { get => owner.tag; set => owner.tag = value; }
+        public bool CompareTag(string value) => owner.CompareTag(value);
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -52,6 +92,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
 
@@ -141,7 +182,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<Coroutine> routines = new List<Coroutine>();
+        internal List<Coroutine> routines = new List<Coroutine>();
         internal bool started;
         internal bool awoken;
 
@@ -174,13 +215,14 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        private bool activeSelfValue = true;
+        internal bool activeSelfValue = true;
 
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
+        public SceneManagement.Scene scene => new SceneManagement.Scene { isLoaded = !destroyed };
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject() : this("New Game Object") { }
@@ -196,9 +238,22 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                if (type.IsInstanceOfType(transform)) return transform;
+                var replacement = (Transform)Activator.CreateInstance(type, true);
+                replacement.owner = this;
+                transform.ReplaceWith(replacement);
+                components[components.IndexOf(transform)] = replacement;
+                transform.destroyed = true;
+                transform = replacement;
+                return replacement;
+            }
+            foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var needed in new[] { required.m_Type0, required.m_Type1 })
+                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             var component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
-            component.name = name;
             components.Add(component);
             if (component is MonoBehaviour behaviour && activeInHierarchy)
             {
@@ -224,6 +279,9 @@ namespace UnityEngine
             Collect(this, includeInactive, found);
             return found.ToArray();
         }
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+            GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
 
         private static void Collect<T>(GameObject node, bool includeInactive, List<T> found)
         {
@@ -263,6 +321,19 @@ namespace UnityEngine
         }
 
         public bool CompareTag(string value) => tag == value;
+
+        /// <summary>A primitive with a cube-sized mesh, its renderer and a matching collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, type == PrimitiveType.Quad || type == PrimitiveType.Plane ? new Vector3(1f, 1f, 0f) : Vector3.one) };
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) go.AddComponent<CapsuleCollider>();
+            else if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else go.AddComponent<MeshCollider>();
+            return go;
+        }
 
         public static GameObject Find(string name) => HostLoop.Objects.FirstOrDefault(o => !o.destroyed && o.activeInHierarchy && o.name == name);
 

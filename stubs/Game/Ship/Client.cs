@@ -1,0 +1,165 @@
+// Stand-in for the game's client side (CG.Client.*, Client.*; not available here): only the members this plug-in uses.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace CG.Client.Audio
+{
+    public class TriggeredSound : MonoBehaviour
+    {
+        private FMOD.Studio.EventInstance soundEventInstance;
+        public void PlayPrimarySound() { }
+    }
+
+    public class VoiceSequenceState
+    {
+        public bool HasEnded;
+    }
+
+    public class VoiceController : MonoBehaviour
+    {
+        public static VoiceController Instance;
+        private List<VoiceSequenceState> voiceSequenceQueue = new List<VoiceSequenceState>();
+
+        private void StartNextMessage()
+        {
+            if (voiceSequenceQueue.Count > 0) voiceSequenceQueue.RemoveAt(0);
+        }
+    }
+}
+
+namespace CG.Client.Player.HUD
+{
+    public class CameraWeaponFeedEffects : MonoBehaviour
+    {
+        private Gameplay.CompositeWeapons.CompositeWeaponModule _currentWeaponModule;
+        private UnityEngine.Rendering.Volume volume;
+        private void NormalFireFeedback() { }
+    }
+
+    public class HUD_WeaponControlScreen : MonoBehaviour
+    {
+        private GameObject unpoweredGroup;
+    }
+
+    public class WeaponControlFrame : MonoBehaviour
+    {
+        private Transform upGizmo, rightGizmo, downGizmo, leftGizmo;
+    }
+
+    public class WeaponControlScreenBorder : MonoBehaviour { }
+    public class ReticleSpreadGizmo : MonoBehaviour { }
+    public class ReticleHitGizmo : MonoBehaviour { }
+    public class ReticleSpinUp : MonoBehaviour { }
+    public class ReticleChargeUp : MonoBehaviour { }
+    public class ReticleRayBeam : MonoBehaviour { }
+}
+
+namespace CG.Client.Player.Interactions
+{
+    public class EvaHandler : MonoBehaviour
+    {
+        private bool _isRunningKillRoutine;
+        private void FixedUpdateEva() { }
+        private void EndKillRoutine() { _isRunningKillRoutine = false; }
+    }
+}
+
+namespace CG.Client.Ship
+{
+    public class PoweredLightSource : MonoBehaviour
+    {
+        public void Initialize() { }
+    }
+}
+
+namespace CG.Client.Ship.Hull
+{
+    /// <summary>The plug-in names this namespace in a using but uses none of its types; this keeps the namespace.</summary>
+    public class HullVisuals : MonoBehaviour { }
+}
+
+namespace CG.Client.Ship.Interactions
+{
+    public class ModuleDeconstructButton : MonoBehaviour { }
+}
+
+namespace Client.Player.Interactions
+{
+    public class InteractionDescription
+    {
+        public DefaultableLocalizedString Description;
+    }
+
+    public class InteractionInfo : ScriptableObject
+    {
+        public List<InteractionDescription> Interactions = new List<InteractionDescription>();
+    }
+
+    public class MultiOptionClicker : MonoBehaviour
+    {
+        private InteractionInfo[] interactionInfos = new InteractionInfo[0];
+        private InteractionInfo interactionInfo;
+
+        public InteractionInfo InteractionInfo
+        {
+            get => interactionInfo;
+            set => interactionInfo = value;
+        }
+    }
+
+    /// <summary>The header, body and icon an item shows.</summary>
+    public class ContextInfo
+    {
+        public Sprite Icon;
+        public string HeaderText;
+        public string BodyText;
+
+        public static ContextInfo Create(Sprite icon, string header, string body) =>
+            new ContextInfo { Icon = icon, HeaderText = header, BodyText = body };
+    }
+}
+
+namespace CG.Client.UserData
+{
+    public class FabricatorTier
+    {
+        public UI.Core.CraftableDataList CraftableDataList;
+    }
+
+    public class FabricatorUpgradeData : ScriptableObject
+    {
+        public List<FabricatorTier> FabricatorTiers = new List<FabricatorTier>();
+    }
+}
+
+namespace Client.Utils
+{
+    public static class CollectionExtensions
+    {
+        private static readonly System.Reflection.MethodInfo Clone =
+            typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        /// <summary>Copies the list and its items, with their own class-typed fields, a few levels deep.</summary>
+        public static List<T> DeepCopy<T>(this List<T> list) => list?.ConvertAll(item => (T)Copy(item, 0));
+
+        private static object Copy(object value, int depth)
+        {
+            if (value == null || depth > 3 || value.GetType().IsValueType || value is string || value is UnityEngine.Object || value is Delegate)
+                return value;
+            object copy = Clone.Invoke(value, null);
+            foreach (var field in value.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                if (!field.FieldType.IsValueType)
+                    field.SetValue(copy, Copy(field.GetValue(value), depth + 1));
+            return copy;
+        }
+    }
+}
+
+namespace Client.Ship.Actor
+{
+    public class BuildBoxActor : MonoBehaviour
+    {
+        private void Start() { }
+    }
+}

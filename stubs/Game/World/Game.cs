@@ -1,0 +1,370 @@
+// Stand-in for the game's assembly (not available here): CG.Game and its sub-namespaces.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CG.Network;
+using CG.Space;
+using ResourceAssets;
+using UnityEngine;
+
+namespace CG.Game
+{
+    /// <summary>The running client game; the host sets Current and PlayerShip.</summary>
+    public class ClientGame : MonoBehaviour
+    {
+        public static ClientGame Current { get; set; }
+
+        public List<CG.Game.Player.Player> Players = new List<CG.Game.Player.Player>();
+
+        private PlayerControlledShip playerShip;
+        public PlayerControlledShip PlayerShip
+        {
+            get => playerShip;
+            set => playerShip = value;
+        }
+    }
+
+    public enum ResourceChangeAlloy { MissionReward }
+
+    /// <summary>The session's shared supplies: the alloy count.</summary>
+    public class GameSessionSuppliesManager : MonoBehaviour
+    {
+        public static GameSessionSuppliesManager Instance { get; set; }
+        public int AlloyCount;
+
+        public void ModifyAlloyCount(int amount, ResourceChangeAlloy reason, GUIDUnion source) => AlloyCount += amount;
+    }
+
+    /// <summary>Checks for building and taking apart modules.</summary>
+    public static class Deconstruct
+    {
+        public static ConstructResult CanUpgradeModule(CG.Ship.Modules.CellModule module) =>
+            module != null ? ConstructResult.Fine : ConstructResult.Invalid;
+    }
+}
+
+namespace CG.Game.Missions
+{
+    public enum MissionPhase { NotStarted, Started, Active, InProgress, Run, Completed, Failed }
+    public enum MissionResult { Success, Failed }
+
+    /// <summary>The missions running in the session, by id.</summary>
+    public class MissionManager : MonoBehaviour
+    {
+        public static MissionManager Instance { get; set; }
+
+        public List<Mission> ActiveMissions = new List<Mission>();
+
+        public bool IsMissionActive(int id) => ActiveMissions.Any(m => m != null && m.Id == id);
+
+        public void StartMission(int id)
+        {
+            if (IsMissionActive(id)) return;
+            Mission mission = GameSessionManager.ActiveSession?.ActiveQuest?.GetMission(id);
+            if (mission == null) return;
+            ActiveMissions.Add(mission);
+            foreach (MissionBehaviourState state in mission.BehaviourStates) state.SetPhase(MissionPhase.Started, true);
+        }
+
+        public void EndMission(int id, MissionResult result)
+        {
+            Mission mission = ActiveMissions.Find(m => m != null && m.Id == id);
+            if (mission == null) return;
+            ActiveMissions.Remove(mission);
+            foreach (MissionBehaviourState state in mission.BehaviourStates) state.Behaviour?.End(result);
+        }
+    }
+
+    public class Mission
+    {
+        public int Id;
+        public DefaultableLocalizedString Title;
+        public List<MissionBehaviourState> BehaviourStates = new List<MissionBehaviourState>();
+
+        public Mission(DefaultableLocalizedString title, MissionBehaviour[] behaviours)
+        {
+            Title = title;
+            foreach (MissionBehaviour behaviour in behaviours)
+            {
+                var state = new MissionBehaviourState { Behaviour = behaviour };
+                behaviour.OwnerMission = this;
+                behaviour.OwnerBehaviourState = state;
+                BehaviourStates.Add(state);
+            }
+        }
+
+        public override string ToString() => Title?.ToString() ?? $"Mission {Id}";
+    }
+
+    public class MissionBehaviourState
+    {
+        public MissionBehaviour Behaviour;
+        public MissionPhase Phase { get; private set; }
+        public event Action<MissionBehaviourState> PhaseChanged;
+
+        public void SetPhase(MissionPhase phase, bool notify)
+        {
+            Phase = phase;
+            if (notify) PhaseChanged?.Invoke(this);
+        }
+    }
+
+    public class BehDisplayTypes
+    {
+        public bool ThreatPanelDisplay;
+    }
+
+    /// <summary>One objective of a mission.</summary>
+    [Serializable]
+    public abstract class MissionBehaviour
+    {
+        public bool ShowMarkers;
+        public bool IsHidden;
+        public BehDisplayTypes BehDisplayTypes = new BehDisplayTypes();
+        [NonSerialized] public Mission OwnerMission;
+        [NonSerialized] public MissionBehaviourState OwnerBehaviourState;
+
+        protected virtual float UpdateInterval => 1f;
+        public virtual DefaultableLocalizedString DefaultableText => null;
+        public virtual string ObjectiveText => DefaultableText?.ToString() ?? string.Empty;
+
+        protected virtual void Run() { }
+        protected virtual void UpdateFeedback() { }
+        protected virtual IEnumerable<Transform> GetMarkerTargets() => Enumerable.Empty<Transform>();
+        protected virtual void CheckCompletionState() { }
+        public virtual void End(MissionResult result) { }
+
+        public void UpdateState()
+        {
+            UpdateFeedback();
+            CheckCompletionState();
+        }
+
+        /// <summary>The marker targets, when markers are shown.</summary>
+        public bool TryGetTransformsForMarkers(ref List<Transform> markers)
+        {
+            if (!ShowMarkers) return false;
+            markers = GetMarkerTargets().Where(t => t != null).ToList();
+            return markers.Count > 0;
+        }
+    }
+
+    /// <summary>Reach a point: within distanceRequired of the targets.</summary>
+    [Serializable]
+    public class FlyToPoint : MissionBehaviour
+    {
+        private float distanceRequired = 100f;
+        private List<IOrbitObject> _targetObjects = new List<IOrbitObject>();
+    }
+
+    [Serializable] public class PickupCarryableObject : MissionBehaviour { }
+    [Serializable] public class InsertCarryable : MissionBehaviour { }
+    [Serializable] public class InteractionEventObjective : MissionBehaviour { }
+    [Serializable] public class OpenDoor : MissionBehaviour { }
+    [Serializable] public class PlayerZoneState : MissionBehaviour { }
+    [Serializable] public class PlayerCharacterState : MissionBehaviour { }
+    [Serializable] public class DefendOrbitObject : MissionBehaviour { }
+    [Serializable] public class DestroyOrbitObject : MissionBehaviour { }
+    [Serializable] public class DestroyAllOrbitObject : MissionBehaviour { }
+    [Serializable] public class DestroyAllFactionOrbitObjects : MissionBehaviour { }
+    [Serializable] public class ChargeVoidDrive : MissionBehaviour { }
+    [Serializable] public class PullEngineLevers : MissionBehaviour { }
+    [Serializable] public class SetExitVector : MissionBehaviour { }
+
+    /// <summary>A countdown objective: the times are in milliseconds.</summary>
+    [Serializable]
+    public class WaitDuration : MissionBehaviour
+    {
+        public int DurationMs;
+        public int CompleteTime;
+        private int startTime;
+        public int PreviousSecondsLeft;
+
+        protected override void Run()
+        {
+            startTime = (int)(Time.time * 1000f);
+            CompleteTime = startTime + DurationMs;
+        }
+    }
+}
+
+namespace CG.Game.Scenarios
+{
+    /// <summary>Spawns orbit objects and carryables into a sector.</summary>
+    public static class SpawnUtils
+    {
+        public static List<OrbitObject> Spawn(Actions.SpawnSetup setup, Actions.SpawnHandle handle)
+        {
+            var orbit = ObjectFactory.InstantiateSpaceObjectByGUID(setup.Reference.AssetGuid, handle.Position, handle.Rotation, null) as OrbitObject;
+            if (orbit == null) return new List<OrbitObject>();
+            handle.Sector?.AddOrbitObject(orbit, true);
+            return new List<OrbitObject> { orbit };
+        }
+
+        public static CG.Objects.CarryableObject SpawnCarryable(GUIDUnion guid, Vector3 position, Quaternion rotation)
+        {
+            var carryable = ObjectFactory.InstantiateSpaceObjectByGUID(guid, position, rotation, null) as CG.Objects.CarryableObject;
+            if (carryable != null) GameSessionManager.ActiveSector?.AddOrbitObject(carryable, true);
+            return carryable;
+        }
+    }
+}
+
+namespace CG.Game.Scenarios.Actions
+{
+    /// <summary>A scenario timer action; its delay is in milliseconds.</summary>
+    public class Timer
+    {
+        public UnityEngine.Object classifierOwner;
+        public string classifierId;
+        private int delayMs;
+        public float Elapsed;
+
+        public void Invoke()
+        {
+            Elapsed = delayMs / 1000f;
+        }
+    }
+
+    public class SpawnSetup
+    {
+        public ResourceAssetRef Reference;
+        public SpawnSetup(ResourceAssetRef reference) { Reference = reference; }
+    }
+
+    public class SpawnHandle
+    {
+        public GameSessionSector Sector;
+        public Vector3 Position;
+        public Quaternion Rotation;
+        public bool ImmediatelyInitialize;
+        public bool InitWithDynamicContext;
+
+        public SpawnHandle(GameSessionSector sector, Vector3 position, Quaternion rotation,
+            bool immediatelyInitialize = true, bool initWithDynamicContext = true)
+        {
+            Sector = sector; Position = position; Rotation = rotation;
+            ImmediatelyInitialize = immediatelyInitialize; InitWithDynamicContext = initWithDynamicContext;
+        }
+    }
+}
+
+namespace CG.Game.Player
+{
+    /// <summary>A player character; IsInSpace while out of the ship.</summary>
+    public class Player : OrbitObject
+    {
+        public bool IsInSpace;
+    }
+
+    public class LocalPlayer : Player
+    {
+        public static LocalPlayer Instance { get; set; }
+        public CG.Ship.Object.LifeState State;
+        public bool OnPlayerShip;
+
+        public bool IsOnPlayerShip() => OnPlayerShip;
+    }
+}
+
+namespace CG.Game.SpaceObjects.Controllers
+{
+    /// <summary>One kind of shot an NPC shooter fires.</summary>
+    public class ShotConfig
+    {
+        public ModifiableFloat SpreadVertical = new ModifiableFloat(0f);
+        public ModifiableFloat SpreadHorizontal = new ModifiableFloat(0f);
+        public ModifiableFloat Cooldown = new ModifiableFloat(1f);
+    }
+
+    public class NpcShooter : MonoBehaviour
+    {
+        public OrbitObject OrbitObject;
+        public List<ShotConfig> Shots = new List<ShotConfig>();
+    }
+
+    public class SwarmController : MonoBehaviour
+    {
+        public CloneStarObjectRef droneRef;
+    }
+
+    /// <summary>A socket on the ship that holds one module.</summary>
+    public class BuildSocket : Photon.Pun.MonoBehaviourPun
+    {
+        public CG.Ship.Modules.CellModule Module;
+        public Vector3 WorldPosition => transform.position;
+        public Quaternion WorldRotation => transform.rotation;
+    }
+
+    /// <summary>The ship's build sockets.</summary>
+    public class BuildSocketController : MonoBehaviour
+    {
+        public BuildSocket GetSocketForModule(CG.Ship.Modules.CellModule module) =>
+            GetComponentsInChildren<BuildSocket>(true).FirstOrDefault(socket => socket.Module == module);
+    }
+
+    /// <summary>Steers a proximity mine at its target.</summary>
+    public class ProximityMineController : MonoBehaviour
+    {
+        public float startingSpeed;
+        public float explosionTimerAfterTargetFound = 3f;
+        public float blastRadius = 50f;
+        public ModifiableFloat Damage = new ModifiableFloat(100f);
+        public event Action OnMineHasTarget;
+
+        public void ForceTarget(OrbitObject target)
+        {
+            _target = target;
+            OnMineHasTarget?.Invoke();
+        }
+
+        private OrbitObject _target;
+        private float _autoDestructTime;
+        private float maxSpeed;
+        private bool rampSpeed;
+        private float speedRampTime;
+        private AnimationCurve speedRampCurve = new AnimationCurve();
+    }
+
+    public class NpcShipMover : MonoBehaviour { }
+
+    public enum PatrolMode { AroundPoint, AroundObject }
+
+    public struct PatrolCommand
+    {
+        public PatrolMode mode;
+        public OrbitObject orbitObject;
+        public Vector3 point;
+        public float minPatrolDistance;
+        public float maxPatrolDistance;
+        public float maxWaypointRotation;
+
+        public static PatrolCommand AroundPoint(Vector3 point, float minPatrolDistance, float maxPatrolDistance, float maxWaypointRotation) =>
+            new PatrolCommand
+            {
+                mode = PatrolMode.AroundPoint, point = point, minPatrolDistance = minPatrolDistance,
+                maxPatrolDistance = maxPatrolDistance, maxWaypointRotation = maxWaypointRotation
+            };
+    }
+
+    /// <summary>The NPC state that patrols round a point or an object.</summary>
+    public class PatrolStateLogic
+    {
+        public PatrolCommand patrolCommand;
+        private NpcShipMover shipMover;
+        public int UpdateCount;
+
+        public void LogicEnter() { UpdateCount = 0; }
+        public void LogicUpdate() { UpdateCount++; }
+    }
+}
+
+namespace CG.Game.SpaceObjects.Controllers.ImpulseJumping
+{
+    /// <summary>An NPC's impulse jump: charge and jump times in seconds.</summary>
+    public class NpcImpulseJumper : MonoBehaviour
+    {
+        public float chargeDuration = 2f;
+        public float jumpDuration = 1f;
+    }
+}

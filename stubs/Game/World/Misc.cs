@@ -1,0 +1,105 @@
+// Stand-in for the game's assembly (not available here): CG.Network, CG.Objects, CG.Graphics, VFX and the namespaces only named in usings.
+using System.Collections.Generic;
+using CG;
+using CG.Space;
+using Photon.Pun;
+using UnityEngine;
+
+namespace CG.Network
+{
+    /// <summary>Spawns and removes clone-star objects.</summary>
+    public static class ObjectFactory
+    {
+        /// <summary>Instantiates the prefab registered under the GUID at the pose, with its instantiation data, and raises OnPhotonInstantiate.</summary>
+        public static AbstractCloneStarObject InstantiateSpaceObjectByGUID(GUIDUnion guid, Vector3 position, Quaternion rotation, Dictionary<byte, object> instantiationData)
+        {
+            AbstractCloneStarObject prefab = ResourceAssets.CloneStarObjectContainer.Instance.TryGetByGuid(guid, out var def) ? def.Asset : null;
+            if (prefab == null) prefab = ResourceAssets.VirtualResources.Get<AbstractCloneStarObject>(guid);
+            if (prefab == null) return null;
+            GameObject go = Object.Instantiate(prefab.gameObject, position, rotation);
+            var clone = go.GetComponent<AbstractCloneStarObject>();
+            clone.ContainerGuid = guid;
+            PhotonView view = go.GetComponent<PhotonView>();
+            if (view != null) view.InstantiationData = InstantiationDataParser.ToInstantiationData(instantiationData);
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, view);
+            foreach (IPunInstantiateMagicCallback callback in go.GetComponentsInChildren<IPunInstantiateMagicCallback>(true))
+                callback.OnPhotonInstantiate(info);
+            return clone;
+        }
+
+        public static void DestroyCloneStarObject(AbstractCloneStarObject cloneStarObject)
+        {
+            if (cloneStarObject == null || cloneStarObject.DestroyRequested) return;
+            cloneStarObject.DestroyRequested = true;
+            if (cloneStarObject is OrbitObject orbit) orbit.Sector?.OrbitObjects.Remove(orbit);
+            Object.Destroy(cloneStarObject.gameObject);
+        }
+    }
+}
+
+namespace CG.Objects
+{
+    /// <summary>An object the crew or a ship can carry.</summary>
+    public class CarryableObject : OrbitObject
+    {
+        public GUIDUnion assetGuid;
+        public Transform BasePivot;
+        public Transform CenterPivot;
+        public Component Carrier;
+        public Component ParentPlatform;
+    }
+
+    public class CarryableMod : CarryableObject
+    {
+        public List<ResourceAssets.StatMod> Modifiers = new List<ResourceAssets.StatMod>();
+    }
+
+    /// <summary>A socket that holds one mod.</summary>
+    public class ModSocket : MonoBehaviour
+    {
+        public CarryableObject Payload;
+    }
+
+    /// <summary>Pulls carryables in range towards the ship.</summary>
+    public class CarryableAttractor : MonoBehaviour
+    {
+        public ModifiableFloat MaxRange = new ModifiableFloat(100f);
+        public List<CarryableObject> AttractObjectList = new List<CarryableObject>();
+
+        private bool AnySocketAccepts(CarryableObject item) => item != null;
+    }
+}
+
+namespace CG.Graphics
+{
+    public class OcclusionNode : MonoBehaviour
+    {
+        private List<Renderer> _renderersToDisable = new List<Renderer>();
+        private bool _isShowingRenderers = true;
+
+        public void ToggleRenderers(bool show)
+        {
+            _isShowingRenderers = show;
+            foreach (Renderer renderer in _renderersToDisable)
+                if (renderer != null) renderer.enabled = show;
+        }
+    }
+}
+
+// The plug-in names these namespaces in usings but uses none of their types; one type each keeps the namespace.
+namespace CG.Ability { public class AbilityController : MonoBehaviour { } }
+namespace CG.Cameras { public class CameraController : MonoBehaviour { } }
+namespace CG.Join { public class JoinHandler : MonoBehaviour { } }
+namespace VERY.Blueprints.Variants { public class BlueprintVariant : ScriptableObject { } }
+namespace VERY.Recycling { public class Recycler : MonoBehaviour { } }
+namespace VC.Common.CoreData { public class CoreData : ScriptableObject { } }
+namespace CG.Game.SpaceObjects { public class SpaceObjectController : MonoBehaviour { } }
+
+namespace VFX
+{
+    /// <summary>Plays a thruster's effects and sound from the ship's input.</summary>
+    public class ThrusterEffectPlayerInput : MonoBehaviour
+    {
+        private FMODUnity.StudioEventEmitter sfxEmitter;
+    }
+}

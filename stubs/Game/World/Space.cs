@@ -1,0 +1,319 @@
+// Stand-in for the game's assembly (not available here): CG.Space and its sub-namespaces.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CG;
+using CG.Objects;
+using Gameplay.Damage;
+using Gameplay.Perks;
+using Gameplay.SpacePlatforms;
+using Photon.Pun;
+using ResourceAssets;
+using UnityEngine;
+
+namespace CG.Space
+{
+    public interface IOrbitObject
+    {
+        bool IsDestroyed { get; }
+        Vector3 WorldPosition { get; }
+        bool IsObjectFromEnemyFaction(IOrbitObject other);
+    }
+
+    public interface IEnvironmentalObject { }
+
+    /// <summary>A stat value: a base value (modifiers are not modelled).</summary>
+    public class ModifiableFloat
+    {
+        public float BaseValue { get; private set; }
+        public float Value => BaseValue;
+        public ModifiableFloat() { }
+        public ModifiableFloat(float value) { BaseValue = value; }
+        public void SetBaseValue(float value) => BaseValue = value;
+    }
+
+    /// <summary>The stat modifiers applied to a ship or module, by source.</summary>
+    public class Stats
+    {
+        public readonly Dictionary<IModifierSource, List<StatMod>> Modifiers = new Dictionary<IModifierSource, List<StatMod>>();
+
+        public void ApplyModifiers(List<StatMod> mods, IModifierSource source, bool replace)
+        {
+            if (replace || !Modifiers.ContainsKey(source)) Modifiers[source] = new List<StatMod>();
+            Modifiers[source].AddRange(mods);
+        }
+
+        public void RemoveModifier(IModifierSource source) => Modifiers.Remove(source);
+    }
+
+    public static class OrbitObjectExtensions
+    {
+        /// <summary>Alive: not null, not destroyed and not being removed.</summary>
+        public static bool Valid(this UnityEngine.Object obj) =>
+            obj != null && !(obj is AbstractCloneStarObject clone && (clone.DestroyRequested || clone.IsBeingDestroyed));
+    }
+
+    /// <summary>Anything that sits in a sector: keeps hit points, faction (1 = player), velocity and its sector.</summary>
+    public class OrbitObject : AbstractCloneStarObject, IOrbitObject
+    {
+        public int faction;
+        public int Faction { get => faction; set => faction = value; }
+        public float HitPoints = 100f;
+        public ModifiableFloat MaxHitPoints = new ModifiableFloat(100f);
+        public Vector3 Velocity;
+        public GameSessionSector Sector;
+        public bool CanBeScanned = true;
+        public bool IsVisible = true;
+        public bool IsTargetable = true;
+        public float SignatureRadius = 10f;
+        public ModifiableFloat Invulnerability = new ModifiableFloat(0f);
+
+        public bool IsInvulnerable => Invulnerability.Value > 0f;
+        public bool IsDestroyed => this == null || DestroyRequested || IsBeingDestroyed;
+        public int ViewID => photonView != null ? photonView.ViewID : 0;
+        public Vector3 WorldPosition => transform.position;
+        public Quaternion WorldRotation => transform.rotation;
+
+        public bool IsObjectFromEnemyFaction(IOrbitObject other) => other is OrbitObject o && o.faction != faction;
+
+        protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
+
+        /// <summary>Lowers the hit points by the damage.</summary>
+        public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
+        {
+            HitPoints -= damageGiven;
+        }
+
+        public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
+        {
+            ApplyRawDamage(CalculateRawDamage(damage, source), source);
+        }
+
+        public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+        {
+            if (stream.IsWriting) stream.SendNext(HitPoints);
+            else HitPoints = (float)stream.ReceiveNext();
+        }
+    }
+
+    public class SpaceCraft : OrbitObject, SpaceObjects.ISpaceCraft
+    {
+        public bool IsStealth { get; set; }
+        public float MaximumSpeed = 100f;
+        public float Size = 1f;
+        public Stats Stats = new Stats();
+        public event Action OnStatsLoaded;
+    }
+
+    /// <summary>The player ship: its modules are the CellModules under it.</summary>
+    public class PlayerControlledShip : SpaceCraft
+    {
+        public ModifiableFloat passiveScanRadius = new ModifiableFloat(1000f);
+        public MovingSpacePlatform Platform;
+
+        public Transform Transform => transform;
+
+        public List<CG.Ship.Modules.CellModule> GetAllModules() => GetComponentsInChildren<CG.Ship.Modules.CellModule>(true).ToList();
+        public T GetModule<T>() where T : CG.Ship.Modules.CellModule => GetComponentInChildren<T>(true);
+        public List<T> GetModules<T>() where T : CG.Ship.Modules.CellModule => GetComponentsInChildren<T>(true).ToList();
+
+        public void UninstallModule(CG.Ship.Modules.CellModule module, CG.Game.SpaceObjects.Controllers.BuildSocket socket)
+        {
+            if (socket != null && socket.Module == module) socket.Module = null;
+            if (module != null) UnityEngine.Object.Destroy(module.gameObject);
+        }
+    }
+
+    public class Swarm : OrbitObject { }
+
+    /// <summary>Destroys the object when its critical parts are gone.</summary>
+    public class CriticalDestroyableComponentController : MonoBehaviour { }
+
+    /// <summary>The ship's engine sound.</summary>
+    public class PlayerShipMovementAudio : MonoBehaviour
+    {
+        private FMODUnity.StudioEventEmitter engineMoveAudio;
+    }
+
+    /// <summary>Flight limits of a ship from its movement and engine.</summary>
+    public static class ShipPilotHelper
+    {
+        public static Vector3 MaxVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) => Vector3.one * 100f;
+        public static Vector3 MaxAngularVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) => Vector3.one * 90f;
+    }
+
+    public class ProximityMine : OrbitObject, CG.SpaceObjects.IProximityMine { }
+
+    /// <summary>The objects of one category in a sector.</summary>
+    public abstract class SectorObjectCategory
+    {
+        public readonly List<OrbitObject> SectorObjects = new List<OrbitObject>();
+        public virtual bool Holds(OrbitObject orbitObject) => true;
+    }
+
+    public class CarryableObjectsCategory : SectorObjectCategory
+    {
+        public override bool Holds(OrbitObject orbitObject) => orbitObject is CarryableObject;
+    }
+
+    public class SectorObjective
+    {
+        public ResourceAssetRef<ScriptableObject> Objective;
+    }
+
+    /// <summary>A sector of the session: its orbit objects.</summary>
+    public class GameSessionSector
+    {
+        public int Id;
+        public string Name;
+        public ScriptableObject SectorAsset;
+        public SectorObjective SectorObjective;
+        public List<OrbitObject> OrbitObjects = new List<OrbitObject>();
+
+        public void AddOrbitObject(OrbitObject orbitObject, bool setSector)
+        {
+            if (!OrbitObjects.Contains(orbitObject)) OrbitObjects.Add(orbitObject);
+            if (setSector) orbitObject.Sector = this;
+        }
+
+        /// <summary>The category over this sector's orbit objects.</summary>
+        public T GetSectorObjectCategory<T>() where T : SectorObjectCategory, new()
+        {
+            var category = new T();
+            category.SectorObjects.AddRange(OrbitObjects.Where(category.Holds));
+            return category;
+        }
+    }
+
+    /// <summary>Moves an orbit object and syncs its motion.</summary>
+    public class MovementController : MonoBehaviour
+    {
+        public Vector3 Velocity;
+        public Vector3 AngularVelocity;
+        private Vector3 positionOffset;
+        private Quaternion rotationOffset = Quaternion.identity;
+        private bool initialPositionSet;
+
+        public Transform Transform => transform;
+        public Vector3 Position { get => transform.position; set => transform.position = value; }
+        public Quaternion Rotation { get => transform.rotation; set => transform.rotation = value; }
+
+        protected void WriteData(PhotonStream stream)
+        {
+            stream.SendNext(Velocity);
+            stream.SendNext(AngularVelocity);
+        }
+
+        protected void ReadData(PhotonStream stream, PhotonMessageInfo info)
+        {
+            Velocity = (Vector3)stream.ReceiveNext();
+            AngularVelocity = (Vector3)stream.ReceiveNext();
+            initialPositionSet = true;
+        }
+    }
+
+    /// <summary>A damageable part of an orbit object.</summary>
+    public class DestroyableComponent : MonoBehaviour
+    {
+        public float HitPoints = 100f;
+
+        public OrbitObject GetParentObject() => GetComponentInParent<OrbitObject>();
+
+        public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
+        {
+            HitPoints -= damageGiven;
+        }
+
+        public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
+        {
+            ApplyRawDamage(damage, source);
+        }
+    }
+
+    /// <summary>A part of an orbit object that may scale the damage it passes on.</summary>
+    public class OrbitObjectPart : MonoBehaviour
+    {
+        public OrbitObject OrbitObject => GetComponentInParent<OrbitObject>();
+
+        protected float CalculateRawDamage(float damage, OrbitObject source) => damage;
+    }
+
+    /// <summary>The shield bubble effect of an enemy craft.</summary>
+    public class EnemyShieldFX : MonoBehaviour
+    {
+        public MeshRenderer ShieldRenderer;
+    }
+
+    public static class EnemyShieldFXSetting
+    {
+        public static readonly int AlphaClippingID = Shader.PropertyToID("_AlphaClipping");
+        public static readonly int ColorTintID = Shader.PropertyToID("_ColorTint");
+    }
+
+    /// <summary>Drops loot when its object dies; its loot rolls are registered under ContainerGuid.</summary>
+    public class LootOnDeathDropper : MonoBehaviour
+    {
+        public GUIDUnion ContainerGuid;
+    }
+
+}
+
+namespace CG.Space.SpaceObjects
+{
+    public interface ISpaceCraft : IOrbitObject
+    {
+        bool IsStealth { get; }
+    }
+}
+
+namespace CG.Space.SpaceObjects.Weapons
+{
+    public interface IProjectile { }
+}
+
+namespace CG.Space.Projectiles
+{
+    /// <summary>A projectile shot through the synchroniser: its source and stats.</summary>
+    public class SyncedProjectile : MonoBehaviour, SpaceObjects.Weapons.IProjectile
+    {
+        public OrbitObject Source;
+        public ModifiableFloat Damage;
+        public ModifiableFloat Speed;
+        public ModifiableFloat Range;
+    }
+
+    /// <summary>Keeps the projectiles in flight.</summary>
+    public class SyncedProjectilesSynchronizer : MonoBehaviour
+    {
+        public readonly List<SyncedProjectile> Projectiles = new List<SyncedProjectile>();
+
+        public void RegisterNpcProjectile(SyncedProjectile projectile) => Projectiles.Add(projectile);
+    }
+
+    /// <summary>A shot fired from the player side, by index into PlayerSyncedProjectilesTable.</summary>
+    public struct FiredShot
+    {
+        public int Index, TargetViewId, LauncherId;
+        public Vector3 Position, Direction;
+    }
+
+    /// <summary>Fires player projectiles: it records each shot.</summary>
+    public class PlayerSyncedProjectilesShooter : MonoBehaviour
+    {
+        public static PlayerSyncedProjectilesShooter Instance { get; set; }
+        public readonly List<FiredShot> Shots = new List<FiredShot>();
+
+        public void FireProjectile(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId) =>
+            FireProjectileInternal(index, position, direction, targetViewId, launcherId);
+
+        protected void FireProjectileInternal(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId)
+        {
+            Shots.Add(new FiredShot { Index = index, Position = position, Direction = direction, TargetViewId = targetViewId, LauncherId = launcherId });
+        }
+    }
+}
+
+namespace CG.SpaceObjects
+{
+    public interface IProximityMine { }
+}
