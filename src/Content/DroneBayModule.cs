@@ -2,14 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
+using Cinemachine;
 using Gameplay.CompositeWeapons;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using VoidManager.Utilities;
 
 namespace VoidDrones.Content
 {
     /// <summary>
     /// Sits on every drone controller core (DroneBayAssets adds it to the core templates): the
-    /// bay's weapon, the controller variant it was built as, and who holds its seat.
+    /// bay's weapon, the controller variant it was built as, and who holds its seat. From the seat
+    /// the local player picks a weapon, launches, pilots and recalls the bay's drone.
     /// </summary>
     internal class DroneBayModule : MonoBehaviour
     {
@@ -40,9 +44,143 @@ namespace VoidDrones.Content
         /// <summary>True while the local player holds the chair of any bay.</summary>
         public static bool LocalPlayerSeated => Live.Any(bay => bay != null && bay.SeatedLocally);
 
+        /// <summary>Whether the local player sat in the seat last frame.</summary>
+        private bool wasSeated;
+
+        /// <summary>The drone the local player flies from this seat; null while none.</summary>
+        private DroneController piloted;
+
+        private DroneTintKeeper tint;
+
         private void Awake() => Live.Add(this);
 
-        private void OnDestroy() => Live.Remove(this);
+        private void OnDestroy()
+        {
+            Live.Remove(this);
+            if (wasSeated) EndPiloting();
+        }
+
+        /// <summary>
+        /// Every client gives the controller its look, a Support controller its plate shelf, and the
+        /// controller monitor.
+        /// </summary>
+        private void Start()
+        {
+            DroneTypeDef type = Variant?.Type;
+            if (type != null) ControllerStyle.Apply(gameObject, type);
+            DroneKitbash.ApplyToController(gameObject);
+            if (type != null && type.Type == DroneType.Support)
+            {
+                Plugin.Log.LogInfo("Support plate shelf: " + DroneSupport.AddPlateShelf(gameObject));
+                DroneSupport.OpenShelf(this);
+            }
+            tint = GetComponent<DroneTintKeeper>();
+            if (GetComponent<DroneControllerMonitor>() == null) gameObject.AddComponent<DroneControllerMonitor>();
+        }
+
+        private void Update()
+        {
+            if (Weapon == null) return;
+            DroneController.ByBay.TryGetValue(Weapon.photonView.ViewID, out DroneController drone);
+            if (drone == null) drone = null;
+            // The lights and barrels follow the drone on every client.
+            if (tint != null) tint.Brightness = DroneLink.LightFactor(Weapon.photonView.ViewID, drone);
+            RetargetBarrels(drone != null ? drone.transform : null);
+
+            bool seated = SeatedLocally;
+            if (seated && !wasSeated) FirstUseHints.Show(Hint.Controller);
+            else if (!seated && wasSeated) LeaveSeat();
+            wasSeated = seated;
+            if (!seated) return;
+
+            bool input = !Plugin.InputBlocked;
+            if (drone == null)
+            {
+                if (piloted != null) EndPiloting();
+                // The pre-launch menu: a pick waits until the seat is left.
+                ControllerVariant pick = DroneWeaponMenu.Update(this);
+                if (pick != null) PendingWeapon = pick;
+                if (Plugin.HideHudWithoutDrone.Value) DroneHudFrame.SetHidden(TurretHud.Find(), true);
+                if ((input && Pressed(Plugin.LaunchKey.Value)) | DroneWeaponMenu.TakeLaunchClick()) DroneLauncher.RequestToggle(this);
+            }
+            else
+            {
+                if (piloted != drone) StartPiloting(drone);
+                Fly(drone, input);
+            }
+            HiveMindJump.SeatedUpdate();
+        }
+
+        private void StartPiloting(DroneController drone)
+        {
+            piloted = drone;
+            DroneWeaponMenu.Hide(this);
+            DroneHudFrame.SetHidden(TurretHud.Find(), false);
+            DroneLauncher.RequestPilot(this, true);
+            drone.LocallyPiloted = true;
+            DroneLinkOverlay.Established(Variant);
+            if (!drone.UpgradeSummaryShown)
+            {
+                drone.UpgradeSummaryShown = true;
+                string summary = drone.UpgradeSummary();
+                if (summary.Length > 0) Messaging.Notification("Void Launch Bay: " + summary, false);
+            }
+            FirstUseHints.Show(Hint.Flight);
+            DroneChaseCamera.Activate(Weapon.GetComponentInChildren<CinemachineVirtualCamera>(true), drone);
+            if (Plugin.CockpitHud.Value) DroneCockpitHud.Show(drone);
+            DroneStaticEffect.SetActive(true);
+            DroneAudio.Retarget(Weapon, drone.Muzzle);
+            if (Plugin.ListenFromDrone.Value) DroneAudio.ListenerOverride = drone.transform;
+        }
+
+        /// <summary>One frame of flying: the view, the screens and the drone's own keys.</summary>
+        private void Fly(DroneController drone, bool input)
+        {
+            if (input && Pressed(Plugin.CameraToggleKey.Value)) DroneChaseCamera.ToggleView();
+            bool rear = input && Keyboard.current != null && Keyboard.current[Plugin.RearViewKey.Value].isPressed;
+            DroneChaseCamera.SetRearView(rear);
+            DroneRangeOverlay.HudHidden = DroneChaseCamera.RearView;
+            DroneChaseCamera.UpdateShake(drone.Boosting ? Plugin.BoostShake.Value : 0f);
+            if (Plugin.CockpitHud.Value) DroneCockpitHud.UpdateSway(drone);
+            DroneHudFrame.AimReticle(TurretHud.Find(), drone, DroneChaseCamera.FirstPerson);
+            DroneRangeOverlay.Show(drone);
+            if (!input) return;
+            if (Pressed(Plugin.LaunchKey.Value)) DroneLauncher.RequestToggle(this);
+            if (Pressed(Plugin.MineDropKey.Value)) DroneEquipment.Use(this, drone);
+            if (Pressed(Plugin.SpotKey.Value)) DroneSpotting.Spot(drone);
+            if (Pressed(Plugin.CallKey.Value)) DroneSpotting.CallHiveMind(drone);
+        }
+
+        /// <summary>Hands the drone back and puts every screen, camera, overlay, static and sound back.</summary>
+        private void EndPiloting()
+        {
+            if (piloted != null)
+            {
+                DroneLauncher.RequestPilot(this, false);
+                piloted.LocallyPiloted = false;
+                piloted = null;
+            }
+            DroneChaseCamera.Deactivate();
+            DroneCockpitHud.Hide();
+            DroneHudFrame.AimReticle(null, null, false);
+            DroneRangeOverlay.Hide();
+            DroneRangeOverlay.HudHidden = false;
+            DroneStaticEffect.SetActive(false);
+            if (Weapon != null) DroneAudio.Retarget(Weapon, null);
+            DroneAudio.ListenerOverride = null;
+        }
+
+        private void LeaveSeat()
+        {
+            EndPiloting();
+            DroneLinkOverlay.Hide();
+            DroneWeaponMenu.Hide(this);
+            DroneHudFrame.SetHidden(TurretHud.Find(), false);
+            if (PendingWeapon != null && PendingWeapon != Variant) DroneWeaponSwap.Request(this, PendingWeapon);
+            PendingWeapon = null;
+        }
+
+        private static bool Pressed(Key key) => Keyboard.current != null && Keyboard.current[key].wasPressedThisFrame;
 
         /// <summary>
         /// The Balance entries' multiplier for the bay's weapon: stat 0 is damage, 1 fire rate and 2
