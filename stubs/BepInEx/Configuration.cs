@@ -31,7 +31,8 @@ namespace BepInEx.Configuration
 
         internal string Text
         {
-            get => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
+            get => BoxedValue is bool b ? (b ? "true" : "false")
+                : BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
             set
             {
                 try
