@@ -45,6 +45,7 @@ namespace Gameplay.CompositeWeapons
     public class WeaponFeeder : MonoBehaviour { }
 
     /// <summary>A weapon recipe: the elements a composite weapon is built from.</summary>
+    [Serializable]
     public class CompositeWeapon
     {
         public WeaponCoreRef CoreElement;

@@ -8,6 +8,7 @@ using UnityEngine;
 namespace CG.Ship.Modules
 {
     /// <summary>A value the game keeps in sync; the stand-in only holds it.</summary>
+    [Serializable]
     public class ShipValue<T>
     {
         public T Value;
@@ -35,6 +36,7 @@ namespace CG.Ship.Modules
     }
 
     /// <summary>A module's power switch.</summary>
+    [Serializable]
     public class PowerDrain
     {
         public ShipValue<bool> IsOn = new ShipValue<bool>();

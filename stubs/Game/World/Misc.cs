@@ -21,6 +21,8 @@ namespace CG.Network
             clone.ContainerGuid = guid;
             PhotonView view = go.GetComponent<PhotonView>();
             if (view != null) view.InstantiationData = InstantiationDataParser.ToInstantiationData(instantiationData);
+            // Prefabs are kept inactive; like Photon's instantiation, the spawned copy is switched on (Awake, OnEnable) before the callbacks.
+            go.SetActive(true);
             var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, view);
             foreach (IPunInstantiateMagicCallback callback in go.GetComponentsInChildren<IPunInstantiateMagicCallback>(true))
                 callback.OnPhotonInstantiate(info);

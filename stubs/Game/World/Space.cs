@@ -23,6 +23,7 @@ namespace CG.Space
     public interface IEnvironmentalObject { }
 
     /// <summary>A stat value: a base value (modifiers are not modelled).</summary>
+    [Serializable]
     public class ModifiableFloat
     {
         public float BaseValue { get; private set; }
@@ -124,7 +125,8 @@ namespace CG.Space
         }
     }
 
-    public class Swarm : OrbitObject { }
+    /// <summary>A wing of small craft that flies as one.</summary>
+    public class Swarm : SpaceCraft { }
 
     /// <summary>Destroys the object when its critical parts are gone.</summary>
     public class CriticalDestroyableComponentController : MonoBehaviour { }
