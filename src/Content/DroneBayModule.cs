@@ -156,7 +156,8 @@ namespace VoidDrones.Content
         {
             if (piloted != null)
             {
-                DroneLauncher.RequestPilot(this, false);
+                // A bay being removed may have lost its weapon already.
+                if (Weapon != null) DroneLauncher.RequestPilot(this, false);
                 piloted.LocallyPiloted = false;
                 piloted = null;
             }

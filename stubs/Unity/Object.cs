@@ -340,12 +340,20 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            foreach (var child in transform.children.ToList()) child.gameObject.DestroyNow();
-            foreach (var component in components.ToList()) if (!(component is Transform)) component.DestroyNow();
+            // As in Unity, every behaviour of the hierarchy gets OnDisable and OnDestroy while all its
+            // components still exist; only then is the hierarchy gone.
+            var hierarchy = GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList();
+            var behaviours = hierarchy.SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            foreach (var b in behaviours) if (!b.destroyed && b.enabled && b.owner.activeInHierarchy) b.Call("OnDisable");
+            foreach (var b in behaviours) if (!b.destroyed) b.Call("OnDestroy");
             transform.SetParent(null);
-            destroyed = true;
-            transform.destroyed = true;
-            HostLoop.Objects.Remove(this);
+            foreach (var o in hierarchy)
+            {
+                foreach (var component in o.components) component.destroyed = true;
+                o.components.RemoveAll(c => !(c is Transform));
+                o.destroyed = true;
+                HostLoop.Objects.Remove(o);
+            }
         }
     }
 }

@@ -7,6 +7,14 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
+using CG.Game;
+using CG.Network;
+using CG.Space;
+using Gameplay.CompositeWeapons;
+using Photon.Pun;
+using ResourceAssets;
+using UnityEngine.InputSystem;
+using VoidDrones.Content;
 using VoidManager.Chat.Router;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -41,6 +49,35 @@ namespace VoidDrones.Tests
             }
             // What the test makes from here on is removed at its end; the loaded game and plug-in content stays.
             before = new HashSet<GameObject>(HostLoop.LiveObjects);
+        }
+
+        /// <summary>
+        /// A player ship in a sector with a powered controller of the type installed (its recipe is the type's first
+        /// Mk1 weapon), as the game builds one from the fabricator.
+        /// </summary>
+        public DroneBayModule ShipWithController(DroneType type)
+        {
+            var ship = new GameObject("Test Ship", typeof(PhotonView)).AddComponent<PlayerControlledShip>();
+            ship.Faction = 1;
+            if (ClientGame.Current == null) ClientGame.Current = new GameObject("ClientGame").AddComponent<ClientGame>();
+            ClientGame.Current.PlayerShip = ship;
+            GameSessionManager.ActiveSector = new GameSessionSector { Id = 7, Name = "Test Sector" };
+            GameSessionManager.ActiveSector.AddOrbitObject(ship, true);
+            var weapon = (CompositeWeaponModule)ObjectFactory.InstantiateSpaceObjectByGUID(
+                DroneTypeDef.Get(type).CoreGuid, new Vector3(0f, 5f, 0f), Quaternion.identity, null);
+            weapon.CompositeDataRef = new ResourceAssetRef(DroneBayAssets.VariantsOf(type, 0).First().Guid, true);
+            weapon.transform.SetParent(ship.transform);
+            weapon.IsPowered = true;
+            HostLoop.RunFrame();
+            return weapon.GetComponent<DroneBayModule>();
+        }
+
+        /// <summary>One frame with the key held down, then released.</summary>
+        public static void Tap(Key key)
+        {
+            Keyboard.current[key].Press();
+            HostLoop.RunFrame();
+            Keyboard.current[key].Release();
         }
 
         public string Chat(string line)

@@ -149,7 +149,7 @@ namespace RuntimeAssets
             }
 
             /// <summary>The turret's seat: base, machinery, the seat holder with the takeover chair (also the core's chair) and its
-            /// seated point, the targeting screen (with its Screen_On face), clicker, unseated point, deconstruct lever and a barrel pivot.</summary>
+            /// seated point, the scope camera, the targeting screen (with its Screen_On face), clicker, unseated point, deconstruct lever and a barrel pivot.</summary>
             private static void Seat(CompositeWeaponModule core)
             {
                 var root = core.transform;
@@ -183,6 +183,8 @@ namespace RuntimeAssets
                 pivot.transform.localPosition = new Vector3(0f, 2f, 0.4f);
                 pivot.AddComponent<WeaponBarrelBase>();
                 ContentKit.Piece(pivot.transform, "GFX_Barrel", new Vector3(0.4f, 0.4f, 3f), new Vector3(0f, 0f, 1.5f), metal);
+                var scope = ContentKit.Node(seat, "ScopeCamera").AddComponent<Cinemachine.CinemachineVirtualCamera>();
+                scope.transform.localPosition = new Vector3(0f, 1.6f, 0f);
                 core.Chair = chair;
                 core.TakeoverChair = chair;
             }
