@@ -25,6 +25,7 @@ namespace VoidDrones.Tests
     internal sealed class Host : IDisposable
     {
         private static bool loaded;
+        private static int sectors;
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console = Console.Out;
         private HashSet<GameObject> before;
@@ -60,8 +61,10 @@ namespace VoidDrones.Tests
             var ship = new GameObject("Test Ship", typeof(PhotonView)).AddComponent<PlayerControlledShip>();
             ship.Faction = 1;
             if (ClientGame.Current == null) ClientGame.Current = new GameObject("ClientGame").AddComponent<ClientGame>();
+            if (CG.Game.Missions.MissionManager.Instance == null)
+                CG.Game.Missions.MissionManager.Instance = new GameObject("MissionManager").AddComponent<CG.Game.Missions.MissionManager>();
             ClientGame.Current.PlayerShip = ship;
-            GameSessionManager.ActiveSector = new GameSessionSector { Id = 7, Name = "Test Sector" };
+            GameSessionManager.ActiveSector = new GameSessionSector { Id = ++sectors, Name = "Test Sector " + sectors };
             GameSessionManager.ActiveSector.AddOrbitObject(ship, true);
             var weapon = (CompositeWeaponModule)ObjectFactory.InstantiateSpaceObjectByGUID(
                 DroneTypeDef.Get(type).CoreGuid, new Vector3(0f, 5f, 0f), Quaternion.identity, null);

@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using CG.Network;
+using CG.Space;
+using HarmonyLib;
+using ResourceAssets;
+using UnityEngine;
+using VoidDrones.Content;
+using Xunit;
+
+namespace VoidDrones.Tests
+{
+    /// <summary>The parts the first commit left unstarted, now joined.</summary>
+    public class JoinTests
+    {
+        [Fact]
+        public void CarrierCommandSpawnsTheCarrier()
+        {
+            using var host = new Host(load: true);
+            host.ShipWithController(DroneType.Kinetic);
+            Assert.Contains("/drones carrier: HOLLOW Carrier jumping in", host.Chat("/drones carrier"));
+            HostLoop.Run(1f);
+            Assert.Contains(Object.FindObjectsOfType<OrbitObject>(), o => o.ContainerGuid == HollowCarrierAssets.CarrierGuid);
+        }
+
+        private static int sectorId = 1000;
+
+        /// <summary>Moves the ship into a new mission sector and runs a frame of the host's updates.</summary>
+        private static void EnterMissionSector(PlayerControlledShip ship)
+        {
+            ship.Sector = new GameSessionSector { Id = ++sectorId, Name = "Mission " + sectorId, SectorObjective = new SectorObjective { Objective = new ResourceAssetRef<ScriptableObject>() } };
+            HostLoop.RunFrame();
+        }
+
+        [Fact]
+        public void ReconEnabledDecidesWhetherASweepIsScheduled()
+        {
+            using var host = new Host(load: true);
+            var ship = CG.Game.ClientGame.Current.PlayerShip = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            Plugin.ReconChance.Value = 1f;
+            Plugin.ReconEnabled.Value = false;
+            EnterMissionSector(ship);
+            Assert.DoesNotContain("Recon Sweep scheduled", host.Output);
+            Plugin.ReconEnabled.Value = true;
+            EnterMissionSector(ship);
+            Assert.Contains("Recon Sweep scheduled", host.Output);
+        }
+
+        [Fact]
+        public void SweepAddsTheReconCalamityBonus()
+        {
+            using var host = new Host(load: true);
+            host.ShipWithController(DroneType.Kinetic);
+            Assert.Contains("Recon Sweep", host.Chat("/drones recon"));
+            Assert.Equal(Plugin.ReconCalamityTime.Value, CalamityTime.BonusHere, 3);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void StatusScreenBuildsTheMapWhenOn(bool on)
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            Plugin.HiveMindMap.Value = on;
+            var module = ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, Vector3.zero, Quaternion.identity, null);
+            module.transform.SetParent(ship.transform);
+            HostLoop.Run(1f);
+            Assert.Contains("Hive Mind status screen:", host.Output);
+            Assert.Equal(on, host.Output.Contains("Hive Mind command map:"));
+        }
+
+        [Fact]
+        public void QueuedHealIsSentWithoutAMissile()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Support);
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Host.Tap(Plugin.LaunchKey.Value);
+            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
+            var drone = DroneController.ByBay[bay.Weapon.photonView.ViewID];
+            drone.Craft.HitPoints = drone.Craft.MaxHitPoints.Value / 2f;
+            // What the repair beam queues when it hits a damaged drone.
+            Traverse.Create(typeof(DroneSupport)).Field<Dictionary<int, float>>("PendingHeal").Value[drone.View.ViewID] = 10f;
+            HostLoop.Run(0.5f);
+            Assert.Equal(drone.Craft.MaxHitPoints.Value / 2f + 10f, drone.Craft.HitPoints, 3);
+        }
+
+        [Fact]
+        public void VoiceLineLoadsItsClip()
+        {
+            using var host = new Host();
+            AutopilotVoice.PlayEffect("escapevectorset");
+            Assert.DoesNotContain("escapevectorset", host.Output);
+        }
+    }
+}
