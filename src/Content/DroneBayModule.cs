@@ -82,7 +82,6 @@ namespace VoidDrones.Content
         {
             if (Weapon == null) return;
             DroneController.ByBay.TryGetValue(Weapon.photonView.ViewID, out DroneController drone);
-            if (drone == null) drone = null;
             // The lights and barrels follow the drone on every client.
             if (tint != null) tint.Brightness = DroneLink.LightFactor(Weapon.photonView.ViewID, drone);
             RetargetBarrels(drone != null ? drone.transform : null);

@@ -330,8 +330,8 @@ namespace VoidDrones.Content
 
         /// <summary>
         /// Called each frame by ReconDriver; only acts on the host. Schedules a sweep
-        /// when the ship arrives in a sector that has a sector objective and the roll
-        /// hits, then steps the active runs' scan logic.
+        /// when the ship arrives in a sector that has a sector objective, ReconEnabled is
+        /// on and the roll hits, then steps the active runs' scan logic.
         /// </summary>
         internal static void HostUpdate()
         {

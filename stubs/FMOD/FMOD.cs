@@ -62,9 +62,7 @@ namespace FMOD
         public RESULT isPlaying(out bool isplaying) { isplaying = h != null && !h.Stopped; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT stop() => Handle.Use(h, x => x.Stopped = true);
         public RESULT setVolume(float volume) => Handle.Use(h, x => x.Volume = volume);
-        public RESULT getVolume(out float volume) { volume = h?.Volume ?? 0f; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setPaused(bool paused) => Handle.Use(h, x => x.Paused = paused);
-        public RESULT getPaused(out bool paused) { paused = h?.Paused ?? false; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setPosition(uint position, TIMEUNIT postype) => Handle.Use(h, x => x.Position = position);
         public RESULT getPosition(out uint position, TIMEUNIT postype) { position = h?.Position ?? 0u; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
     }
@@ -152,9 +150,7 @@ namespace FMOD.Studio
         public RESULT release() => Handle.Use(h, x => x.Released = true);
         public RESULT getPlaybackState(out PLAYBACK_STATE state) { state = h?.State ?? PLAYBACK_STATE.STOPPED; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setVolume(float volume) => Handle.Use(h, x => x.Volume = volume);
-        public RESULT getVolume(out float volume) { volume = h?.Volume ?? 0f; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setPitch(float pitch) => Handle.Use(h, x => x.Pitch = pitch);
-        public RESULT getPitch(out float pitch) { pitch = h?.Pitch ?? 0f; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false) => Handle.Use(h, x => x.Parameters[name] = value);
         public RESULT getDescription(out EventDescription description)
         {

@@ -117,7 +117,6 @@ namespace Photon.Pun
         public bool IsReading => !IsWriting;
         public void SendNext(object obj) => data.Add(obj);
         public object ReceiveNext() => read < data.Count ? data[read++] : null;
-        public object[] ToArray() => data.ToArray();
     }
 
     /// <summary>A networked object: unique id, owner and controller; RPCs to everyone run here.</summary>
