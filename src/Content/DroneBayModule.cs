@@ -95,7 +95,8 @@ namespace VoidDrones.Content
             bool input = !Plugin.InputBlocked;
             if (drone == null)
             {
-                if (piloted != null) EndPiloting();
+                // A drone that ended is gone already, so the flight's screens are put back here.
+                if (!ReferenceEquals(piloted, null)) EndPiloting();
                 // The pre-launch menu: a pick waits until the seat is left.
                 ControllerVariant pick = DroneWeaponMenu.Update(this);
                 if (pick != null) PendingWeapon = pick;
@@ -158,8 +159,8 @@ namespace VoidDrones.Content
                 // A bay being removed may have lost its weapon already.
                 if (Weapon != null) DroneLauncher.RequestPilot(this, false);
                 piloted.LocallyPiloted = false;
-                piloted = null;
             }
+            piloted = null;
             DroneChaseCamera.Deactivate();
             DroneCockpitHud.Hide();
             DroneHudFrame.AimReticle(null, null, false);

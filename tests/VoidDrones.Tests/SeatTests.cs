@@ -27,6 +27,7 @@ namespace VoidDrones.Tests
             var drone = Launch(host, bay);
             Assert.NotNull(drone);
             Assert.True(drone.LocallyPiloted);
+            Assert.NotNull(GameObject.Find("VoidDrones_PilotHud"));
             HostLoop.Run(3f);
             Vector3 before = drone.transform.position;
             Keyboard.current[Plugin.KeyForward.Value].Press();
@@ -39,6 +40,7 @@ namespace VoidDrones.Tests
             Host.Tap(Plugin.LaunchKey.Value);
             HostLoop.Run(Plugin.RecallDelay.Value + 0.5f);
             Assert.True(drone == null);
+            Assert.Null(GameObject.Find("VoidDrones_PilotHud"));
             Host.Tap(Plugin.LaunchKey.Value);
             HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
             Assert.False(DroneController.ByBay.ContainsKey(bay.Weapon.photonView.ViewID));
