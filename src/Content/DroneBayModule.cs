@@ -34,7 +34,8 @@ namespace VoidDrones.Content
             Weapon != null && Weapon.CompositeDataRef != null && DroneBayAssets.TryGetVariant(Weapon.CompositeDataRef.AssetGuid, out ControllerVariant variant)
                 ? variant : null;
 
-        /// <summary>The weapon picked in the seat, fitted when the seat is left; null while none waits.</summary>
+        /// <summary>The weapon picked in the seat, fitted when the seat is left and kept until a swap goes
+        /// through; null while none waits.</summary>
         public ControllerVariant PendingWeapon;
 
         /// <summary>True while the local player holds the bay's takeover chair.</summary>
@@ -163,6 +164,7 @@ namespace VoidDrones.Content
             piloted = null;
             DroneChaseCamera.Deactivate();
             DroneCockpitHud.Hide();
+            DroneCockpitHud.UpdateSway(null);
             DroneHudFrame.AimReticle(null, null, false);
             DroneRangeOverlay.Hide();
             DroneRangeOverlay.HudHidden = false;
@@ -178,7 +180,6 @@ namespace VoidDrones.Content
             DroneWeaponMenu.Hide(this);
             DroneHudFrame.SetHidden(TurretHud.Find(), false);
             if (PendingWeapon != null && PendingWeapon != Variant) DroneWeaponSwap.Request(this, PendingWeapon);
-            PendingWeapon = null;
         }
 
         private static bool Pressed(Key key) => Keyboard.current != null && Keyboard.current[key].wasPressedThisFrame;
@@ -223,7 +224,7 @@ namespace VoidDrones.Content
             DroneBayModule bay = weapon.GetComponent<DroneBayModule>();
             ControllerVariant variant = bay != null ? bay.Variant : null;
             return variant == null ? stats
-                : stats + $"; {variant.WeaponName} Mk{variant.Tier + 1}, balance damage x{bay.RecipeMultiplier(0):0.##}, "
+                : stats + $"; {DroneWeaponMenu.StripMk(variant.WeaponName)} Mk{variant.Tier + 1}, balance damage x{bay.RecipeMultiplier(0):0.##}, "
                   + $"fire rate x{bay.RecipeMultiplier(1):0.##}, accuracy x{bay.RecipeMultiplier(2):0.##}";
         }
     }

@@ -132,9 +132,9 @@ internal static class DroneEquipment
     }
 
     /// <summary>
-    /// A bay without a variant is treated as an Energy drone.
+    /// A bay without a variant is treated as a Kinetic drone, as DroneLauncher launches one.
     /// </summary>
-    public static Equipment Selected(DroneBayModule bay) => Selected(bay.Weapon.photonView.ViewID, bay.Variant?.Type.Type ?? DroneType.Energy);
+    public static Equipment Selected(DroneBayModule bay) => Selected(bay.Weapon.photonView.ViewID, bay.Variant?.Type.Type ?? DroneType.Kinetic);
 
     public static void Select(DroneBayModule bay, Equipment equipment)
     {

@@ -371,11 +371,7 @@ namespace VoidDrones.Content
                 string zone = ControllerAvailability(ship);
                 // At most one sweep per sector visit, and none unless a drone controller can be
                 // had.
-                if (!Plugin.ReconEnabled.Value)
-                {
-                    Plugin.Log.LogInfo("Recon Sweep cancelled: switched off");
-                }
-                else if (sweepsThisSector == 0 && zone != null)
+                if (sweepsThisSector == 0 && zone != null)
                 {
                     Plugin.Log.LogInfo($"Recon Sweep: drone controller {zone}");
                     StartSweep(ship, sectorId);
