@@ -4,6 +4,8 @@ using System.Linq;
 using BepInEx.Configuration;
 using Cinemachine;
 using Gameplay.CompositeWeapons;
+using Gameplay.Perks;
+using ResourceAssets;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidManager.Utilities;
@@ -53,6 +55,12 @@ namespace VoidDrones.Content
 
         private DroneTintKeeper tint;
 
+        /// <summary>The source of the modifiers the bay puts on its weapon while it serves a drone.</summary>
+        private static readonly ServingSource Serving = new ServingSource();
+
+        /// <summary>The damage, fire rate and accuracy factors on the weapon now; null while it serves no drone.</summary>
+        private float[] servedFactors;
+
         private void Awake() => Live.Add(this);
 
         private void OnDestroy()
@@ -86,6 +94,7 @@ namespace VoidDrones.Content
             // The lights and barrels follow the drone on every client.
             if (tint != null) tint.Brightness = DroneLink.LightFactor(Weapon.photonView.ViewID, drone);
             RetargetBarrels(drone != null ? drone.transform : null);
+            ServeDrone(drone);
 
             bool seated = SeatedLocally;
             if (seated && !wasSeated) FirstUseHints.Show(Hint.Controller);
@@ -180,6 +189,34 @@ namespace VoidDrones.Content
             DroneWeaponMenu.Hide(this);
             DroneHudFrame.SetHidden(TurretHud.Find(), false);
             if (PendingWeapon != null && PendingWeapon != Variant) DroneWeaponSwap.Request(this, PendingWeapon);
+        }
+
+        /// <summary>
+        /// While the weapon serves a drone its stats carry the Balance multipliers, and the Swarm
+        /// Resonance damage bonus while that relic is fitted; they come off when the drone is gone
+        /// and are put on again when a factor changes.
+        /// </summary>
+        private void ServeDrone(DroneController drone)
+        {
+            float[] factors = drone == null ? null : new[] { RecipeMultiplier(0) * DroneRelics.DamageFactor, RecipeMultiplier(1), RecipeMultiplier(2) };
+            if (factors == null ? servedFactors == null : servedFactors != null && factors.SequenceEqual(servedFactors)) return;
+            servedFactors = factors;
+            if (factors == null)
+            {
+                Weapon.Stats.RemoveModifier(Serving);
+                return;
+            }
+            StatMod Multiply(StatType stat, float factor) =>
+                new StatMod { Type = stat, Mod = new StatModifier { Value = factor - 1f, Type = ModifierType.Multiplicative, InformationSource = "Void Drones" } };
+            Weapon.Stats.ApplyModifiers(new List<StatMod>
+            {
+                Multiply(StatType.Damage, factors[0]), Multiply(StatType.FireRate, factors[1]), Multiply(StatType.Accuracy, factors[2]),
+            }, Serving, true);
+        }
+
+        /// <summary>Empty marker; only its identity matters to the stat system.</summary>
+        private sealed class ServingSource : IModifierSource
+        {
         }
 
         private static bool Pressed(Key key) => Keyboard.current != null && Keyboard.current[key].wasPressedThisFrame;

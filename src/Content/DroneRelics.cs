@@ -12,8 +12,9 @@ namespace VoidDrones.Content
 {
     /// <summary>
     /// The drone figures the two relics change while one sits on the player ship: Swarm Resonance
-    /// recharges the boost faster and makes a lost drone's controller wait longer, the Signal
-    /// Amplifier reaches further with weaker static.
+    /// gives drones more damage, recharges the boost faster and makes a lost drone's controller
+    /// wait longer, the Signal Amplifier reaches further with weaker static. The amplifier's ship
+    /// shield drawback is its own stat modifier, which the game applies.
     /// </summary>
     internal static class DroneRelics
     {
@@ -28,6 +29,9 @@ namespace VoidDrones.Content
 
         /// <summary>What the signal static is multiplied by: 1, or 0.7 (30% weaker) with the amplifier at its default.</summary>
         public static float StaticFactor => Fitted(SignalAmplifierGuid) ? Mathf.Clamp01(1f - Plugin.AmplifierStatic.Value) : 1f;
+
+        /// <summary>What a drone's damage is multiplied by: 1, or 1.15 with Swarm Resonance at its default.</summary>
+        public static float DamageFactor => Fitted(SwarmResonanceGuid) ? 1f + Plugin.SwarmDamageBonus.Value : 1f;
 
         /// <summary>Seconds from the end of a boost to the next; the recharge runs SwarmBoostRecharge times as fast.</summary>
         public static float BoostCooldown => Fitted(SwarmResonanceGuid)
@@ -75,24 +79,29 @@ namespace VoidDrones.Content
             var notes = new List<string>
             {
                 RegisterRelic(DroneRelics.SwarmResonanceGuid, "Swarm Resonance", IconFactory.SwarmResonanceIcon(),
-                    $"Drone boost recharges {Plugin.SwarmBoostRecharge.Value:0.##}x as fast.\nDrawback: a lost drone's controller waits {Plugin.SwarmRespawnDelay.Value:0} s to launch again.",
-                    vanillaRelics[0], fabricatorLists),
+                    $"Drone damage +{Plugin.SwarmDamageBonus.Value:P0}.\nDrone boost recharges {Plugin.SwarmBoostRecharge.Value:0.##}x as fast.\nDrawback: a lost drone's controller waits {Plugin.SwarmRespawnDelay.Value:0} s to launch again.",
+                    new List<StatMod>(), vanillaRelics[0], fabricatorLists),
                 // A second vanilla relic when there is one, so the two don't share a model.
                 RegisterRelic(DroneRelics.SignalAmplifierGuid, "Signal Amplifier", IconFactory.SignalAmplifierIcon(),
-                    $"Drone control range {Plugin.AmplifierRange.Value / 1000f:0.#} km.\nSignal static {Plugin.AmplifierStatic.Value:P0} weaker.",
+                    $"Drone control range {Plugin.AmplifierRange.Value / 1000f:0.#} km.\nSignal static {Plugin.AmplifierStatic.Value:P0} weaker.\nDrawback: ship shield recharge {Plugin.AmplifierShieldPenalty.Value:P0} slower.",
+                    new List<StatMod>
+                    {
+                        new StatMod { Type = StatType.ShieldRecharge, Mod = new StatModifier { Value = -Plugin.AmplifierShieldPenalty.Value, Type = ModifierType.Multiplicative, InformationSource = "Signal Amplifier" } },
+                    },
                     vanillaRelics[Mathf.Min(1, vanillaRelics.Count - 1)], fabricatorLists),
             };
             registered = true;
             Plugin.Log.LogInfo("Registered drone relics: " + string.Join("; ", notes));
         }
 
-        private static string RegisterRelic(GUIDUnion guid, string displayName, Sprite icon, string description, CarryableDef baseDef,
+        private static string RegisterRelic(GUIDUnion guid, string displayName, Sprite icon, string description, List<StatMod> modifiers, CarryableDef baseDef,
             List<(string Purchaser, int Tier, CraftableDataList List)> fabricatorLists)
         {
             var asset = PrefabCloner.Clone(((ResourceAssetDef<CarryableObject>)baseDef).Asset.gameObject,
                 "Relic_VoidDrones_" + displayName.Replace(" ", ""), guid);
-            // The vanilla relic's own modifiers are dropped: DroneRelics applies the effects.
-            asset.GetComponent<CarryableMod>().Modifiers = new List<StatMod>();
+            // The vanilla relic's own modifiers give way to the relic's game-stat ones; DroneRelics and
+            // the bays apply the drone effects.
+            asset.GetComponent<CarryableMod>().Modifiers = modifiers;
             VirtualResources.Add(guid, asset);
             RuntimeAssetsRegister.Instance.RegisterAsset(guid, asset, SessionModificationEffect.SaveModificationsRequireRestart,
                 new RuntimeAssetInfo { Name = asset.name, DisplayName = displayName });

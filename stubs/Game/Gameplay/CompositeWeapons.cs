@@ -30,6 +30,14 @@ namespace Gameplay.CompositeWeapons
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendInput(WeaponActionType inputType, object data) { }
+
+        /// <summary>Each module keeps its own stats (not the prefab's); damage and fire rate read their modifiers there.</summary>
+        private void Awake()
+        {
+            Stats = new Stats();
+            Damage.Stats = FireRate.Stats = Stats;
+            (Damage.Stat, FireRate.Stat) = (StatType.Damage, StatType.FireRate);
+        }
     }
 
     public class BuildingConstraints

@@ -192,15 +192,23 @@ namespace ResourceAssets
             TryGetByGuid(guid, out var def) ? def.LootRollAttempts : new List<LootRollAttempt>();
     }
 
+    /// <summary>The stats a modifier can change.</summary>
+    public enum StatType { None, Damage, FireRate, Accuracy, ShieldRecharge }
+
+    /// <summary>Additive: the value is added to the base; multiplicative: the value is multiplied by (1 + modifier).</summary>
+    public enum ModifierType { Additive, Multiplicative }
+
     /// <summary>A stat modifier and where it came from.</summary>
     public class StatModifier
     {
         public object InformationSource;
         public float Value;
+        public ModifierType Type;
     }
 
     public class StatMod
     {
+        public StatType Type;
         public StatModifier Mod = new StatModifier();
 
         public string Description() => $"{Mod.Value:+0.##;-0.##}";

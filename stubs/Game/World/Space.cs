@@ -22,12 +22,24 @@ namespace CG.Space
 
     public interface IEnvironmentalObject { }
 
-    /// <summary>A stat value: a base value (modifiers are not modelled).</summary>
+    /// <summary>A stat value: a base value, with the modifiers of its stat in the Stats it reads (additive ones
+    /// summed onto it, then multiplicative ones applied).</summary>
     [Serializable]
     public class ModifiableFloat
     {
         public float BaseValue { get; private set; }
-        public float Value => BaseValue;
+        public Stats Stats;
+        public StatType Stat;
+        public float Value
+        {
+            get
+            {
+                if (Stats == null) return BaseValue;
+                var mods = Stats.Modifiers.Values.SelectMany(list => list).Where(mod => mod.Type == Stat).Select(mod => mod.Mod).ToList();
+                return mods.Where(mod => mod.Type == ModifierType.Additive).Aggregate(BaseValue, (value, mod) => value + mod.Value)
+                    * mods.Where(mod => mod.Type == ModifierType.Multiplicative).Aggregate(1f, (factor, mod) => factor * (1f + mod.Value));
+            }
+        }
         public ModifiableFloat() { }
         public ModifiableFloat(float value) { BaseValue = value; }
         public void SetBaseValue(float value) => BaseValue = value;
