@@ -47,7 +47,8 @@ namespace VoidDrones.Tests
             var ship = CG.Game.ClientGame.Current.PlayerShip;
             float damage = bay.Weapon.Damage.Value;
             var relic = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
-            ship.gameObject.AddComponent<ModSocket>().Payload = relic;
+            // The ship's relic socket, or one of its own on a ship without it.
+            (ship.GetComponentsInChildren<ModSocket>().FirstOrDefault(socket => socket.name == "RelicSocket") ?? ship.gameObject.AddComponent<ModSocket>()).Payload = relic;
             Assert.NotNull(Launch(bay));
             Assert.Equal(damage * (1f + Plugin.SwarmDamageBonus.Value), bay.Weapon.Damage.Value, 3);
         }
@@ -57,18 +58,24 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            // Installed in a build socket, with the other weapon unlocked this session, as in a run.
             var ship = CG.Game.ClientGame.Current.PlayerShip;
-            ship.gameObject.AddComponent<BuildSocketController>();
-            var socket = new GameObject("Socket", typeof(PhotonView)).AddComponent<BuildSocket>();
-            socket.transform.SetParent(ship.transform);
-            socket.Module = bay.Weapon;
+            T Part<T>(string name) where T : Component
+            {
+                var part = new GameObject(name, typeof(PhotonView)).AddComponent<T>();
+                part.transform.SetParent(ship.transform);
+                return part;
+            }
+            // The controller sits in a build socket and the other weapon is unlocked this session, as in a run; a ship
+            // without its own sockets or fabricator gets them here.
+            if (ship.GetComponent<BuildSocketController>() == null)
+            {
+                ship.gameObject.AddComponent<BuildSocketController>();
+                Part<BuildSocket>("Socket").Module = bay.Weapon;
+            }
             string installed = bay.Variant.WeaponName;
             var options = DroneWeaponSwap.Options(bay.Variant);
             int pick = options.FindIndex(option => option.Variant != bay.Variant);
-            var fabricator = new GameObject("Fabricator", typeof(PhotonView)).AddComponent<FabricatorModule>();
-            fabricator.transform.SetParent(ship.transform);
-            fabricator.SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
+            (ship.GetModule<FabricatorModule>() ?? Part<FabricatorModule>("Fabricator")).SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
 
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();
