@@ -1,4 +1,6 @@
-// Stand-in for Unity's immediate-mode GUI (not available here): nothing is drawn; controls return the value they were given.
+// Stand-in for Unity's immediate-mode GUI (not available here): nothing is drawn; a control answers the click or value the host gives it by label.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
@@ -53,15 +55,56 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) => GUIHost.Row = null;
+        public static void EndHorizontal() => GUIHost.Row = null;
         public static void Space(float pixels) { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        public static void Label(string text, params GUILayoutOption[] options) => GUIHost.Row = text;
+        public static bool Button(string text, params GUILayoutOption[] options) => GUIHost.Clicked(text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIHost.Clicked(text) ? !value : value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Clicked(text) ? !value : value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
+            GUIHost.Moved(out float to) ? Mathf.Clamp(to, leftValue, rightValue) : value;
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption();
+    }
+
+    /// <summary>
+    /// What the host's player does in the next OnGUI phase, by label (not part of Unity's API): a click goes to the first enabled
+    /// button or toggle whose text, or whose row's label (the last GUILayout.Label in its horizontal group), starts with the
+    /// label; a value goes to the first slider in a row so labelled. What no control takes by the end of the phase is dropped.
+    /// </summary>
+    public static class GUIHost
+    {
+        private static readonly List<string> Clicks = new List<string>();
+        private static readonly List<(string label, float value)> Values = new List<(string, float)>();
+        internal static string Row;
+
+        public static void Click(string label) => Clicks.Add(label);
+        public static void SetValue(string label, float value) => Values.Add((label, value));
+
+        private static bool Answers(string text, string label) =>
+            GUI.enabled && (text != null && text.Trim().StartsWith(label) || Row != null && Row.Trim().StartsWith(label));
+
+        internal static bool Clicked(string text)
+        {
+            int i = Clicks.FindIndex(label => Answers(text, label));
+            if (i >= 0) Clicks.RemoveAt(i);
+            return i >= 0;
+        }
+
+        internal static bool Moved(out float value)
+        {
+            int i = Values.FindIndex(v => Answers(null, v.label));
+            value = i >= 0 ? Values[i].value : 0f;
+            if (i >= 0) Values.RemoveAt(i);
+            return i >= 0;
+        }
+
+        internal static void EndPhase()
+        {
+            Clicks.Clear();
+            Values.Clear();
+            Row = null;
+        }
     }
 }

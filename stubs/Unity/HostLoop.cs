@@ -39,6 +39,8 @@ namespace UnityEngine
             foreach (var b in behaviours) if (Live(b)) b.Call("Update");
             foreach (var b in behaviours) if (!b.destroyed) { foreach (var c in b.routines.ToList()) if (Live(b)) Step(c); b.routines.RemoveAll(c => c.done); }
             foreach (var b in behaviours) if (Live(b)) b.Call("LateUpdate");
+            foreach (var b in behaviours) if (Live(b)) b.Call("OnGUI");
+            GUIHost.EndPhase();
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;

@@ -1,4 +1,4 @@
-// Stand-in for VoidManager (not available here): plug-in metadata, chat commands, settings pages, mod messages, messaging and events.
+// Stand-in for VoidManager (not available here): plug-in metadata, chat commands, the settings menu, mod messages, messaging and events.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,8 +37,15 @@ namespace VoidManager
         public static readonly Dictionary<string, VoidPlugin> Plugins = new Dictionary<string, VoidPlugin>();
         public static readonly List<ModSettingsMenu> SettingsMenus = new List<ModSettingsMenu>();
 
+        /// <summary>The last VoidManager loaded runs the settings menu.</summary>
+        private static VoidManagerBepinPlugin menuHost;
+        private bool menuShown;
+        private ModSettingsMenu openPage;
+
         private void Start()
         {
+            menuHost = this;
+            SettingsMenus.Clear();
             foreach (var info in Chainloader.PluginInfos.Values.Where(i => i.Instance != this))
             {
                 foreach (var type in info.Instance.GetType().Assembly.GetTypes().Where(t => !t.IsAbstract))
@@ -50,6 +57,30 @@ namespace VoidManager
                 }
                 Logger.LogInfo($"Found {info.Metadata.Name}");
             }
+        }
+
+        /// <summary>F5 shows or hides the settings menu; hiding it closes the open page.</summary>
+        private void Update()
+        {
+            if (menuHost != this || !UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.F5].wasPressedThisFrame) return;
+            menuShown = !menuShown;
+            if (!menuShown) Open(null);
+        }
+
+        /// <summary>The menu: a button per mod's settings page, and the open page, drawn each frame.</summary>
+        private void OnGUI()
+        {
+            if (menuHost != this || !menuShown) return;
+            foreach (var menu in SettingsMenus)
+                if (UnityEngine.GUILayout.Button(menu.Name()) && menu != openPage) Open(menu);
+            openPage?.Draw();
+        }
+
+        private void Open(ModSettingsMenu page)
+        {
+            openPage?.OnClose();
+            openPage = page;
+            openPage?.OnOpen();
         }
     }
 }
