@@ -33,18 +33,18 @@ namespace CG.Client.Player.HUD
     public class CameraWeaponFeedEffects : MonoBehaviour
     {
         private Gameplay.CompositeWeapons.CompositeWeaponModule _currentWeaponModule;
-        private UnityEngine.Rendering.Volume volume;
+        internal UnityEngine.Rendering.Volume volume;
         private void NormalFireFeedback() { }
     }
 
     public class HUD_WeaponControlScreen : MonoBehaviour
     {
-        private GameObject unpoweredGroup;
+        internal GameObject unpoweredGroup;
     }
 
     public class WeaponControlFrame : MonoBehaviour
     {
-        private Transform upGizmo, rightGizmo, downGizmo, leftGizmo;
+        internal Transform upGizmo, rightGizmo, downGizmo, leftGizmo;
     }
 
     public class WeaponControlScreenBorder : MonoBehaviour { }

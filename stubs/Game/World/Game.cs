@@ -9,10 +9,12 @@ using UnityEngine;
 
 namespace CG.Game
 {
-    /// <summary>The running client game; the host sets Current and PlayerShip.</summary>
+    /// <summary>The running client game; the host sets Current and PlayerShip. It starts with its scene's objects.</summary>
     public class ClientGame : MonoBehaviour
     {
         public static ClientGame Current { get; set; }
+
+        private void Awake() => ClientScene.Build(this);
 
         public List<CG.Game.Player.Player> Players = new List<CG.Game.Player.Player>();
 
