@@ -1,6 +1,11 @@
 using System.IO;
+using System.Linq;
+using CG.Ship.Scanning;
+using CG.Space;
+using CG.Space.Projectiles;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using VoidDrones.Content;
 using Xunit;
 
 namespace VoidDrones.Tests
@@ -8,6 +13,52 @@ namespace VoidDrones.Tests
     /// <summary>The game's world around the plug-in, through the host's frames: NPCs, scanning, missions, interactables, the settings menu.</summary>
     public class WorldTests
     {
+        [Fact]
+        public void CarrierHasItsHealthFiresAndKeepsItsWingCap()
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            host.Chat("/drones carrier");
+            HostLoop.Run(1f);
+            var carrier = Object.FindObjectsOfType<SpaceCraft>().Single(c => c.ContainerGuid == HollowCarrierAssets.CarrierGuid);
+            Assert.Equal(Plugin.CarrierHealth.Value, carrier.HitPoints);
+
+            HostLoop.Run(8f + Plugin.CarrierLaunchInterval.Value * 3f);
+            var shot = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles.First(p => p.Source == carrier);
+            Assert.True(Vector3.Angle(shot.transform.forward, ship.WorldPosition - shot.transform.position) < 1.5f * (1f + Plugin.CarrierSpread.Value));
+            var sector = ship.Sector.OrbitObjects;
+            Assert.Single(sector, o => o.ContainerGuid == HollowCarrierAssets.WingGuid);
+            Assert.True(sector.Count(o => o.ContainerGuid == HollowCarrierAssets.WingMemberGuid) > 1);
+        }
+
+        [Fact]
+        public void DroneScanMarksANearEnemyAndNotAFarOne()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var ship = bay.GetComponentInParent<PlayerControlledShip>();
+            var scanner = ship.gameObject.AddComponent<ScanComponent>();
+            ship.passiveScanRadius.SetBaseValue(50f);
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Host.Tap(Plugin.LaunchKey.Value);
+            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
+            var drone = DroneController.ByBay[bay.Weapon.photonView.ViewID];
+            OrbitObject Enemy(float distance)
+            {
+                var enemy = new GameObject("Enemy").AddComponent<OrbitObject>();
+                enemy.faction = 3;
+                enemy.transform.position = drone.transform.position + Vector3.up * distance;
+                ship.Sector.AddOrbitObject(enemy, true);
+                return enemy;
+            }
+            var near = Enemy(Plugin.DroneScanRadius.Value * 0.5f);
+            var far = Enemy(Plugin.DroneScanRadius.Value * 3f);
+            HostLoop.Run(2f);
+            Assert.True(scanner.GetScanFlags(near).HasFlag(ScanFlags.KnownToParent));
+            Assert.False(scanner.GetScanFlags(far).HasFlag(ScanFlags.KnownToParent));
+        }
+
         [Fact]
         public void SettingsPageRebindsAKeyResetsATabAndSaves()
         {

@@ -7,12 +7,50 @@ using UnityEngine;
 
 namespace Gameplay.NPC
 {
+    /// <summary>An NPC's gun: while its NPC has a target, each shot fires at it when its cooldown has run down.</summary>
     public class NpcWeapon : MonoBehaviour
     {
         private NpcShooter shooter;
+        private AI.NpcAI ai;
+        private float[] cooldowns;
+
+        private void Awake()
+        {
+            shooter = GetComponent<NpcShooter>();
+            ai = GetComponentInParent<AI.NpcAI>();
+        }
+
+        private void Update()
+        {
+            if (ai != null && ai.HighestAggroEnemy.Valid()) Tick(Time.deltaTime);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Tick(float deltaTime) { }
+        private void Tick(float deltaTime)
+        {
+            if (shooter == null) return;
+            if (cooldowns == null || cooldowns.Length != shooter.Shots.Count) cooldowns = new float[shooter.Shots.Count];
+            for (int i = 0; i < cooldowns.Length; i++)
+            {
+                if ((cooldowns[i] -= deltaTime) > 0f) continue;
+                cooldowns[i] = shooter.Shots[i].Cooldown.Value;
+                Fire(shooter.Shots[i], ai.HighestAggroEnemy);
+            }
+        }
+
+        /// <summary>A projectile leaves the gun at the target, turned by up to the shot's spread, and is handed to the synchroniser; it expires past its range.</summary>
+        private void Fire(ShotConfig shot, OrbitObject target)
+        {
+            var synchronizer = FindObjectOfType<CG.Space.Projectiles.SyncedProjectilesSynchronizer>();
+            if (shot.Projectile == null || synchronizer == null) return;
+            var aim = Quaternion.LookRotation(target.WorldPosition - transform.position, Vector3.up) * Quaternion.Euler(
+                Random.Range(-shot.SpreadVertical.Value, shot.SpreadVertical.Value), Random.Range(-shot.SpreadHorizontal.Value, shot.SpreadHorizontal.Value), 0f);
+            var projectile = Instantiate(shot.Projectile, transform.position, aim);
+            projectile.gameObject.SetActive(true);
+            projectile.Source = shooter.OrbitObject;
+            synchronizer.RegisterNpcProjectile(projectile);
+            Destroy(projectile.gameObject, projectile.Range.Value / Mathf.Max(1f, projectile.Speed.Value));
+        }
     }
 }
 
@@ -26,8 +64,26 @@ namespace Gameplay.NPC.AI
         public AIBehaviour ActiveBehaviour;
         public List<AIBehaviour> Behaviours = new List<AIBehaviour>();
 
+        private TargetSelector selector;
+        private PatrolStateLogic patrol;
+
+        /// <summary>Each fixed step the nearest enemy becomes the target; with none, the NPC patrols round where it is.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void FixedUpdate() { }
+        private void FixedUpdate()
+        {
+            HighestAggroEnemy = (selector ??= new TargetSelector(GetComponent<OrbitObject>())).GetClosestOpponent();
+            if (HighestAggroEnemy != null)
+            {
+                patrol = null;
+                return;
+            }
+            if (patrol == null)
+            {
+                patrol = new PatrolStateLogic(GetComponent<NpcShipMover>(), PatrolCommand.AroundPoint(transform.position, 200f, 800f, 45f));
+                patrol.LogicEnter();
+            }
+            patrol.LogicUpdate();
+        }
     }
 
     public abstract class AIBehaviour : MonoBehaviour { }

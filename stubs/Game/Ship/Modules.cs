@@ -270,7 +270,24 @@ namespace CG.Ship.Scanning
         public bool IsVisible(OrbitObject target) => target != null && target.IsVisible;
         public void ScanObject(OrbitObject target) { if (target != null) scanned.Add(target); }
 
-        protected void UpdatePassiveScan() { }
+        private float passiveScanInterval = 1f;
+        private float nextPassiveScan;
+
+        private void Update()
+        {
+            if (Time.time < nextPassiveScan) return;
+            nextPassiveScan = Time.time + passiveScanInterval;
+            UpdatePassiveScan();
+        }
+
+        /// <summary>The ship's passive scan: what in the active sector lies within its passive scan radius becomes known.</summary>
+        protected void UpdatePassiveScan()
+        {
+            var ship = GetComponent<PlayerControlledShip>();
+            if (ship == null) return;
+            foreach (OrbitObject target in GameSessionManager.ActiveOrbitObjects)
+                if (target != ship && target.CanBeScanned) PassiveScanObject(target, ship, ship.WorldPosition, ship.passiveScanRadius.Value);
+        }
 
         private void PassiveScanObject(OrbitObject target, OrbitObject scanner, Vector3 position, float radius)
         {

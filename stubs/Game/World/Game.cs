@@ -272,8 +272,10 @@ namespace CG.Game.Player
 namespace CG.Game.SpaceObjects.Controllers
 {
     /// <summary>One kind of shot an NPC shooter fires.</summary>
+    [Serializable]
     public class ShotConfig
     {
+        public CG.Space.Projectiles.SyncedProjectile Projectile;
         public ModifiableFloat SpreadVertical = new ModifiableFloat(0f);
         public ModifiableFloat SpreadHorizontal = new ModifiableFloat(0f);
         public ModifiableFloat Cooldown = new ModifiableFloat(1f);
@@ -285,9 +287,23 @@ namespace CG.Game.SpaceObjects.Controllers
         public List<ShotConfig> Shots = new List<ShotConfig>();
     }
 
+    /// <summary>A wing: on the master client it spawns its members from droneRef when it starts, in a row round the swarm, into its sector.</summary>
     public class SwarmController : MonoBehaviour
     {
         public CloneStarObjectRef droneRef;
+        public int memberCount = 3;
+
+        private void Start()
+        {
+            var swarm = GetComponent<OrbitObject>();
+            if (!Photon.Pun.PhotonNetwork.IsMasterClient || droneRef == null || swarm == null) return;
+            for (int i = 0; i < memberCount; i++)
+            {
+                var offset = transform.rotation * new Vector3((i - (memberCount - 1) * 0.5f) * 20f, 0f, 0f);
+                if (ObjectFactory.InstantiateSpaceObjectByGUID(droneRef.AssetGuid, transform.position + offset, transform.rotation, null) is OrbitObject member)
+                    swarm.Sector?.AddOrbitObject(member, true);
+            }
+        }
     }
 
     /// <summary>A socket on the ship that holds one module.</summary>
@@ -355,6 +371,12 @@ namespace CG.Game.SpaceObjects.Controllers
         public PatrolCommand patrolCommand;
         private NpcShipMover shipMover;
         public int UpdateCount;
+
+        public PatrolStateLogic(NpcShipMover mover, PatrolCommand command)
+        {
+            shipMover = mover;
+            patrolCommand = command;
+        }
 
         public void LogicEnter() { UpdateCount = 0; }
         public void LogicUpdate() { UpdateCount++; }

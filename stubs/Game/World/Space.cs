@@ -104,6 +104,9 @@ namespace CG.Space
         public float Size = 1f;
         public Stats Stats = new Stats();
         public event Action OnStatsLoaded;
+
+        /// <summary>A spawned craft's stats are loaded as it starts; then OnStatsLoaded is raised.</summary>
+        private void Start() => OnStatsLoaded?.Invoke();
     }
 
     /// <summary>The player ship: its modules are the CellModules under it.</summary>

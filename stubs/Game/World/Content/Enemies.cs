@@ -6,6 +6,7 @@ using CG.Game.SpaceObjects.Controllers;
 using CG.Game.SpaceObjects.Controllers.ImpulseJumping;
 using CG.Ship.Shield;
 using CG.Space;
+using CG.Space.Projectiles;
 using Client.Player.Interactions;
 using Gameplay.Loot;
 using Gameplay.NPC.AI;
@@ -103,9 +104,20 @@ namespace RuntimeAssets
                 return craft;
             }
 
-            /// <summary>Gun mounts with an NPC shooter each: two shots, 1° spread, 1.5 s cooldown.</summary>
+            private static SyncedProjectile round;
+
+            /// <summary>Gun mounts with an NPC shooter each: two shots of the NPC round (40 damage, 800 m/s, 2000 m), 1° spread, 1.5 s cooldown.</summary>
             internal static void Weapons(SpaceCraft craft, int guns)
             {
+                if (round == null)
+                {
+                    var prefab = new GameObject("Projectile_NPC_Autocannon");
+                    prefab.SetActive(false);
+                    round = prefab.AddComponent<SyncedProjectile>();
+                    round.Damage = new ModifiableFloat(40f);
+                    round.Speed = new ModifiableFloat(800f);
+                    round.Range = new ModifiableFloat(2000f);
+                }
                 for (var i = 0; i < guns; i++)
                 {
                     var mount = Node(craft.transform, "Gun_" + i);
@@ -114,6 +126,7 @@ namespace RuntimeAssets
                     shooter.OrbitObject = craft;
                     shooter.Shots = Enumerable.Range(0, 2).Select(_ => new ShotConfig
                     {
+                        Projectile = round,
                         SpreadVertical = new ModifiableFloat(1f), SpreadHorizontal = new ModifiableFloat(1f), Cooldown = new ModifiableFloat(1.5f),
                     }).ToList();
                     mount.AddComponent<Gameplay.NPC.NpcWeapon>();
