@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using CG.Game.Missions;
+using CG.Game.Scenarios.Actions;
 using CG.Ship.Scanning;
 using CG.Space;
 using CG.Space.Projectiles;
@@ -57,6 +59,34 @@ namespace VoidDrones.Tests
             HostLoop.Run(2f);
             Assert.True(scanner.GetScanFlags(near).HasFlag(ScanFlags.KnownToParent));
             Assert.False(scanner.GetScanFlags(far).HasFlag(ScanFlags.KnownToParent));
+        }
+
+        [Fact]
+        public void CalamityBonusLengthensTheCountdownsAMissionStarts()
+        {
+            using var host = new Host(load: true);
+            host.ShipWithController(DroneType.Kinetic);
+            host.Chat("/drones carrier");
+            float bonus = CalamityTime.BonusHere;
+            Assert.True(bonus > 0f);
+            var countdown = new WaitDuration { DurationMs = 60000 };
+            countdown.BehDisplayTypes.ThreatPanelDisplay = true;
+            var mission = new Mission(null, new MissionBehaviour[] { countdown }) { Id = 7 };
+            var timer = new Timer("Sector_CalamityCountdown", 120000);
+            mission.StartActions.Add(timer);
+            var session = GameSessionManager.ActiveSession;
+            GameSessionManager.ActiveSession = new GameSession { ActiveQuest = new Gameplay.Quests.Quest { Missions = { [7] = mission } } };
+            try
+            {
+                MissionManager.Instance.StartMission(7);
+                Assert.Equal((int)(Time.time * 1000f) + 60000 + (int)(60000 * bonus), countdown.CompleteTime);
+                Assert.Equal(Time.time + 120f * (1f + bonus), timer.DueTime, 2);
+            }
+            finally
+            {
+                MissionManager.Instance.EndMission(7, MissionResult.Failed);
+                GameSessionManager.ActiveSession = session;
+            }
         }
 
         [Fact]

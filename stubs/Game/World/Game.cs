@@ -66,6 +66,9 @@ namespace CG.Game.Missions
             if (mission == null) return;
             ActiveMissions.Add(mission);
             foreach (MissionBehaviourState state in mission.BehaviourStates) state.SetPhase(MissionPhase.Started, true);
+            // Its steps run, and the scenario actions it starts with are invoked.
+            foreach (MissionBehaviourState state in mission.BehaviourStates) state.Behaviour?.RunStep();
+            foreach (Scenarios.Actions.Timer timer in mission.StartActions) timer.Invoke();
         }
 
         public void EndMission(int id, MissionResult result)
@@ -82,6 +85,7 @@ namespace CG.Game.Missions
         public int Id;
         public DefaultableLocalizedString Title;
         public List<MissionBehaviourState> BehaviourStates = new List<MissionBehaviourState>();
+        public List<Scenarios.Actions.Timer> StartActions = new List<Scenarios.Actions.Timer>();
 
         public Mission(DefaultableLocalizedString title, MissionBehaviour[] behaviours)
         {
@@ -131,6 +135,7 @@ namespace CG.Game.Missions
         public virtual string ObjectiveText => DefaultableText?.ToString() ?? string.Empty;
 
         protected virtual void Run() { }
+        internal void RunStep() => Run();
         protected virtual void UpdateFeedback() { }
         protected virtual IEnumerable<Transform> GetMarkerTargets() => Enumerable.Empty<Transform>();
         protected virtual void CheckCompletionState() { }
@@ -214,17 +219,23 @@ namespace CG.Game.Scenarios
 
 namespace CG.Game.Scenarios.Actions
 {
-    /// <summary>A scenario timer action; its delay is in milliseconds.</summary>
+    /// <summary>A scenario timer action; its delay is in milliseconds. Invoked, it is due its delay from now.</summary>
     public class Timer
     {
         public UnityEngine.Object classifierOwner;
         public string classifierId;
         private int delayMs;
-        public float Elapsed;
+        public float DueTime;
+
+        public Timer(string classifierId, int delayMs)
+        {
+            this.classifierId = classifierId;
+            this.delayMs = delayMs;
+        }
 
         public void Invoke()
         {
-            Elapsed = delayMs / 1000f;
+            DueTime = Time.time + delayMs / 1000f;
         }
     }
 
