@@ -2,9 +2,12 @@ using System.IO;
 using System.Linq;
 using CG.Game.Missions;
 using CG.Game.Scenarios.Actions;
+using CG.Network;
+using CG.Ship.Modules.AutoMechanic;
 using CG.Ship.Scanning;
 using CG.Space;
 using CG.Space.Projectiles;
+using Client.Player.Interactions;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -87,6 +90,23 @@ namespace VoidDrones.Tests
                 MissionManager.Instance.EndMission(7, MissionResult.Failed);
                 GameSessionManager.ActiveSession = session;
             }
+        }
+
+        [Fact]
+        public void HiveMindLeverShowsTheFocusItIsSwitchedTo()
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            var module = ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, Vector3.zero, Quaternion.identity, null);
+            module.transform.SetParent(ship.transform);
+            HostLoop.Run(1f);
+            var lever = module.GetComponentInChildren<MultiOptionClicker>();
+            var before = lever.InteractionInfo;
+            lever.Click();
+            HostLoop.RunFrame();
+            Assert.Equal(1, module.GetComponentInChildren<AutoMechanicAction>().TriSwitch.Value);
+            Assert.NotSame(before, lever.InteractionInfo);
+            Assert.EndsWith("_HiveMind", lever.InteractionInfo.name);
         }
 
         [Fact]

@@ -5,10 +5,17 @@ using UnityEngine;
 
 namespace CG.Client.Audio
 {
+    /// <summary>An interactable's sound: played, its event's instance starts.</summary>
     public class TriggeredSound : MonoBehaviour
     {
+        public FMODUnity.EventReference PrimarySound;
         private FMOD.Studio.EventInstance soundEventInstance;
-        public void PlayPrimarySound() { }
+
+        public void PlayPrimarySound()
+        {
+            if (!soundEventInstance.isValid()) soundEventInstance = FMODUnity.RuntimeManager.CreateInstance(PrimarySound);
+            soundEventInstance.start();
+        }
     }
 
     public class VoiceSequenceState
@@ -96,10 +103,20 @@ namespace Client.Player.Interactions
         public List<InteractionDescription> Interactions = new List<InteractionDescription>();
     }
 
+    /// <summary>A switch with several positions: a player's click moves it to the next, tells its listeners and plays its sound.</summary>
     public class MultiOptionClicker : MonoBehaviour
     {
         private InteractionInfo[] interactionInfos = new InteractionInfo[0];
         private InteractionInfo interactionInfo;
+        public int SelectedOption { get; private set; }
+        public event Action<int> OptionSelected;
+
+        public void Click()
+        {
+            SelectedOption = (SelectedOption + 1) % Math.Max(1, interactionInfos.Length);
+            OptionSelected?.Invoke(SelectedOption);
+            foreach (var sound in GetComponentsInChildren<CG.Client.Audio.TriggeredSound>()) sound.PlayPrimarySound();
+        }
 
         public InteractionInfo InteractionInfo
         {

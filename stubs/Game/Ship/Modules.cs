@@ -148,6 +148,13 @@ namespace CG.Ship.Modules.AutoMechanic
         public Action OnVisualUpdate;
         public CG.Ship.Modules.ShipValue<int> TriSwitch = new CG.Ship.Modules.ShipValue<int>();
 
+        /// <summary>The three-way switch follows the lever on the same object.</summary>
+        private void Awake()
+        {
+            var lever = GetComponent<global::Client.Player.Interactions.MultiOptionClicker>();
+            if (lever != null) lever.OptionSelected += option => TriSwitch.Value = option;
+        }
+
         protected void FixedUpdate() { RemainingTime = Mathf.Max(0f, RemainingTime - Time.fixedDeltaTime); }
     }
 }

@@ -50,6 +50,7 @@ namespace RuntimeAssets
             typeof(MultiOptionClicker).GetField("interactionInfos", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(clicker, infos);
             clicker.InteractionInfo = infos[0];
             lever.AddComponent<AutoMechanicAction>();
+            lever.AddComponent<CG.Client.Audio.TriggeredSound>().PrimarySound = new FMODUnity.EventReference { Path = "event:/Interactables/Lever_MultiSwitch" };
 
             ContentKit.Piece(root, "Enhancement_StandingPanel", new Vector3(0.6f, 1.2f, 0.1f), new Vector3(-0.8f, 0.8f, 0.6f), ContentKit.Hull("Enhancement_Panel_Props"));
             ContentKit.Node(machine, "Light_Automechanic").AddComponent<Light>().color = new Color(1f, 0.6f, 0.1f);
