@@ -64,10 +64,25 @@ namespace CG.Client.Player.HUD
 
 namespace CG.Client.Player.Interactions
 {
+    /// <summary>A player's EVA: each fixed step out in space, a void jump being prepared (aligning or spinning up) starts the deserter warning's kill routine.</summary>
     public class EvaHandler : MonoBehaviour
     {
         private bool _isRunningKillRoutine;
-        private void FixedUpdateEva() { }
+
+        private void FixedUpdate()
+        {
+            var player = GetComponent<CG.Game.Player.Player>();
+            if (player != null && player.IsInSpace) FixedUpdateEva();
+        }
+
+        private void FixedUpdateEva()
+        {
+            var ship = CG.Game.ClientGame.Current != null ? CG.Game.ClientGame.Current.PlayerShip : null;
+            var jump = ship != null ? ship.GetComponentInChildren<Gameplay.Ship.VoidJump.VoidJumpSystem>(true) : null;
+            if (jump != null && (jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpAligning || jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpSpinningUp))
+                _isRunningKillRoutine = true;
+        }
+
         private void EndKillRoutine() { _isRunningKillRoutine = false; }
     }
 }

@@ -13,7 +13,7 @@ namespace CG.Game
     /// <summary>
     /// The scene a client game starts with: the main camera and its brain, the turret HUD with its unpowered screen,
     /// targeting frame, border and reticle, the turret feed effects with their volume, the projectile synchroniser and
-    /// the local player.
+    /// the local player with its EVA handler.
     /// </summary>
     internal static class ClientScene
     {
@@ -60,6 +60,7 @@ namespace CG.Game
             new GameObject("SyncedProjectilesSynchronizer").AddComponent<SyncedProjectilesSynchronizer>();
 
             var player = new GameObject("LocalPlayer", typeof(PhotonView)).AddComponent<Player.LocalPlayer>();
+            player.gameObject.AddComponent<Client.Player.Interactions.EvaHandler>();
             player.Faction = 1;
             player.OnPlayerShip = true;
             Player.LocalPlayer.Instance = player;
