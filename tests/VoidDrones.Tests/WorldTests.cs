@@ -43,6 +43,7 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = bay.GetComponentInParent<PlayerControlledShip>();
             var scanner = ship.gameObject.AddComponent<ScanComponent>();
+            // The ship's own scan reaches 50 m, so only a drone's scan can mark the enemies below.
             ship.passiveScanRadius.SetBaseValue(50f);
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();
