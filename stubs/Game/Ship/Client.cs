@@ -5,10 +5,17 @@ using UnityEngine;
 
 namespace CG.Client.Audio
 {
+    /// <summary>An interactable's sound: played, its event's instance starts.</summary>
     public class TriggeredSound : MonoBehaviour
     {
+        public FMODUnity.EventReference PrimarySound;
         private FMOD.Studio.EventInstance soundEventInstance;
-        public void PlayPrimarySound() { }
+
+        public void PlayPrimarySound()
+        {
+            if (!soundEventInstance.isValid()) soundEventInstance = FMODUnity.RuntimeManager.CreateInstance(PrimarySound);
+            soundEventInstance.start();
+        }
     }
 
     public class VoiceSequenceState
@@ -33,18 +40,18 @@ namespace CG.Client.Player.HUD
     public class CameraWeaponFeedEffects : MonoBehaviour
     {
         private Gameplay.CompositeWeapons.CompositeWeaponModule _currentWeaponModule;
-        private UnityEngine.Rendering.Volume volume;
+        internal UnityEngine.Rendering.Volume volume;
         private void NormalFireFeedback() { }
     }
 
     public class HUD_WeaponControlScreen : MonoBehaviour
     {
-        private GameObject unpoweredGroup;
+        internal GameObject unpoweredGroup;
     }
 
     public class WeaponControlFrame : MonoBehaviour
     {
-        private Transform upGizmo, rightGizmo, downGizmo, leftGizmo;
+        internal Transform upGizmo, rightGizmo, downGizmo, leftGizmo;
     }
 
     public class WeaponControlScreenBorder : MonoBehaviour { }
@@ -57,10 +64,25 @@ namespace CG.Client.Player.HUD
 
 namespace CG.Client.Player.Interactions
 {
+    /// <summary>A player's EVA: each fixed step out in space, a void jump being prepared (aligning or spinning up) starts the deserter warning's kill routine.</summary>
     public class EvaHandler : MonoBehaviour
     {
         private bool _isRunningKillRoutine;
-        private void FixedUpdateEva() { }
+
+        private void FixedUpdate()
+        {
+            var player = GetComponent<CG.Game.Player.Player>();
+            if (player != null && player.IsInSpace) FixedUpdateEva();
+        }
+
+        private void FixedUpdateEva()
+        {
+            var ship = CG.Game.ClientGame.Current != null ? CG.Game.ClientGame.Current.PlayerShip : null;
+            var jump = ship != null ? ship.GetComponentInChildren<Gameplay.Ship.VoidJump.VoidJumpSystem>(true) : null;
+            if (jump != null && (jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpAligning || jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpSpinningUp))
+                _isRunningKillRoutine = true;
+        }
+
         private void EndKillRoutine() { _isRunningKillRoutine = false; }
     }
 }
@@ -96,10 +118,20 @@ namespace Client.Player.Interactions
         public List<InteractionDescription> Interactions = new List<InteractionDescription>();
     }
 
+    /// <summary>A switch with several positions: a player's click moves it to the next, tells its listeners and plays its sound.</summary>
     public class MultiOptionClicker : MonoBehaviour
     {
         private InteractionInfo[] interactionInfos = new InteractionInfo[0];
         private InteractionInfo interactionInfo;
+        public int SelectedOption { get; private set; }
+        public event Action<int> OptionSelected;
+
+        public void Click()
+        {
+            SelectedOption = (SelectedOption + 1) % Math.Max(1, interactionInfos.Length);
+            OptionSelected?.Invoke(SelectedOption);
+            foreach (var sound in GetComponentsInChildren<CG.Client.Audio.TriggeredSound>()) sound.PlayPrimarySound();
+        }
 
         public InteractionInfo InteractionInfo
         {

@@ -9,10 +9,12 @@ using UnityEngine;
 
 namespace CG.Game
 {
-    /// <summary>The running client game; the host sets Current and PlayerShip.</summary>
+    /// <summary>The running client game; the host sets Current and PlayerShip. It starts with its scene's objects.</summary>
     public class ClientGame : MonoBehaviour
     {
         public static ClientGame Current { get; set; }
+
+        private void Awake() => ClientScene.Build(this);
 
         public List<CG.Game.Player.Player> Players = new List<CG.Game.Player.Player>();
 
@@ -64,6 +66,9 @@ namespace CG.Game.Missions
             if (mission == null) return;
             ActiveMissions.Add(mission);
             foreach (MissionBehaviourState state in mission.BehaviourStates) state.SetPhase(MissionPhase.Started, true);
+            // Its steps run, and the scenario actions it starts with are invoked.
+            foreach (MissionBehaviourState state in mission.BehaviourStates) state.Behaviour?.RunStep();
+            foreach (Scenarios.Actions.Timer timer in mission.StartActions) timer.Invoke();
         }
 
         public void EndMission(int id, MissionResult result)
@@ -80,6 +85,7 @@ namespace CG.Game.Missions
         public int Id;
         public DefaultableLocalizedString Title;
         public List<MissionBehaviourState> BehaviourStates = new List<MissionBehaviourState>();
+        public List<Scenarios.Actions.Timer> StartActions = new List<Scenarios.Actions.Timer>();
 
         public Mission(DefaultableLocalizedString title, MissionBehaviour[] behaviours)
         {
@@ -129,6 +135,7 @@ namespace CG.Game.Missions
         public virtual string ObjectiveText => DefaultableText?.ToString() ?? string.Empty;
 
         protected virtual void Run() { }
+        internal void RunStep() => Run();
         protected virtual void UpdateFeedback() { }
         protected virtual IEnumerable<Transform> GetMarkerTargets() => Enumerable.Empty<Transform>();
         protected virtual void CheckCompletionState() { }
@@ -212,17 +219,23 @@ namespace CG.Game.Scenarios
 
 namespace CG.Game.Scenarios.Actions
 {
-    /// <summary>A scenario timer action; its delay is in milliseconds.</summary>
+    /// <summary>A scenario timer action; its delay is in milliseconds. Invoked, it is due its delay from now.</summary>
     public class Timer
     {
         public UnityEngine.Object classifierOwner;
         public string classifierId;
         private int delayMs;
-        public float Elapsed;
+        public float DueTime;
+
+        public Timer(string classifierId, int delayMs)
+        {
+            this.classifierId = classifierId;
+            this.delayMs = delayMs;
+        }
 
         public void Invoke()
         {
-            Elapsed = delayMs / 1000f;
+            DueTime = Time.time + delayMs / 1000f;
         }
     }
 
@@ -270,8 +283,10 @@ namespace CG.Game.Player
 namespace CG.Game.SpaceObjects.Controllers
 {
     /// <summary>One kind of shot an NPC shooter fires.</summary>
+    [Serializable]
     public class ShotConfig
     {
+        public CG.Space.Projectiles.SyncedProjectile Projectile;
         public ModifiableFloat SpreadVertical = new ModifiableFloat(0f);
         public ModifiableFloat SpreadHorizontal = new ModifiableFloat(0f);
         public ModifiableFloat Cooldown = new ModifiableFloat(1f);
@@ -283,9 +298,23 @@ namespace CG.Game.SpaceObjects.Controllers
         public List<ShotConfig> Shots = new List<ShotConfig>();
     }
 
+    /// <summary>A wing: on the master client it spawns its members from droneRef when it starts, in a row round the swarm, into its sector.</summary>
     public class SwarmController : MonoBehaviour
     {
         public CloneStarObjectRef droneRef;
+        public int memberCount = 3;
+
+        private void Start()
+        {
+            var swarm = GetComponent<OrbitObject>();
+            if (!Photon.Pun.PhotonNetwork.IsMasterClient || droneRef == null || swarm == null) return;
+            for (int i = 0; i < memberCount; i++)
+            {
+                var offset = transform.rotation * new Vector3((i - (memberCount - 1) * 0.5f) * 20f, 0f, 0f);
+                if (ObjectFactory.InstantiateSpaceObjectByGUID(droneRef.AssetGuid, transform.position + offset, transform.rotation, null) is OrbitObject member)
+                    swarm.Sector?.AddOrbitObject(member, true);
+            }
+        }
     }
 
     /// <summary>A socket on the ship that holds one module.</summary>
@@ -353,6 +382,12 @@ namespace CG.Game.SpaceObjects.Controllers
         public PatrolCommand patrolCommand;
         private NpcShipMover shipMover;
         public int UpdateCount;
+
+        public PatrolStateLogic(NpcShipMover mover, PatrolCommand command)
+        {
+            shipMover = mover;
+            patrolCommand = command;
+        }
 
         public void LogicEnter() { UpdateCount = 0; }
         public void LogicUpdate() { UpdateCount++; }

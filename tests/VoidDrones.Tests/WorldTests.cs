@@ -1,0 +1,139 @@
+using System.IO;
+using System.Linq;
+using CG.Game.Missions;
+using CG.Game.Scenarios.Actions;
+using CG.Network;
+using CG.Ship.Modules.AutoMechanic;
+using CG.Ship.Scanning;
+using CG.Space;
+using CG.Space.Projectiles;
+using Client.Player.Interactions;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using VoidDrones.Content;
+using Xunit;
+
+namespace VoidDrones.Tests
+{
+    /// <summary>The game's world around the plug-in, through the host's frames: NPCs, scanning, missions, interactables, the settings menu.</summary>
+    public class WorldTests
+    {
+        [Fact]
+        public void CarrierHasItsHealthFiresAndKeepsItsWingCap()
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            host.Chat("/drones carrier");
+            HostLoop.Run(1f);
+            var carrier = Object.FindObjectsOfType<SpaceCraft>().Single(c => c.ContainerGuid == HollowCarrierAssets.CarrierGuid);
+            Assert.Equal(Plugin.CarrierHealth.Value, carrier.HitPoints);
+
+            HostLoop.Run(8f + Plugin.CarrierLaunchInterval.Value * 3f);
+            var shot = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles.First(p => p.Source == carrier);
+            Assert.True(Vector3.Angle(shot.transform.forward, ship.WorldPosition - shot.transform.position) < 1.5f * (1f + Plugin.CarrierSpread.Value));
+            var sector = ship.Sector.OrbitObjects;
+            Assert.Single(sector, o => o.ContainerGuid == HollowCarrierAssets.WingGuid);
+            Assert.True(sector.Count(o => o.ContainerGuid == HollowCarrierAssets.WingMemberGuid) > 1);
+        }
+
+        [Fact]
+        public void DroneScanMarksANearEnemyAndNotAFarOne()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var ship = bay.GetComponentInParent<PlayerControlledShip>();
+            var scanner = ship.gameObject.AddComponent<ScanComponent>();
+            // The ship's own scan reaches 50 m, so only a drone's scan can mark the enemies below.
+            ship.passiveScanRadius.SetBaseValue(50f);
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Host.Tap(Plugin.LaunchKey.Value);
+            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
+            var drone = DroneController.ByBay[bay.Weapon.photonView.ViewID];
+            OrbitObject Enemy(float distance)
+            {
+                var enemy = new GameObject("Enemy").AddComponent<OrbitObject>();
+                enemy.faction = 3;
+                enemy.transform.position = drone.transform.position + Vector3.up * distance;
+                ship.Sector.AddOrbitObject(enemy, true);
+                return enemy;
+            }
+            var near = Enemy(Plugin.DroneScanRadius.Value * 0.5f);
+            var far = Enemy(Plugin.DroneScanRadius.Value * 3f);
+            HostLoop.Run(2f);
+            Assert.True(scanner.GetScanFlags(near).HasFlag(ScanFlags.KnownToParent));
+            Assert.False(scanner.GetScanFlags(far).HasFlag(ScanFlags.KnownToParent));
+        }
+
+        [Fact]
+        public void CalamityBonusLengthensTheCountdownsAMissionStarts()
+        {
+            using var host = new Host(load: true);
+            host.ShipWithController(DroneType.Kinetic);
+            host.Chat("/drones carrier");
+            float bonus = CalamityTime.BonusHere;
+            Assert.True(bonus > 0f);
+            var countdown = new WaitDuration { DurationMs = 60000 };
+            countdown.BehDisplayTypes.ThreatPanelDisplay = true;
+            var mission = new Mission(null, new MissionBehaviour[] { countdown }) { Id = 7 };
+            var timer = new Timer("Sector_CalamityCountdown", 120000);
+            mission.StartActions.Add(timer);
+            var session = GameSessionManager.ActiveSession;
+            GameSessionManager.ActiveSession = new GameSession { ActiveQuest = new Gameplay.Quests.Quest { Missions = { [7] = mission } } };
+            try
+            {
+                MissionManager.Instance.StartMission(7);
+                Assert.Equal((int)(Time.time * 1000f) + 60000 + (int)(60000 * bonus), countdown.CompleteTime);
+                Assert.Equal(Time.time + 120f * (1f + bonus), timer.DueTime, 2);
+            }
+            finally
+            {
+                MissionManager.Instance.EndMission(7, MissionResult.Failed);
+                GameSessionManager.ActiveSession = session;
+            }
+        }
+
+        [Fact]
+        public void HiveMindLeverShowsTheFocusItIsSwitchedTo()
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            var module = ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, Vector3.zero, Quaternion.identity, null);
+            module.transform.SetParent(ship.transform);
+            HostLoop.Run(1f);
+            var lever = module.GetComponentInChildren<MultiOptionClicker>();
+            var before = lever.InteractionInfo;
+            lever.Click();
+            HostLoop.RunFrame();
+            Assert.Equal(1, module.GetComponentInChildren<AutoMechanicAction>().TriSwitch.Value);
+            Assert.NotSame(before, lever.InteractionInfo);
+            Assert.EndsWith("_HiveMind", lever.InteractionInfo.name);
+        }
+
+        [Fact]
+        public void SettingsPageRebindsAKeyResetsATabAndSaves()
+        {
+            using var host = new Host();
+            Host.Tap(Key.F5);
+            foreach (var label in new[] { "Void Drones", "Flight & camera" })
+            {
+                GUIHost.Click(label);
+                HostLoop.RunFrame();
+            }
+            GUIHost.SetValue("Mouse sensitivity", 0.2f);
+            HostLoop.RunFrame();
+            Assert.Equal(0.2f, Plugin.MouseSensitivity.Value);
+            GUIHost.Click("Reset this tab");
+            HostLoop.RunFrame();
+            Assert.Equal(0.0935f, Plugin.MouseSensitivity.Value);
+
+            GUIHost.Click("Launch / recall the drone");
+            HostLoop.RunFrame();
+            Host.Tap(Key.K);
+            Assert.Equal(Key.K, Plugin.LaunchKey.Value);
+            File.Delete(host.ConfigFile);
+            Host.Tap(Key.F5);
+            Assert.Contains("LaunchDrone = K", File.ReadAllText(host.ConfigFile));
+        }
+    }
+}
