@@ -56,7 +56,7 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             host.ShipWithController(DroneType.Kinetic);
             host.Chat("/drones ship");
-            Assert.Contains("Player ship Test Ship faction=1", host.Output);
+            Assert.Contains("Player ship PlayerShip_Frigate(Clone) faction=1", host.Output);
             Assert.Contains("Module_VoidDrones_KineticController", host.Output);
             host.Chat("/drones weapons");
             Assert.Contains("[Drone Bay]", host.Output);

@@ -53,23 +53,27 @@ namespace VoidDrones.Tests
         }
 
         /// <summary>
-        /// A player ship in a sector with a powered controller of the type installed (its recipe is the type's first
-        /// Mk1 weapon), as the game builds one from the fabricator.
+        /// A run's start: the game's player ship (and, without a session, the survivor quest) in a new sector, with a powered
+        /// controller of the type installed in its first free weapon socket (its recipe is the type's first Mk1 weapon), as the
+        /// game builds one from the fabricator.
         /// </summary>
         public DroneBayModule ShipWithController(DroneType type)
         {
-            var ship = new GameObject("Test Ship", typeof(PhotonView)).AddComponent<PlayerControlledShip>();
-            ship.Faction = 1;
+            var tables = DataTable<RuntimeAssetTable>.Instance;
             if (ClientGame.Current == null) ClientGame.Current = new GameObject("ClientGame").AddComponent<ClientGame>();
             if (CG.Game.Missions.MissionManager.Instance == null)
                 CG.Game.Missions.MissionManager.Instance = new GameObject("MissionManager").AddComponent<CG.Game.Missions.MissionManager>();
+            GameSessionManager.ActiveSession ??= new GameSession { ActiveQuest = new Gameplay.Quests.Quest { Asset = tables.SurvivorQuest } };
+            var ship = (PlayerControlledShip)ObjectFactory.InstantiateSpaceObjectByGUID(tables.PlayerShipRef.AssetGuid, Vector3.zero, Quaternion.identity, null);
             ClientGame.Current.PlayerShip = ship;
             GameSessionManager.ActiveSector = new GameSessionSector { Id = ++sectors, Name = "Test Sector " + sectors };
             GameSessionManager.ActiveSector.AddOrbitObject(ship, true);
+            var socket = ship.GetComponentsInChildren<CG.Game.SpaceObjects.Controllers.BuildSocket>().First(s => s.Module == null);
             var weapon = (CompositeWeaponModule)ObjectFactory.InstantiateSpaceObjectByGUID(
-                DroneTypeDef.Get(type).CoreGuid, new Vector3(0f, 5f, 0f), Quaternion.identity, null);
+                DroneTypeDef.Get(type).CoreGuid, socket.WorldPosition, socket.WorldRotation, null);
             weapon.CompositeDataRef = new ResourceAssetRef(DroneBayAssets.VariantsOf(type, 0).First().Guid, true);
-            weapon.transform.SetParent(ship.transform);
+            socket.Module = weapon;
+            weapon.SetSpatialParent(socket);
             weapon.IsPowered = true;
             HostLoop.RunFrame();
             return weapon.GetComponent<DroneBayModule>();

@@ -96,12 +96,34 @@ namespace CG.Ship.Modules
         public List<GUIDUnion> SessionBasedUnlockPool = new List<GUIDUnion>();
         public int CurrentTier;
         public UI.Core.CraftableDataList CurrentCraftableDataList;
+        public CG.Client.UserData.FabricatorUpgradeData UpgradeData;
+        public CraftData CraftData = new CraftData();
+        public List<UI.LoadoutTerminal.PurchasableItem> Items = new List<UI.LoadoutTerminal.PurchasableItem>();
+
+        private void Start() => SetTier(CurrentTier);
+
+        /// <summary>Switches to the tier and lists what it offers and what the session unlocked, as the fabricator screen does:
+        /// each item that CraftData takes becomes a purchasable item.</summary>
+        public void SetTier(int tier)
+        {
+            CurrentTier = tier;
+            if (UpgradeData != null && tier < UpgradeData.FabricatorTiers.Count) CurrentCraftableDataList = UpgradeData.FabricatorTiers[tier].CraftableDataList;
+            CraftData = new CraftData();
+            Items.Clear();
+            var guids = new List<GUIDUnion>();
+            if (CurrentCraftableDataList != null) foreach (var craftable in CurrentCraftableDataList.Craftables) guids.Add(craftable.AssetGuid);
+            guids.AddRange(SessionBasedUnlockPool);
+            foreach (GUIDUnion guid in guids)
+                if (ResourceAssets.CraftingDataContainer.Instance.TryGetByGuid(guid, out var def) && CraftData.TryAddItem(guid))
+                    Items.Add(new UI.LoadoutTerminal.PurchasableItem(def));
+        }
 
         [PunRPC]
         private void ItemAddedToSharedUnlockPool(int[] guid, ItemUnlockType type)
         {
             var id = new GUIDUnion(guid);
             if (!SessionBasedUnlockPool.Contains(id)) SessionBasedUnlockPool.Add(id);
+            SetTier(CurrentTier);
         }
     }
 
@@ -241,9 +263,21 @@ namespace CG.Ship.Object
     public class CompositeWeaponBuildBox : MonoBehaviour, IPunInstantiateMagicCallback
     {
         public ResourceAssets.ResourceAssetRef WeaponDataRef;
-        public object ExtraJData { get; set; }
+        private object extraJData;
 
-        public void OnPhotonInstantiate(PhotonMessageInfo info) { }
+        /// <summary>The crate's weapon data: a recipe reference sets the weapon it holds.</summary>
+        public object ExtraJData
+        {
+            get => extraJData;
+            set { extraJData = value; if (value is ResourceAssets.ResourceAssetRef weapon) WeaponDataRef = weapon; }
+        }
+
+        /// <summary>Takes its weapon data from the spawn's data (key 0).</summary>
+        public void OnPhotonInstantiate(PhotonMessageInfo info)
+        {
+            var data = CG.InstantiationDataParser.ParseInstantiationData(info.photonView != null ? info.photonView.InstantiationData : null);
+            if (data.TryGetValue(0, out object weapon)) ExtraJData = weapon;
+        }
     }
 }
 

@@ -62,8 +62,17 @@ namespace UI.LoadoutTerminal
 {
     public class PurchasableItem
     {
+        public ResourceAssets.ICraftableResourceAsset Item { get; }
         public ResourceAssets.PurchasableItemSubCategory Category { get; private set; }
-        public PurchasableItem(ResourceAssets.ICraftableResourceAsset craftableItem) { }
+
+        /// <summary>The item, under the purchase category its carryable or weapon definition gives.</summary>
+        public PurchasableItem(ResourceAssets.ICraftableResourceAsset craftableItem)
+        {
+            Item = craftableItem;
+            if (craftableItem == null) return;
+            if (ResourceAssets.CarryableContainer.Instance.TryGetByGuid(craftableItem.AssetGuid, out var carryable)) Category = carryable.Category;
+            else if (ResourceAssets.CompositeWeaponDataContainer.Instance.TryGetByGuid(craftableItem.AssetGuid, out var weapon)) Category = weapon.Category;
+        }
     }
 }
 

@@ -201,9 +201,16 @@ namespace CG.Game.Scenarios
             return new List<OrbitObject> { orbit };
         }
 
+        /// <summary>Spawns the carryable; a weapon recipe comes in the weapon crate, which gets the recipe as its weapon data.</summary>
         public static CG.Objects.CarryableObject SpawnCarryable(GUIDUnion guid, Vector3 position, Quaternion rotation)
         {
-            var carryable = ObjectFactory.InstantiateSpaceObjectByGUID(guid, position, rotation, null) as CG.Objects.CarryableObject;
+            Dictionary<byte, object> data = null;
+            if (CompositeWeaponDataContainer.Instance.TryGetByGuid(guid, out _))
+            {
+                data = new Dictionary<byte, object> { { 0, new CompositeWeaponDataRef { AssetGuid = guid } } };
+                guid = DataTable<RuntimeAssetTable>.Instance.CompositeWeaponBuildBoxRef?.AssetGuid ?? default;
+            }
+            var carryable = ObjectFactory.InstantiateSpaceObjectByGUID(guid, position, rotation, data) as CG.Objects.CarryableObject;
             if (carryable != null) GameSessionManager.ActiveSector?.AddOrbitObject(carryable, true);
             return carryable;
         }

@@ -19,6 +19,8 @@ namespace CG.Network
             GameObject go = Object.Instantiate(prefab.gameObject, position, rotation);
             var clone = go.GetComponent<AbstractCloneStarObject>();
             clone.ContainerGuid = guid;
+            if (clone is CG.Objects.CarryableObject carryable) carryable.assetGuid = guid;
+            if (clone is CG.Ship.Object.BuildBox box) box.assetGuid = guid;
             PhotonView view = go.GetComponent<PhotonView>();
             if (view != null) view.InstantiationData = InstantiationDataParser.ToInstantiationData(instantiationData);
             // Prefabs are kept inactive; like Photon's instantiation, the spawned copy is switched on (Awake, OnEnable) before the callbacks.

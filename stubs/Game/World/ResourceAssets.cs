@@ -129,7 +129,7 @@ namespace ResourceAssets
     public class GameObjectDef : ResourceAssetDef<UnityEngine.GameObject> { }
     public class GameObjectContainer : ResourceAssetContainer<GameObjectContainer, UnityEngine.GameObject, GameObjectDef> { }
 
-    public class CraftableItemDef : ResourceAssetDef<Object>
+    public class CraftableItemDef : ResourceAssetDef<Object>, ICraftableResourceAsset
     {
         public CraftingRules CraftingRules { get; private set; }
         public void SetCraftingRules(CraftingRules rules) => CraftingRules = rules;
@@ -250,12 +250,16 @@ namespace ResourceAssets
         public List<ChapterConfig> ChapterConfigs = new List<ChapterConfig>();
     }
 
-    /// <summary>The game's run-time asset data: fabricator lists and endless drops.</summary>
+    /// <summary>The game's run-time asset data: fabricator lists, endless drops, the crate weapons are carried in, the player
+    /// ship and the quest a run starts with.</summary>
     public class RuntimeAssetTable
     {
         public CG.Client.UserData.FabricatorUpgradeData SurvivorFabricatorData;
         public CG.Client.UserData.FabricatorUpgradeData EndlessFabricatorData;
         public EndlessChapterDropData EndlessChapterDropData = new EndlessChapterDropData();
+        public CloneStarObjectRef CompositeWeaponBuildBoxRef;
+        public CloneStarObjectRef PlayerShipRef;
+        public Gameplay.Quests.QuestAsset SurvivorQuest;
     }
 
     /// <summary>Resource paths by asset GUID.</summary>

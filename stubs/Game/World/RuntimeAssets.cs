@@ -28,7 +28,11 @@ namespace RuntimeAssets
             Equipment();
             Enemies();
             Modules();
+            Crates();
+            PlayerShip();
+            Perks();
             Mods();
+            ContentKit.Paths();
         }
 
         static partial void Turrets();
@@ -38,5 +42,8 @@ namespace RuntimeAssets
         static partial void Enemies();
         static partial void Modules();
         static partial void Mods();
+        static partial void Crates();
+        static partial void PlayerShip();
+        static partial void Perks();
     }
 }

@@ -42,8 +42,9 @@ namespace RuntimeAssets
             reclaimer.gameObject.AddComponent<SphereCollider>().isTrigger = true;
             var hull = ContentKit.Hull("HOLLOW_Reclaimer_Hull");
             ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Hull", new Vector3(18f, 8f, 40f), Vector3.zero, hull, ContentKit.Material("HOLLOW_Reclaimer_GlowPalette", "HDRP/Lit", ("_EmissiveColor", new Color(0.6f, 0.2f, 1f))));
-            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_L", new Vector3(4f, 3f, 16f), new Vector3(-11f, 0f, 14f), hull);
-            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_R", new Vector3(4f, 3f, 16f), new Vector3(11f, 0f, 14f), hull);
+            // The claws are destroyable parts.
+            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_L", new Vector3(4f, 3f, 16f), new Vector3(-11f, 0f, 14f), hull).AddComponent<DestroyableComponent>().HitPoints = 800f;
+            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_R", new Vector3(4f, 3f, 16f), new Vector3(11f, 0f, 14f), hull).AddComponent<DestroyableComponent>().HitPoints = 800f;
             ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Hull_LOD1", new Vector3(18f, 8f, 40f), Vector3.zero, hull);
             ContentKit.Node(reclaimer.transform, "Thruster_VFX").AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial =
                 ContentKit.Material("HOLLOW_Thruster_Particle", "HDRP/Unlit", ("_UnlitColor", new Color(0.7f, 0.3f, 1f)));
@@ -132,7 +133,10 @@ namespace RuntimeAssets
             {
                 var piece = Node(parent, name);
                 piece.transform.localPosition = position;
-                piece.AddComponent<MeshFilter>().sharedMesh = Box(name + "_Mesh", size);
+                var mesh = Box(name + "_Mesh", size);
+                // One sub-mesh a material slot.
+                mesh.subMeshCount = materials.Length;
+                piece.AddComponent<MeshFilter>().sharedMesh = mesh;
                 piece.AddComponent<MeshRenderer>().sharedMaterials = materials;
                 return piece;
             }

@@ -32,10 +32,10 @@ namespace RuntimeAssets
             };
 
             // Two endless chapters: a reward bucket per difficulty and one for the boss, drawing on the mods, relics, module boxes and
-            // the first weapon recipes in the game data.
+            // the weapon recipes in the game data.
             var pool = mods.Concat(relics).Select(m => m.ContainerGuid)
                 .Concat(CarryableContainer.Instance.AssetDescriptions.Where(d => d.Asset is BuildBox).Select(d => d.AssetGuid))
-                .Concat(CompositeWeaponDataContainer.Instance.AssetDescriptions.Take(6).Select(d => d.AssetGuid)).ToList();
+                .Concat(CompositeWeaponDataContainer.Instance.AssetDescriptions.Select(d => d.AssetGuid)).ToList();
             var drops = DataTable<RuntimeAssetTable>.Instance.EndlessChapterDropData;
             drops.ChapterConfigs.Clear();
             for (var chapter = 1; chapter <= 2; chapter++)
@@ -45,6 +45,18 @@ namespace RuntimeAssets
                     config.DifficultyDrops[difficulty] = ContentKit.Bucket($"Endless_Chapter{chapter}_Difficulty{difficulty}", pool.Where((_, i) => i % 3 != difficulty));
                 drops.ChapterConfigs.Add(config);
             }
+
+            // The survivor quest's sector loot: every item of the pool once, at its unlock rarity.
+            var quest = ScriptableObject.CreateInstance<Gameplay.Quests.QuestAsset>();
+            quest.name = "Quest_Survivor";
+            quest.LootTable = ScriptableObject.CreateInstance<LootTable>();
+            quest.LootTable.name = "LootTable_Survivor_Sector";
+            quest.LootTable.Loot.AddRange(pool.Select(guid => new LootTableEntry
+            {
+                ItemRef = new CraftableItemRef { AssetGuid = guid }, Amount = 1,
+                LootRarity = UnlockContainer.Instance.GetRarity(guid) == RarityType.Epic ? LootRarities.Epic : LootRarities.Common,
+            }));
+            DataTable<RuntimeAssetTable>.Instance.SurvivorQuest = quest;
         }
 
         internal static partial class ContentKit

@@ -20,6 +20,7 @@ namespace RuntimeAssets
             module.BuildBoxRef = new CloneStarObjectRef { AssetGuid = box.ContainerGuid };
             box.assetGuid = box.ContainerGuid;
             box.moduleRef = new CloneStarObjectRef { AssetGuid = module.ContainerGuid };
+            box.gameObject.AddComponent<Client.Ship.Actor.BuildBoxActor>();
             ContentKit.Piece(box.transform, "GFX_BuildBox", new Vector3(1.2f, 1.2f, 1.2f), Vector3.zero, ContentKit.Hull("BuildBox_Props"));
 
             // The cabinet: base plate, machine casing, the three-way tile decal on its front with a display quad above, the lever, the standing panel.

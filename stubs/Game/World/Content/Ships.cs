@@ -62,6 +62,26 @@ namespace RuntimeAssets
             engine.SetGradient("Gradient", gradient);
             engine.SetVector4("EmissiveColor", new Vector4(1f, 0.5f, 0.1f, 1f));
 
+            // The three turret wings round the hull (120 degrees apart, the first underneath), each a destroyable part whose
+            // mesh has a hull slot and a crystal slot.
+            var crystal = ContentKit.Material("FrostMorph_Crystal", "HDRP/Lit", ("_BaseColor", new Color(0.5f, 0.8f, 1f)), ("_EmissiveColor", new Color(0.3f, 0.7f, 1f)));
+            var limbs = ContentKit.Node(ContentKit.Node(ContentKit.Node(root, "Visuals & Collision - RotationPivot").transform, "LimbRotator_Animator").transform,
+                "GFX_EncounterObjects_Specialist_HOLLOW_FrostDebuffer").transform;
+            for (var i = 1; i <= 3; i++)
+            {
+                var wing = ContentKit.Node(limbs, "FrostMorph_TurretWing_DESTROYABLE_00" + i, 12);
+                wing.transform.localRotation = Quaternion.Euler(0f, 0f, 120f * (i - 1));
+                wing.transform.localPosition = wing.transform.localRotation * new Vector3(0f, -6.66f, -0.21f);
+                ContentKit.Piece(wing.transform, "FrostMorph_TurretWing_LOD0", new Vector3(1.5f, 4f, 3f), new Vector3(0f, 2f, 0f), hull, crystal);
+                wing.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 3f);
+                wing.AddComponent<DestroyableComponent>().HitPoints = 150f;
+            }
+
+            // The warp in and out and destruction effects.
+            foreach (var effect in new[] { "Warp_PreParticle", "BubbleParticle", "SpinDownStars", "Particle_Death", "BeamFlash" })
+                ContentKit.Node(root, effect).AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial =
+                    ContentKit.Material(effect + "_Particle", "HDRP/Unlit", ("_UnlitColor", new Color(0.6f, 0.8f, 1f)));
+
             ContentKit.Node(root, "AI_StateFX").AddComponent<AIBaseStateFX>();
             ContentKit.Node(root, "CriticalParts").AddComponent<CriticalDestroyableComponentController>();
             craft.gameObject.AddComponent<LootOnDeathDropper>().ContainerGuid = new GUIDUnion(Kit1.Guid(0x100));

@@ -93,6 +93,7 @@ namespace RuntimeAssets
                 core.Range = new ModifiableFloat(range);
                 core.PowerDrain.IsOn.Value = true;
                 Seat(core);
+                if (name == "Beamcaster") RayCore(core);
                 VirtualResources.Add(core.ContainerGuid, core.gameObject);
                 ModuleContainer.Instance.RegisterRuntimeAsset(core.ContainerGuid, new ModuleDef { Asset = core, Category = ECategory.CloneProduct });
                 WeaponCoreContainer.Instance.RegisterRuntimeAsset(core.ContainerGuid, new WeaponCoreDef { Asset = core });
@@ -105,6 +106,10 @@ namespace RuntimeAssets
                 var barrelGuid = new GUIDUnion(Guid(id + 2));
                 WeaponBarrelContainer.Instance.RegisterRuntimeAsset(barrelGuid, new WeaponBarrelDef { Asset = barrel });
 
+                var pivot = Element<WeaponPivotContainer, WeaponPivotDef>($"Pivot_{kind}_{name}", id + 8, new Vector3(1.2f, 0.6f, 1.2f));
+                var casing = Element<WeaponCasingContainer, WeaponCasingDef>($"Casing_{kind}_{name}", id + 9, new Vector3(1f, 1f, 2f));
+                var scope = Element<WeaponScopeContainer, WeaponScopeDef>($"Scope_{kind}_{name}", id + 10, new Vector3(0.3f, 0.3f, 0.8f));
+
                 var chain = new List<ResourceAssetRef>();
                 for (int tier = 0; tier < tiers; tier++)
                 {
@@ -115,6 +120,9 @@ namespace RuntimeAssets
                     recipe.Data = new CompositeWeapon
                     {
                         CoreElement = new WeaponCoreRef { AssetGuid = core.ContainerGuid },
+                        PivotElement = new ResourceAssetRef(pivot, false),
+                        CasingElement = new ResourceAssetRef(casing, false),
+                        ScopeElement = new ResourceAssetRef(scope, false),
                         ProjectileElement = new WeaponProjectileRef { AssetGuid = projectile },
                         BarrelElements = new WeaponBarrelElements(),
                     };
@@ -136,6 +144,33 @@ namespace RuntimeAssets
                     var chains = new List<UpgradableAsset>(table.UpgradableAssets ?? new UpgradableAsset[0]) { new UpgradableAsset { Assets = chain.ToArray() } };
                     table.UpgradableAssets = chains.ToArray();
                 }
+            }
+
+            /// <summary>A recipe element (pivot, casing or scope): a prefab with its mesh, registered under Guid(id).</summary>
+            private static GUIDUnion Element<TContainer, TDef>(string name, int id, Vector3 size)
+                where TContainer : ResourceAssetContainer<TContainer, Component, TDef>, new() where TDef : ResourceAssetDef<Component>, new()
+            {
+                var root = new GameObject(name);
+                root.SetActive(false);
+                ContentKit.Piece(root.transform, "GFX_" + name, size, Vector3.zero, ContentKit.Hull(name + "_Metal"));
+                var guid = new GUIDUnion(Guid(id));
+                ResourceAssetContainer<TContainer, Component, TDef>.Instance.RegisterRuntimeAsset(guid, new TDef { Asset = root.transform });
+                return guid;
+            }
+
+            /// <summary>The ray core's turning head (RotaterY with its detail) with the glass, the interior and its MK2 frame, and the gold floor trim.</summary>
+            private static void RayCore(CompositeWeaponModule core)
+            {
+                var metal = ContentKit.Hull("Metal_GreyDark_Mat");
+                var gold = ContentKit.Material("Gold_Detail_Mat", "HDRP/Lit", ("_BaseColor", new Color(0.9f, 0.7f, 0.3f)));
+                var rotater = ContentKit.Piece(core.transform, "RotaterY", new Vector3(1.6f, 0.4f, 1.6f), new Vector3(0f, 1.8f, 0.4f), metal).transform;
+                ContentKit.Piece(rotater, "RotaterY-Detail", new Vector3(1.7f, 0.1f, 1.7f), new Vector3(0f, 0.25f, 0f), gold);
+                ContentKit.Piece(rotater, "GFX_Weapon_Core_S_Ray_Glass", new Vector3(1.2f, 0.8f, 0.1f), new Vector3(0f, 0.6f, 0.6f),
+                    ContentKit.Material("Ray_Glass_Mat", "HDRP/Lit", ("_BaseColor", new Color(0.6f, 0.8f, 1f, 0.3f))));
+                ContentKit.Piece(rotater, "GFX_Weapon_Core_S_Ray_Interior_LOD0", new Vector3(1.4f, 1f, 1f), new Vector3(0f, 0.6f, 0f), metal);
+                ContentKit.Piece(rotater, "GFX_Weapon_Core_S_Ray_Interior_MK2_LOD0", new Vector3(1.5f, 1.1f, 0.2f), new Vector3(0f, 0.6f, -0.5f), metal,
+                    ContentKit.Material("Ray_Emissive_Mat", "HDRP/Lit", ("_BaseColor", Color.white), ("_EmissiveColor", new Color(0.3f, 0.7f, 1f))));
+                ContentKit.Piece(core.transform, "GFX_Weapon_Core_S_Ray_Floor_GoldDetail", new Vector3(2f, 0.05f, 2f), new Vector3(0f, 0.22f, 0f), gold);
             }
 
             private static readonly FieldInfo ContextInfoField = typeof(CompositeWeaponDataDef).GetField("contextInfo", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -185,6 +220,8 @@ namespace RuntimeAssets
                 ContentKit.Piece(pivot.transform, "GFX_Barrel", new Vector3(0.4f, 0.4f, 3f), new Vector3(0f, 0f, 1.5f), metal);
                 var scope = ContentKit.Node(seat, "ScopeCamera").AddComponent<Cinemachine.CinemachineVirtualCamera>();
                 scope.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+                // The mod rack with its one mod socket.
+                ContentKit.Node(ContentKit.Node(root, "ModRackPivot").transform, "ModSocket").AddComponent<CG.Objects.ModSocket>();
                 core.Chair = chair;
                 core.TakeoverChair = chair;
             }
