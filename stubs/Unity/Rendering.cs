@@ -39,8 +39,11 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>Nothing is packed as a resource here: every load answers null.</summary>
-        public static T Load<T>(string path) where T : Object => null;
+        /// <summary>The assets the game packs as resources, by path (the game's content fills it).</summary>
+        internal static readonly Dictionary<string, Object> Packed = new Dictionary<string, Object>();
+
+        /// <summary>The asset packed under the path as T; null when there is none.</summary>
+        public static T Load<T>(string path) where T : Object => path != null && Packed.TryGetValue(path, out var asset) ? asset as T : null;
     }
 
     public static class Screen

@@ -1,6 +1,9 @@
 // Stand-in for the game's content (not available here): the small craft the drones are cloned from.
+using System.Collections.Generic;
+using System.Reflection;
 using CG.Space;
 using Gameplay.NPC.AI;
+using ResourceAssets;
 using UnityEngine;
 using UnityEngine.VFX;
 
@@ -64,7 +67,8 @@ namespace RuntimeAssets
 
             // The three turret wings round the hull (120 degrees apart, the first underneath), each a destroyable part whose
             // mesh has a hull slot and a crystal slot.
-            var crystal = ContentKit.Material("FrostMorph_Crystal", "HDRP/Lit", ("_BaseColor", new Color(0.5f, 0.8f, 1f)), ("_EmissiveColor", new Color(0.3f, 0.7f, 1f)));
+            var crystal = ContentKit.Material("FrostMorph_Crystal", "Shader Graphs/Crystal", ("_Ramp_Color_Tint", new Color(0.5f, 0.8f, 1f)), ("_EmissiveColor", new Color(0.3f, 0.7f, 1f)));
+            crystal.SetTexture("_Ramp", ramp);
             var limbs = ContentKit.Node(ContentKit.Node(ContentKit.Node(root, "Visuals & Collision - RotationPivot").transform, "LimbRotator_Animator").transform,
                 "GFX_EncounterObjects_Specialist_HOLLOW_FrostDebuffer").transform;
             for (var i = 1; i <= 3; i++)
@@ -75,6 +79,17 @@ namespace RuntimeAssets
                 ContentKit.Piece(wing.transform, "FrostMorph_TurretWing_LOD0", new Vector3(1.5f, 4f, 3f), new Vector3(0f, 2f, 0f), hull, crystal);
                 wing.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 3f);
                 wing.AddComponent<DestroyableComponent>().HitPoints = 150f;
+            }
+
+            // Two crystal props, packed as resources and listed in the resource path table.
+            var paths = (Dictionary<GUIDUnion, string>)typeof(ResourcePaths).GetField("guidTable", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ResourcePaths.Instance);
+            for (var i = 1; i <= 2; i++)
+            {
+                var prop = new GameObject("Prop_Crystal_Shard_0" + i);
+                prop.SetActive(false);
+                ContentKit.Piece(prop.transform, $"Crystal_Shard_0{i}_LOD0", new Vector3(0.5f, 1.2f + 0.4f * i, 0.5f), Vector3.zero, crystal);
+                paths[new GUIDUnion(Kit1.Guid(0x140 + i))] = "Props/Crystals/" + prop.name;
+                Resources.Packed["Props/Crystals/" + prop.name] = prop;
             }
 
             // The warp in and out and destruction effects.
