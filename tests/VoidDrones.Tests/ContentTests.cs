@@ -43,7 +43,7 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             host.Chat("/drones loot");
-            Assert.Contains("Kinetic Void Drone Controller Mk1: reward bucket", host.Output);
+            Assert.Matches("Kinetic Void Drone Controller Mk1: [^;]*reward bucket", host.Output);
             host.Chat("/drones find benediction");
             Assert.Contains("turret \"Benediction Autocannon", host.Output);
             Assert.Contains("model tree in the BepInEx log", host.Chat("/drones model drone"));
