@@ -93,13 +93,15 @@ namespace RuntimeAssets
             return node.AddComponent<BuildSocket>();
         }
 
-        /// <summary>A powered module of the ship in its own build socket.</summary>
+        /// <summary>A powered module of the ship in its own build socket, registered under the next GUID after the ship's.</summary>
         private static T Module<T>(PlayerControlledShip ship, Transform sockets, string name, Vector3 position) where T : CellModule
         {
             var socket = Socket(sockets, "BuildSocket_" + name, position);
             var node = ContentKit.Node(socket.transform, name);
             node.AddComponent<PhotonView>();
             var module = node.AddComponent<T>();
+            module.ContainerGuid = new GUIDUnion(Kit1.Guid(0x201 + ship.GetComponentsInChildren<CellModule>(true).Length - 1));
+            ModuleContainer.Instance.RegisterRuntimeAsset(module.ContainerGuid, new ModuleDef { Asset = module });
             module.Ship = ship;
             module.IsPowered = true;
             socket.Module = module;
