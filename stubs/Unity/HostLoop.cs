@@ -20,8 +20,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The host's frame: FixedUpdate, Update, coroutines and LateUpdate on live, enabled behaviours, then Time
-    /// moves on by deltaTime. Not part of Unity's API; the host program and the tests call it.
+    /// The host's frame: FixedUpdate (once per fixedDeltaTime of elapsed time), Update, coroutines and LateUpdate on
+    /// live, enabled behaviours, then Time moves on by deltaTime. Not part of Unity's API; the host program and the tests call it.
     /// </summary>
     public static class HostLoop
     {
@@ -31,11 +31,18 @@ namespace UnityEngine
 
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.fixedTime = Time.time;
             var behaviours = Behaviours();
             foreach (var b in behaviours) if (Live(b)) b.RunStart();
-            foreach (var b in behaviours) if (Live(b)) b.Call("FixedUpdate");
+            // FixedUpdate once per fixedDeltaTime of elapsed time, with Time at the fixed step's values, as Unity does.
+            float frameTime = Time.time;
+            Time.deltaTime = Time.fixedDeltaTime;
+            for (; Time.fixedTime <= frameTime; Time.fixedTime += Time.fixedDeltaTime)
+            {
+                Time.time = Time.fixedTime;
+                foreach (var b in behaviours) if (Live(b)) b.Call("FixedUpdate");
+            }
+            Time.time = frameTime;
+            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
             foreach (var b in behaviours) if (Live(b)) b.Call("Update");
             foreach (var b in behaviours) if (!b.destroyed) { foreach (var c in b.routines.ToList()) if (Live(b)) Step(c); b.routines.RemoveAll(c => c.done); }
             foreach (var b in behaviours) if (Live(b)) b.Call("LateUpdate");

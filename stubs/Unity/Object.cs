@@ -198,7 +198,13 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => routines.RemoveAll(c => c.stack.Contains(routine));
         public void StopAllCoroutines() => routines.Clear();
 
-        public void Invoke(string methodName, float time) => Call(methodName);
+        public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
+
+        private IEnumerator Delayed(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            Call(methodName);
+        }
         public void CancelInvoke() { }
 
         public static void print(object message) => Debug.Log(message);
