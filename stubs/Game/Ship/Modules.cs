@@ -18,7 +18,14 @@ namespace CG.Ship.Modules
 
     public class CellModule : CG.AbstractCloneStarObject
     {
-        public PlayerControlledShip Ship;
+        private PlayerControlledShip ship;
+
+        /// <summary>The ship the module is installed on: the one it sits under, unless set.</summary>
+        public PlayerControlledShip Ship
+        {
+            get => ship != null ? ship : GetComponentInParent<PlayerControlledShip>(true);
+            set => ship = value;
+        }
         public Stats Stats = new Stats();
         public PowerDrain PowerDrain = new PowerDrain();
         public ResourceAssets.CloneStarObjectRef BuildBoxRef;
@@ -32,6 +39,7 @@ namespace CG.Ship.Modules
         public void SetSpatialParent(CG.Game.SpaceObjects.Controllers.BuildSocket socket)
         {
             transform.SetParent(socket != null ? socket.transform : null, true);
+            if (socket != null) socket.Module = this;
         }
     }
 
@@ -234,7 +242,6 @@ namespace CG.Ship.Object
 
     public class BuildBox : CG.Objects.CarryableObject
     {
-        public GUIDUnion assetGuid;
         public ResourceAssets.CloneStarObjectRef moduleRef;
     }
 
