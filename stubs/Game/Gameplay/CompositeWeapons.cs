@@ -13,7 +13,7 @@ namespace Gameplay.CompositeWeapons
     public enum WeaponBarrelPresentationType { Bullet }
 
     /// <summary>A turret on the ship: a module with a recipe, stats and the chairs it is fired from.</summary>
-    public class CompositeWeaponModule : CellModule
+    public class CompositeWeaponModule : CellModule, Photon.Pun.IPunInstantiateMagicCallback
     {
         public string DisplayName;
         public bool IsTaken;
@@ -27,6 +27,14 @@ namespace Gameplay.CompositeWeapons
         public OutsideElementCollection ActiveOutsideElementCollection;
         public BuildingConstraints BuildingConstraints = new BuildingConstraints();
         public Vector3 WorldPosition => transform.position;
+
+        /// <summary>A module spawned with a recipe (key 0: its reference as JSON) is built to that recipe.</summary>
+        public void OnPhotonInstantiate(Photon.Pun.PhotonMessageInfo info)
+        {
+            var data = CG.InstantiationDataParser.ParseInstantiationData(info.photonView?.InstantiationData);
+            if (data.TryGetValue(0, out object recipe) && recipe is string json)
+                CompositeDataRef = Newtonsoft.Json.JsonConvert.DeserializeObject<ResourceAssetRef>(json);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendInput(WeaponActionType inputType, object data) { }

@@ -3,8 +3,9 @@ using System;
 using System.Globalization;
 using UnityEngine;
 
-/// <summary>A 128-bit asset id: 32 hex digits, compared by value.</summary>
+/// <summary>A 128-bit asset id: 32 hex digits, compared by value; JSON holds it as its hex string.</summary>
 [Serializable]
+[Newtonsoft.Json.JsonConverter(typeof(GUIDUnion.Json))]
 public struct GUIDUnion : IEquatable<GUIDUnion>
 {
     private readonly int a, b, c, d;
@@ -33,6 +34,12 @@ public struct GUIDUnion : IEquatable<GUIDUnion>
     public override int GetHashCode() => unchecked(((a * 31 + b) * 31 + c) * 31 + d);
     public static bool operator ==(GUIDUnion x, GUIDUnion y) => x.Equals(y);
     public static bool operator !=(GUIDUnion x, GUIDUnion y) => !x.Equals(y);
+
+    private sealed class Json : Newtonsoft.Json.JsonConverter<GUIDUnion>
+    {
+        public override void WriteJson(Newtonsoft.Json.JsonWriter writer, GUIDUnion value, Newtonsoft.Json.JsonSerializer serializer) => writer.WriteValue(value.ToString());
+        public override GUIDUnion ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, GUIDUnion existingValue, bool hasExistingValue, Newtonsoft.Json.JsonSerializer serializer) => new GUIDUnion((string)reader.Value);
+    }
 }
 
 /// <summary>Text with a fallback used when no localized string is cached.</summary>

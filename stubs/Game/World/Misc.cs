@@ -10,7 +10,7 @@ namespace CG.Network
     /// <summary>Spawns and removes clone-star objects.</summary>
     public static class ObjectFactory
     {
-        /// <summary>Instantiates the prefab registered under the GUID at the pose, with its instantiation data, and raises OnPhotonInstantiate.</summary>
+        /// <summary>Instantiates the prefab registered under the GUID at the pose, gives it the GUID and its instantiation data, and raises OnPhotonInstantiate.</summary>
         public static AbstractCloneStarObject InstantiateSpaceObjectByGUID(GUIDUnion guid, Vector3 position, Quaternion rotation, Dictionary<byte, object> instantiationData)
         {
             AbstractCloneStarObject prefab = ResourceAssets.CloneStarObjectContainer.Instance.TryGetByGuid(guid, out var def) ? def.Asset : null;
@@ -19,6 +19,7 @@ namespace CG.Network
             GameObject go = Object.Instantiate(prefab.gameObject, position, rotation);
             var clone = go.GetComponent<AbstractCloneStarObject>();
             clone.ContainerGuid = guid;
+            if (clone is CG.Objects.CarryableObject carryable) carryable.assetGuid = guid;
             PhotonView view = go.GetComponent<PhotonView>();
             if (view != null) view.InstantiationData = InstantiationDataParser.ToInstantiationData(instantiationData);
             // Prefabs are kept inactive; like Photon's instantiation, the spawned copy is switched on (Awake, OnEnable) before the callbacks.
