@@ -1,4 +1,4 @@
-// Stand-in for the FMOD audio API and its Unity integration (not available here): handles and results, no sound is played.
+// Stand-in for the FMOD audio API and its Unity integration (not available here): handles and results; no sound is heard, but a channel plays for its sound's length.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,7 +27,8 @@ namespace FMOD
     {
         public float Volume = 1f, Pitch = 1f;
         public bool Paused, Stopped, Released;
-        public uint Position, LoopStart, LoopEnd;
+        public uint Position, LoopStart, LoopEnd, Length;
+        public float Clock;
         public MODE Mode;
         public string Path;
         public Studio.PLAYBACK_STATE State = Studio.PLAYBACK_STATE.STOPPED;
@@ -41,30 +42,46 @@ namespace FMOD
         }
     }
 
-    /// <summary>A loaded sound. Nothing is decoded, so its length is 0.</summary>
+    /// <summary>A loaded sound. Nothing is decoded; its length is read from the file.</summary>
     public struct Sound
     {
         internal Handle h;
         public bool hasHandle() => h != null;
         public void clearHandle() => h = null;
-        public RESULT getLength(out uint length, TIMEUNIT lengthtype) { length = 0; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
+        public RESULT getLength(out uint length, TIMEUNIT lengthtype) { length = h?.Length ?? 0u; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setMode(MODE mode) => Handle.Use(h, x => x.Mode = mode);
         public RESULT setLoopPoints(uint loopstart, TIMEUNIT loopstarttype, uint loopend, TIMEUNIT loopendtype)
             => Handle.Use(h, x => { x.LoopStart = loopstart; x.LoopEnd = loopend; });
     }
 
-    /// <summary>A playing sound: plays until stopped, keeping volume, pause and position as set.</summary>
+    /// <summary>
+    /// A playing sound: its position moves on with the host's real time while not paused; it ends at the sound's
+    /// length, or wraps at its loop points when the sound loops. Keeps volume, pause and position as set.
+    /// </summary>
     public struct Channel
     {
         internal Handle h;
         public bool hasHandle() => h != null;
         public void clearHandle() => h = null;
-        public RESULT isPlaying(out bool isplaying) { isplaying = h != null && !h.Stopped; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
+        public RESULT isPlaying(out bool isplaying) { Advance(h); isplaying = h != null && !h.Stopped; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT stop() => Handle.Use(h, x => x.Stopped = true);
         public RESULT setVolume(float volume) => Handle.Use(h, x => x.Volume = volume);
-        public RESULT setPaused(bool paused) => Handle.Use(h, x => x.Paused = paused);
-        public RESULT setPosition(uint position, TIMEUNIT postype) => Handle.Use(h, x => x.Position = position);
-        public RESULT getPosition(out uint position, TIMEUNIT postype) { position = h?.Position ?? 0u; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
+        public RESULT setPaused(bool paused) => Handle.Use(h, x => { Advance(x); x.Paused = paused; });
+        public RESULT setPosition(uint position, TIMEUNIT postype) => Handle.Use(h, x => { Advance(x); x.Position = position; });
+        public RESULT getPosition(out uint position, TIMEUNIT postype) { Advance(h); position = h?.Position ?? 0u; return h != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
+
+        private static void Advance(Handle x)
+        {
+            if (x == null) return;
+            float now = Time.realtimeSinceStartup;
+            if (!x.Paused && !x.Stopped) x.Position += (uint)((now - x.Clock) * 1000f);
+            x.Clock = now;
+            if ((x.Mode & MODE.LOOP_NORMAL) != 0 && x.LoopEnd > x.LoopStart)
+            {
+                if (x.Position >= x.LoopEnd) x.Position = x.LoopStart + (x.Position - x.LoopStart) % (x.LoopEnd - x.LoopStart);
+            }
+            else if (x.Position >= x.Length) x.Stopped = true;
+        }
     }
 
     public struct ChannelGroup
@@ -83,15 +100,27 @@ namespace FMOD
         {
             sound = default;
             if (!global::System.IO.File.Exists(name)) return RESULT.ERR_FILE_NOTFOUND;
-            sound.h = new Handle { Path = name, Mode = mode };
+            sound.h = new Handle { Path = name, Mode = mode, Length = LengthOf(name) };
             return RESULT.OK;
+        }
+
+        /// <summary>An MP3's length (ms) from its size and its first frame's bit rate (MPEG-1 layer III); 0 for any other file.</summary>
+        private static uint LengthOf(string path)
+        {
+            var head = new byte[4];
+            using (var file = global::System.IO.File.OpenRead(path))
+            {
+                if (file.Read(head, 0, 4) < 4 || head[0] != 0xFF || (head[1] & 0xFE) != 0xFA) return 0u;
+                int kbps = new[] { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320, 0 }[head[2] >> 4];
+                return kbps == 0 ? 0u : (uint)(file.Length * 8 / kbps);
+            }
         }
 
         public RESULT playSound(Sound sound, ChannelGroup channelgroup, bool paused, out Channel channel)
         {
             channel = default;
             if (!sound.hasHandle()) return RESULT.ERR_INVALID_HANDLE;
-            channel.h = new Handle { Path = sound.h.Path, Paused = paused };
+            channel.h = new Handle { Path = sound.h.Path, Paused = paused, Mode = sound.h.Mode, LoopStart = sound.h.LoopStart, LoopEnd = sound.h.LoopEnd, Length = sound.h.Length, Clock = Time.realtimeSinceStartup };
             return RESULT.OK;
         }
 
