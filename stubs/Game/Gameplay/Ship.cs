@@ -7,18 +7,38 @@ namespace Gameplay.Ship { }
 
 namespace Gameplay.Ship.VoidJump
 {
-    /// <summary>The ship's void jump state machine; ActiveState is the phase it is in.</summary>
+    /// <summary>
+    /// The ship's void jump state machine; ActiveState is the phase it is in. A jump under way aligns, spins up and
+    /// then is done, leaving the system inactive.
+    /// </summary>
     public class VoidJumpSystem : MonoBehaviour
     {
         public VoidJumpState ActiveState;
+
+        /// <summary>Seconds the aligning and spinning-up phases take.</summary>
+        private const float AlignTime = 3f, SpinUpTime = 5f;
+        private float enteredAt;
 
         public bool IsExitVectorSet() => ActiveState is VoidJumpExitVectorSet;
 
         /// <summary>Enters the exit-vector-set phase, or goes back to inactive.</summary>
         public void ExitVectorSet(bool set)
         {
-            ActiveState = set ? new VoidJumpExitVectorSet() : (VoidJumpState)new VoidJumpInactive();
-            ActiveState.OnEnter();
+            Enter(set ? new VoidJumpExitVectorSet() : (VoidJumpState)new VoidJumpInactive());
+        }
+
+        internal void Enter(VoidJumpState state)
+        {
+            ActiveState = state;
+            enteredAt = Time.time;
+            state.OnEnter();
+        }
+
+        protected void FixedUpdate()
+        {
+            float inPhase = Time.time - enteredAt;
+            if (ActiveState is VoidJumpAligning && inPhase >= AlignTime) Enter(new VoidJumpSpinningUp());
+            else if (ActiveState is VoidJumpSpinningUp && inPhase >= SpinUpTime) Enter(new VoidJumpInactive());
         }
 
         public static Type GetPhase(VoidJumpState state) => state?.GetType();
@@ -48,7 +68,7 @@ namespace Gameplay.Ship.VoidJump
 
 namespace Gameplay.SpacePlatforms
 {
-    /// <summary>The moving platform a ship flies as: its velocities and the transform that is synced.</summary>
+    /// <summary>The moving platform a ship flies as: its velocities (the angular one in °/s about its own axes) and the transform that is synced, which it moves by them each fixed step.</summary>
     public class MovingSpacePlatform : MonoBehaviour
     {
         public Vector3 Velocity;
@@ -59,6 +79,12 @@ namespace Gameplay.SpacePlatforms
         {
             get => syncedTransform != null ? syncedTransform : transform;
             set => syncedTransform = value;
+        }
+
+        protected void FixedUpdate()
+        {
+            SyncedTransform.position += Velocity * Time.deltaTime;
+            SyncedTransform.rotation = SyncedTransform.rotation * Quaternion.Euler(AngularVelocity * Time.deltaTime);
         }
     }
 }

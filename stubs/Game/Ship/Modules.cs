@@ -58,8 +58,30 @@ namespace CG.Ship.Modules
         public ShipValue<bool> VelocityLocked = new ShipValue<bool>();
         public RepulsionSystem ShipRepulsion;
 
-        protected void FixedUpdate() { }
-        private void OnShipCollision() { }
+        /// <summary>The velocity the lock holds, in the ship's frame; none while unlocked.</summary>
+        private Vector3? lockedVelocity;
+
+        /// <summary>While the velocity is locked, the "Cruise" input holds the ship at the velocity it was locked at and stops its turn.</summary>
+        protected void FixedUpdate()
+        {
+            if (Engine == null) return;
+            if (VelocityLocked.Value && CheckDisableDueToPlayersFar()) NetworkNotifyDisableCruiseMode((byte)Status.CruisingModeStatus.Off);
+            var platform = Engine.ShipMovementController;
+            if (!VelocityLocked.Value || platform == null)
+            {
+                lockedVelocity = null;
+                Engine.ThrustInputs.Remove("Cruise");
+                Engine.TorqueInputs.Remove("Cruise");
+                return;
+            }
+            Quaternion toShip = Quaternion.Inverse(platform.SyncedTransform.rotation);
+            if (lockedVelocity == null) lockedVelocity = toShip * platform.Velocity;
+            Vector3 error = lockedVelocity.Value - toShip * platform.Velocity;
+            Engine.ThrustInputs["Cruise"] = new Vector3(Mathf.Clamp(error.x, -1f, 1f), Mathf.Clamp(error.y, -1f, 1f), Mathf.Clamp(error.z, -1f, 1f));
+            Engine.TorqueInputs["Cruise"] = new Vector3(0f, Mathf.Clamp(-platform.AngularVelocity.y, -1f, 1f), 0f);
+        }
+
+        private void OnShipCollision() { NetworkNotifyDisableCruiseMode((byte)Status.CruisingModeStatus.Off); }
         private void NetworkNotifyDisableCruiseMode(byte cruisingModeStatus) { VelocityLocked.Value = false; }
         private bool CheckDisableDueToPlayersFar() { return false; }
     }
@@ -74,6 +96,26 @@ namespace CG.Ship.Modules
         public Dictionary<string, Vector3> ThrustInputs = new Dictionary<string, Vector3>();
         public Dictionary<string, Vector3> TorqueInputs = new Dictionary<string, Vector3>();
         public Gameplay.SpacePlatforms.MovingSpacePlatform ShipMovementController;
+
+        /// <summary>Full input's acceleration along each axis (m/s²) and about it (°/s²).</summary>
+        private const float Acceleration = 10f, AngularAcceleration = 30f;
+
+        /// <summary>Each fixed step the summed inputs (each axis -1..1) accelerate the ship in its own frame, up to its top speeds.</summary>
+        protected void FixedUpdate()
+        {
+            var platform = ShipMovementController;
+            if (platform == null) return;
+            Vector3 thrust = Vector3.zero, torque = Vector3.zero;
+            foreach (Vector3 input in ThrustInputs.Values) thrust += input;
+            foreach (Vector3 input in TorqueInputs.Values) torque += input;
+            Quaternion rotation = platform.SyncedTransform.rotation;
+            Vector3 maxVelocity = ShipPilotHelper.MaxVelocity(platform, this), maxTurn = ShipPilotHelper.MaxAngularVelocity(platform, this);
+            Vector3 velocity = Quaternion.Inverse(rotation) * platform.Velocity + Clamp(thrust, Vector3.one) * Acceleration * Time.deltaTime;
+            platform.Velocity = rotation * Clamp(velocity, maxVelocity);
+            platform.AngularVelocity = Clamp(platform.AngularVelocity + Clamp(torque, Vector3.one) * AngularAcceleration * Time.deltaTime, maxTurn);
+        }
+
+        private static Vector3 Clamp(Vector3 v, Vector3 max) => Vector3.Max(-max, Vector3.Min(max, v));
     }
 
     public class GravityScoopModule : CellModule
@@ -120,12 +162,34 @@ namespace CG.Ship.Modules
         public float JumpCharge;
         public bool[] EngineChargingStates = new bool[0];
 
+        /// <summary>Seconds for all engines charging together to fill a powered drive.</summary>
+        private const float ChargeTime = 20f;
+
         public void SetEngineCharging(int index, bool charging, PhotonMessageInfo info)
         {
             EngineChargingStates[index] = charging;
         }
 
-        private void OnJumpLeverPulled() { }
+        /// <summary>Each fixed step every charging engine adds its share of the charge, until the drive is full.</summary>
+        protected void FixedUpdate()
+        {
+            int engines = Array.FindAll(EngineChargingStates, on => on).Length;
+            IsCharging = engines > 0 && IsPowered && !IsFullyCharged;
+            if (!IsCharging) return;
+            JumpCharge = Mathf.Min(1f, JumpCharge + Time.deltaTime / ChargeTime * engines / EngineChargingStates.Length);
+            IsFullyCharged = JumpCharge >= 1f;
+        }
+
+        /// <summary>With the exit vector set and the drive full, the lever starts the jump, which spends the charge.</summary>
+        private void OnJumpLeverPulled()
+        {
+            var jump = Ship != null ? Ship.GetComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>() : null;
+            if (jump == null || !jump.IsExitVectorSet() || !IsFullyCharged) return;
+            JumpCharge = 0f;
+            IsFullyCharged = false;
+            for (int i = 0; i < EngineChargingStates.Length; i++) EngineChargingStates[i] = false;
+            jump.Enter(new Gameplay.Ship.VoidJump.VoidJumpAligning());
+        }
     }
 
     public class AutoMechanicModule : CellModule { }
