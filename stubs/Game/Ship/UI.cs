@@ -63,7 +63,7 @@ namespace UI.LoadoutTerminal
     public class PurchasableItem
     {
         public ResourceAssets.PurchasableItemSubCategory Category { get; private set; }
-        public PurchasableItem(ResourceAssets.ICraftableResourceAsset craftableItem) { }
+        public PurchasableItem(ResourceAssets.ICraftableResourceAsset craftableItem) { Category = craftableItem.Category; }
     }
 }
 

@@ -105,14 +105,14 @@ namespace ResourceAssets
     }
     public class ModuleContainer : ResourceAssetContainer<ModuleContainer, CellModule, ModuleDef> { }
 
-    public class CarryableDef : ResourceAssetDef<CarryableObject>
+    public class CarryableDef : ResourceAssetDef<CarryableObject>, ICraftableResourceAsset
     {
         public PurchasableItemSubCategory Category { get; private set; }
         public void SetPurchaseCategory(PurchasableItemSubCategory category) => Category = category;
     }
     public class CarryableContainer : ResourceAssetContainer<CarryableContainer, CarryableObject, CarryableDef> { }
 
-    public class CompositeWeaponDataDef : ResourceAssetDef<CompositeWeaponData>
+    public class CompositeWeaponDataDef : ResourceAssetDef<CompositeWeaponData>, ICraftableResourceAsset
     {
         private Client.Player.Interactions.ContextInfo contextInfo;
         private UnityEngine.Sprite buildBoxIcon;
@@ -206,10 +206,11 @@ namespace ResourceAssets
         public string Description() => $"{Mod.Value:+0.##;-0.##}";
     }
 
-    /// <summary>An asset that can be crafted or bought.</summary>
+    /// <summary>An asset that can be crafted or bought, and the fabricator category it is bought under.</summary>
     public interface ICraftableResourceAsset
     {
         GUIDUnion AssetGuid { get; }
+        PurchasableItemSubCategory Category { get; }
     }
 
     /// <summary>The one table of each kind; the host or the game's loading fills it.</summary>
