@@ -1,5 +1,7 @@
 using System.Linq;
 using CG.Game;
+using CG.Game.Scenarios;
+using CG.Objects;
 using CG.Game.SpaceObjects.Controllers;
 using CG.Ship.Modules;
 using Photon.Pun;
@@ -24,6 +26,39 @@ namespace VoidDrones.Tests
             socket.transform.position = module.transform.position;
             module.SetSpatialParent(socket);
             return socket;
+        }
+
+        private static DroneController Launch(DroneBayModule bay)
+        {
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Host.Tap(Plugin.LaunchKey.Value);
+            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
+            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
+            return drone;
+        }
+
+        /// <summary>Spawns the carryable by its GUID, as the game does, and fits it in the socket.</summary>
+        private static void Fit(GUIDUnion guid, ModSocket socket)
+        {
+            socket.Payload = SpawnUtils.SpawnCarryable(guid, socket.transform.position, Quaternion.identity);
+        }
+
+        [Fact]
+        public void UpgradeAndRelicChangeALaunchedDrone()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
+            Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
+            var relicSocket = new GameObject("RelicSocket").AddComponent<ModSocket>();
+            relicSocket.transform.SetParent(ClientGame.Current.PlayerShip.transform, false);
+            Fit(DroneRelics.SwarmResonanceGuid, relicSocket);
+
+            var drone = Launch(bay);
+            Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
+            Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
+            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
         }
 
         [Fact]

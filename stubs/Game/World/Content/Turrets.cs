@@ -149,7 +149,7 @@ namespace RuntimeAssets
             }
 
             /// <summary>The turret's seat: base, machinery, the seat holder with the takeover chair (also the core's chair) and its
-            /// seated point, the scope camera, the targeting screen (with its Screen_On face), clicker, unseated point, deconstruct lever and a barrel pivot.</summary>
+            /// seated point, the scope camera, the targeting screen (with its Screen_On face), clicker, unseated point, deconstruct lever, mod socket and a barrel pivot.</summary>
             private static void Seat(CompositeWeaponModule core)
             {
                 var root = core.transform;
@@ -179,6 +179,7 @@ namespace RuntimeAssets
                 ContentKit.Node(root, "ChairClicker").AddComponent<BoxCollider>().size = new Vector3(1f, 1.5f, 1f);
                 ContentKit.Node(root, "UnseatedPoint").transform.localPosition = new Vector3(0f, 0f, -1.5f);
                 ContentKit.Piece(root, "Lever_Deconstruct", new Vector3(0.1f, 0.4f, 0.1f), new Vector3(0.8f, 0.4f, -0.8f), metal).AddComponent<CG.Client.Ship.Interactions.ModuleDeconstructButton>();
+                ContentKit.Node(root, "ModSocket").AddComponent<CG.Objects.ModSocket>().transform.localPosition = new Vector3(-0.8f, 0.4f, -0.8f);
                 var pivot = ContentKit.Node(root, "BarrelPivot");
                 pivot.transform.localPosition = new Vector3(0f, 2f, 0.4f);
                 pivot.AddComponent<WeaponBarrelBase>();
