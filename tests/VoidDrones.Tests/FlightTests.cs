@@ -3,7 +3,11 @@ using CG.Game;
 using CG.Game.Scenarios;
 using CG.Objects;
 using CG.Game.SpaceObjects.Controllers;
+using CG.Network;
 using CG.Ship.Modules;
+using CG.Ship.Scanning;
+using CG.Space;
+using Gameplay.SpacePlatforms;
 using Photon.Pun;
 using ResourceAssets;
 using UnityEngine;
@@ -59,6 +63,59 @@ namespace VoidDrones.Tests
             Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
             Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
             Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
+        }
+
+        /// <summary>
+        /// The player ship flown by a powered Void Hive Mind: a moving platform, an engine, cruise control and a scanner, and
+        /// the Hive Mind built from its registered module and installed in a socket.
+        /// </summary>
+        private static (PlayerControlledShip ship, CruiseControlModule cruise) ShipWithHiveMind(Host host)
+        {
+            host.ShipWithController(DroneType.Kinetic);
+            var ship = ClientGame.Current.PlayerShip;
+            ship.gameObject.AddComponent<ScanComponent>();
+            var engine = new GameObject("Engine", typeof(PhotonView)).AddComponent<ShipEngine>();
+            engine.transform.SetParent(ship.transform, false);
+            engine.ShipMovementController = ship.gameObject.AddComponent<MovingSpacePlatform>();
+            var cruise = new GameObject("CruiseControl", typeof(PhotonView)).AddComponent<CruiseControlModule>();
+            cruise.transform.SetParent(ship.transform, false);
+            cruise.Engine = engine;
+            // The ship as it stands is taken in (by the voice reports) before the Hive Mind comes aboard.
+            HostLoop.Run(0.2f);
+            var hiveMind = (CellModule)ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, ship.transform.position, Quaternion.identity, null);
+            Install(hiveMind);
+            hiveMind.IsPowered = true;
+            HostLoop.RunFrame();
+            return (ship, cruise);
+        }
+
+        [Fact]
+        public void HiveMindInCruiseModeFliesTheShipToItsTarget()
+        {
+            using var host = new Host(load: true);
+            var (ship, cruise) = ShipWithHiveMind(host);
+            var target = new GameObject("Derelict").AddComponent<OrbitObject>();
+            target.transform.position = ship.transform.position + new Vector3(400f, 0f, 1500f);
+            ship.Sector.AddOrbitObject(target, true);
+            float before = Vector3.Distance(ship.transform.position, target.WorldPosition);
+
+            cruise.VelocityLocked.Value = true;
+            HostLoop.Run(20f);
+            Assert.True(before - Vector3.Distance(ship.transform.position, target.WorldPosition) > 300f);
+        }
+
+        [Fact]
+        public void VoiceQueuePlaysItsSecondLine()
+        {
+            using var host = new Host(load: true);
+            var (_, cruise) = ShipWithHiveMind(host);
+            cruise.VelocityLocked.Value = true;
+            HostLoop.Run(10f);
+            Assert.Contains("Voice line: hivemindon", host.Output);
+            Assert.Contains("Voice line: autopiloton", host.Output);
+            // The first line ends after its length, so the second is played rather than dropped, and ends too.
+            Assert.DoesNotContain("dropped", host.Output);
+            Assert.False(AutopilotVoice.OursPlaying);
         }
 
         [Fact]
