@@ -1,5 +1,6 @@
 using System.Linq;
 using CG.Game;
+using CG.Game.Missions;
 using CG.Game.Scenarios;
 using CG.Objects;
 using CG.Game.SpaceObjects.Controllers;
@@ -7,6 +8,7 @@ using CG.Network;
 using CG.Ship.Modules;
 using CG.Ship.Scanning;
 using CG.Space;
+using Gameplay.Ship.VoidJump;
 using Gameplay.SpacePlatforms;
 using Photon.Pun;
 using ResourceAssets;
@@ -69,9 +71,9 @@ namespace VoidDrones.Tests
         /// The player ship flown by a powered Void Hive Mind: a moving platform, an engine, cruise control and a scanner, and
         /// the Hive Mind built from its registered module and installed in a socket.
         /// </summary>
-        private static (PlayerControlledShip ship, CruiseControlModule cruise) ShipWithHiveMind(Host host)
+        private static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
-            host.ShipWithController(DroneType.Kinetic);
+            var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = ClientGame.Current.PlayerShip;
             ship.gameObject.AddComponent<ScanComponent>();
             var engine = new GameObject("Engine", typeof(PhotonView)).AddComponent<ShipEngine>();
@@ -86,14 +88,64 @@ namespace VoidDrones.Tests
             Install(hiveMind);
             hiveMind.IsPowered = true;
             HostLoop.RunFrame();
-            return (ship, cruise);
+            return (ship, cruise, bay);
+        }
+
+        /// <summary>The ship's jump system and a powered void drive with two engines.</summary>
+        private static (VoidJumpSystem jump, VoidDriveModule drive) JumpDrive(PlayerControlledShip ship)
+        {
+            var jump = ship.gameObject.AddComponent<VoidJumpSystem>();
+            var drive = new GameObject("VoidDrive", typeof(PhotonView)).AddComponent<VoidDriveModule>();
+            drive.transform.SetParent(ship.transform, false);
+            drive.EngineChargingStates = new bool[2];
+            drive.IsPowered = true;
+            return (jump, drive);
+        }
+
+        [Fact]
+        public void JumpLeverRecallsALaunchedDrone()
+        {
+            using var host = new Host(load: true);
+            var (ship, _, bay) = ShipWithHiveMind(host);
+            var (jump, drive) = JumpDrive(ship);
+            // The crew pulls both engine levers, and the pilot sets the exit vector once the drive is full.
+            for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
+            HostLoop.Run(21f);
+            jump.ExitVectorSet(true);
+            var drone = Launch(bay);
+
+            Host.Tap(Plugin.RemoteJumpKey.Value);
+            Host.Tap(Plugin.RemoteJumpKey.Value);
+            Assert.IsType<VoidJumpAligning>(jump.ActiveState);
+            Assert.Contains("Recalled 1 drone(s): void jump started", host.Output);
+            HostLoop.Run(Plugin.RecallDelay.Value + 0.5f);
+            Assert.True(drone == null);
+        }
+
+        [Fact]
+        public void HiveMindJumpPreparationChargesTheDrive()
+        {
+            using var host = new Host(load: true);
+            var (ship, _, bay) = ShipWithHiveMind(host);
+            var (jump, drive) = JumpDrive(ship);
+            var mission = new Mission(null, new MissionBehaviour[] { new ChargeVoidDrive() });
+            mission.BehaviourStates[0].SetPhase(MissionPhase.InProgress, true);
+            MissionManager.Instance.ActiveMissions.Add(mission);
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.Run(1f);
+
+            // The operator in the controller asks for the preparation; the Hive Mind charges the drive and sets the exit vector.
+            Host.Tap(Plugin.RemoteJumpKey.Value);
+            HostLoop.Run(25f);
+            Assert.True(drive.IsFullyCharged);
+            Assert.True(jump.IsExitVectorSet());
         }
 
         [Fact]
         public void HiveMindInCruiseModeFliesTheShipToItsTarget()
         {
             using var host = new Host(load: true);
-            var (ship, cruise) = ShipWithHiveMind(host);
+            var (ship, cruise, _) = ShipWithHiveMind(host);
             var target = new GameObject("Derelict").AddComponent<OrbitObject>();
             target.transform.position = ship.transform.position + new Vector3(400f, 0f, 1500f);
             ship.Sector.AddOrbitObject(target, true);
@@ -108,7 +160,7 @@ namespace VoidDrones.Tests
         public void VoiceQueuePlaysItsSecondLine()
         {
             using var host = new Host(load: true);
-            var (_, cruise) = ShipWithHiveMind(host);
+            var (_, cruise, _) = ShipWithHiveMind(host);
             cruise.VelocityLocked.Value = true;
             HostLoop.Run(10f);
             Assert.Contains("Voice line: hivemindon", host.Output);

@@ -13,7 +13,7 @@ namespace Gameplay.Ship.VoidJump
     /// </summary>
     public class VoidJumpSystem : MonoBehaviour
     {
-        public VoidJumpState ActiveState;
+        public VoidJumpState ActiveState = new VoidJumpInactive();
 
         /// <summary>Seconds the aligning and spinning-up phases take.</summary>
         private const float AlignTime = 3f, SpinUpTime = 5f;
