@@ -201,6 +201,8 @@ namespace ResourceAssets
 
     public class StatMod
     {
+        /// <summary>The name of the stat it changes.</summary>
+        public string Stat;
         public StatModifier Mod = new StatModifier();
 
         public string Description() => $"{Mod.Value:+0.##;-0.##}";

@@ -22,14 +22,18 @@ namespace CG.Space
 
     public interface IEnvironmentalObject { }
 
-    /// <summary>A stat value: a base value (modifiers are not modelled).</summary>
+    /// <summary>A stat value: a base value, and when it is one of a ship's or module's stats, the modifiers its Stats hold for it.</summary>
     [Serializable]
     public class ModifiableFloat
     {
+        private readonly Stats stats;
+        private readonly string stat;
+
         public float BaseValue { get; private set; }
-        public float Value => BaseValue;
+        public float Value => stats != null ? stats.Modify(stat, BaseValue) : BaseValue;
         public ModifiableFloat() { }
         public ModifiableFloat(float value) { BaseValue = value; }
+        public ModifiableFloat(float value, Stats stats, string stat) { BaseValue = value; this.stats = stats; this.stat = stat; }
         public void SetBaseValue(float value) => BaseValue = value;
     }
 
@@ -37,6 +41,16 @@ namespace CG.Space
     public class Stats
     {
         public readonly Dictionary<IModifierSource, List<StatMod>> Modifiers = new Dictionary<IModifierSource, List<StatMod>>();
+
+        /// <summary>The value with every modifier for the stat applied: each adds its fraction of the value (0.1 = +10%).</summary>
+        public float Modify(string stat, float value)
+        {
+            float scale = 1f;
+            foreach (List<StatMod> mods in Modifiers.Values)
+                foreach (StatMod mod in mods)
+                    if (mod.Stat == stat) scale += mod.Mod.Value;
+            return value * scale;
+        }
 
         public void ApplyModifiers(List<StatMod> mods, IModifierSource source, bool replace)
         {
@@ -109,8 +123,10 @@ namespace CG.Space
     /// <summary>The player ship: its modules are the CellModules under it.</summary>
     public class PlayerControlledShip : SpaceCraft
     {
-        public ModifiableFloat passiveScanRadius = new ModifiableFloat(1000f);
+        public ModifiableFloat passiveScanRadius;
         public MovingSpacePlatform Platform;
+
+        public PlayerControlledShip() { passiveScanRadius = new ModifiableFloat(1000f, Stats, "ScanRadius"); }
 
         public Transform Transform => transform;
 
