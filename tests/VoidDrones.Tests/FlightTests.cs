@@ -2,9 +2,9 @@ using System.Linq;
 using CG.Game;
 using CG.Game.Missions;
 using CG.Game.Scenarios;
-using CG.Objects;
 using CG.Game.SpaceObjects.Controllers;
 using CG.Network;
+using CG.Objects;
 using CG.Ship.Modules;
 using CG.Ship.Scanning;
 using CG.Space;
@@ -50,23 +50,6 @@ namespace VoidDrones.Tests
             socket.Payload = SpawnUtils.SpawnCarryable(guid, socket.transform.position, Quaternion.identity);
         }
 
-        [Fact]
-        public void UpgradeAndRelicChangeALaunchedDrone()
-        {
-            using var host = new Host(load: true);
-            var bay = host.ShipWithController(DroneType.Kinetic);
-            var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
-            Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
-            var relicSocket = new GameObject("RelicSocket").AddComponent<ModSocket>();
-            relicSocket.transform.SetParent(ClientGame.Current.PlayerShip.transform, false);
-            Fit(DroneRelics.SwarmResonanceGuid, relicSocket);
-
-            var drone = Launch(bay);
-            Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
-            Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
-            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
-        }
-
         /// <summary>
         /// The player ship flown by a powered Void Hive Mind: a moving platform, an engine, cruise control and a scanner, and
         /// the Hive Mind built from its registered module and installed in a socket.
@@ -100,6 +83,23 @@ namespace VoidDrones.Tests
             drive.EngineChargingStates = new bool[2];
             drive.IsPowered = true;
             return (jump, drive);
+        }
+
+        [Fact]
+        public void UpgradeAndRelicChangeALaunchedDrone()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
+            Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
+            var relicSocket = new GameObject("RelicSocket").AddComponent<ModSocket>();
+            relicSocket.transform.SetParent(ClientGame.Current.PlayerShip.transform, false);
+            Fit(DroneRelics.SwarmResonanceGuid, relicSocket);
+
+            var drone = Launch(bay);
+            Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
+            Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
+            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
         }
 
         [Fact]
