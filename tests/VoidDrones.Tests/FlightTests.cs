@@ -61,7 +61,7 @@ namespace VoidDrones.Tests
             ship.gameObject.AddComponent<ScanComponent>();
             var engine = new GameObject("Engine", typeof(PhotonView)).AddComponent<ShipEngine>();
             engine.transform.SetParent(ship.transform, false);
-            engine.ShipMovementController = ship.gameObject.AddComponent<MovingSpacePlatform>();
+            ship.Platform = engine.ShipMovementController = ship.gameObject.AddComponent<MovingSpacePlatform>();
             var cruise = new GameObject("CruiseControl", typeof(PhotonView)).AddComponent<CruiseControlModule>();
             cruise.transform.SetParent(ship.transform, false);
             cruise.Engine = engine;
