@@ -124,8 +124,10 @@ namespace CG.Space
     /// <summary>The player ship: its modules are the CellModules under it.</summary>
     public class PlayerControlledShip : SpaceCraft
     {
-        public ModifiableFloat passiveScanRadius = new ModifiableFloat(1000f);
+        public ModifiableFloat passiveScanRadius;
         public MovingSpacePlatform Platform;
+
+        public PlayerControlledShip() { passiveScanRadius = new ModifiableFloat(1000f) { Stats = Stats, Stat = StatType.ScanRadius }; }
 
         public Transform Transform => transform;
 
