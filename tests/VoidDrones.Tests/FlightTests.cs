@@ -6,10 +6,8 @@ using CG.Game.SpaceObjects.Controllers;
 using CG.Network;
 using CG.Objects;
 using CG.Ship.Modules;
-using CG.Ship.Scanning;
 using CG.Space;
 using Gameplay.Ship.VoidJump;
-using Gameplay.SpacePlatforms;
 using Photon.Pun;
 using ResourceAssets;
 using UnityEngine;
@@ -22,16 +20,10 @@ namespace VoidDrones.Tests
     /// <summary>The ship, its modules and the drones they change, through the host's frames.</summary>
     public class FlightTests
     {
-        /// <summary>Installs the module in a new build socket of the player ship, as the game installs a built module.</summary>
-        private static BuildSocket Install(CellModule module)
+        /// <summary>Installs the module in the player ship's first free build socket, as the game installs a built module.</summary>
+        private static void Install(CellModule module)
         {
-            var ship = ClientGame.Current.PlayerShip;
-            if (ship.GetComponent<BuildSocketController>() == null) ship.gameObject.AddComponent<BuildSocketController>();
-            var socket = new GameObject("BuildSocket", typeof(PhotonView)).AddComponent<BuildSocket>();
-            socket.transform.SetParent(ship.transform, false);
-            socket.transform.position = module.transform.position;
-            module.SetSpatialParent(socket);
-            return socket;
+            module.SetSpatialParent(ClientGame.Current.PlayerShip.GetComponentsInChildren<BuildSocket>().First(s => s.Module == null));
         }
 
         private static DroneController Launch(DroneBayModule bay)
@@ -50,39 +42,18 @@ namespace VoidDrones.Tests
             socket.Payload = SpawnUtils.SpawnCarryable(guid, socket.transform.position, Quaternion.identity);
         }
 
-        /// <summary>
-        /// The player ship flown by a powered Void Hive Mind: a moving platform, an engine, cruise control and a scanner, and
-        /// the Hive Mind built from its registered module and installed in a socket.
-        /// </summary>
+        /// <summary>The player ship flown by a powered Void Hive Mind, built from its registered module and installed in a free socket.</summary>
         private static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = ClientGame.Current.PlayerShip;
-            ship.gameObject.AddComponent<ScanComponent>();
-            var engine = new GameObject("Engine", typeof(PhotonView)).AddComponent<ShipEngine>();
-            engine.transform.SetParent(ship.transform, false);
-            ship.Platform = engine.ShipMovementController = ship.gameObject.AddComponent<MovingSpacePlatform>();
-            var cruise = new GameObject("CruiseControl", typeof(PhotonView)).AddComponent<CruiseControlModule>();
-            cruise.transform.SetParent(ship.transform, false);
-            cruise.Engine = engine;
             // The ship as it stands is taken in (by the voice reports) before the Hive Mind comes aboard.
             HostLoop.Run(0.2f);
             var hiveMind = (CellModule)ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, ship.transform.position, Quaternion.identity, null);
             Install(hiveMind);
             hiveMind.IsPowered = true;
             HostLoop.RunFrame();
-            return (ship, cruise, bay);
-        }
-
-        /// <summary>The ship's jump system and a powered void drive with two engines.</summary>
-        private static (VoidJumpSystem jump, VoidDriveModule drive) JumpDrive(PlayerControlledShip ship)
-        {
-            var jump = ship.gameObject.AddComponent<VoidJumpSystem>();
-            var drive = new GameObject("VoidDrive", typeof(PhotonView)).AddComponent<VoidDriveModule>();
-            drive.transform.SetParent(ship.transform, false);
-            drive.EngineChargingStates = new bool[2];
-            drive.IsPowered = true;
-            return (jump, drive);
+            return (ship, ship.GetModule<CruiseControlModule>(), bay);
         }
 
         [Fact]
@@ -92,9 +63,7 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Kinetic);
             var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
             Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
-            var relicSocket = new GameObject("RelicSocket").AddComponent<ModSocket>();
-            relicSocket.transform.SetParent(ClientGame.Current.PlayerShip.transform, false);
-            Fit(DroneRelics.SwarmResonanceGuid, relicSocket);
+            Fit(DroneRelics.SwarmResonanceGuid, ClientGame.Current.PlayerShip.transform.Find("RelicSocket").GetComponent<ModSocket>());
 
             var drone = Launch(bay);
             Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
@@ -107,7 +76,8 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var (ship, _, bay) = ShipWithHiveMind(host);
-            var (jump, drive) = JumpDrive(ship);
+            var jump = ship.GetComponent<VoidJumpSystem>();
+            var drive = ship.GetModule<VoidDriveModule>();
             // The crew pulls both engine levers, and the pilot sets the exit vector once the drive is full.
             for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
             HostLoop.Run(21f);
@@ -127,7 +97,8 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var (ship, _, bay) = ShipWithHiveMind(host);
-            var (jump, drive) = JumpDrive(ship);
+            var jump = ship.GetComponent<VoidJumpSystem>();
+            var drive = ship.GetModule<VoidDriveModule>();
             var mission = new Mission(null, new MissionBehaviour[] { new ChargeVoidDrive() });
             mission.BehaviourStates[0].SetPhase(MissionPhase.InProgress, true);
             MissionManager.Instance.ActiveMissions.Add(mission);
@@ -175,11 +146,8 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var socket = Install(bay.Weapon);
-            // A tier 1 fabricator lists the other Mk1 turrets, so their controllers can be picked.
-            var fabricator = new GameObject("Fabricator", typeof(PhotonView)).AddComponent<FabricatorModule>();
-            fabricator.transform.SetParent(ClientGame.Current.PlayerShip.transform);
-            fabricator.CurrentCraftableDataList = DataTable<RuntimeAssetTable>.Instance.SurvivorFabricatorData.FabricatorTiers[0].CraftableDataList;
+            var socket = ClientGame.Current.PlayerShip.GetComponent<BuildSocketController>().GetSocketForModule(bay.Weapon);
+            // The ship's fabricator, at its first tier, lists the other Mk1 turrets, so their controllers can be picked.
             var options = DroneWeaponSwap.Options(bay.Variant);
             int pick = options.FindIndex(o => o.Variant != bay.Variant && o.Available);
             var target = options[pick].Variant;
