@@ -125,6 +125,8 @@ namespace VoidDrones.Tests
             cruise.VelocityLocked.Value = true;
             HostLoop.Run(20f);
             Assert.True(before - Vector3.Distance(ship.transform.position, target.WorldPosition) > 300f);
+            // While it flies, the pilot's perks raise the ship's top speed.
+            Assert.True(ShipPilotHelper.MaxVelocity(ship.Platform, ship.GetModule<ShipEngine>()).z > 100f);
         }
 
         [Fact]

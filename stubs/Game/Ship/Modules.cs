@@ -100,7 +100,8 @@ namespace CG.Ship.Modules
         /// <summary>Full input's acceleration along each axis (m/s²) and about it (°/s²).</summary>
         private const float Acceleration = 10f, AngularAcceleration = 30f;
 
-        /// <summary>Each fixed step the summed inputs (each axis -1..1) accelerate the ship in its own frame, up to its top speeds.</summary>
+        /// <summary>Each fixed step the summed inputs (each axis -1..1) accelerate the ship in its own frame (with the ship's thrust
+        /// modifiers), up to its top speeds.</summary>
         protected void FixedUpdate()
         {
             var platform = ShipMovementController;
@@ -110,7 +111,7 @@ namespace CG.Ship.Modules
             foreach (Vector3 input in TorqueInputs.Values) torque += input;
             Quaternion rotation = platform.SyncedTransform.rotation;
             Vector3 maxVelocity = ShipPilotHelper.MaxVelocity(platform, this), maxTurn = ShipPilotHelper.MaxAngularVelocity(platform, this);
-            Vector3 velocity = Quaternion.Inverse(rotation) * platform.Velocity + Clamp(thrust, Vector3.one) * Acceleration * Time.deltaTime;
+            Vector3 velocity = Quaternion.Inverse(rotation) * platform.Velocity + Clamp(thrust, Vector3.one) * new ModifiableFloat(Acceleration) { Stats = Ship?.Stats, Stat = ResourceAssets.StatType.Thrust }.Value * Time.deltaTime;
             platform.Velocity = rotation * Clamp(velocity, maxVelocity);
             platform.AngularVelocity = Clamp(platform.AngularVelocity + Clamp(torque, Vector3.one) * AngularAcceleration * Time.deltaTime, maxTurn);
         }

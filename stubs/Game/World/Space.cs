@@ -157,8 +157,13 @@ namespace CG.Space
     /// <summary>Flight limits of a ship from its movement and engine.</summary>
     public static class ShipPilotHelper
     {
-        public static Vector3 MaxVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) => Vector3.one * 100f;
-        public static Vector3 MaxAngularVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) => Vector3.one * 90f;
+        /// <summary>100 m/s, with the ship's top speed modifiers.</summary>
+        public static Vector3 MaxVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) =>
+            Vector3.one * new ModifiableFloat(100f) { Stats = engine.Ship?.Stats, Stat = StatType.TopSpeed }.Value;
+
+        /// <summary>90 °/s, with the helm's turning modifiers.</summary>
+        public static Vector3 MaxAngularVelocity(Gameplay.SpacePlatforms.MovingSpacePlatform movement, CG.Ship.Modules.ShipEngine engine) =>
+            Vector3.one * new ModifiableFloat(90f) { Stats = engine.Ship?.GetModule<CG.Ship.Modules.Helm>()?.Stats, Stat = StatType.Turning }.Value;
     }
 
     public class ProximityMine : OrbitObject, CG.SpaceObjects.IProximityMine { }

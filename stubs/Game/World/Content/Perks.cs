@@ -16,10 +16,10 @@ namespace RuntimeAssets
             tree.name = "PerkTree_Pilot";
             var buffs = new[]
             {
-                Buff("Perk_Pilot_Turning", "Steady Hands", PerkBuffTarget.CellModule, 0.05f, false),
-                Buff("Perk_Pilot_Thrust", "Full Throttle", PerkBuffTarget.Ship, 0.05f, false),
-                Buff("Perk_Pilot_TopSpeed", "Open Space", PerkBuffTarget.Ship, 0.04f, false),
-                Buff("Perk_Pilot_Evasion", "Barrel Roll", PerkBuffTarget.Ship, 0.1f, true),
+                Buff("Perk_Pilot_Turning", "Steady Hands", PerkBuffTarget.CellModule, StatType.Turning, 0.05f, false),
+                Buff("Perk_Pilot_Thrust", "Full Throttle", PerkBuffTarget.Ship, StatType.Thrust, 0.05f, false),
+                Buff("Perk_Pilot_TopSpeed", "Open Space", PerkBuffTarget.Ship, StatType.TopSpeed, 0.04f, false),
+                Buff("Perk_Pilot_Evasion", "Barrel Roll", PerkBuffTarget.Ship, StatType.TopSpeed, 0.1f, true),
             };
             for (var i = 0; i < buffs.Length; i++)
             {
@@ -30,8 +30,8 @@ namespace RuntimeAssets
             PerkTreeContainer.Instance.RegisterRuntimeAsset(new GUIDUnion(Kit1.Guid(0x220)), new PerkTreeDef { Asset = tree, perkTree = EPerkTree.PilotPerkTree });
         }
 
-        /// <summary>A perk of three levels, each adding <paramref name="step"/> to its stat.</summary>
-        private static PerkBuff Buff(string name, string title, PerkBuffTarget target, float step, bool buyingDisabled)
+        /// <summary>A perk of three levels, each raising its stat by <paramref name="step"/> (0.05 = 5%).</summary>
+        private static PerkBuff Buff(string name, string title, PerkBuffTarget target, StatType stat, float step, bool buyingDisabled)
         {
             var buff = ScriptableObject.CreateInstance<PerkBuff>();
             buff.name = name;
@@ -39,7 +39,7 @@ namespace RuntimeAssets
             buff.Target = target;
             buff.BuyingDisabled = buyingDisabled;
             for (var level = 1; level <= 3; level++)
-                buff.Levels.Add(new PerkBuffLevel { Mods = new List<StatMod> { new StatMod { Mod = new StatModifier { Value = step * level, InformationSource = title } } } });
+                buff.Levels.Add(new PerkBuffLevel { Mods = new List<StatMod> { new StatMod { Type = stat, Mod = new StatModifier { Value = step * level, Type = ModifierType.Multiplicative, InformationSource = title } } } });
             return buff;
         }
     }
