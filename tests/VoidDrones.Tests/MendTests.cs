@@ -1,9 +1,6 @@
-using System.Linq;
-using CG.Game.SpaceObjects.Controllers;
 using CG.Network;
 using CG.Objects;
 using CG.Ship.Modules;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -40,17 +37,21 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
-        public void SwarmResonanceOnTheShipRaisesTheDroneDamage()
+        public void RelicsOnTheShipRaiseTheDroneDamageAndSlowTheShieldRecharge()
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = CG.Game.ClientGame.Current.PlayerShip;
+            var socket = ship.transform.Find("RelicSocket").GetComponent<ModSocket>();
+            var shieldRecharge = new CG.Space.ModifiableFloat(1f) { Stats = ship.Stats, Stat = ResourceAssets.StatType.ShieldRecharge };
             float damage = bay.Weapon.Damage.Value;
-            var relic = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
-            // The ship's relic socket, or one of its own on a ship without it.
-            (ship.GetComponentsInChildren<ModSocket>().FirstOrDefault(socket => socket.name == "RelicSocket") ?? ship.gameObject.AddComponent<ModSocket>()).Payload = relic;
+            socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
             Assert.NotNull(Launch(bay));
             Assert.Equal(damage * (1f + Plugin.SwarmDamageBonus.Value), bay.Weapon.Damage.Value, 3);
+            socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SignalAmplifierGuid, Vector3.zero, Quaternion.identity, null);
+            HostLoop.RunFrame();
+            Assert.Equal(damage, bay.Weapon.Damage.Value, 3);
+            Assert.Equal(1f - Plugin.AmplifierShieldPenalty.Value, shieldRecharge.Value, 3);
         }
 
         [Fact]
@@ -59,23 +60,11 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = CG.Game.ClientGame.Current.PlayerShip;
-            T Part<T>(string name) where T : Component
-            {
-                var part = new GameObject(name, typeof(PhotonView)).AddComponent<T>();
-                part.transform.SetParent(ship.transform);
-                return part;
-            }
-            // The controller sits in a build socket and the other weapon is unlocked this session, as in a run; a ship
-            // without its own sockets or fabricator gets them here.
-            if (ship.GetComponent<BuildSocketController>() == null)
-            {
-                ship.gameObject.AddComponent<BuildSocketController>();
-                Part<BuildSocket>("Socket").Module = bay.Weapon;
-            }
+            // The other weapon is unlocked this session, as in a run.
             string installed = bay.Variant.WeaponName;
             var options = DroneWeaponSwap.Options(bay.Variant);
             int pick = options.FindIndex(option => option.Variant != bay.Variant);
-            (ship.GetModule<FabricatorModule>() ?? Part<FabricatorModule>("Fabricator")).SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
+            ship.GetModule<FabricatorModule>().SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
 
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();

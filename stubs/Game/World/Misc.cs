@@ -52,15 +52,27 @@ namespace CG.Objects
         public Component ParentPlatform;
     }
 
-    public class CarryableMod : CarryableObject
+    public class CarryableMod : CarryableObject, Gameplay.Perks.IModifierSource
     {
         public List<ResourceAssets.StatMod> Modifiers = new List<ResourceAssets.StatMod>();
     }
 
-    /// <summary>A socket that holds one mod.</summary>
+    /// <summary>A socket that holds one mod; a mod's modifiers apply to the module or craft the socket sits on while it is in.</summary>
     public class ModSocket : MonoBehaviour
     {
-        public CarryableObject Payload;
+        private CarryableObject payload;
+
+        public CarryableObject Payload
+        {
+            get => payload;
+            set
+            {
+                Stats stats = GetComponentInParent<CG.Ship.Modules.CellModule>()?.Stats ?? GetComponentInParent<SpaceCraft>()?.Stats;
+                if (payload is CarryableMod old) stats?.RemoveModifier(old);
+                payload = value;
+                if (payload is CarryableMod mod) stats?.ApplyModifiers(mod.Modifiers, mod, true);
+            }
+        }
     }
 
     /// <summary>Pulls carryables in range towards the ship.</summary>
