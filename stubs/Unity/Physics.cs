@@ -1,4 +1,7 @@
-// Stand-in for UnityEngine's physics (not available here): colliders and bodies as plain holders; every query hits nothing.
+// Stand-in for UnityEngine's physics (not available here): colliders and bodies; queries test the live, enabled colliders' world bounds.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -18,12 +21,61 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Live(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
+            int count = Mathf.Min(found.Length, results.Length);
+            System.Array.Copy(found, results, count);
+            return count;
+        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
+
+        /// <summary>Live, enabled colliders on the mask's layers; triggers only unless the query ignores them.</summary>
+        private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction query) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
+
+        /// <summary>
+        /// The colliders a sphere of the radius (0: a ray) meets moving along the direction, nearest first: a collider's box
+        /// grown by the radius is tested against the ray. A ray starting inside a box misses it; a sphere starting inside
+        /// meets it at distance 0. The point is on the collider's box, the normal is that of the face met.
+        /// </summary>
+        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var ray = new Ray(origin, direction);
+            var hits = new List<RaycastHit>();
+            foreach (var collider in Live(layerMask, query))
+            {
+                var box = collider.bounds;
+                var grown = box;
+                grown.Expand(radius * 2f);
+                if (radius <= 0f && box.Contains(origin)) continue;
+                if (!grown.IntersectRay(ray, out float distance) || distance > maxDistance) continue;
+                Vector3 centre = ray.origin + ray.direction * distance, local = centre - grown.center;
+                int axis = 0;
+                for (int i = 1; i < 3; i++)
+                    if (Mathf.Abs(local[i]) / Mathf.Max(grown.extents[i], 1e-6f) > Mathf.Abs(local[axis]) / Mathf.Max(grown.extents[axis], 1e-6f)) axis = i;
+                var normal = Vector3.zero;
+                normal[axis] = local[axis] < 0f ? -1f : 1f;
+                hits.Add(new RaycastHit { collider = collider, distance = distance, point = box.ClosestPoint(centre), normal = distance > 0f ? normal : -ray.direction });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        private static int Fill(List<RaycastHit> hits, RaycastHit[] results)
+        {
+            int count = Mathf.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, count);
+            return count;
+        }
     }
 
     public class Collider : Component

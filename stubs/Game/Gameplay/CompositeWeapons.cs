@@ -26,7 +26,6 @@ namespace Gameplay.CompositeWeapons
         public ModifiableFloat Range = new ModifiableFloat(0f);
         public OutsideElementCollection ActiveOutsideElementCollection;
         public BuildingConstraints BuildingConstraints = new BuildingConstraints();
-        public Vector3 WorldPosition => transform.position;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendInput(WeaponActionType inputType, object data) { }

@@ -16,7 +16,7 @@ namespace CG.Ship.Modules
         public ShipValue(T value) { Value = value; }
     }
 
-    public class CellModule : CG.AbstractCloneStarObject
+    public class CellModule : OrbitObject
     {
         public PlayerControlledShip Ship;
         public Stats Stats = new Stats();

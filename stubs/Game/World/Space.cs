@@ -79,10 +79,11 @@ namespace CG.Space
 
         protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
 
-        /// <summary>Lowers the hit points by the damage.</summary>
+        /// <summary>Lowers the hit points by the damage; at 0 the object is destroyed, as the game does.</summary>
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
             HitPoints -= damageGiven;
+            if (HitPoints <= 0f && !IsDestroyed) CG.Network.ObjectFactory.DestroyCloneStarObject(this);
         }
 
         public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
