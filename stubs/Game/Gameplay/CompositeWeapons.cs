@@ -6,6 +6,7 @@ using CG.Ship.Modules;
 using CG.Space;
 using ResourceAssets;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Gameplay.CompositeWeapons
 {
@@ -26,9 +27,64 @@ namespace Gameplay.CompositeWeapons
         public ModifiableFloat Range = new ModifiableFloat(0f);
         public OutsideElementCollection ActiveOutsideElementCollection;
         public BuildingConstraints BuildingConstraints = new BuildingConstraints();
+        private readonly List<(WeaponProjectile shot, Transform barrel)> shots = new List<(WeaponProjectile, Transform)>();
+        private bool triggerHeld, shooting;
+        private float nextShot;
 
+        /// <summary>A primary fire press carrying true holds the trigger; one carrying false lets it go.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendInput(WeaponActionType inputType, object data) { }
+        public void SendInput(WeaponActionType inputType, object data)
+        {
+            if (inputType == WeaponActionType.PrimaryFire && data is bool held) triggerHeld = held;
+        }
+
+        /// <summary>
+        /// The player in the takeover chair works the trigger with the fire button. While it is held, a powered weapon's
+        /// barrels each shoot the recipe's projectile from their pose: a round at the fire rate, a ray every frame with the
+        /// damage of the shots it stands for.
+        /// </summary>
+        private void Update()
+        {
+            var button = Mouse.current?.leftButton;
+            bool seated = TakeoverChair != null && !TakeoverChair.IsAvailable && TakeoverChair.photonView.AmOwner;
+            if (seated && button != null && button.wasPressedThisFrame) SendInput(WeaponActionType.PrimaryFire, true);
+            else if (triggerHeld && (!seated || button == null || !button.isPressed)) SendInput(WeaponActionType.PrimaryFire, false);
+            if (triggerHeld != shooting)
+            {
+                shooting = triggerHeld;
+                foreach (var (shot, _) in Shots()) if (shooting) shot.SourceShootStart(); else shot.SourceShootEnd();
+            }
+            if (!shooting || !IsPowered) return;
+            float rate = Mathf.Max(0.01f, FireRate.Value);
+            bool due = Time.time >= nextShot;
+            if (due) nextShot = Time.time + 1f / rate;
+            foreach (var (shot, barrel) in Shots())
+            {
+                bool ray = shot is RayProjectile;
+                if (!ray && !due) continue;
+                shot.Damage = ray ? Damage.Value * rate * Time.deltaTime : Damage.Value;
+                shot.Range = Range.Value;
+                shot.SetPositioning(barrel.position, barrel.rotation);
+                shot.ShootTick(Time.deltaTime);
+            }
+        }
+
+        /// <summary>The recipe's projectile on each barrel, made on first use.</summary>
+        private List<(WeaponProjectile shot, Transform barrel)> Shots()
+        {
+            if (shots.Count > 0 || CompositeDataRef == null) return shots;
+            WeaponProjectile prefab = CompositeWeaponDataContainer.Instance.GetAssetDefById(CompositeDataRef.AssetGuid)?.Asset?.Data?.ProjectileElement?.Asset;
+            if (prefab == null) return shots;
+            foreach (WeaponBarrelBase barrel in GetComponentsInChildren<WeaponBarrelBase>(true))
+            {
+                WeaponProjectile shot = Instantiate(prefab, barrel.transform);
+                shot.gameObject.SetActive(true);
+                shot.SourceWeapon = this;
+                shot.LocalOwned = photonView != null && photonView.AmOwner;
+                shots.Add((shot, barrel.transform));
+            }
+            return shots;
+        }
     }
 
     public class BuildingConstraints
@@ -100,6 +156,7 @@ namespace Gameplay.CompositeWeapons
         public float Speed;
         public float Range;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetPositioning(Vector3 position, Quaternion rotation)
         {
             transform.position = position;
@@ -107,8 +164,29 @@ namespace Gameplay.CompositeWeapons
         }
 
         public virtual void SourceShootStart() { }
-        public virtual void ShootTick(float deltaTime) { }
+        /// <summary>One shot along the aim.</summary>
+        public virtual void ShootTick(float deltaTime) => Shoot(out _);
         public virtual void SourceShootEnd() { }
+
+        /// <summary>
+        /// The first solid collider along the aim within range, past the source weapon's own, takes the damage when the
+        /// shot is this client's, credited to the source weapon. True with the distance to it; false with the range.
+        /// </summary>
+        protected bool Shoot(out float distance)
+        {
+            var hits = new RaycastHit[32];
+            int count = Physics.RaycastNonAlloc(transform.position, transform.forward, hits, Range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (SourceWeapon != null && hits[i].collider.transform.IsChildOf(SourceWeapon.transform)) continue;
+                distance = hits[i].distance;
+                OrbitObject target = hits[i].collider.GetComponentInParent<OrbitObject>();
+                if (LocalOwned && target != null) target.ApplyHitDamage(Damage, SourceWeapon, default, hits[i].point, transform.rotation, false);
+                return true;
+            }
+            distance = Range;
+            return false;
+        }
     }
 
     public class RayProjectile : WeaponProjectile
@@ -117,7 +195,11 @@ namespace Gameplay.CompositeWeapons
         public Action<float, bool> OnRayShoot;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void ShootTick(float deltaTime) { }
+        public override void ShootTick(float deltaTime)
+        {
+            bool hit = Shoot(out float distance);
+            OnRayShoot?.Invoke(distance, hit);
+        }
     }
 
     public class RayProjectileStretchVisualiser : MonoBehaviour

@@ -10,6 +10,7 @@ using UnityEngine;
 namespace CG.Game
 {
     /// <summary>The running client game; the host sets Current and PlayerShip.</summary>
+    [RequireComponent(typeof(CG.Space.Projectiles.PlayerSyncedProjectilesShooter))]
     public class ClientGame : MonoBehaviour
     {
         public static ClientGame Current { get; set; }
@@ -303,7 +304,7 @@ namespace CG.Game.SpaceObjects.Controllers
             GetComponentsInChildren<BuildSocket>(true).FirstOrDefault(socket => socket.Module == module);
     }
 
-    /// <summary>Steers a proximity mine at its target.</summary>
+    /// <summary>Steers a proximity mine at its target and sets it off when an enemy craft comes within its blast radius.</summary>
     public class ProximityMineController : MonoBehaviour
     {
         public float startingSpeed;
@@ -315,6 +316,7 @@ namespace CG.Game.SpaceObjects.Controllers
         public void ForceTarget(OrbitObject target)
         {
             _target = target;
+            lockedAt = Time.time;
             OnMineHasTarget?.Invoke();
         }
 
@@ -324,6 +326,29 @@ namespace CG.Game.SpaceObjects.Controllers
         private bool rampSpeed;
         private float speedRampTime;
         private AnimationCurve speedRampCurve = new AnimationCurve();
+        private float lockedAt;
+
+        /// <summary>
+        /// Flies at its target (at the starting speed, or ramping from it to the top speed over the ramp time), and explodes
+        /// through the game's explosion damage when an enemy craft is within the blast radius or its fuse, once set, has
+        /// burnt down.
+        /// </summary>
+        private void Update()
+        {
+            var self = GetComponent<OrbitObject>();
+            if (self == null || self.IsDestroyed || self.Sector == null) return;
+            if (_target.Valid())
+            {
+                float ramp = speedRampTime > 0f ? Mathf.Clamp01((Time.time - lockedAt) / speedRampTime) : 1f;
+                float speed = rampSpeed ? Mathf.Lerp(startingSpeed, maxSpeed, speedRampCurve.Evaluate(ramp)) : startingSpeed;
+                transform.position = Vector3.MoveTowards(transform.position, _target.WorldPosition, speed * Time.deltaTime);
+            }
+            bool enemyNear = self.Sector.OrbitObjects.Any(o => o is SpaceCraft && o.Valid() && o.IsObjectFromEnemyFaction(self)
+                                                              && Vector3.Distance(o.WorldPosition, self.WorldPosition) <= blastRadius);
+            if (!enemyNear && !(_autoDestructTime > 0f && Time.time >= _autoDestructTime)) return;
+            CG.Ship.Modules.Weapons.ProjectileUtils.DoExplosionDamage(self, Damage.Value, blastRadius, default);
+            ObjectFactory.DestroyCloneStarObject(self);
+        }
     }
 
     public class NpcShipMover : MonoBehaviour { }

@@ -79,11 +79,19 @@ namespace CG.Space
 
         protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
 
-        /// <summary>Lowers the hit points by the damage; at 0 the object is destroyed, as the game does.</summary>
+        /// <summary>Lowers the hit points by the damage; at 0 the object's destruction begins, and at the frame's end it is gone, as in the game.</summary>
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
             HitPoints -= damageGiven;
-            if (HitPoints <= 0f && !IsDestroyed) CG.Network.ObjectFactory.DestroyCloneStarObject(this);
+            if (HitPoints > 0f || IsDestroyed) return;
+            IsBeingDestroyed = true;
+            StartCoroutine(DestroyAtFrameEnd());
+        }
+
+        private System.Collections.IEnumerator DestroyAtFrameEnd()
+        {
+            yield return new WaitForEndOfFrame();
+            CG.Network.ObjectFactory.DestroyCloneStarObject(this);
         }
 
         public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
@@ -276,13 +284,38 @@ namespace CG.Space.SpaceObjects.Weapons
 
 namespace CG.Space.Projectiles
 {
-    /// <summary>A projectile shot through the synchroniser: its source and stats.</summary>
+    /// <summary>
+    /// A projectile shot through the synchroniser: its source and stats. It flies at its speed, turning to its target when
+    /// it has one; the first solid collider on its way past its source's takes the damage on the host, and the projectile
+    /// ends there or at the end of its range.
+    /// </summary>
     public class SyncedProjectile : MonoBehaviour, SpaceObjects.Weapons.IProjectile
     {
         public OrbitObject Source;
         public ModifiableFloat Damage;
         public ModifiableFloat Speed;
         public ModifiableFloat Range;
+        internal OrbitObject Target;
+        private float travelled;
+
+        private void Update()
+        {
+            if (Target.Valid() && Target.WorldPosition != transform.position) transform.rotation = Quaternion.LookRotation(Target.WorldPosition - transform.position);
+            float step = (Speed?.Value ?? 0f) * Time.deltaTime;
+            var hits = new RaycastHit[16];
+            int count = Physics.RaycastNonAlloc(transform.position, transform.forward, hits, step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (Source != null && hits[i].collider.transform.IsChildOf(Source.transform)) continue;
+                OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
+                if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(Damage?.Value ?? 0f, Source, default, hits[i].point, transform.rotation, false);
+                Destroy(gameObject);
+                return;
+            }
+            transform.position += transform.forward * step;
+            travelled += step;
+            if (Range != null && travelled >= Range.Value) Destroy(gameObject);
+        }
     }
 
     /// <summary>Keeps the projectiles in flight.</summary>
@@ -293,25 +326,28 @@ namespace CG.Space.Projectiles
         public void RegisterNpcProjectile(SyncedProjectile projectile) => Projectiles.Add(projectile);
     }
 
-    /// <summary>A shot fired from the player side, by index into PlayerSyncedProjectilesTable.</summary>
-    public struct FiredShot
-    {
-        public int Index, TargetViewId, LauncherId;
-        public Vector3 Position, Direction;
-    }
-
-    /// <summary>Fires player projectiles: it records each shot.</summary>
+    /// <summary>Fires player projectiles: the one at an index of PlayerSyncedProjectilesTable, launched at its target and registered with the synchroniser.</summary>
+    [RequireComponent(typeof(SyncedProjectilesSynchronizer))]
     public class PlayerSyncedProjectilesShooter : MonoBehaviour
     {
         public static PlayerSyncedProjectilesShooter Instance { get; set; }
-        public readonly List<FiredShot> Shots = new List<FiredShot>();
+
+        private void Awake() => Instance = this;
 
         public void FireProjectile(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId) =>
             FireProjectileInternal(index, position, direction, targetViewId, launcherId);
 
         protected void FireProjectileInternal(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId)
         {
-            Shots.Add(new FiredShot { Index = index, Position = position, Direction = direction, TargetViewId = targetViewId, LauncherId = launcherId });
+            var table = DataTable<CG.Ship.Outfitting.PlayerSyncedProjectilesTable>.Instance.PlayerSyncedProjectiles;
+            GameObject prefab = index >= 0 && index < table.Count ? table[index]?.Asset : null;
+            if (prefab == null) return;
+            GameObject shot = Instantiate(prefab, position, Quaternion.LookRotation(direction));
+            shot.SetActive(true);
+            var projectile = shot.GetComponent<SyncedProjectile>();
+            projectile.Source = PhotonView.Find(launcherId)?.GetComponent<OrbitObject>();
+            projectile.Target = PhotonView.Find(targetViewId)?.GetComponent<OrbitObject>();
+            GetComponent<SyncedProjectilesSynchronizer>().RegisterNpcProjectile(projectile);
         }
     }
 }
