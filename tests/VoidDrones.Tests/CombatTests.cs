@@ -1,6 +1,9 @@
 using System.Linq;
 using CG.Game.Scenarios;
 using CG.Game.Scenarios.Actions;
+using CG.Ship.Hull;
+using CG.Ship.Repair;
+using CG.Ship.TargetLocking;
 using CG.Space;
 using ResourceAssets;
 using UnityEngine;
@@ -17,11 +20,12 @@ namespace VoidDrones.Tests
         private static readonly GUIDUnion Interceptor = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c61");
         private static readonly GUIDUnion Reclaimer = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c63");
 
-        /// <summary>Sits in the bay's seat, launches its drone and lets it come to rest.</summary>
-        private static DroneController Launch(DroneBayModule bay)
+        /// <summary>Sits in the bay's seat (picking the equipment on the menu's key, if given), launches its drone and lets it come to rest.</summary>
+        private static DroneController Launch(DroneBayModule bay, Key equipment = Key.None)
         {
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();
+            if (equipment != Key.None) Host.Tap(equipment);
             Host.Tap(Plugin.LaunchKey.Value);
             HostLoop.Run(Plugin.LaunchDelay.Value + 4f);
             return DroneController.ByBay[bay.Weapon.photonView.ViewID];
@@ -31,6 +35,124 @@ namespace VoidDrones.Tests
         private static SpaceCraft Spawn(GUIDUnion guid, Vector3 position) =>
             (SpaceCraft)SpawnUtils.Spawn(new SpawnSetup(new ResourceAssetRef(guid, false)),
                 new SpawnHandle(GameSessionManager.ActiveSector, position, Quaternion.identity)).Single();
+
+        /// <summary>The pilot's view on the drone feed: the rendering camera looks along the drone's nose.</summary>
+        private static void LookThrough(DroneController drone)
+        {
+            Camera camera = CinemachineBrainUpdater.Instance != null ? CinemachineBrainUpdater.Instance.GetCamera() : Camera.main;
+            if (camera == null)
+            {
+                camera = new GameObject("Main Camera").AddComponent<Camera>();
+                camera.tag = "MainCamera";
+            }
+            camera.transform.SetPositionAndRotation(drone.transform.position, drone.transform.rotation);
+        }
+
+        [Fact]
+        public void SupportBeamHealsADroneAndWeldsABreach()
+        {
+            using var host = new Host(load: true);
+            // A Kinetic drone, handed back when its pilot leaves the seat, and a Support drone launched the other way...
+            var kineticBay = host.ShipWithController(DroneType.Kinetic);
+            kineticBay.Weapon.transform.position = new Vector3(60f, 5f, 0f);
+            var damaged = Launch(kineticBay);
+            kineticBay.Weapon.TakeoverChair.IsAvailable = true;
+            var supportBay = host.ShipWithController(DroneType.Support);
+            var support = Launch(supportBay);
+            // ...which its pilot turns off its controller's line, and the damaged drone comes into its sights.
+            for (int i = 0; i < 60; i++)
+            {
+                Mouse.current.delta.Set(new Vector2(10f, 0f));
+                HostLoop.RunFrame();
+            }
+            HostLoop.Run(1f);
+            damaged.transform.position = support.Muzzle.position + support.Muzzle.forward * 40f;
+            damaged.Craft.ApplyRawDamage(damaged.Craft.MaxHitPoints.Value / 2f, null);
+            float half = damaged.Craft.HitPoints;
+            Mouse.current.leftButton.Press();
+            HostLoop.Run(1f);
+            Assert.True(damaged.Craft.HitPoints > half);
+
+            // The smallest hull the weld needs: a plate of the ship in the beam's path, with a minor breach on it.
+            var ship = supportBay.GetComponentInParent<PlayerControlledShip>();
+            var plate = new GameObject("Hull_Plate") { layer = 13 };
+            plate.transform.SetParent(ship.transform, false);
+            plate.transform.position = support.Muzzle.position + support.Muzzle.forward * 20f;
+            plate.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 20f);
+            var breach = new GameObject("Breach").AddComponent<HullBreach>();
+            breach.transform.SetParent(plate.transform, false);
+            breach.State.condition = BreachCondition.Minor;
+            ship.gameObject.AddComponent<HullDamageController>().Breaches.Add(breach);
+            HostLoop.Run(Plugin.WeldTime.Value + 0.5f);
+            Mouse.current.leftButton.Release();
+            HostLoop.RunFrame();
+            Assert.Equal(BreachCondition.Mended, breach.State.condition);
+        }
+
+        [Fact]
+        public void SpottingLocksTheEnemyAimedAt()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var locks = bay.GetComponentInParent<PlayerControlledShip>().gameObject.AddComponent<TargetLockComponent>();
+            var drone = Launch(bay);
+            var aimed = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f);
+            var aside = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f + drone.transform.right * 200f);
+            LookThrough(drone);
+            Host.Tap(Plugin.SpotKey.Value);
+            Assert.True(locks.IsTargetLocked(aimed));
+            Assert.False(locks.IsTargetLocked(aside));
+        }
+
+        [Fact]
+        public void DroneShotToZeroIsGoneAndChargesTheRespawnCooldown()
+        {
+            using var host = new Host(load: true);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            var drone = Launch(bay);
+            var enemy = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 300f);
+            drone.Craft.ApplyHitDamage(drone.Craft.HitPoints, enemy, default, drone.transform.position, drone.transform.rotation, false);
+            HostLoop.RunFrame();
+            Assert.True(drone == null);
+            Assert.True(DroneCooldowns.Remaining(bay.Weapon.photonView.ViewID) > 0f);
+        }
+
+        [Fact]
+        public void MineSetOffByAnEnemyInItsRangeDamagesIt()
+        {
+            using var host = new Host(load: true);
+            Launch(host.ShipWithController(DroneType.Kinetic));
+            Host.Tap(Plugin.MineDropKey.Value);
+            var mine = Object.FindObjectsOfType<ProximityMine>().Single(m => m.GetComponent<DroneMine>() != null);
+            var enemy = Spawn(Reclaimer, mine.WorldPosition + Vector3.right * 400f);
+            float blast = mine.GetComponent<CG.Game.SpaceObjects.Controllers.ProximityMineController>().Damage.Value;
+            float before = enemy.HitPoints;
+            HostLoop.Run(8f);
+            Assert.True(mine == null);
+            Assert.True(before - enemy.HitPoints >= blast);
+        }
+
+        [Fact]
+        public void DroneMissileHitsItsTarget()
+        {
+            using var host = new Host(load: true);
+            host.Chat("/drones unlock on");
+            try
+            {
+                // The menu's second equipment tile: the Homing Missile.
+                var drone = Launch(host.ShipWithController(DroneType.Kinetic), Key.Digit5);
+                var enemy = Spawn(Reclaimer, drone.Muzzle.position + drone.Muzzle.forward * 500f);
+                float before = enemy.HitPoints;
+                LookThrough(drone);
+                Host.Tap(Plugin.MineDropKey.Value);
+                HostLoop.Run(5f);
+                Assert.True(before - enemy.HitPoints >= 400f * Plugin.MissileDamage.Value);
+            }
+            finally
+            {
+                host.Chat("/drones unlock off");
+            }
+        }
 
         [Fact]
         public void DroneKillsAnEnemyAndTheFeedHasItsLine()

@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using CG.Network;
 using CG.Space;
-using HarmonyLib;
 using ResourceAssets;
 using UnityEngine;
 using VoidDrones.Content;
@@ -67,23 +65,6 @@ namespace VoidDrones.Tests
             HostLoop.Run(1f);
             Assert.Contains("Hive Mind status screen:", host.Output);
             Assert.Equal(on, host.Output.Contains("Hive Mind command map:"));
-        }
-
-        [Fact]
-        public void QueuedHealIsSentWithoutAMissile()
-        {
-            using var host = new Host(load: true);
-            var bay = host.ShipWithController(DroneType.Support);
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            var drone = DroneController.ByBay[bay.Weapon.photonView.ViewID];
-            drone.Craft.HitPoints = drone.Craft.MaxHitPoints.Value / 2f;
-            // What the repair beam queues when it hits a damaged drone.
-            Traverse.Create(typeof(DroneSupport)).Field<Dictionary<int, float>>("PendingHeal").Value[drone.View.ViewID] = 10f;
-            HostLoop.Run(0.5f);
-            Assert.Equal(drone.Craft.MaxHitPoints.Value / 2f + 10f, drone.Craft.HitPoints, 3);
         }
 
         [Fact]
