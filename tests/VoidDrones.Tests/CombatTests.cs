@@ -31,10 +31,17 @@ namespace VoidDrones.Tests
             return DroneController.ByBay[bay.Weapon.photonView.ViewID];
         }
 
-        /// <summary>An enemy from the game content, spawned into the active sector as the game's scenarios do.</summary>
-        private static SpaceCraft Spawn(GUIDUnion guid, Vector3 position) =>
-            (SpaceCraft)SpawnUtils.Spawn(new SpawnSetup(new ResourceAssetRef(guid, false)),
+        /// <summary>
+        /// An enemy from the game content, spawned into the active sector as the game's scenarios do. Its guns are held: its
+        /// return fire is not what these tests look at.
+        /// </summary>
+        private static SpaceCraft Spawn(GUIDUnion guid, Vector3 position)
+        {
+            var enemy = (SpaceCraft)SpawnUtils.Spawn(new SpawnSetup(new ResourceAssetRef(guid, false)),
                 new SpawnHandle(GameSessionManager.ActiveSector, position, Quaternion.identity)).Single();
+            foreach (var gun in enemy.GetComponentsInChildren<Gameplay.NPC.NpcWeapon>()) gun.enabled = false;
+            return enemy;
+        }
 
         /// <summary>The pilot's view on the drone feed: the rendering camera looks along the drone's nose.</summary>
         private static void LookThrough(DroneController drone)

@@ -69,7 +69,7 @@ namespace Gameplay.NPC.AI
     /// <summary>An aggro signal: who hit the NPC, and how hard.</summary>
     public class SignalHitFromSource
     {
-        public MonoBehaviour Source;
+        public OrbitObject Source;
         public float Amount;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
