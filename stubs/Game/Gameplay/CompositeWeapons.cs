@@ -27,16 +27,18 @@ namespace Gameplay.CompositeWeapons
         public ModifiableFloat Range = new ModifiableFloat(0f);
         public OutsideElementCollection ActiveOutsideElementCollection;
         public BuildingConstraints BuildingConstraints = new BuildingConstraints();
-        private readonly List<(WeaponProjectile shot, Transform barrel)> shots = new List<(WeaponProjectile, Transform)>();
-        private bool triggerHeld, shooting;
-        private float nextShot;
+        public Vector3 WorldPosition => transform.position;
 
-        /// <summary>A primary fire press carrying true holds the trigger; one carrying false lets it go.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendInput(WeaponActionType inputType, object data)
         {
+            // A primary fire press carrying true holds the trigger; one carrying false lets it go.
             if (inputType == WeaponActionType.PrimaryFire && data is bool held) triggerHeld = held;
         }
+
+        private readonly List<(WeaponProjectile shot, Transform barrel)> shots = new List<(WeaponProjectile, Transform)>();
+        private bool triggerHeld, shooting;
+        private float nextShot;
 
         /// <summary>
         /// The player in the takeover chair works the trigger with the fire button. While it is held, a powered weapon's
