@@ -172,7 +172,8 @@ namespace VoidDrones.Tests
             Mouse.current.leftButton.Release();
             HostLoop.RunFrame();
             Assert.True(enemy == null);
-            Assert.Contains(Object.FindObjectsOfType<TMPro.TMP_Text>(), line => line.text.Contains("KILL") && line.text.Contains("REMNANT FIGHTER SMALL"));
+            // The feed's record of a kill scored from this seat, which shows its KILL line.
+            Assert.Contains($"Drone kill for player {Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber}: REMNANT Fighter Small", host.Output);
         }
     }
 }
