@@ -89,7 +89,7 @@ namespace VoidDrones.Tests
             var breach = new GameObject("Breach").AddComponent<HullBreach>();
             breach.transform.SetParent(plate.transform, false);
             breach.State.condition = BreachCondition.Minor;
-            ship.gameObject.AddComponent<HullDamageController>().Breaches.Add(breach);
+            (ship.GetComponentInChildren<HullDamageController>(true) ?? ship.gameObject.AddComponent<HullDamageController>()).Breaches.Add(breach);
             HostLoop.Run(Plugin.WeldTime.Value + 0.5f);
             Mouse.current.leftButton.Release();
             HostLoop.RunFrame();
@@ -101,7 +101,8 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var locks = bay.GetComponentInParent<PlayerControlledShip>().gameObject.AddComponent<TargetLockComponent>();
+            var ship = bay.GetComponentInParent<PlayerControlledShip>();
+            var locks = ship.GetComponent<TargetLockComponent>() ?? ship.gameObject.AddComponent<TargetLockComponent>();
             var drone = Launch(bay);
             var aimed = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f);
             var aside = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f + drone.transform.right * 200f);
