@@ -43,7 +43,7 @@ namespace Gameplay.CompositeWeapons
         /// <summary>
         /// The player in the takeover chair works the trigger with the fire button. While it is held, a powered weapon's
         /// barrels each shoot the recipe's projectile from their pose: a round at the fire rate, a ray every frame with the
-        /// damage of the shots it stands for.
+        /// damage of the shots it stands for. Shots fired from the seat play the turret feed's fire feedback.
         /// </summary>
         private void Update()
         {
@@ -60,6 +60,7 @@ namespace Gameplay.CompositeWeapons
             float rate = Mathf.Max(0.01f, FireRate.Value);
             bool due = Time.time >= nextShot;
             if (due) nextShot = Time.time + 1f / rate;
+            if (due && seated) FindObjectOfType<CG.Client.Player.HUD.CameraWeaponFeedEffects>()?.Fired(this);
             foreach (var (shot, barrel) in Shots())
             {
                 bool ray = shot is RayProjectile;

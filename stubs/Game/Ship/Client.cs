@@ -35,6 +35,13 @@ namespace CG.Client.Player.HUD
         private Gameplay.CompositeWeapons.CompositeWeaponModule _currentWeaponModule;
         private UnityEngine.Rendering.Volume volume;
         private void NormalFireFeedback() { }
+
+        /// <summary>The weapon the local player fires is the one on the feed; each of its shots plays the fire feedback.</summary>
+        internal void Fired(Gameplay.CompositeWeapons.CompositeWeaponModule weapon)
+        {
+            _currentWeaponModule = weapon;
+            NormalFireFeedback();
+        }
     }
 
     public class HUD_WeaponControlScreen : MonoBehaviour
