@@ -38,7 +38,7 @@ namespace UnityEngine
         }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
-        /// <summary>Live, enabled colliders on the mask's layers; triggers only unless the query ignores them.</summary>
+        /// <summary>Live, enabled colliders on the mask's layers; triggers too, unless the query ignores them.</summary>
         private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction query) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
 
