@@ -57,7 +57,7 @@ namespace CG.Game
             feed.volume.sharedProfile.Add<FilmGrain>(true).intensity.Override(0.2f);
             feed.volume.sharedProfile.Add<ChromaticAberration>(true).intensity.Override(0.1f);
 
-            new GameObject("SyncedProjectilesSynchronizer").AddComponent<SyncedProjectilesSynchronizer>();
+            new GameObject("SyncedProjectilesSynchronizer").AddComponent<PlayerSyncedProjectilesShooter>();
 
             var player = new GameObject("LocalPlayer", typeof(PhotonView)).AddComponent<Player.LocalPlayer>();
             player.gameObject.AddComponent<Client.Player.Interactions.EvaHandler>();

@@ -91,10 +91,19 @@ namespace CG.Space
 
         protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
 
-        /// <summary>Lowers the hit points by the damage.</summary>
+        /// <summary>Lowers the hit points by the damage; at 0 the object's destruction begins, and at the frame's end it is gone, as in the game.</summary>
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
             HitPoints -= damageGiven;
+            if (HitPoints > 0f || IsDestroyed) return;
+            IsBeingDestroyed = true;
+            StartCoroutine(DestroyAtFrameEnd());
+        }
+
+        private System.Collections.IEnumerator DestroyAtFrameEnd()
+        {
+            yield return new WaitForEndOfFrame();
+            CG.Network.ObjectFactory.DestroyCloneStarObject(this);
         }
 
         public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
@@ -314,25 +323,70 @@ namespace CG.Space.Projectiles
         public void RegisterNpcProjectile(SyncedProjectile projectile) => Projectiles.Add(projectile);
     }
 
-    /// <summary>A shot fired from the player side, by index into PlayerSyncedProjectilesTable.</summary>
-    public struct FiredShot
-    {
-        public int Index, TargetViewId, LauncherId;
-        public Vector3 Position, Direction;
-    }
-
-    /// <summary>Fires player projectiles: it records each shot.</summary>
+    /// <summary>
+    /// Fires player projectiles: the one at an index of PlayerSyncedProjectilesTable, registered with the synchroniser. Its
+    /// shots fly at their speed, turning to their target when they have one; the first solid collider on a shot's way, past
+    /// its source's, takes the damage on the host, and the shot ends there or at the end of its range.
+    /// </summary>
+    [RequireComponent(typeof(SyncedProjectilesSynchronizer))]
     public class PlayerSyncedProjectilesShooter : MonoBehaviour
     {
         public static PlayerSyncedProjectilesShooter Instance { get; set; }
-        public readonly List<FiredShot> Shots = new List<FiredShot>();
+
+        private class Flight
+        {
+            public SyncedProjectile Shot;
+            public OrbitObject Target;
+            public float Travelled;
+        }
+
+        private readonly List<Flight> flights = new List<Flight>();
+
+        private void Awake() => Instance = this;
 
         public void FireProjectile(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId) =>
             FireProjectileInternal(index, position, direction, targetViewId, launcherId);
 
         protected void FireProjectileInternal(int index, Vector3 position, Vector3 direction, int targetViewId, int launcherId)
         {
-            Shots.Add(new FiredShot { Index = index, Position = position, Direction = direction, TargetViewId = targetViewId, LauncherId = launcherId });
+            var table = DataTable<CG.Ship.Outfitting.PlayerSyncedProjectilesTable>.Instance.PlayerSyncedProjectiles;
+            GameObject prefab = index >= 0 && index < table.Count ? table[index]?.Asset : null;
+            if (prefab == null) return;
+            GameObject shot = Instantiate(prefab, position, Quaternion.LookRotation(direction));
+            shot.SetActive(true);
+            var projectile = shot.GetComponent<SyncedProjectile>();
+            projectile.Source = PhotonView.Find(launcherId)?.GetComponent<OrbitObject>();
+            GetComponent<SyncedProjectilesSynchronizer>().RegisterNpcProjectile(projectile);
+            flights.Add(new Flight { Shot = projectile, Target = PhotonView.Find(targetViewId)?.GetComponent<OrbitObject>() });
+        }
+
+        private void Update()
+        {
+            foreach (Flight flight in flights.ToList())
+                if (flight.Shot == null || !Fly(flight)) flights.Remove(flight);
+        }
+
+        /// <summary>One frame of a shot's flight; false once it has ended.</summary>
+        private static bool Fly(Flight flight)
+        {
+            Transform shot = flight.Shot.transform;
+            if (flight.Target.Valid() && flight.Target.WorldPosition != shot.position) shot.rotation = Quaternion.LookRotation(flight.Target.WorldPosition - shot.position);
+            float step = (flight.Shot.Speed?.Value ?? 0f) * Time.deltaTime;
+            var hits = new RaycastHit[16];
+            int count = Physics.RaycastNonAlloc(shot.position, shot.forward, hits, step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (flight.Shot.Source != null && hits[i].collider.transform.IsChildOf(flight.Shot.Source.transform)) continue;
+                OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
+                if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(flight.Shot.Damage?.Value ?? 0f, flight.Shot.Source, default, hits[i].point, shot.rotation, false);
+                Destroy(shot.gameObject);
+                return false;
+            }
+            shot.position += shot.forward * step;
+            flight.Travelled += step;
+            if (flight.Shot.Range == null || flight.Travelled < flight.Shot.Range.Value) return true;
+            Destroy(shot.gameObject);
+            return false;
         }
     }
 }
