@@ -22,7 +22,9 @@ namespace RuntimeAssets
             mine.gameObject.AddComponent<LootOnDeathDropper>().ContainerGuid = new GUIDUnion(Kit1.Guid(0x111));
             ContentKit.Piece(mine.transform, "GFX_Mine_Shell", new Vector3(2f, 2f, 2f), Vector3.zero, ContentKit.Hull("Mine_Shell"),
                 ContentKit.Material("Mine_GlowPalette", "HDRP/Lit", ("_EmissiveColor", new Color(1f, 0.2f, 0.1f))));
-            ContentKit.Node(mine.transform, "Trigger", 12).AddComponent<SphereCollider>().radius = 60f;
+            var trigger = ContentKit.Node(mine.transform, "Trigger", 12).AddComponent<SphereCollider>();
+            trigger.radius = 60f;
+            trigger.isTrigger = true;
             ResourceAssets.LevelScalingObjectContainer.Instance.RegisterRuntimeAsset(mine.ContainerGuid,
                 new ResourceAssets.LevelScalingObjectDef { Asset = mine, LevelData = new[] { 1f, 1.25f, 1.5f, 2f } });
         }
