@@ -36,7 +36,18 @@ namespace UnityEngine
             System.Array.Copy(found, results, count);
             return count;
         }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
+        /// <summary>Collider pairs that don't collide, either way round.</summary>
+        private static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) ignored.Add((collider1, collider2));
+            else ignored.Remove((collider1, collider2));
+        }
+
+        /// <summary>Whether two solid, live, enabled colliders' boxes meet and the pair collides (not the engine's API).</summary>
+        internal static bool Collide(Collider a, Collider b) =>
+            a != null && b != null && a.enabled && b.enabled && !a.isTrigger && !b.isTrigger && !ignored.Contains((a, b)) && !ignored.Contains((b, a)) && a.bounds.Intersects(b.bounds);
 
         /// <summary>Live, enabled colliders on the mask's layers; triggers too, unless the query ignores them.</summary>
         private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction query) =>

@@ -176,5 +176,21 @@ namespace VoidDrones.Tests
             // The feed's record of a kill scored from this seat, which shows its KILL line.
             Assert.Contains($"Drone kill for player {Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber}: REMNANT Fighter Small", host.Output);
         }
+
+        [Fact]
+        public void EnemyShotByADroneTurnsItsAggroOnTheDrone()
+        {
+            // Drones drawn only by the hits they land: the enemy sits nearer the ship than the drone.
+            using var host = new Host("[Enemies]\nDroneTargetRange = 0\n[Internal]\nConfigVersion = 30\n", load: true);
+            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var enemy = Spawn(Reclaimer, CG.Game.ClientGame.Current.PlayerShip.WorldPosition + Vector3.up * 150f);
+            drone.transform.rotation = Quaternion.LookRotation(enemy.WorldPosition - drone.Muzzle.position);
+            Mouse.current.leftButton.Press();
+            HostLoop.Run(1f);
+            Mouse.current.leftButton.Release();
+            HostLoop.RunFrame();
+            Assert.True(enemy.HitPoints < enemy.MaxHitPoints.Value);
+            Assert.Equal(drone.Craft, enemy.GetComponent<Gameplay.NPC.AI.NpcAI>().HighestAggroEnemy);
+        }
     }
 }

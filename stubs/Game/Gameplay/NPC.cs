@@ -66,12 +66,23 @@ namespace Gameplay.NPC.AI
 
         private TargetSelector selector;
         private PatrolStateLogic patrol;
+        private readonly Dictionary<OrbitObject, float> aggro = new Dictionary<OrbitObject, float>();
 
-        /// <summary>Each fixed step the nearest enemy becomes the target; with none, the NPC patrols round where it is.</summary>
+        /// <summary>The hit signal: who hit the NPC gains aggro by the hit's amount.</summary>
+        public void OnHit(SignalHitFromSource signal)
+        {
+            if (signal.Source != null) aggro[signal.Source] = (aggro.TryGetValue(signal.Source, out float sum) ? sum : 0f) + signal.Amount;
+        }
+
+        /// <summary>Each fixed step the live attacker with the most aggro becomes the target, else the nearest enemy; with none, the
+        /// NPC patrols round where it is.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
-            HighestAggroEnemy = (selector ??= new TargetSelector(GetComponent<OrbitObject>())).GetClosestOpponent();
+            HighestAggroEnemy = null;
+            foreach (var entry in aggro)
+                if (entry.Key.Valid() && (HighestAggroEnemy == null || entry.Value > aggro[HighestAggroEnemy])) HighestAggroEnemy = entry.Key;
+            if (HighestAggroEnemy == null) HighestAggroEnemy = (selector ??= new TargetSelector(GetComponent<OrbitObject>())).GetClosestOpponent();
             if (HighestAggroEnemy != null)
             {
                 patrol = null;

@@ -26,6 +26,8 @@ namespace CG.Ship.Modules
             get => ship != null ? ship : GetComponentInParent<PlayerControlledShip>(true);
             set => ship = value;
         }
+        /// <summary>A module installed on a ship is of its ship's faction.</summary>
+        public override int Faction { get => Ship != null ? Ship.Faction : base.Faction; set => base.Faction = value; }
         public Stats Stats = new Stats();
         public PowerDrain PowerDrain = new PowerDrain();
         public ResourceAssets.CloneStarObjectRef BuildBoxRef;
@@ -64,6 +66,7 @@ namespace CG.Ship.Modules
         /// <summary>While the velocity is locked, the "Cruise" input holds the ship at the velocity it was locked at and stops its turn.</summary>
         protected void FixedUpdate()
         {
+            if (ShipRepulsion != null && ShipRepulsion.Meet()) OnShipCollision();
             if (Engine == null) return;
             if (VelocityLocked.Value && CheckDisableDueToPlayersFar()) NetworkNotifyDisableCruiseMode((byte)Status.CruisingModeStatus.Off);
             var platform = Engine.ShipMovementController;
@@ -89,6 +92,33 @@ namespace CG.Ship.Modules
     public class RepulsionSystem : MonoBehaviour
     {
         public List<Collider> Collisions = new List<Collider>();
+
+        private HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
+
+        /// <summary>Meets the ship's colliders with every other live collider: what they touch is listed in Collisions, the
+        /// newest last. True when a pair came into contact this step, which the cruise control takes as the ship's collision.</summary>
+        public bool Meet()
+        {
+            Transform ship = transform.root;
+            Collider[] own = ship.GetComponentsInChildren<Collider>();
+            var now = new HashSet<(Collider, Collider)>();
+            var touching = new HashSet<Collider>();
+            bool entered = false;
+            foreach (Collider other in FindObjectsOfType<Collider>())
+                foreach (Collider collider in own)
+                {
+                    if (other.transform.IsChildOf(ship) || !Physics.Collide(collider, other)) continue;
+                    now.Add((collider, other));
+                    touching.Add(other);
+                    if (contacts.Contains((collider, other))) continue;
+                    entered = true;
+                    Collisions.Remove(other);
+                    Collisions.Add(other);
+                }
+            Collisions.RemoveAll(c => !touching.Contains(c));
+            contacts = now;
+            return entered;
+        }
     }
 
     public class ShipEngine : CellModule

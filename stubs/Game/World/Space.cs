@@ -70,7 +70,7 @@ namespace CG.Space
     public class OrbitObject : AbstractCloneStarObject, IOrbitObject
     {
         public int faction;
-        public int Faction { get => faction; set => faction = value; }
+        public virtual int Faction { get => faction; set => faction = value; }
         public float HitPoints = 100f;
         public ModifiableFloat MaxHitPoints = new ModifiableFloat(100f);
         public Vector3 Velocity;
@@ -95,6 +95,7 @@ namespace CG.Space
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
             HitPoints -= damageGiven;
+            if (attacker != null) GetComponent<Gameplay.NPC.AI.NpcAI>()?.OnHit(new Gameplay.NPC.AI.SignalHitFromSource(attacker, damageGiven));
             if (HitPoints > 0f || IsDestroyed) return;
             IsBeingDestroyed = true;
             StartCoroutine(DestroyAtFrameEnd());

@@ -19,8 +19,8 @@ namespace RuntimeAssets
 {
     internal static partial class GameContent
     {
-        /// <summary>The player ship: its platform, void jump system, scanner and target locks on the root; build sockets holding the
-        /// engine, cruise control, helm, void drive, gravity scoop and fabricator, and four empty weapon sockets; the relic socket;
+        /// <summary>The player ship: its platform, void jump system, scanner and target locks on the root; its hull's collider; build
+        /// sockets holding the engine, cruise control (its repulsion bumper 20 m round the hull), helm, void drive, gravity scoop and fabricator, and four empty weapon sockets; the relic socket;
         /// the hull with four breaches, each with its major plate socket.</summary>
         static partial void PlayerShip()
         {
@@ -39,7 +39,7 @@ namespace RuntimeAssets
             ship.gameObject.AddComponent<BuildSocketController>();
             ContentKit.Node(root, "Audio").AddComponent<PlayerShipMovementAudio>();
             var metal = ContentKit.Hull("PlayerShip_Hull");
-            ContentKit.Piece(root, "GFX_PlayerShip_Hull_LOD0", new Vector3(20f, 8f, 50f), Vector3.zero, metal);
+            ContentKit.Piece(root, "GFX_PlayerShip_Hull_LOD0", new Vector3(20f, 8f, 50f), Vector3.zero, metal).AddComponent<BoxCollider>().size = new Vector3(20f, 8f, 50f);
 
             var sockets = ContentKit.Node(root, "BuildSockets").transform;
             var engine = Module<ShipEngine>(ship, sockets, "Module_Engine", new Vector3(0f, 0f, -20f));
@@ -47,6 +47,9 @@ namespace RuntimeAssets
             var cruise = Module<CruiseControlModule>(ship, sockets, "Module_CruiseControl", new Vector3(0f, 0f, 18f));
             cruise.Engine = engine;
             cruise.ShipRepulsion = ContentKit.Node(cruise.transform, "ShipRepulsion").AddComponent<RepulsionSystem>();
+            var bumper = cruise.ShipRepulsion.gameObject.AddComponent<BoxCollider>();
+            bumper.center = cruise.ShipRepulsion.transform.InverseTransformPoint(root.position);
+            bumper.size = new Vector3(60f, 48f, 90f);
             var helm = Module<Helm>(ship, sockets, "Module_Helm", new Vector3(0f, 0f, 20f));
             helm.Chair = ContentKit.Node(helm.transform, "Interactive_Chair_Helm").AddComponent<Chair>();
             Module<VoidDriveModule>(ship, sockets, "Module_VoidDrive", new Vector3(0f, 0f, -15f)).EngineChargingStates = new bool[2];
