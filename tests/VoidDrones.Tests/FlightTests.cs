@@ -163,5 +163,29 @@ namespace VoidDrones.Tests
             Assert.True(bay == null);
             Assert.Equal(target, socket.Module.GetComponent<DroneBayModule>().Variant);
         }
+
+        [Fact]
+        public void CruiseDropsOnTheShipsCollisionButNotOnItsOwnDrone()
+        {
+            using var host = new Host("[Flight]\nShipClearance = 10\n[Internal]\nConfigVersion = 30\n", load: true);
+            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var ship = ClientGame.Current.PlayerShip;
+            var cruise = ship.GetModule<CruiseControlModule>();
+            var rock = new GameObject("Rock");
+            rock.AddComponent<BoxCollider>().size = Vector3.one * 30f;
+            rock.transform.position = ship.transform.position + ship.transform.forward * 150f;
+            // The drone inside the ship's bumper, 12 m clear of the hull; the ship cruises towards the rock.
+            drone.transform.position = ship.transform.position + ship.transform.up * 16f;
+            ship.Platform.Velocity = ship.transform.forward * 40f;
+            cruise.VelocityLocked.Value = true;
+
+            HostLoop.Run(1f);
+            Assert.True(cruise.VelocityLocked.Value);
+            Assert.DoesNotContain("Cruise mode", host.Output);
+            HostLoop.Run(3f);
+            Assert.False(cruise.VelocityLocked.Value);
+            Assert.Contains("Cruise mode kept on: the bumper brushed Rock", host.Output);
+            Assert.Contains("Cruise mode dropped: Rock (Rock) touched the hull (0 m)", host.Output);
+        }
     }
 }
