@@ -42,7 +42,7 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (ignore) ignored.Add((collider1, collider2));
-            else ignored.Remove((collider1, collider2));
+            else ignored.RemoveWhere(pair => pair == (collider1, collider2) || pair == (collider2, collider1));
         }
 
         /// <summary>Whether two solid, live, enabled colliders' boxes meet and the pair collides (not the engine's API).</summary>

@@ -20,8 +20,9 @@ namespace RuntimeAssets
     internal static partial class GameContent
     {
         /// <summary>The player ship: its platform, void jump system, scanner and target locks on the root; its hull's collider; build
-        /// sockets holding the engine, cruise control (its repulsion bumper 20 m round the hull), helm, void drive, gravity scoop and fabricator, and four empty weapon sockets; the relic socket;
-        /// the hull with four breaches, each with its major plate socket.</summary>
+        /// sockets holding the engine, cruise control (with its repulsion bumper, 20 m round the hull), helm, void drive, gravity
+        /// scoop and fabricator, and four empty weapon sockets; the relic socket; the hull with four breaches, each with its major
+        /// plate socket.</summary>
         static partial void PlayerShip()
         {
             var ship = ContentKit.Prefab<PlayerControlledShip>("PlayerShip_Frigate", Kit1.Guid(0x200), "Frigate", "The crew's ship.");
