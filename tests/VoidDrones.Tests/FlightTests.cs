@@ -26,16 +26,6 @@ namespace VoidDrones.Tests
             module.SetSpatialParent(ClientGame.Current.PlayerShip.GetComponentsInChildren<BuildSocket>().First(s => s.Module == null));
         }
 
-        private static DroneController Launch(DroneBayModule bay)
-        {
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
-            return drone;
-        }
-
         /// <summary>Spawns the carryable by its GUID, as the game does, and fits it in the socket.</summary>
         private static void Fit(GUIDUnion guid, ModSocket socket)
         {
@@ -65,7 +55,7 @@ namespace VoidDrones.Tests
             Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
             Fit(DroneRelics.SwarmResonanceGuid, ClientGame.Current.PlayerShip.transform.Find("RelicSocket").GetComponent<ModSocket>());
 
-            var drone = Launch(bay);
+            var drone = Host.Launch(bay);
             Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
             Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
             Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
@@ -82,7 +72,7 @@ namespace VoidDrones.Tests
             for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
             HostLoop.Run(21f);
             jump.ExitVectorSet(true);
-            var drone = Launch(bay);
+            var drone = Host.Launch(bay);
 
             Host.Tap(Plugin.RemoteJumpKey.Value);
             Host.Tap(Plugin.RemoteJumpKey.Value);
@@ -168,7 +158,7 @@ namespace VoidDrones.Tests
         public void CruiseDropsOnTheShipsCollisionButNotOnItsOwnDrone()
         {
             using var host = new Host("[Flight]\nShipClearance = 10\n[Internal]\nConfigVersion = 30\n", load: true);
-            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
             var ship = ClientGame.Current.PlayerShip;
             var cruise = ship.GetModule<CruiseControlModule>();
             var rock = new GameObject("Rock");

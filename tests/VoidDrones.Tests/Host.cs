@@ -79,6 +79,17 @@ namespace VoidDrones.Tests
             return weapon.GetComponent<DroneBayModule>();
         }
 
+        /// <summary>Sits in the bay's seat and launches its drone; null when none came out.</summary>
+        public static DroneController Launch(DroneBayModule bay)
+        {
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Tap(Plugin.LaunchKey.Value);
+            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
+            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
+            return drone;
+        }
+
         /// <summary>One frame with the key held down, then released.</summary>
         public static void Tap(Key key)
         {

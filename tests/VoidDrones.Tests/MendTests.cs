@@ -11,16 +11,6 @@ namespace VoidDrones.Tests
     /// <summary>The mends of issue 13, through a launched drone and the seat.</summary>
     public class MendTests
     {
-        private static DroneController Launch(DroneBayModule bay)
-        {
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
-            return drone;
-        }
-
         [Fact]
         public void BalanceMultipliesTheBayWeaponWhileItServesADrone()
         {
@@ -28,7 +18,7 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Energy);
             Assert.Contains("Confessor", bay.Variant.WeaponName);
             float damage = bay.Weapon.Damage.Value, fireRate = bay.Weapon.FireRate.Value;
-            Assert.NotNull(Launch(bay));
+            Assert.NotNull(Host.Launch(bay));
             Assert.Equal(damage * Plugin.ConfessorDamage.Value, bay.Weapon.Damage.Value, 3);
             Assert.Equal(fireRate * Plugin.ConfessorFireRate.Value, bay.Weapon.FireRate.Value, 3);
             Host.Tap(Plugin.LaunchKey.Value);
@@ -46,7 +36,7 @@ namespace VoidDrones.Tests
             var shieldRecharge = new CG.Space.ModifiableFloat(1f) { Stats = ship.Stats, Stat = ResourceAssets.StatType.ShieldRecharge };
             float damage = bay.Weapon.Damage.Value;
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
-            Assert.NotNull(Launch(bay));
+            Assert.NotNull(Host.Launch(bay));
             Assert.Equal(damage * (1f + Plugin.SwarmDamageBonus.Value), bay.Weapon.Damage.Value, 3);
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SignalAmplifierGuid, Vector3.zero, Quaternion.identity, null);
             HostLoop.RunFrame();
@@ -70,7 +60,7 @@ namespace VoidDrones.Tests
             HostLoop.RunFrame();
             Host.Tap(Key.Digit1 + pick);
             Assert.Same(options[pick].Variant, bay.PendingWeapon);
-            Assert.NotNull(Launch(bay));
+            Assert.NotNull(Host.Launch(bay));
             bay.Weapon.TakeoverChair.IsAvailable = true;
             HostLoop.RunFrame();
             Assert.Contains("refused: drone is out", host.Output);

@@ -9,22 +9,12 @@ namespace VoidDrones.Tests
     /// <summary>The controller seat, through the host's frames: the local player sits in a registered controller.</summary>
     public class SeatTests
     {
-        private static DroneController Launch(Host host, DroneBayModule bay)
-        {
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
-            return drone;
-        }
-
         [Fact]
         public void LaunchPilotFlyAndRecall()
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var drone = Launch(host, bay);
+            var drone = Host.Launch(bay);
             Assert.NotNull(drone);
             Assert.True(drone.LocallyPiloted);
             Assert.NotNull(GameObject.Find("VoidDrones_PilotHud"));
@@ -51,7 +41,7 @@ namespace VoidDrones.Tests
         public void CameraToggleSwitchesToFirstPerson()
         {
             using var host = new Host(load: true);
-            var drone = Launch(host, host.ShipWithController(DroneType.Energy));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Energy));
             bool firstPerson = DroneChaseCamera.FirstPerson;
             Host.Tap(Plugin.CameraToggleKey.Value);
             Assert.NotEqual(firstPerson, DroneChaseCamera.FirstPerson);
@@ -62,7 +52,7 @@ namespace VoidDrones.Tests
         public void MineDropKeyDropsAMine()
         {
             using var host = new Host(load: true);
-            var drone = Launch(host, host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
             Host.Tap(Plugin.MineDropKey.Value);
             HostLoop.Run(0.5f);
             Assert.Contains(Object.FindObjectsOfType<CG.Space.ProximityMine>(), mine => mine.ContainerGuid == DroneMineAssets.GuidFor(DroneType.Kinetic));
@@ -73,7 +63,7 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var drone = Launch(host, bay);
+            var drone = Host.Launch(bay);
             bay.Weapon.TakeoverChair.IsAvailable = true;
             HostLoop.RunFrame();
             Assert.False(drone.LocallyPiloted);

@@ -17,16 +17,6 @@ namespace VoidDrones.Tests
     {
         private static readonly GUIDUnion ExtendedWings = new GUIDUnion("b7e3d1a04c5f4e2a9d16f0c8a2e5b362");
 
-        private static DroneController Launch(DroneBayModule bay)
-        {
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            DroneController.ByBay.TryGetValue(bay.Weapon.photonView.ViewID, out var drone);
-            return drone;
-        }
-
         private static Transform Wing(DroneController drone, int n) =>
             drone.GetComponentsInChildren<Transform>(true).First(t => t.name == "FrostMorph_TurretWing_DESTROYABLE_00" + n);
 
@@ -43,7 +33,7 @@ namespace VoidDrones.Tests
         public void DefaultLayoutAppliesToALaunchedDrone()
         {
             using var host = new Host(load: true);
-            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
             Assert.Contains("Layout on Drone_VoidDrones_Kinetic", host.Output);
             Assert.DoesNotContain("NOT FOUND", host.Output);
             Assert.False(Wing(drone, 1).gameObject.activeSelf);
@@ -56,7 +46,7 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
             bay.GetComponentInChildren<ModSocket>(true).Payload = SpawnUtils.SpawnCarryable(ExtendedWings, bay.transform.position, Quaternion.identity);
-            var drone = Launch(bay);
+            var drone = Host.Launch(bay);
             Assert.Equal(Plugin.UpgradeWingsScale.Value, Wing(drone, 2).localScale.x, 3);
             Assert.Equal(-6.66f * 1.2f, Wing(drone, 2).localPosition.x, 2);
         }
