@@ -130,6 +130,19 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
+        public void ParkCommandParksTheShipAtItsTarget()
+        {
+            using var host = new Host(load: true);
+            var (_, cruise, _) = ShipWithHiveMind(host);
+            cruise.VelocityLocked.Value = true;
+            HostLoop.RunFrame();
+            Assert.Contains("1 parkings in open space", host.Chat("/drones park 1"));
+            // A trial ends parked and held, or at its time limit.
+            for (int i = 0; i < 150 && ParkTest.Active; i++) HostLoop.Run(1f);
+            Assert.Contains("Park test done: 1/1 parked, held", host.Output);
+        }
+
+        [Fact]
         public void VoiceQueuePlaysItsSecondLine()
         {
             using var host = new Host(load: true);
