@@ -43,7 +43,7 @@ namespace VoidDrones.Tests
         }
 
         /// <summary>The player ship flown by a powered Void Hive Mind, built from its registered module and installed in a free socket.</summary>
-        private static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
+        internal static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = ClientGame.Current.PlayerShip;

@@ -1,13 +1,18 @@
 using System.IO;
 using System.Linq;
 using CG.Game.Missions;
+using CG.Game.Player;
 using CG.Game.Scenarios.Actions;
 using CG.Network;
+using CG.Ship.Modules;
 using CG.Ship.Modules.AutoMechanic;
+using CG.Ship.Object;
 using CG.Ship.Scanning;
 using CG.Space;
 using CG.Space.Projectiles;
 using Client.Player.Interactions;
+using Gameplay.Ship.VoidJump;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -63,6 +68,32 @@ namespace VoidDrones.Tests
             HostLoop.Run(2f);
             Assert.True(scanner.GetScanFlags(near).HasFlag(ScanFlags.KnownToParent));
             Assert.False(scanner.GetScanFlags(far).HasFlag(ScanFlags.KnownToParent));
+        }
+
+        [Fact]
+        public void PlayerBackAboardFromEvaSurvivesTheJump()
+        {
+            using var host = new Host(load: true);
+            var (ship, _, bay) = FlightTests.ShipWithHiveMind(host);
+            var drive = ship.GetModule<VoidDriveModule>();
+            for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
+            HostLoop.Run(21f);
+            ship.GetComponent<VoidJumpSystem>().ExitVectorSet(true);
+            var player = LocalPlayer.Instance;
+            player.IsInSpace = true;
+            player.OnPlayerShip = false;
+
+            // The jump starts while the player is out, so the deserter warning's kill routine runs; the player then comes back aboard.
+            bay.Weapon.TakeoverChair.IsAvailable = false;
+            HostLoop.RunFrame();
+            Host.Tap(Plugin.RemoteJumpKey.Value);
+            Host.Tap(Plugin.RemoteJumpKey.Value);
+            HostLoop.Run(1f);
+            player.IsInSpace = false;
+            player.OnPlayerShip = true;
+            HostLoop.Run(10f);
+            Assert.Contains("Cleared a stuck void jump deserter warning", host.Output);
+            Assert.Equal(LifeState.IsAlive, player.State);
         }
 
         [Fact]

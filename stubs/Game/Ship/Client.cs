@@ -71,7 +71,10 @@ namespace CG.Client.Player.HUD
 
 namespace CG.Client.Player.Interactions
 {
-    /// <summary>A player's EVA: each fixed step out in space, a void jump being prepared (aligning or spinning up) starts the deserter warning's kill routine.</summary>
+    /// <summary>
+    /// A player's EVA: each fixed step out in space, a void jump being prepared (aligning or spinning up) starts the deserter
+    /// warning's kill routine. The routine keeps the EVA step running until it is ended; once the jump is made, it kills the player.
+    /// </summary>
     public class EvaHandler : MonoBehaviour
     {
         private bool _isRunningKillRoutine;
@@ -79,15 +82,21 @@ namespace CG.Client.Player.Interactions
         private void FixedUpdate()
         {
             var player = GetComponent<CG.Game.Player.Player>();
-            if (player != null && player.IsInSpace) FixedUpdateEva();
+            if (player != null && (player.IsInSpace || _isRunningKillRoutine)) FixedUpdateEva();
         }
 
         private void FixedUpdateEva()
         {
             var ship = CG.Game.ClientGame.Current != null ? CG.Game.ClientGame.Current.PlayerShip : null;
             var jump = ship != null ? ship.GetComponentInChildren<Gameplay.Ship.VoidJump.VoidJumpSystem>(true) : null;
-            if (jump != null && (jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpAligning || jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpSpinningUp))
-                _isRunningKillRoutine = true;
+            bool preparing = jump != null && (jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpAligning || jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpSpinningUp);
+            if (preparing && GetComponent<CG.Game.Player.Player>().IsInSpace) _isRunningKillRoutine = true;
+            else if (_isRunningKillRoutine && !preparing)
+            {
+                _isRunningKillRoutine = false;
+                var local = GetComponent<CG.Game.Player.LocalPlayer>();
+                if (local != null) local.State = CG.Ship.Object.LifeState.IsDead;
+            }
         }
 
         private void EndKillRoutine() { _isRunningKillRoutine = false; }

@@ -332,7 +332,7 @@ namespace CG.Ship.Object
 {
     public enum RarityType { Common, Epic }
     public enum ResourceType { Metal, Alloy, Alloys }
-    public enum LifeState { IsAlive }
+    public enum LifeState { IsAlive, IsDead }
 
     public class BuildBox : CG.Objects.CarryableObject
     {
