@@ -1,3 +1,4 @@
+using CG.Game.Missions;
 using CG.Network;
 using CG.Space;
 using ResourceAssets;
@@ -41,6 +42,17 @@ namespace VoidDrones.Tests
             Plugin.ReconEnabled.Value = true;
             EnterMissionSector(ship);
             Assert.Contains("Recon Sweep scheduled", host.Output);
+        }
+
+        [Fact]
+        public void ScheduledSweepStartsItsMission()
+        {
+            using var host = new Host(load: true);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
+            Plugin.ReconChance.Value = 1f;
+            EnterMissionSector(ship);
+            HostLoop.Run(Mathf.Max(5f, Plugin.ReconDelay.Value) + 1f);
+            Assert.Contains(MissionManager.Instance.ActiveMissions, m => m.ToString() == ReconSweep.MissionName);
         }
 
         [Fact]
