@@ -27,8 +27,9 @@ namespace VoidDrones.Patches
         private static void Repair(PatrolStateLogic logic)
         {
             PatrolCommand command = logic.patrolCommand;
-            // Acts only on an AroundPoint patrol whose orbit object is null.
-            if (command.mode != PatrolMode.AroundPoint || command.orbitObject != null)
+            // Acts only on an AroundPoint patrol whose orbit object is gone (set, and destroyed since); a patrol that never had
+            // one, like the one made below, is left as it is.
+            if (command.mode != PatrolMode.AroundPoint || (object)command.orbitObject == null || command.orbitObject != null)
                 return;
 
             NpcShipMover mover = ShipMover(logic);

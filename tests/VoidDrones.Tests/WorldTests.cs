@@ -42,6 +42,23 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
+        public void WingMembersWhoseWingIsGonePatrolRoundWhereTheyAre()
+        {
+            using var host = new Host(load: true);
+            var sector = new GameSessionSector { Id = 9000, Name = "No enemies" };
+            var wing = (OrbitObject)ObjectFactory.InstantiateSpaceObjectByGUID(HollowCarrierAssets.WingGuid, Vector3.zero, Quaternion.identity, null);
+            sector.AddOrbitObject(wing, true);
+            HostLoop.Run(2f);
+            int members = sector.OrbitObjects.Count(o => o.ContainerGuid == HollowCarrierAssets.WingMemberGuid);
+            Assert.True(members > 0);
+
+            wing.ApplyRawDamage(wing.HitPoints, null);
+            HostLoop.Run(5f);
+            // Each member's patrol is moved once, to where it is; the new patrol is left as it is.
+            Assert.Equal(members, host.Output.Split('\n').Count(l => l.Contains("its patrol target is gone")));
+        }
+
+        [Fact]
         public void DroneScanMarksANearEnemyAndNotAFarOne()
         {
             using var host = new Host(load: true);

@@ -63,11 +63,13 @@ namespace Gameplay.NPC.AI
         public OrbitObject HighestAggroEnemy;
         public AIBehaviour ActiveBehaviour;
         public List<AIBehaviour> Behaviours = new List<AIBehaviour>();
+        /// <summary>What the NPC patrols round when it has no enemy (a wing member's wing); without it, where it is.</summary>
+        public OrbitObject PatrolAround;
 
         private TargetSelector selector;
         private PatrolStateLogic patrol;
 
-        /// <summary>Each fixed step the nearest enemy becomes the target; with none, the NPC patrols round where it is.</summary>
+        /// <summary>Each fixed step the nearest enemy becomes the target; with none, the NPC patrols round PatrolAround or where it is.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
@@ -79,7 +81,7 @@ namespace Gameplay.NPC.AI
             }
             if (patrol == null)
             {
-                patrol = new PatrolStateLogic(GetComponent<NpcShipMover>(), PatrolCommand.AroundPoint(transform.position, 200f, 800f, 45f));
+                patrol = new PatrolStateLogic(GetComponent<NpcShipMover>(), PatrolCommand.AroundPoint(transform.position, 200f, 800f, 45f) with { orbitObject = PatrolAround });
                 patrol.LogicEnter();
             }
             patrol.LogicUpdate();

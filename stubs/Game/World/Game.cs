@@ -305,7 +305,7 @@ namespace CG.Game.SpaceObjects.Controllers
         public List<ShotConfig> Shots = new List<ShotConfig>();
     }
 
-    /// <summary>A wing: on the master client it spawns its members from droneRef when it starts, in a row round the swarm, into its sector.</summary>
+    /// <summary>A wing: on the master client it spawns its members from droneRef when it starts, in a row round the swarm, into its sector; they patrol round it.</summary>
     public class SwarmController : MonoBehaviour
     {
         public CloneStarObjectRef droneRef;
@@ -319,7 +319,10 @@ namespace CG.Game.SpaceObjects.Controllers
             {
                 var offset = transform.rotation * new Vector3((i - (memberCount - 1) * 0.5f) * 20f, 0f, 0f);
                 if (ObjectFactory.InstantiateSpaceObjectByGUID(droneRef.AssetGuid, transform.position + offset, transform.rotation, null) is OrbitObject member)
+                {
                     swarm.Sector?.AddOrbitObject(member, true);
+                    if (member.TryGetComponent(out Gameplay.NPC.AI.NpcAI ai)) ai.PatrolAround = swarm;
+                }
             }
         }
     }
@@ -386,7 +389,17 @@ namespace CG.Game.SpaceObjects.Controllers
         }
     }
 
-    public class NpcShipMover : MonoBehaviour { }
+    /// <summary>Flies an NPC ship: each call steps it toward a point at its craft's top speed, facing its way.</summary>
+    public class NpcShipMover : MonoBehaviour
+    {
+        public void MoveTowards(Vector3 point, float deltaTime)
+        {
+            var craft = GetComponent<SpaceCraft>();
+            Vector3 way = point - transform.position;
+            transform.position = Vector3.MoveTowards(transform.position, point, (craft != null ? craft.MaximumSpeed : 0f) * deltaTime);
+            if (way.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(way);
+        }
+    }
 
     public enum PatrolMode { AroundPoint, AroundObject }
 
@@ -407,12 +420,18 @@ namespace CG.Game.SpaceObjects.Controllers
             };
     }
 
-    /// <summary>The NPC state that patrols round a point or an object.</summary>
+    /// <summary>
+    /// The NPC state that patrols round a point or an object: each update the mover flies the ship to its waypoint, which lies
+    /// between the command's least and greatest distance from the centre (the orbit object if it has one, else the point); once
+    /// there, the next waypoint's bearing turns by up to the command's waypoint rotation.
+    /// </summary>
     public class PatrolStateLogic
     {
         public PatrolCommand patrolCommand;
         private NpcShipMover shipMover;
         public int UpdateCount;
+        private Vector3 waypoint;
+        private float bearing;
 
         public PatrolStateLogic(NpcShipMover mover, PatrolCommand command)
         {
@@ -421,7 +440,18 @@ namespace CG.Game.SpaceObjects.Controllers
         }
 
         public void LogicEnter() { UpdateCount = 0; }
-        public void LogicUpdate() { UpdateCount++; }
+        public void LogicUpdate()
+        {
+            UpdateCount++;
+            if (shipMover == null) return;
+            Vector3 centre = patrolCommand.orbitObject != null ? patrolCommand.orbitObject.WorldPosition : patrolCommand.point;
+            if (waypoint == Vector3.zero || Vector3.Distance(shipMover.transform.position, centre + waypoint) < 10f)
+            {
+                bearing += UnityEngine.Random.Range(-patrolCommand.maxWaypointRotation, patrolCommand.maxWaypointRotation);
+                waypoint = Quaternion.Euler(0f, bearing, 0f) * Vector3.forward * UnityEngine.Random.Range(patrolCommand.minPatrolDistance, patrolCommand.maxPatrolDistance);
+            }
+            shipMover.MoveTowards(centre + waypoint, Time.fixedDeltaTime);
+        }
     }
 }
 

@@ -91,13 +91,14 @@ namespace RuntimeAssets
                 return asset;
             }
 
-            /// <summary>An enemy craft with its faction, hit points, AI and level data.</summary>
+            /// <summary>An enemy craft with its faction, hit points, mover, AI and level data.</summary>
             internal static T Craft<T>(string name, string guid, string header, string body, int faction, float hitPoints) where T : SpaceCraft
             {
                 var craft = Prefab<T>(name, guid, header, body);
                 craft.faction = faction;
                 craft.HitPoints = hitPoints;
                 craft.MaxHitPoints.SetBaseValue(hitPoints);
+                craft.gameObject.AddComponent<NpcShipMover>();
                 var ai = craft.gameObject.AddComponent<NpcAI>();
                 ai.Behaviours.Add(Node(craft.transform, "AI").AddComponent<BehSniperAttack>());
                 LevelScalingObjectContainer.Instance.RegisterRuntimeAsset(craft.ContainerGuid,
