@@ -33,7 +33,7 @@ namespace VoidDrones.Tests
         }
 
         /// <summary>The player ship flown by a powered Void Hive Mind, built from its registered module and installed in a free socket.</summary>
-        private static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
+        internal static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = ClientGame.Current.PlayerShip;
@@ -117,6 +117,19 @@ namespace VoidDrones.Tests
             Assert.True(before - Vector3.Distance(ship.transform.position, target.WorldPosition) > 300f);
             // While it flies, the pilot's perks raise the ship's top speed.
             Assert.True(ShipPilotHelper.MaxVelocity(ship.Platform, ship.GetModule<ShipEngine>()).z > 100f);
+        }
+
+        [Fact]
+        public void ParkCommandParksTheShipAtItsTarget()
+        {
+            using var host = new Host(load: true);
+            var (_, cruise, _) = ShipWithHiveMind(host);
+            cruise.VelocityLocked.Value = true;
+            HostLoop.RunFrame();
+            Assert.Contains("1 parkings in open space", host.Chat("/drones park 1"));
+            // A trial ends parked and held, or at its time limit.
+            for (int i = 0; i < 150 && ParkTest.Active; i++) HostLoop.Run(1f);
+            Assert.Contains("Park test done: 1/1 parked, held", host.Output);
         }
 
         [Fact]
