@@ -34,7 +34,7 @@ namespace VoidDrones.Tests
             Assert.Equal(Plugin.CarrierHealth.Value, carrier.HitPoints);
 
             HostLoop.Run(8f + Plugin.CarrierLaunchInterval.Value * 3f);
-            var shot = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles.First(p => p.Source == carrier);
+            var shot = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles.Last(p => p.Source == carrier);
             Assert.True(Vector3.Angle(shot.transform.forward, ship.WorldPosition - shot.transform.position) < 1.5f * (1f + Plugin.CarrierSpread.Value));
             var sector = ship.Sector.OrbitObjects;
             Assert.Single(sector, o => o.ContainerGuid == HollowCarrierAssets.WingGuid);

@@ -38,7 +38,7 @@ namespace Gameplay.NPC
             }
         }
 
-        /// <summary>A projectile leaves the gun at the target, turned by up to the shot's spread, and is handed to the synchroniser; it expires past its range.</summary>
+        /// <summary>A projectile leaves the gun at the target, turned by up to the shot's spread, and is handed to the synchroniser, which flies it.</summary>
         private void Fire(ShotConfig shot, OrbitObject target)
         {
             var synchronizer = FindObjectOfType<CG.Space.Projectiles.SyncedProjectilesSynchronizer>();
@@ -49,7 +49,6 @@ namespace Gameplay.NPC
             projectile.gameObject.SetActive(true);
             projectile.Source = shooter.OrbitObject;
             synchronizer.RegisterNpcProjectile(projectile);
-            Destroy(projectile.gameObject, projectile.Range.Value / Mathf.Max(1f, projectile.Speed.Value));
         }
     }
 }

@@ -314,34 +314,55 @@ namespace CG.Space.Projectiles
         public ModifiableFloat Damage;
         public ModifiableFloat Speed;
         public ModifiableFloat Range;
+        internal OrbitObject Target;
+        internal float Travelled;
     }
 
-    /// <summary>Keeps the projectiles in flight.</summary>
+    /// <summary>
+    /// Keeps the projectiles in flight: each flies at its speed, turning to its target when it has one; the first solid
+    /// collider on its way, past its source's, takes the damage on the host, and the shot ends there or at the end of its range.
+    /// </summary>
     public class SyncedProjectilesSynchronizer : MonoBehaviour
     {
         public readonly List<SyncedProjectile> Projectiles = new List<SyncedProjectile>();
 
         public void RegisterNpcProjectile(SyncedProjectile projectile) => Projectiles.Add(projectile);
+
+        private void Update()
+        {
+            foreach (SyncedProjectile shot in Projectiles.ToList())
+                if (shot == null || !Fly(shot)) Projectiles.Remove(shot);
+        }
+
+        /// <summary>One frame of a shot's flight; false once it has ended.</summary>
+        private static bool Fly(SyncedProjectile projectile)
+        {
+            Transform shot = projectile.transform;
+            if (projectile.Target.Valid() && projectile.Target.WorldPosition != shot.position) shot.rotation = Quaternion.LookRotation(projectile.Target.WorldPosition - shot.position);
+            float step = (projectile.Speed?.Value ?? 0f) * Time.deltaTime;
+            var hits = new RaycastHit[16];
+            int count = Physics.RaycastNonAlloc(shot.position, shot.forward, hits, step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (projectile.Source != null && hits[i].collider.transform.IsChildOf(projectile.Source.transform)) continue;
+                OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
+                if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(projectile.Damage?.Value ?? 0f, projectile.Source, default, hits[i].point, shot.rotation, false);
+                Destroy(shot.gameObject);
+                return false;
+            }
+            shot.position += shot.forward * step;
+            projectile.Travelled += step;
+            if (projectile.Range == null || projectile.Travelled < projectile.Range.Value) return true;
+            Destroy(shot.gameObject);
+            return false;
+        }
     }
 
-    /// <summary>
-    /// Fires player projectiles: the one at an index of PlayerSyncedProjectilesTable, registered with the synchroniser. Its
-    /// shots fly at their speed, turning to their target when they have one; the first solid collider on a shot's way, past
-    /// its source's, takes the damage on the host, and the shot ends there or at the end of its range.
-    /// </summary>
+    /// <summary>Fires player projectiles: the one at an index of PlayerSyncedProjectilesTable, registered with the synchroniser.</summary>
     [RequireComponent(typeof(SyncedProjectilesSynchronizer))]
     public class PlayerSyncedProjectilesShooter : MonoBehaviour
     {
         public static PlayerSyncedProjectilesShooter Instance { get; set; }
-
-        private class Flight
-        {
-            public SyncedProjectile Shot;
-            public OrbitObject Target;
-            public float Travelled;
-        }
-
-        private readonly List<Flight> flights = new List<Flight>();
 
         private void Awake() => Instance = this;
 
@@ -357,37 +378,8 @@ namespace CG.Space.Projectiles
             shot.SetActive(true);
             var projectile = shot.GetComponent<SyncedProjectile>();
             projectile.Source = PhotonView.Find(launcherId)?.GetComponent<OrbitObject>();
+            projectile.Target = PhotonView.Find(targetViewId)?.GetComponent<OrbitObject>();
             GetComponent<SyncedProjectilesSynchronizer>().RegisterNpcProjectile(projectile);
-            flights.Add(new Flight { Shot = projectile, Target = PhotonView.Find(targetViewId)?.GetComponent<OrbitObject>() });
-        }
-
-        private void Update()
-        {
-            foreach (Flight flight in flights.ToList())
-                if (flight.Shot == null || !Fly(flight)) flights.Remove(flight);
-        }
-
-        /// <summary>One frame of a shot's flight; false once it has ended.</summary>
-        private static bool Fly(Flight flight)
-        {
-            Transform shot = flight.Shot.transform;
-            if (flight.Target.Valid() && flight.Target.WorldPosition != shot.position) shot.rotation = Quaternion.LookRotation(flight.Target.WorldPosition - shot.position);
-            float step = (flight.Shot.Speed?.Value ?? 0f) * Time.deltaTime;
-            var hits = new RaycastHit[16];
-            int count = Physics.RaycastNonAlloc(shot.position, shot.forward, hits, step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < count; i++)
-            {
-                if (flight.Shot.Source != null && hits[i].collider.transform.IsChildOf(flight.Shot.Source.transform)) continue;
-                OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
-                if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(flight.Shot.Damage?.Value ?? 0f, flight.Shot.Source, default, hits[i].point, shot.rotation, false);
-                Destroy(shot.gameObject);
-                return false;
-            }
-            shot.position += shot.forward * step;
-            flight.Travelled += step;
-            if (flight.Shot.Range == null || flight.Travelled < flight.Shot.Range.Value) return true;
-            Destroy(shot.gameObject);
-            return false;
         }
     }
 }
