@@ -34,7 +34,12 @@ namespace VoidDrones.Tests
             Assert.Equal(Plugin.CarrierHealth.Value, carrier.HitPoints);
 
             HostLoop.Run(8f + Plugin.CarrierLaunchInterval.Value * 3f);
-            var shot = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles.Last(p => p.Source == carrier);
+            // The next round the carrier fires, just out of the gun.
+            var projectiles = Object.FindObjectOfType<SyncedProjectilesSynchronizer>().Projectiles;
+            var earlier = projectiles.ToList();
+            SyncedProjectile shot = null;
+            for (int frame = 0; frame < 600 && shot == null; frame++, HostLoop.RunFrame())
+                shot = projectiles.FirstOrDefault(p => p != null && p.Source == carrier && !earlier.Contains(p));
             Assert.True(Vector3.Angle(shot.transform.forward, ship.WorldPosition - shot.transform.position) < 1.5f * (1f + Plugin.CarrierSpread.Value));
             var sector = ship.Sector.OrbitObjects;
             Assert.Single(sector, o => o.ContainerGuid == HollowCarrierAssets.WingGuid);

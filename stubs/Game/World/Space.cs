@@ -320,7 +320,7 @@ namespace CG.Space.Projectiles
 
     /// <summary>
     /// Keeps the projectiles in flight: each flies at its speed, turning to its target when it has one; the first solid
-    /// collider on its way, past its source's, takes the damage on the host, and the shot ends there or at the end of its range.
+    /// collider on its way, past its source's and its side's, takes the damage on the host, and the shot ends there or at the end of its range.
     /// </summary>
     public class SyncedProjectilesSynchronizer : MonoBehaviour
     {
@@ -346,6 +346,7 @@ namespace CG.Space.Projectiles
             {
                 if (projectile.Source != null && hits[i].collider.transform.IsChildOf(projectile.Source.transform)) continue;
                 OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
+                if (hit != null && projectile.Source != null && hit.Faction == projectile.Source.Faction) continue;
                 if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(projectile.Damage?.Value ?? 0f, projectile.Source, default, hits[i].point, shot.rotation, false);
                 Destroy(shot.gameObject);
                 return false;
