@@ -18,6 +18,8 @@ namespace Gameplay.Ship.VoidJump
         /// <summary>Seconds the aligning and spinning-up phases take.</summary>
         private const float AlignTime = 3f, SpinUpTime = 5f;
         private float enteredAt;
+        /// <summary>Jumps made: each spin-up that runs its time takes the ship out of the sector.</summary>
+        internal int JumpsMade;
 
         public bool IsExitVectorSet() => ActiveState is VoidJumpExitVectorSet;
 
@@ -38,7 +40,7 @@ namespace Gameplay.Ship.VoidJump
         {
             float inPhase = Time.time - enteredAt;
             if (ActiveState is VoidJumpAligning && inPhase >= AlignTime) Enter(new VoidJumpSpinningUp());
-            else if (ActiveState is VoidJumpSpinningUp && inPhase >= SpinUpTime) Enter(new VoidJumpInactive());
+            else if (ActiveState is VoidJumpSpinningUp && inPhase >= SpinUpTime) { JumpsMade++; Enter(new VoidJumpInactive()); }
         }
 
         public static Type GetPhase(VoidJumpState state) => state?.GetType();

@@ -73,11 +73,12 @@ namespace CG.Client.Player.Interactions
 {
     /// <summary>
     /// A player's EVA: each fixed step out in space, a void jump being prepared (aligning or spinning up) starts the deserter
-    /// warning's kill routine. The routine keeps the EVA step running until it is ended; once the jump is made, it kills the player.
+    /// warning's kill routine. The routine keeps the EVA step running until it is ended; once the jump is made (not aborted), it kills the player.
     /// </summary>
     public class EvaHandler : MonoBehaviour
     {
         private bool _isRunningKillRoutine;
+        private int jumpsMadeBefore;
 
         private void FixedUpdate()
         {
@@ -90,12 +91,16 @@ namespace CG.Client.Player.Interactions
             var ship = CG.Game.ClientGame.Current != null ? CG.Game.ClientGame.Current.PlayerShip : null;
             var jump = ship != null ? ship.GetComponentInChildren<Gameplay.Ship.VoidJump.VoidJumpSystem>(true) : null;
             bool preparing = jump != null && (jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpAligning || jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpSpinningUp);
-            if (preparing && GetComponent<CG.Game.Player.Player>().IsInSpace) _isRunningKillRoutine = true;
+            if (preparing && GetComponent<CG.Game.Player.Player>().IsInSpace)
+            {
+                if (!_isRunningKillRoutine) jumpsMadeBefore = jump.JumpsMade;
+                _isRunningKillRoutine = true;
+            }
             else if (_isRunningKillRoutine && !preparing)
             {
                 _isRunningKillRoutine = false;
                 var local = GetComponent<CG.Game.Player.LocalPlayer>();
-                if (local != null) local.State = CG.Ship.Object.LifeState.IsDead;
+                if (local != null && jump != null && jump.JumpsMade > jumpsMadeBefore) local.State = CG.Ship.Object.LifeState.IsDead;
             }
         }
 
