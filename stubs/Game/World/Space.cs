@@ -91,11 +91,13 @@ namespace CG.Space
 
         protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
 
-        /// <summary>Lowers the hit points by the damage; at 0 the object's destruction begins, and at the frame's end it is gone, as in the game.</summary>
+        /// <summary>Lowers the hit points by the damage, unless invulnerable; a hit (damage above 0) signals the NPC AI; at 0 the object's
+        /// destruction begins, and at the frame's end it is gone, as in the game.</summary>
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
+            if (IsInvulnerable) return;
             HitPoints -= damageGiven;
-            if (attacker != null) GetComponent<Gameplay.NPC.AI.NpcAI>()?.OnHit(new Gameplay.NPC.AI.SignalHitFromSource(attacker, damageGiven));
+            if (attacker != null && damageGiven > 0f) GetComponent<Gameplay.NPC.AI.NpcAI>()?.OnHit(new Gameplay.NPC.AI.SignalHitFromSource(attacker, damageGiven));
             if (HitPoints > 0f || IsDestroyed) return;
             IsBeingDestroyed = true;
             StartCoroutine(DestroyAtFrameEnd());
