@@ -144,13 +144,13 @@ namespace Client.Player.Interactions
     {
         private InteractionInfo[] interactionInfos = new InteractionInfo[0];
         private InteractionInfo interactionInfo;
-        public int SelectedOption { get; private set; }
+        private int selectedOption;
         public event Action<int> OptionSelected;
 
         public void Click()
         {
-            SelectedOption = (SelectedOption + 1) % Math.Max(1, interactionInfos.Length);
-            OptionSelected?.Invoke(SelectedOption);
+            selectedOption = (selectedOption + 1) % Math.Max(1, interactionInfos.Length);
+            OptionSelected?.Invoke(selectedOption);
             foreach (var sound in GetComponentsInChildren<CG.Client.Audio.TriggeredSound>()) sound.PlayPrimarySound();
         }
 

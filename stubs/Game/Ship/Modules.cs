@@ -178,7 +178,6 @@ namespace CG.Ship.Modules
         public int CurrentTier;
         public UI.Core.CraftableDataList CurrentCraftableDataList;
         public CG.Client.UserData.FabricatorUpgradeData UpgradeData;
-        public CraftData CraftData = new CraftData();
         public List<UI.LoadoutTerminal.PurchasableItem> Items = new List<UI.LoadoutTerminal.PurchasableItem>();
 
         private void Start() => SetTier(CurrentTier);
@@ -189,13 +188,13 @@ namespace CG.Ship.Modules
         {
             CurrentTier = tier;
             if (UpgradeData != null && tier < UpgradeData.FabricatorTiers.Count) CurrentCraftableDataList = UpgradeData.FabricatorTiers[tier].CraftableDataList;
-            CraftData = new CraftData();
+            var craftData = new CraftData();
             Items.Clear();
             var guids = new List<GUIDUnion>();
             if (CurrentCraftableDataList != null) foreach (var craftable in CurrentCraftableDataList.Craftables) guids.Add(craftable.AssetGuid);
             guids.AddRange(SessionBasedUnlockPool);
             foreach (GUIDUnion guid in guids)
-                if (ResourceAssets.CraftingDataContainer.Instance.TryGetByGuid(guid, out var def) && CraftData.TryAddItem(guid))
+                if (ResourceAssets.CraftingDataContainer.Instance.TryGetByGuid(guid, out var def) && craftData.TryAddItem(guid))
                     Items.Add(new UI.LoadoutTerminal.PurchasableItem(def));
         }
 

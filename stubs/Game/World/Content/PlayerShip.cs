@@ -33,7 +33,7 @@ namespace RuntimeAssets
             DataTable<RuntimeAssetTable>.Instance.PlayerShipRef = new CloneStarObjectRef { AssetGuid = ship.ContainerGuid };
             var root = ship.transform;
             ship.Platform = ship.gameObject.AddComponent<MovingSpacePlatform>();
-            ship.gameObject.AddComponent<VoidJumpSystem>().ActiveState = new VoidJumpInactive();
+            ship.gameObject.AddComponent<VoidJumpSystem>();
             ship.gameObject.AddComponent<ScanComponent>();
             ship.gameObject.AddComponent<TargetLockComponent>();
             ship.gameObject.AddComponent<ThrusterBoosterController>();
