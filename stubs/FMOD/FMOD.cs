@@ -74,8 +74,10 @@ namespace FMOD
         {
             if (x == null) return;
             float now = Time.realtimeSinceStartup;
-            if (!x.Paused && !x.Stopped) x.Position += (uint)((now - x.Clock) * 1000f);
-            x.Clock = now;
+            uint elapsed = (uint)((now - x.Clock) * 1000f);
+            if (!x.Paused && !x.Stopped) x.Position += elapsed;
+            // The fraction of a millisecond not counted yet stays on the clock for the next advance.
+            x.Clock = x.Paused || x.Stopped ? now : x.Clock + elapsed / 1000f;
             if ((x.Mode & MODE.LOOP_NORMAL) != 0 && x.LoopEnd > x.LoopStart)
             {
                 if (x.Position >= x.LoopEnd) x.Position = x.LoopStart + (x.Position - x.LoopStart) % (x.LoopEnd - x.LoopStart);
