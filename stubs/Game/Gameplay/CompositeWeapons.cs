@@ -67,7 +67,8 @@ namespace Gameplay.CompositeWeapons
             if (!shooting || !IsPowered) return;
             float rate = Mathf.Max(0.01f, FireRate.Value);
             bool due = Time.time >= nextShot;
-            if (due) nextShot = Time.time + 1f / rate;
+            // The next round is one interval after this one was due (not after this frame), never more than a frame behind.
+            if (due) nextShot = Mathf.Max(nextShot, Time.time - Time.deltaTime) + 1f / rate;
             if (due && seated) FindObjectOfType<CG.Client.Player.HUD.CameraWeaponFeedEffects>()?.Fired(this);
             foreach (var (shot, barrel) in Shots())
             {
