@@ -214,7 +214,6 @@ namespace RuntimeAssets
                 ContentKit.Node(root, "ChairClicker").AddComponent<BoxCollider>().size = new Vector3(1f, 1.5f, 1f);
                 ContentKit.Node(root, "UnseatedPoint").transform.localPosition = new Vector3(0f, 0f, -1.5f);
                 ContentKit.Piece(root, "Lever_Deconstruct", new Vector3(0.1f, 0.4f, 0.1f), new Vector3(0.8f, 0.4f, -0.8f), metal).AddComponent<CG.Client.Ship.Interactions.ModuleDeconstructButton>();
-                ContentKit.Node(root, "ModSocket").AddComponent<CG.Objects.ModSocket>().transform.localPosition = new Vector3(-0.8f, 0.4f, -0.8f);
                 var pivot = ContentKit.Node(root, "BarrelPivot");
                 pivot.transform.localPosition = new Vector3(0f, 2f, 0.4f);
                 pivot.AddComponent<WeaponBarrelBase>();
