@@ -98,10 +98,10 @@ namespace Gameplay.CompositeWeapons
             return shots;
         }
 
-        /// <summary>Each module keeps its own stats (not the prefab's); damage and fire rate read their modifiers there.</summary>
-        private void Awake()
+        /// <summary>Damage and fire rate read their modifiers in the module's own stats.</summary>
+        protected override void Awake()
         {
-            Stats = new Stats();
+            base.Awake();
             Damage.Stats = FireRate.Stats = Stats;
             (Damage.Stat, FireRate.Stat) = (StatType.Damage, StatType.FireRate);
         }

@@ -32,6 +32,9 @@ namespace CG.Ship.Modules
         public PowerDrain PowerDrain = new PowerDrain();
         public ResourceAssets.CloneStarObjectRef BuildBoxRef;
 
+        /// <summary>Each module keeps its own stats (Instantiate would share the prefab's); a subclass re-points its stat values that read them.</summary>
+        protected virtual void Awake() => Stats = new Stats();
+
         public bool IsPowered
         {
             get => PowerDrain != null && PowerDrain.IsOn.Value;

@@ -129,6 +129,9 @@ namespace CG.Space
         public Stats Stats = new Stats();
         public event Action OnStatsLoaded;
 
+        /// <summary>Each craft keeps its own stats (Instantiate would share the prefab's); a subclass re-points its stat values that read them.</summary>
+        protected virtual void Awake() => Stats = new Stats();
+
         /// <summary>A spawned craft's stats are loaded as it starts; then OnStatsLoaded is raised.</summary>
         private void Start() => OnStatsLoaded?.Invoke();
     }
@@ -140,6 +143,12 @@ namespace CG.Space
         public MovingSpacePlatform Platform;
 
         public PlayerControlledShip() { passiveScanRadius = new ModifiableFloat(1000f) { Stats = Stats, Stat = StatType.ScanRadius }; }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            passiveScanRadius.Stats = Stats;
+        }
 
         public Transform Transform => transform;
 
