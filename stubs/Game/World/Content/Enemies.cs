@@ -43,9 +43,13 @@ namespace RuntimeAssets
             reclaimer.gameObject.AddComponent<SphereCollider>().isTrigger = true;
             var hull = ContentKit.Hull("HOLLOW_Reclaimer_Hull");
             ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Hull", new Vector3(18f, 8f, 40f), Vector3.zero, hull, ContentKit.Material("HOLLOW_Reclaimer_GlowPalette", "HDRP/Lit", ("_EmissiveColor", new Color(0.6f, 0.2f, 1f))));
-            // The claws are destroyable parts.
-            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_L", new Vector3(4f, 3f, 16f), new Vector3(-11f, 0f, 14f), hull).AddComponent<DestroyableComponent>().HitPoints = 800f;
-            ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_R", new Vector3(4f, 3f, 16f), new Vector3(11f, 0f, 14f), hull).AddComponent<DestroyableComponent>().HitPoints = 800f;
+            // The claws are destroyable parts, each with its collider.
+            foreach (var (side, x) in new[] { ("L", -11f), ("R", 11f) })
+            {
+                var claw = ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_" + side, new Vector3(4f, 3f, 16f), new Vector3(x, 0f, 14f), hull);
+                claw.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 16f);
+                claw.AddComponent<DestroyableComponent>().HitPoints = 800f;
+            }
             ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Hull_LOD1", new Vector3(18f, 8f, 40f), Vector3.zero, hull);
             ContentKit.Node(reclaimer.transform, "Thruster_VFX").AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial =
                 ContentKit.Material("HOLLOW_Thruster_Particle", "HDRP/Unlit", ("_UnlitColor", new Color(0.7f, 0.3f, 1f)));
