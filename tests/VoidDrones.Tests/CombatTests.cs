@@ -192,5 +192,23 @@ namespace VoidDrones.Tests
             Assert.True(enemy.HitPoints < enemy.MaxHitPoints.Value);
             Assert.Equal(drone.Craft, enemy.GetComponent<Gameplay.NPC.AI.NpcAI>().HighestAggroEnemy);
         }
+
+        [Fact]
+        public void ShotOnACarrierClawLowersTheCarriersHealth()
+        {
+            using var host = new Host(load: true);
+            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var carrier = Spawn(HollowCarrierAssets.CarrierGuid, drone.Muzzle.position + drone.Muzzle.forward * 300f);
+            // The carrier moved so that its left claw, a destroyable part, sits on the drone's aim.
+            Transform claw = carrier.transform.Find("GFX_Reclaimer_Claw_L");
+            carrier.transform.position += drone.Muzzle.position + drone.Muzzle.forward * 300f - claw.position;
+            HostLoop.RunFrame();
+            float before = carrier.HitPoints;
+            Mouse.current.leftButton.Press();
+            HostLoop.Run(1f);
+            Mouse.current.leftButton.Release();
+            HostLoop.RunFrame();
+            Assert.True(carrier.HitPoints < before);
+        }
     }
 }

@@ -189,23 +189,15 @@ namespace Gameplay.CompositeWeapons
         public virtual void SourceShootEnd() { }
 
         /// <summary>
-        /// The first solid collider along the aim within range, past the source weapon's own, takes the damage when the
+        /// The first solid collider along the aim within range that the shot meets (ShotHits) takes the damage when the
         /// shot is this client's, credited to the source weapon. True with the distance to it; false with the range.
         /// </summary>
         protected bool Shoot(out float distance)
         {
-            var hits = new RaycastHit[32];
-            int count = Physics.RaycastNonAlloc(transform.position, transform.forward, hits, Range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < count; i++)
-            {
-                if (SourceWeapon != null && hits[i].collider.transform.IsChildOf(SourceWeapon.transform)) continue;
-                distance = hits[i].distance;
-                OrbitObject target = hits[i].collider.GetComponentInParent<OrbitObject>();
-                if (LocalOwned && target != null) target.ApplyHitDamage(Damage, SourceWeapon, default, hits[i].point, transform.rotation, false);
-                return true;
-            }
-            distance = Range;
-            return false;
+            bool met = ShotHits.First(transform.position, transform.forward, Range, SourceWeapon, out RaycastHit hit);
+            distance = met ? hit.distance : Range;
+            if (met && LocalOwned) ShotHits.Damage(hit, Damage, SourceWeapon, transform.rotation);
+            return met;
         }
     }
 

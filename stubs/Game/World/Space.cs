@@ -275,6 +275,40 @@ namespace CG.Space
         }
     }
 
+    /// <summary>
+    /// What a shot meets, for both shot paths (not game API): the first solid collider on its way past its source's own, past
+    /// what is on its source's side and past a ship's repulsion bumper (it meets ships, not shots). A destroyable part that is
+    /// hit takes the damage, else the orbit object hit, a module installed on a ship passing it to its ship.
+    /// </summary>
+    internal static class ShotHits
+    {
+        internal static bool First(Vector3 origin, Vector3 direction, float range, OrbitObject source, out RaycastHit hit)
+        {
+            var hits = new RaycastHit[32];
+            int count = Physics.RaycastNonAlloc(origin, direction, hits, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                Transform struck = hits[i].collider.transform;
+                OrbitObject target = struck.GetComponentInParent<OrbitObject>();
+                if (source != null && (struck.IsChildOf(source.transform) || target != null && target.Faction == source.Faction)
+                    || struck.GetComponentInParent<CG.Ship.Modules.RepulsionSystem>() != null) continue;
+                hit = hits[i];
+                return true;
+            }
+            hit = default;
+            return false;
+        }
+
+        internal static void Damage(RaycastHit hit, float damage, OrbitObject source, Quaternion rotation)
+        {
+            DestroyableComponent part = hit.collider.GetComponentInParent<DestroyableComponent>();
+            OrbitObject target = hit.collider.GetComponentInParent<OrbitObject>();
+            if (target is CG.Ship.Modules.CellModule module && module.Ship != null) target = module.Ship;
+            if (part != null) part.ApplyHitDamage(damage, source, default, hit.point, rotation, false);
+            else if (target != null) target.ApplyHitDamage(damage, source, default, hit.point, rotation, false);
+        }
+    }
+
     /// <summary>A part of an orbit object that may scale the damage it passes on.</summary>
     public class OrbitObjectPart : MonoBehaviour
     {
@@ -331,7 +365,7 @@ namespace CG.Space.Projectiles
 
     /// <summary>
     /// Keeps the projectiles in flight: each flies at its speed, turning to its target when it has one; the first solid
-    /// collider on its way, past its source's and its side's, takes the damage on the host, and the shot ends there or at the end of its range.
+    /// collider on its way (ShotHits) takes the damage on the host, and the shot ends there or at the end of its range.
     /// </summary>
     public class SyncedProjectilesSynchronizer : MonoBehaviour
     {
@@ -351,14 +385,9 @@ namespace CG.Space.Projectiles
             Transform shot = projectile.transform;
             if (projectile.Target.Valid() && projectile.Target.WorldPosition != shot.position) shot.rotation = Quaternion.LookRotation(projectile.Target.WorldPosition - shot.position);
             float step = (projectile.Speed?.Value ?? 0f) * Time.deltaTime;
-            var hits = new RaycastHit[16];
-            int count = Physics.RaycastNonAlloc(shot.position, shot.forward, hits, step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < count; i++)
+            if (ShotHits.First(shot.position, shot.forward, step, projectile.Source, out RaycastHit hit))
             {
-                if (projectile.Source != null && hits[i].collider.transform.IsChildOf(projectile.Source.transform)) continue;
-                OrbitObject hit = hits[i].collider.GetComponentInParent<OrbitObject>();
-                if (hit != null && projectile.Source != null && hit.Faction == projectile.Source.Faction) continue;
-                if (hit != null && PhotonNetwork.IsMasterClient) hit.ApplyHitDamage(projectile.Damage?.Value ?? 0f, projectile.Source, default, hits[i].point, shot.rotation, false);
+                if (PhotonNetwork.IsMasterClient) ShotHits.Damage(hit, projectile.Damage?.Value ?? 0f, projectile.Source, shot.rotation);
                 Destroy(shot.gameObject);
                 return false;
             }
