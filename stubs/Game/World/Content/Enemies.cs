@@ -43,10 +43,11 @@ namespace RuntimeAssets
             reclaimer.gameObject.AddComponent<SphereCollider>().isTrigger = true;
             var hull = ContentKit.Hull("HOLLOW_Reclaimer_Hull");
             ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Hull", new Vector3(18f, 8f, 40f), Vector3.zero, hull, ContentKit.Material("HOLLOW_Reclaimer_GlowPalette", "HDRP/Lit", ("_EmissiveColor", new Color(0.6f, 0.2f, 1f))));
-            // The claws are destroyable parts, each with its collider.
+            // The claws are destroyable parts, each with its collider on the default layer (not a hull layer).
             foreach (var (side, x) in new[] { ("L", -11f), ("R", 11f) })
             {
                 var claw = ContentKit.Piece(reclaimer.transform, "GFX_Reclaimer_Claw_" + side, new Vector3(4f, 3f, 16f), new Vector3(x, 0f, 14f), hull);
+                claw.layer = 0;
                 claw.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 16f);
                 claw.AddComponent<DestroyableComponent>().HitPoints = 800f;
             }
