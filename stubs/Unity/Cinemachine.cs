@@ -1,4 +1,5 @@
-// Stand-in for Cinemachine (not available here): virtual cameras and their pipeline stages as plain holders.
+// Stand-in for Cinemachine (not available here): virtual cameras and their pipeline stages, run plainly for the brain.
+using System.Linq;
 using UnityEngine;
 
 namespace Cinemachine
@@ -16,6 +17,7 @@ namespace Cinemachine
     public struct CameraState
     {
         public LensSettings Lens;
+        public Vector3 RawPosition;
         public Quaternion RawOrientation;
     }
 
@@ -47,6 +49,27 @@ namespace Cinemachine
             var holder = new GameObject("cm");
             holder.transform.SetParent(transform, false);
             return holder.AddComponent<CinemachinePipeline>();
+        }
+
+        /// <summary>
+        /// Runs the pipeline for the brain: the body stage puts the camera at the follow offset (turned with the target
+        /// unless in world space), the aim stage takes the target's rotation; the extensions see each stage. No damping here.
+        /// </summary>
+        internal CameraState UpdateState(float deltaTime)
+        {
+            var state = new CameraState { Lens = m_Lens, RawPosition = transform.position, RawOrientation = transform.rotation };
+            var extensions = GetComponents<CinemachineExtension>().Where(e => e.enabled).ToList();
+            foreach (CinemachineCore.Stage stage in System.Enum.GetValues(typeof(CinemachineCore.Stage)))
+            {
+                var body = GetCinemachineComponent<CinemachineTransposer>();
+                if (stage == CinemachineCore.Stage.Body && body != null && Follow != null)
+                    state.RawPosition = Follow.position + (body.m_BindingMode == CinemachineTransposer.BindingMode.WorldSpace
+                        ? body.m_FollowOffset : Follow.rotation * body.m_FollowOffset);
+                if (stage == CinemachineCore.Stage.Aim && GetCinemachineComponent<CinemachineSameAsFollowTarget>() != null && Follow != null)
+                    state.RawOrientation = Follow.rotation;
+                foreach (var extension in extensions) extension.InvokePostPipelineStageCallback(this, stage, ref state, deltaTime);
+            }
+            return state;
         }
 
         public T GetCinemachineComponent<T>() where T : CinemachineComponentBase => Pipeline(false)?.GetComponent<T>();
@@ -85,9 +108,12 @@ namespace Cinemachine
         public override CinemachineCore.Stage Stage => CinemachineCore.Stage.Aim;
     }
 
-    /// <summary>A hook into a virtual camera's pipeline; nothing runs the pipeline here, so the callback is never called by the stand-in.</summary>
+    /// <summary>A hook into a virtual camera's pipeline, called after each stage when the brain runs it.</summary>
     public abstract class CinemachineExtension : MonoBehaviour
     {
+        public virtual void InvokePostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) =>
+            PostPipelineStageCallback(vcam, stage, ref state, deltaTime);
+
         protected abstract void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime);
     }
 }

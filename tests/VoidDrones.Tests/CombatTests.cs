@@ -43,18 +43,6 @@ namespace VoidDrones.Tests
             return enemy;
         }
 
-        /// <summary>The pilot's view on the drone feed: the rendering camera looks along the drone's nose.</summary>
-        private static void LookThrough(DroneController drone)
-        {
-            Camera camera = CinemachineBrainUpdater.Instance != null ? CinemachineBrainUpdater.Instance.GetCamera() : Camera.main;
-            if (camera == null)
-            {
-                camera = new GameObject("Main Camera").AddComponent<Camera>();
-                camera.tag = "MainCamera";
-            }
-            camera.transform.SetPositionAndRotation(drone.transform.position, drone.transform.rotation);
-        }
-
         [Fact]
         public void SupportBeamHealsADroneAndWeldsABreach()
         {
@@ -106,7 +94,6 @@ namespace VoidDrones.Tests
             var drone = Launch(bay);
             var aimed = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f);
             var aside = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f + drone.transform.right * 200f);
-            LookThrough(drone);
             Host.Tap(Plugin.SpotKey.Value);
             Assert.True(locks.IsTargetLocked(aimed));
             Assert.False(locks.IsTargetLocked(aside));
@@ -151,8 +138,7 @@ namespace VoidDrones.Tests
                 var drone = Launch(host.ShipWithController(DroneType.Kinetic), Key.Digit5);
                 var enemy = Spawn(Reclaimer, drone.Muzzle.position + drone.Muzzle.forward * 500f);
                 float before = enemy.HitPoints;
-                LookThrough(drone);
-                Host.Tap(Plugin.MineDropKey.Value);
+                    Host.Tap(Plugin.MineDropKey.Value);
                 HostLoop.Run(5f);
                 Assert.True(before - enemy.HitPoints >= 400f * Plugin.MissileDamage.Value);
             }

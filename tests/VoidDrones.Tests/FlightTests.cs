@@ -125,7 +125,8 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var (_, cruise, _) = ShipWithHiveMind(host);
             cruise.VelocityLocked.Value = true;
-            HostLoop.RunFrame();
+            // A fixed step (the autopilot engages there) falls in this time whatever the frames before left over.
+            HostLoop.Run(Time.fixedDeltaTime);
             Assert.Contains("1 parkings in open space", host.Chat("/drones park 1"));
             // A trial ends parked and held, or at its time limit.
             for (int i = 0; i < 150 && ParkTest.Active; i++) HostLoop.Run(1f);

@@ -107,4 +107,16 @@ public class CinemachineBrainUpdater : MonoBehaviour
     public Camera Camera;
 
     public Camera GetCamera() => Camera;
+
+    /// <summary>The brain's rule: its camera takes the pose and lens of the live, enabled virtual camera of highest priority.</summary>
+    private void LateUpdate()
+    {
+        Cinemachine.CinemachineVirtualCamera live = null;
+        foreach (var vcam in FindObjectsOfType<Cinemachine.CinemachineVirtualCamera>())
+            if (vcam.isActiveAndEnabled && (live == null || vcam.Priority > live.Priority)) live = vcam;
+        if (live == null || Camera == null) return;
+        var state = live.UpdateState(Time.deltaTime);
+        Camera.transform.SetPositionAndRotation(state.RawPosition, state.RawOrientation);
+        Camera.fieldOfView = state.Lens.FieldOfView;
+    }
 }
