@@ -69,14 +69,10 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = bay.GetComponentInParent<PlayerControlledShip>();
-            var scanner = ship.gameObject.AddComponent<ScanComponent>();
+            var scanner = ship.GetComponent<ScanComponent>();
             // The ship's own scan reaches 50 m, so only a drone's scan can mark the enemies below.
             ship.passiveScanRadius.SetBaseValue(50f);
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 0.5f);
-            var drone = DroneController.ByBay[bay.Weapon.photonView.ViewID];
+            var drone = Host.Launch(bay);
             OrbitObject Enemy(float distance)
             {
                 var enemy = new GameObject("Enemy").AddComponent<OrbitObject>();
