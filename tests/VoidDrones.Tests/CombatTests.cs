@@ -20,17 +20,6 @@ namespace VoidDrones.Tests
         private static readonly GUIDUnion Interceptor = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c61");
         private static readonly GUIDUnion Reclaimer = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c63");
 
-        /// <summary>Sits in the bay's seat (picking the equipment on the menu's key, if given), launches its drone and lets it come to rest.</summary>
-        private static DroneController Launch(DroneBayModule bay, Key equipment = Key.None)
-        {
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            if (equipment != Key.None) Host.Tap(equipment);
-            Host.Tap(Plugin.LaunchKey.Value);
-            HostLoop.Run(Plugin.LaunchDelay.Value + 4f);
-            return DroneController.ByBay[bay.Weapon.photonView.ViewID];
-        }
-
         /// <summary>
         /// An enemy from the game content, spawned into the active sector as the game's scenarios do. Its guns are held: its
         /// return fire is not what these tests look at.
@@ -47,13 +36,14 @@ namespace VoidDrones.Tests
         public void SupportBeamHealsADroneAndWeldsABreach()
         {
             using var host = new Host(load: true);
-            // A Kinetic drone, handed back when its pilot leaves the seat, and a Support drone launched the other way...
+            // A Kinetic drone (from a ship clear of the other's hull), handed back when its pilot leaves the seat, and a Support
+            // drone launched the other way...
             var kineticBay = host.ShipWithController(DroneType.Kinetic);
-            kineticBay.Weapon.transform.position = new Vector3(60f, 5f, 0f);
-            var damaged = Launch(kineticBay);
+            kineticBay.GetComponentInParent<PlayerControlledShip>().transform.position = new Vector3(200f, 0f, 0f);
+            var damaged = Host.Launch(kineticBay);
             kineticBay.Weapon.TakeoverChair.IsAvailable = true;
             var supportBay = host.ShipWithController(DroneType.Support);
-            var support = Launch(supportBay);
+            var support = Host.Launch(supportBay);
             // ...which its pilot turns off its controller's line, and the damaged drone comes into its sights.
             for (int i = 0; i < 60; i++)
             {
@@ -68,16 +58,10 @@ namespace VoidDrones.Tests
             HostLoop.Run(1f);
             Assert.True(damaged.Craft.HitPoints > half);
 
-            // The smallest hull the weld needs: a plate of the ship in the beam's path, with a minor breach on it.
-            var ship = supportBay.GetComponentInParent<PlayerControlledShip>();
-            var plate = new GameObject("Hull_Plate") { layer = 13 };
-            plate.transform.SetParent(ship.transform, false);
-            plate.transform.position = support.Muzzle.position + support.Muzzle.forward * 20f;
-            plate.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 20f);
-            var breach = new GameObject("Breach").AddComponent<HullBreach>();
-            breach.transform.SetParent(plate.transform, false);
-            breach.State.condition = BreachCondition.Minor;
-            (ship.GetComponentInChildren<HullDamageController>(true) ?? ship.gameObject.AddComponent<HullDamageController>()).Breaches.Add(breach);
+            // The weld: the beam on one of the ship's own hull breaches, a minor one.
+            var breach = supportBay.GetComponentInParent<PlayerControlledShip>().GetComponentInChildren<HullDamageController>().Breaches[0];
+            breach.SetCondition(BreachCondition.Minor);
+            support.transform.SetPositionAndRotation(breach.transform.position + Vector3.left * 40f, Quaternion.LookRotation(Vector3.right));
             HostLoop.Run(Plugin.WeldTime.Value + 0.5f);
             Mouse.current.leftButton.Release();
             HostLoop.RunFrame();
@@ -90,8 +74,8 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = bay.GetComponentInParent<PlayerControlledShip>();
-            var locks = ship.GetComponent<TargetLockComponent>() ?? ship.gameObject.AddComponent<TargetLockComponent>();
-            var drone = Launch(bay);
+            var locks = ship.GetComponent<TargetLockComponent>();
+            var drone = Host.Launch(bay);
             var aimed = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f);
             var aside = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 400f + drone.transform.right * 200f);
             Host.Tap(Plugin.SpotKey.Value);
@@ -104,7 +88,7 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var drone = Launch(bay);
+            var drone = Host.Launch(bay);
             var enemy = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 300f);
             drone.Craft.ApplyHitDamage(drone.Craft.HitPoints, enemy, default, drone.transform.position, drone.transform.rotation, false);
             HostLoop.RunFrame();
@@ -116,7 +100,7 @@ namespace VoidDrones.Tests
         public void MineSetOffByAnEnemyInItsRangeDamagesIt()
         {
             using var host = new Host(load: true);
-            Launch(host.ShipWithController(DroneType.Kinetic));
+            Host.Launch(host.ShipWithController(DroneType.Kinetic));
             Host.Tap(Plugin.MineDropKey.Value);
             var mine = Object.FindObjectsOfType<ProximityMine>().Single(m => m.GetComponent<DroneMine>() != null);
             var enemy = Spawn(Reclaimer, mine.WorldPosition + Vector3.right * 400f);
@@ -134,11 +118,17 @@ namespace VoidDrones.Tests
             host.Chat("/drones unlock on");
             try
             {
-                // The menu's second equipment tile: the Homing Missile.
-                var drone = Launch(host.ShipWithController(DroneType.Kinetic), Key.Digit5);
+                // The menu's second equipment tile, picked in the seat: the Homing Missile.
+                var bay = host.ShipWithController(DroneType.Kinetic);
+                bay.Weapon.TakeoverChair.IsAvailable = false;
+                HostLoop.RunFrame();
+                Host.Tap(Key.Digit5);
+                var drone = Host.Launch(bay);
+                // The drone comes to rest.
+                HostLoop.Run(4f);
                 var enemy = Spawn(Reclaimer, drone.Muzzle.position + drone.Muzzle.forward * 500f);
                 float before = enemy.HitPoints;
-                    Host.Tap(Plugin.MineDropKey.Value);
+                Host.Tap(Plugin.MineDropKey.Value);
                 HostLoop.Run(5f);
                 Assert.True(before - enemy.HitPoints >= 400f * Plugin.MissileDamage.Value);
             }
@@ -152,7 +142,9 @@ namespace VoidDrones.Tests
         public void DroneKillsAnEnemyAndTheFeedHasItsLine()
         {
             using var host = new Host(load: true);
-            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
+            // The drone comes to rest.
+            HostLoop.Run(4f);
             var enemy = Spawn(Interceptor, drone.Muzzle.position + drone.Muzzle.forward * 300f);
             Mouse.current.leftButton.Press();
             HostLoop.Run(6f);
@@ -168,7 +160,7 @@ namespace VoidDrones.Tests
         {
             // Drones drawn only by the hits they land: the enemy sits nearer the ship than the drone.
             using var host = new Host("[Enemies]\nDroneTargetRange = 0\n[Internal]\nConfigVersion = 30\n", load: true);
-            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
             var enemy = Spawn(Reclaimer, CG.Game.ClientGame.Current.PlayerShip.WorldPosition + Vector3.up * 150f);
             drone.transform.rotation = Quaternion.LookRotation(enemy.WorldPosition - drone.Muzzle.position);
             Mouse.current.leftButton.Press();

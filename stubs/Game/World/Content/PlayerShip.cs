@@ -40,7 +40,10 @@ namespace RuntimeAssets
             ship.gameObject.AddComponent<BuildSocketController>();
             ContentKit.Node(root, "Audio").AddComponent<PlayerShipMovementAudio>();
             var metal = ContentKit.Hull("PlayerShip_Hull");
-            ContentKit.Piece(root, "GFX_PlayerShip_Hull_LOD0", new Vector3(20f, 8f, 50f), Vector3.zero, metal).AddComponent<BoxCollider>().size = new Vector3(20f, 8f, 50f);
+            var hull = ContentKit.Piece(root, "GFX_PlayerShip_Hull_LOD0", new Vector3(20f, 8f, 50f), Vector3.zero, metal);
+            // The hull is on the ships' layer (as the Reclaimer is), which the game's weapons hit.
+            hull.layer = 12;
+            hull.AddComponent<BoxCollider>().size = new Vector3(20f, 8f, 50f);
 
             var sockets = ContentKit.Node(root, "BuildSockets").transform;
             var engine = Module<ShipEngine>(ship, sockets, "Module_Engine", new Vector3(0f, 0f, -20f));
