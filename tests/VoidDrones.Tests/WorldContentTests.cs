@@ -78,8 +78,8 @@ namespace VoidDrones.Tests
             GameSessionManager.ActiveSector.AddOrbitObject(carrier, true);
             HostLoop.RunFrame();
             carrier.ApplyRawDamage(carrier.HitPoints, null);
-            ObjectFactory.DestroyCloneStarObject(carrier);
-            HostLoop.RunFrame();
+            HostLoop.Run(1f);
+            Assert.True(carrier == null);
             var crate = Object.FindObjectsOfType<CompositeWeaponBuildBox>().Single();
             Assert.True(DroneBayAssets.TryGetVariant(crate.WeaponDataRef.AssetGuid, out _));
             var shell = crate.GetComponentInChildren<MeshRenderer>().sharedMaterials[0];
