@@ -4,7 +4,6 @@ using CG.Game.Missions;
 using CG.Game.Scenarios;
 using CG.Game.SpaceObjects.Controllers;
 using CG.Network;
-using CG.Objects;
 using CG.Ship.Modules;
 using CG.Space;
 using Gameplay.Ship.VoidJump;
@@ -26,12 +25,6 @@ namespace VoidDrones.Tests
             module.SetSpatialParent(ClientGame.Current.PlayerShip.GetComponentsInChildren<BuildSocket>().First(s => s.Module == null));
         }
 
-        /// <summary>Spawns the carryable by its GUID, as the game does, and fits it in the socket.</summary>
-        private static void Fit(GUIDUnion guid, ModSocket socket)
-        {
-            socket.Payload = SpawnUtils.SpawnCarryable(guid, socket.transform.position, Quaternion.identity);
-        }
-
         /// <summary>The player ship flown by a powered Void Hive Mind, built from its registered module and installed in a free socket.</summary>
         internal static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
@@ -44,21 +37,6 @@ namespace VoidDrones.Tests
             hiveMind.IsPowered = true;
             HostLoop.RunFrame();
             return (ship, ship.GetModule<CruiseControlModule>(), bay);
-        }
-
-        [Fact]
-        public void UpgradeAndRelicChangeALaunchedDrone()
-        {
-            using var host = new Host(load: true);
-            var bay = host.ShipWithController(DroneType.Kinetic);
-            var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
-            Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
-            Fit(DroneRelics.SwarmResonanceGuid, ClientGame.Current.PlayerShip.transform.Find("RelicSocket").GetComponent<ModSocket>());
-
-            var drone = Host.Launch(bay);
-            Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
-            Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
-            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
         }
 
         [Fact]

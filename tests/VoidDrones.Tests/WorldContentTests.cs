@@ -45,6 +45,7 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
+            // An upgrade in the controller's socket changes the drone launched from it.
             bay.GetComponentInChildren<ModSocket>(true).Payload = SpawnUtils.SpawnCarryable(ExtendedWings, bay.transform.position, Quaternion.identity);
             var drone = Host.Launch(bay);
             Assert.Equal(Plugin.UpgradeWingsScale.Value, Wing(drone, 2).localScale.x, 3);
