@@ -117,12 +117,12 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var (_, cruise, _) = ShipWithHiveMind(host);
             cruise.VelocityLocked.Value = true;
-            HostLoop.Run(10f);
+            // Our voice channel, each frame for 10 s: each line queued plays in its turn, after the one before has ended.
+            var heard = new System.Text.StringBuilder();
+            for (int i = 0; i < 600; i++, HostLoop.RunFrame()) heard.Append(AutopilotVoice.OursPlaying ? '1' : '0');
             Assert.Contains("Voice line: hivemindon", host.Output);
             Assert.Contains("Voice line: autopiloton", host.Output);
-            // The first line ends after its length, so the second is played rather than dropped, and ends too.
-            Assert.DoesNotContain("dropped", host.Output);
-            Assert.False(AutopilotVoice.OursPlaying);
+            Assert.Equal(host.Output.Split("Voice line: ").Length - 1, heard.ToString().Split('0', System.StringSplitOptions.RemoveEmptyEntries).Length);
         }
 
         [Fact]
