@@ -1,6 +1,5 @@
 using CG.Network;
 using CG.Objects;
-using CG.Ship.Modules;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -33,6 +32,7 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = CG.Game.ClientGame.Current.PlayerShip;
             var socket = ship.transform.Find("RelicSocket").GetComponent<ModSocket>();
+            // The ship stand-in has no shield stat, so the ship's ShieldRecharge modifiers are read through a ModifiableFloat.
             var shieldRecharge = new CG.Space.ModifiableFloat(1f) { Stats = ship.Stats, Stat = ResourceAssets.StatType.ShieldRecharge };
             float damage = bay.Weapon.Damage.Value;
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
@@ -50,12 +50,10 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var ship = CG.Game.ClientGame.Current.PlayerShip;
-            // The other weapon is unlocked this session, as in a run.
+            // Another weapon that the fabricator's first tier offers.
             string installed = bay.Variant.WeaponName;
             var options = DroneWeaponSwap.Options(bay.Variant);
-            int pick = options.FindIndex(option => option.Variant != bay.Variant);
-            ship.GetModule<FabricatorModule>().SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
+            int pick = options.FindIndex(option => option.Variant != bay.Variant && option.Available);
 
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();
