@@ -24,6 +24,9 @@ namespace VoidDrones.Tests
             HostLoop.Run(1f);
             Keyboard.current[Plugin.KeyForward.Value].Release();
             Assert.True(Vector3.Dot(drone.transform.position - before, drone.transform.forward) > 20f);
+            // In flight the cockpit HUD stays shown and the range static is on.
+            Assert.True(DroneCockpitHud.Active);
+            Assert.NotNull(GameObject.Find("VoidDrones_StaticVolume"));
 
             // A damaged drone charges the respawn cooldown when it is recalled.
             drone.Craft.ApplyRawDamage(drone.Craft.HitPoints * 0.8f, null);

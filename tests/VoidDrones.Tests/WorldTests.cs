@@ -41,6 +41,15 @@ namespace VoidDrones.Tests
             for (int frame = 0; frame < 600 && shot == null; frame++, HostLoop.RunFrame())
                 shot = projectiles.FirstOrDefault(p => p != null && p.Source == carrier && !earlier.Contains(p));
             Assert.True(Vector3.Angle(shot.transform.forward, ship.WorldPosition - shot.transform.position) < 1.5f * (1f + Plugin.CarrierSpread.Value));
+            // Its rounds deal the scaled damage of the Reclaimer's round, and its guns fire again after their scaled cooldown.
+            var gun = carrier.GetComponentInChildren<CG.Game.SpaceObjects.Controllers.NpcShooter>().Shots[0];
+            Assert.Equal(gun.Projectile.Damage.Value * Plugin.CarrierWeaponDamage.Value, shot.Damage.Value, 3);
+            float fired = Time.time;
+            var burst = projectiles.ToList();
+            shot = null;
+            for (int frame = 0; frame < 600 && shot == null; frame++, HostLoop.RunFrame())
+                shot = projectiles.FirstOrDefault(p => p != null && p.Source == carrier && !burst.Contains(p));
+            Assert.InRange(Time.time - fired, gun.Cooldown.Value / Plugin.CarrierFireRate.Value - 0.05f, gun.Cooldown.Value / Plugin.CarrierFireRate.Value + 0.05f);
             var sector = ship.Sector.OrbitObjects;
             Assert.Single(sector, o => o.ContainerGuid == HollowCarrierAssets.WingGuid);
             Assert.True(sector.Count(o => o.ContainerGuid == HollowCarrierAssets.WingMemberGuid) > 1);
