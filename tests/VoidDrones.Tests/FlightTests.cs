@@ -4,7 +4,6 @@ using CG.Game.Missions;
 using CG.Game.Scenarios;
 using CG.Game.SpaceObjects.Controllers;
 using CG.Network;
-using CG.Objects;
 using CG.Ship.Modules;
 using CG.Space;
 using Gameplay.Ship.VoidJump;
@@ -26,12 +25,6 @@ namespace VoidDrones.Tests
             module.SetSpatialParent(ClientGame.Current.PlayerShip.GetComponentsInChildren<BuildSocket>().First(s => s.Module == null));
         }
 
-        /// <summary>Spawns the carryable by its GUID, as the game does, and fits it in the socket.</summary>
-        private static void Fit(GUIDUnion guid, ModSocket socket)
-        {
-            socket.Payload = SpawnUtils.SpawnCarryable(guid, socket.transform.position, Quaternion.identity);
-        }
-
         /// <summary>The player ship flown by a powered Void Hive Mind, built from its registered module and installed in a free socket.</summary>
         internal static (PlayerControlledShip ship, CruiseControlModule cruise, DroneBayModule bay) ShipWithHiveMind(Host host)
         {
@@ -44,21 +37,6 @@ namespace VoidDrones.Tests
             hiveMind.IsPowered = true;
             HostLoop.RunFrame();
             return (ship, ship.GetModule<CruiseControlModule>(), bay);
-        }
-
-        [Fact]
-        public void UpgradeAndRelicChangeALaunchedDrone()
-        {
-            using var host = new Host(load: true);
-            var bay = host.ShipWithController(DroneType.Kinetic);
-            var plating = CarryableContainer.Instance.AssetDescriptions.First(d => d.Asset != null && d.Asset.name == "Mod_VoidDrones_Plating").AssetGuid;
-            Fit(plating, bay.GetComponentInChildren<ModSocket>(true));
-            Fit(DroneRelics.SwarmResonanceGuid, ClientGame.Current.PlayerShip.transform.Find("RelicSocket").GetComponent<ModSocket>());
-
-            var drone = Host.Launch(bay);
-            Assert.Contains(DroneUpgrade.Plating, drone.Upgrades);
-            Assert.Contains($"x{Plugin.DroneHealthMultiplier.Value * (1f + Plugin.UpgradePlatingHealth.Value):0.00} health", host.Output);
-            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
         }
 
         [Fact]
@@ -125,7 +103,8 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var (_, cruise, _) = ShipWithHiveMind(host);
             cruise.VelocityLocked.Value = true;
-            HostLoop.RunFrame();
+            // A fixed step (the autopilot engages there) falls in this time whatever the frames before left over.
+            HostLoop.Run(Time.fixedDeltaTime);
             Assert.Contains("1 parkings in open space", host.Chat("/drones park 1"));
             // A trial ends parked and held, or at its time limit.
             for (int i = 0; i < 150 && ParkTest.Active; i++) HostLoop.Run(1f);
@@ -138,12 +117,12 @@ namespace VoidDrones.Tests
             using var host = new Host(load: true);
             var (_, cruise, _) = ShipWithHiveMind(host);
             cruise.VelocityLocked.Value = true;
-            HostLoop.Run(10f);
+            // Our voice channel, each frame for 10 s: each line queued plays in its turn, after the one before has ended.
+            var heard = new System.Text.StringBuilder();
+            for (int i = 0; i < 600; i++, HostLoop.RunFrame()) heard.Append(AutopilotVoice.OursPlaying ? '1' : '0');
             Assert.Contains("Voice line: hivemindon", host.Output);
             Assert.Contains("Voice line: autopiloton", host.Output);
-            // The first line ends after its length, so the second is played rather than dropped, and ends too.
-            Assert.DoesNotContain("dropped", host.Output);
-            Assert.False(AutopilotVoice.OursPlaying);
+            Assert.Equal(host.Output.Split("Voice line: ").Length - 1, heard.ToString().Split('0', System.StringSplitOptions.RemoveEmptyEntries).Length);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using CG.Network;
 using CG.Objects;
-using CG.Ship.Modules;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -33,11 +32,13 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = CG.Game.ClientGame.Current.PlayerShip;
             var socket = ship.transform.Find("RelicSocket").GetComponent<ModSocket>();
+            // The ship stand-in has no shield stat, so the ship's ShieldRecharge modifiers are read through a ModifiableFloat.
             var shieldRecharge = new CG.Space.ModifiableFloat(1f) { Stats = ship.Stats, Stat = ResourceAssets.StatType.ShieldRecharge };
             float damage = bay.Weapon.Damage.Value;
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
             Assert.NotNull(Host.Launch(bay));
             Assert.Equal(damage * (1f + Plugin.SwarmDamageBonus.Value), bay.Weapon.Damage.Value, 3);
+            Assert.Contains($"cooldown {Plugin.BoostCooldown.Value / Plugin.SwarmBoostRecharge.Value:0.#} s", host.Output);
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SignalAmplifierGuid, Vector3.zero, Quaternion.identity, null);
             HostLoop.RunFrame();
             Assert.Equal(damage, bay.Weapon.Damage.Value, 3);
@@ -49,12 +50,10 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
-            var ship = CG.Game.ClientGame.Current.PlayerShip;
-            // The other weapon is unlocked this session, as in a run.
+            // Another weapon that the fabricator's first tier offers.
             string installed = bay.Variant.WeaponName;
             var options = DroneWeaponSwap.Options(bay.Variant);
-            int pick = options.FindIndex(option => option.Variant != bay.Variant);
-            ship.GetModule<FabricatorModule>().SessionBasedUnlockPool.Add(options[pick].Variant.BaseRecipeGuid);
+            int pick = options.FindIndex(option => option.Variant != bay.Variant && option.Available);
 
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();

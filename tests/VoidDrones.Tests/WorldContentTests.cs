@@ -45,6 +45,7 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var bay = host.ShipWithController(DroneType.Kinetic);
+            // An upgrade in the controller's socket changes the drone launched from it.
             bay.GetComponentInChildren<ModSocket>(true).Payload = SpawnUtils.SpawnCarryable(ExtendedWings, bay.transform.position, Quaternion.identity);
             var drone = Host.Launch(bay);
             Assert.Equal(Plugin.UpgradeWingsScale.Value, Wing(drone, 2).localScale.x, 3);
@@ -78,8 +79,8 @@ namespace VoidDrones.Tests
             GameSessionManager.ActiveSector.AddOrbitObject(carrier, true);
             HostLoop.RunFrame();
             carrier.ApplyRawDamage(carrier.HitPoints, null);
-            ObjectFactory.DestroyCloneStarObject(carrier);
-            HostLoop.RunFrame();
+            HostLoop.Run(1f);
+            Assert.True(carrier == null);
             var crate = Object.FindObjectsOfType<CompositeWeaponBuildBox>().Single();
             Assert.True(DroneBayAssets.TryGetVariant(crate.WeaponDataRef.AssetGuid, out _));
             var shell = crate.GetComponentInChildren<MeshRenderer>().sharedMaterials[0];
