@@ -175,7 +175,8 @@ namespace VoidDrones.Tests
         public void ShotOnACarrierClawLowersTheCarriersHealth()
         {
             using var host = new Host(load: true);
-            var drone = Launch(host.ShipWithController(DroneType.Kinetic));
+            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
+            HostLoop.Run(4f);
             var carrier = Spawn(HollowCarrierAssets.CarrierGuid, drone.Muzzle.position + drone.Muzzle.forward * 300f);
             // The carrier moved so that its left claw, a destroyable part, sits on the drone's aim.
             Transform claw = carrier.transform.Find("GFX_Reclaimer_Claw_L");
