@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VoidDrones.Tests
 {
-    /// <summary>The parts the first commit left unstarted, now joined.</summary>
+    /// <summary>The /drones carrier command, the Recon Sweep's schedule, mission and calamity bonus, and the Hive Mind's status screen and command map.</summary>
     public class JoinTests
     {
         [Fact]

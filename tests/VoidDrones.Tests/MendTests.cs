@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VoidDrones.Tests
 {
-    /// <summary>The mends of issue 13, through a launched drone and the seat.</summary>
+    /// <summary>The Balance multipliers on the bay weapon, the relics' drone damage and shield recharge, and a refused weapon swap, through a launched drone and the seat.</summary>
     public class MendTests
     {
         [Fact]
