@@ -46,9 +46,11 @@ namespace VoidDrones.Tests
             var (ship, _, bay) = ShipWithHiveMind(host);
             var jump = ship.GetComponent<VoidJumpSystem>();
             var drive = ship.GetModule<VoidDriveModule>();
-            // The crew pulls both engine levers, and the pilot sets the exit vector once the drive is full.
+            // The crew pulls both engine levers, and the pilot sets the exit vector once the drive is full; the ship's own line for
+            // the charged drive is left out, as the Hive Mind says its own.
             for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
             HostLoop.Run(21f);
+            Assert.Contains("(EngineChargedEvent) left out", host.Output);
             jump.ExitVectorSet(true);
             var drone = Host.Launch(bay);
 
@@ -58,6 +60,12 @@ namespace VoidDrones.Tests
             Assert.Contains("Recalled 1 drone(s): void jump started", host.Output);
             HostLoop.Run(Plugin.RecallDelay.Value + 0.5f);
             Assert.True(drone == null);
+
+            // The jump ends in the run's next sector, where the bay launches again.
+            var left = ship.Sector;
+            HostLoop.Run(8f);
+            Assert.NotSame(left, ship.Sector);
+            Assert.Same(ship.Sector, Host.Launch(bay).Craft.Sector);
         }
 
         [Fact]

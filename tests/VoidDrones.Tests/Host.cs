@@ -25,7 +25,6 @@ namespace VoidDrones.Tests
     internal sealed class Host : IDisposable
     {
         private static bool loaded;
-        private static int sectors;
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console = Console.Out;
         private HashSet<GameObject> before;
@@ -66,8 +65,7 @@ namespace VoidDrones.Tests
             GameSessionManager.ActiveSession ??= new GameSession { ActiveQuest = new Gameplay.Quests.Quest { Asset = tables.SurvivorQuest } };
             var ship = (PlayerControlledShip)ObjectFactory.InstantiateSpaceObjectByGUID(tables.PlayerShipRef.AssetGuid, Vector3.zero, Quaternion.identity, null);
             ClientGame.Current.PlayerShip = ship;
-            GameSessionManager.ActiveSector = new GameSessionSector { Id = ++sectors, Name = "Test Sector " + sectors };
-            GameSessionManager.ActiveSector.AddOrbitObject(ship, true);
+            GameSessionManager.EnterNextSector(ship);
             var socket = ship.GetComponentsInChildren<CG.Game.SpaceObjects.Controllers.BuildSocket>().First(s => s.Module == null);
             var weapon = (CompositeWeaponModule)ObjectFactory.InstantiateSpaceObjectByGUID(
                 DroneTypeDef.Get(type).CoreGuid, socket.WorldPosition, socket.WorldRotation, null);

@@ -101,7 +101,7 @@ namespace VoidDrones.Tests
         public void PlayerBackAboardFromEvaSurvivesTheJump()
         {
             using var host = new Host(load: true);
-            var (ship, _, bay) = FlightTests.ShipWithHiveMind(host);
+            var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
             var drive = ship.GetModule<VoidDriveModule>();
             for (int i = 0; i < 2; i++) drive.SetEngineCharging(i, true, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, drive.photonView));
             HostLoop.Run(21f);
@@ -110,11 +110,8 @@ namespace VoidDrones.Tests
             player.IsInSpace = true;
             player.OnPlayerShip = false;
 
-            // The jump starts while the player is out, so the deserter warning's kill routine runs; the player then comes back aboard.
-            bay.Weapon.TakeoverChair.IsAvailable = false;
-            HostLoop.RunFrame();
-            Host.Tap(Plugin.RemoteJumpKey.Value);
-            Host.Tap(Plugin.RemoteJumpKey.Value);
+            // The crew pulls the jump lever while the player is out, so the deserter warning's kill routine runs; the player then comes back aboard.
+            drive.GetComponentInChildren<MultiOptionClicker>().Click();
             HostLoop.Run(1f);
             player.IsInSpace = false;
             player.OnPlayerShip = true;
@@ -163,9 +160,15 @@ namespace VoidDrones.Tests
             var before = lever.InteractionInfo;
             lever.Click();
             HostLoop.RunFrame();
-            Assert.Equal(1, module.GetComponentInChildren<AutoMechanicAction>().TriSwitch.Value);
+            var action = module.GetComponentInChildren<AutoMechanicAction>();
+            Assert.Equal(1, action.TriSwitch.Value);
             Assert.NotSame(before, lever.InteractionInfo);
             Assert.EndsWith("_HiveMind", lever.InteractionInfo.name);
+            // The switch started the action's cooldown, which a powered Hive Mind has none of.
+            Assert.True(action.RemainingTime > 0f);
+            ((CellModule)module).IsPowered = true;
+            HostLoop.Run(Time.fixedDeltaTime);
+            Assert.Equal(0f, action.RemainingTime);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace Gameplay.Ship.VoidJump
 {
     /// <summary>
     /// The ship's void jump state machine; ActiveState is the phase it is in. A jump under way aligns, spins up and
-    /// then is done, leaving the system inactive.
+    /// then is done: the ship is in the run's next sector and the system is inactive.
     /// </summary>
     public class VoidJumpSystem : MonoBehaviour
     {
@@ -40,7 +40,7 @@ namespace Gameplay.Ship.VoidJump
         {
             float inPhase = Time.time - enteredAt;
             if (ActiveState is VoidJumpAligning && inPhase >= AlignTime) Enter(new VoidJumpSpinningUp());
-            else if (ActiveState is VoidJumpSpinningUp && inPhase >= SpinUpTime) { JumpsMade++; Enter(new VoidJumpInactive()); }
+            else if (ActiveState is VoidJumpSpinningUp && inPhase >= SpinUpTime) { JumpsMade++; GameSessionManager.EnterNextSector(GetComponent<CG.Space.OrbitObject>()); Enter(new VoidJumpInactive()); }
         }
 
         public static Type GetPhase(VoidJumpState state) => state?.GetType();

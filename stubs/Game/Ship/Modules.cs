@@ -216,16 +216,25 @@ namespace CG.Ship.Modules
         public bool IsCharging;
         public float JumpCharge;
         public bool[] EngineChargingStates = new bool[0];
+        /// <summary>The ship's status event raised when the drive becomes fully charged.</summary>
+        public CG.Ship.Status.EngineChargedEvent ChargedEvent;
 
         /// <summary>Seconds for all engines charging together to fill a powered drive.</summary>
         private const float ChargeTime = 20f;
+
+        /// <summary>A player's pull of the drive's lever (its clicker) is the jump lever.</summary>
+        private void Start()
+        {
+            var lever = GetComponentInChildren<global::Client.Player.Interactions.MultiOptionClicker>();
+            if (lever != null) lever.OptionSelected += _ => OnJumpLeverPulled();
+        }
 
         public void SetEngineCharging(int index, bool charging, PhotonMessageInfo info)
         {
             EngineChargingStates[index] = charging;
         }
 
-        /// <summary>Each fixed step every charging engine adds its share of the charge, until the drive is full.</summary>
+        /// <summary>Each fixed step every charging engine adds its share of the charge, until the drive is full, which raises its charged event.</summary>
         protected void FixedUpdate()
         {
             int engines = Array.FindAll(EngineChargingStates, on => on).Length;
@@ -233,6 +242,7 @@ namespace CG.Ship.Modules
             if (!IsCharging) return;
             JumpCharge = Mathf.Min(1f, JumpCharge + Time.deltaTime / ChargeTime * engines / EngineChargingStates.Length);
             IsFullyCharged = JumpCharge >= 1f;
+            if (IsFullyCharged) ChargedEvent?.Fire();
         }
 
         /// <summary>With the exit vector set and the drive full, the lever starts the jump, which spends the charge.</summary>
@@ -275,11 +285,18 @@ namespace CG.Ship.Modules.AutoMechanic
         public Action OnVisualUpdate;
         public CG.Ship.Modules.ShipValue<int> TriSwitch = new CG.Ship.Modules.ShipValue<int>();
 
-        /// <summary>The three-way switch follows the lever on the same object.</summary>
+        /// <summary>Seconds an action waits after the switch changes it.</summary>
+        private const float Cooldown = 10f;
+
+        /// <summary>The three-way switch follows the lever on the same object; a click that changes the action starts its cooldown.</summary>
         private void Awake()
         {
             var lever = GetComponent<global::Client.Player.Interactions.MultiOptionClicker>();
-            if (lever != null) lever.OptionSelected += option => TriSwitch.Value = option;
+            if (lever != null) lever.OptionSelected += option =>
+            {
+                if (option != TriSwitch.Value) RemainingTime = Cooldown;
+                TriSwitch.Value = option;
+            };
         }
 
         protected void FixedUpdate() { RemainingTime = Mathf.Max(0f, RemainingTime - Time.fixedDeltaTime); }
@@ -479,6 +496,7 @@ namespace CG.Ship.Status
 
     public abstract class AbstractShipStatusEvent : ScriptableObject
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Fire() { }
     }
 

@@ -90,11 +90,20 @@ public class GameSession
     public Gameplay.Quests.Quest ActiveQuest;
 }
 
-/// <summary>The running session; the host sets ActiveSession and ActiveSector.</summary>
+/// <summary>The running session; the host sets ActiveSession.</summary>
 public static class GameSessionManager
 {
     public static GameSession ActiveSession { get; set; }
     public static CG.Space.GameSessionSector ActiveSector { get; set; }
+
+    /// <summary>The session's sector change: the ship leaves the active sector for the run's next one, which becomes the active sector.</summary>
+    public static void EnterNextSector(CG.Space.OrbitObject ship)
+    {
+        int id = (ActiveSector?.Id ?? 0) + 1;
+        ActiveSector?.OrbitObjects.Remove(ship);
+        ActiveSector = new CG.Space.GameSessionSector { Id = id, Name = "Sector " + id };
+        ActiveSector.AddOrbitObject(ship, true);
+    }
 
     public static System.Collections.Generic.List<CG.Space.OrbitObject> ActiveOrbitObjects =>
         ActiveSector != null ? ActiveSector.OrbitObjects : new System.Collections.Generic.List<CG.Space.OrbitObject>();

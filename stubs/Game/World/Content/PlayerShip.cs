@@ -20,9 +20,9 @@ namespace RuntimeAssets
     internal static partial class GameContent
     {
         /// <summary>The player ship: its platform, void jump system, scanner and target locks on the root; its hull's collider; build
-        /// sockets holding the engine, cruise control (with its repulsion bumper, 20 m round the hull), helm, void drive, gravity
-        /// scoop and fabricator, and four empty weapon sockets; the relic socket; the hull with four breaches, each with its major
-        /// plate socket.</summary>
+        /// sockets holding the engine, cruise control (with its repulsion bumper, 20 m round the hull), helm, void drive (with its
+        /// lever and charged event), gravity scoop and fabricator, and four empty weapon sockets; the relic socket; the hull with four
+        /// breaches, each with its major plate socket.</summary>
         static partial void PlayerShip()
         {
             var ship = ContentKit.Prefab<PlayerControlledShip>("PlayerShip_Frigate", Kit1.Guid(0x200), "Frigate", "The crew's ship.");
@@ -56,7 +56,11 @@ namespace RuntimeAssets
             bumper.size = new Vector3(60f, 48f, 90f);
             var helm = Module<Helm>(ship, sockets, "Module_Helm", new Vector3(0f, 0f, 20f));
             helm.Chair = ContentKit.Node(helm.transform, "Interactive_Chair_Helm").AddComponent<Chair>();
-            Module<VoidDriveModule>(ship, sockets, "Module_VoidDrive", new Vector3(0f, 0f, -15f)).EngineChargingStates = new bool[2];
+            var drive = Module<VoidDriveModule>(ship, sockets, "Module_VoidDrive", new Vector3(0f, 0f, -15f));
+            drive.EngineChargingStates = new bool[2];
+            drive.ChargedEvent = ScriptableObject.CreateInstance<CG.Ship.Status.EngineChargedEvent>();
+            drive.ChargedEvent.name = "ShipStatus_EngineCharged";
+            ContentKit.Node(drive.transform, "Interactable_JumpLever").AddComponent<Client.Player.Interactions.MultiOptionClicker>();
             var scoop = Module<GravityScoopModule>(ship, sockets, "Module_GravityScoop", new Vector3(0f, -3f, 10f));
             for (var i = 0; i < 2; i++)
             {
