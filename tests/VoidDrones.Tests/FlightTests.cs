@@ -93,8 +93,19 @@ namespace VoidDrones.Tests
             cruise.VelocityLocked.Value = true;
             HostLoop.Run(20f);
             Assert.True(before - Vector3.Distance(ship.transform.position, target.WorldPosition) > 300f);
-            // While it flies, the pilot's perks raise the ship's top speed.
+            Assert.Contains("renderer(s) taken out of the ship's zone occlusion", host.Output);
+            // The crew goes out and is left 1 km behind: the powered Hive Mind keeps the cruise on.
+            var player = CG.Game.Player.LocalPlayer.Instance;
+            player.IsInSpace = true;
+            player.transform.SetParent(null, false);
+            player.transform.position = ship.transform.position - ship.transform.forward * 1000f;
+            HostLoop.Run(1f);
+            Assert.True(cruise.VelocityLocked.Value);
+            // While it flies, the pilot's perks raise the ship's top speed; a player taking the helm's chair takes them off.
             Assert.True(ShipPilotHelper.MaxVelocity(ship.Platform, ship.GetModule<ShipEngine>()).z > 100f);
+            ((TakeoverChair)ship.GetModule<Helm>().Chair).IsAvailable = false;
+            HostLoop.Run(0.1f);
+            Assert.Equal(100f, ShipPilotHelper.MaxVelocity(ship.Platform, ship.GetModule<ShipEngine>()).z, 3);
         }
 
         [Fact]

@@ -32,8 +32,7 @@ namespace VoidDrones.Tests
             var bay = host.ShipWithController(DroneType.Kinetic);
             var ship = CG.Game.ClientGame.Current.PlayerShip;
             var socket = ship.transform.Find("RelicSocket").GetComponent<ModSocket>();
-            // The ship stand-in has no shield stat, so the ship's ShieldRecharge modifiers are read through a ModifiableFloat.
-            var shieldRecharge = new CG.Space.ModifiableFloat(1f) { Stats = ship.Stats, Stat = ResourceAssets.StatType.ShieldRecharge };
+            var shieldRecharge = ship.GetComponentInChildren<CG.Ship.Shield.Shield>().Recharge;
             float damage = bay.Weapon.Damage.Value;
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SwarmResonanceGuid, Vector3.zero, Quaternion.identity, null);
             Assert.NotNull(Host.Launch(bay));
@@ -42,7 +41,7 @@ namespace VoidDrones.Tests
             socket.Payload = (CarryableObject)ObjectFactory.InstantiateSpaceObjectByGUID(DroneRelics.SignalAmplifierGuid, Vector3.zero, Quaternion.identity, null);
             HostLoop.RunFrame();
             Assert.Equal(damage, bay.Weapon.Damage.Value, 3);
-            Assert.Equal(1f - Plugin.AmplifierShieldPenalty.Value, shieldRecharge.Value, 3);
+            Assert.Equal(shieldRecharge.BaseValue * (1f - Plugin.AmplifierShieldPenalty.Value), shieldRecharge.Value, 3);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the game's ship modules (CG.Ship.*; not available here): only the members this plug-in uses.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using CG.Space;
 using Photon.Pun;
 using UnityEngine;
@@ -45,6 +46,8 @@ namespace CG.Ship.Modules
         {
             transform.SetParent(socket != null ? socket.transform : null, true);
             if (socket != null) socket.Module = this;
+            // A module built in a socket of an occluded room joins the room's list.
+            socket?.GetComponentInParent<CG.Graphics.OcclusionNode>()?.Join(gameObject);
         }
     }
 
@@ -88,8 +91,16 @@ namespace CG.Ship.Modules
         }
 
         private void OnShipCollision() { NetworkNotifyDisableCruiseMode((byte)Status.CruisingModeStatus.Off); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void NetworkNotifyDisableCruiseMode(byte cruisingModeStatus) { VelocityLocked.Value = false; }
-        private bool CheckDisableDueToPlayersFar() { return false; }
+        /// <summary>A player farther than this from the ship (m) is far from it.</summary>
+        private const float PlayersFarDistance = 500f;
+
+        /// <summary>True while every player of the game is farther than PlayersFarDistance from the ship.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool CheckDisableDueToPlayersFar() =>
+            CG.Game.ClientGame.Current != null
+            && CG.Game.ClientGame.Current.Players.TrueForAll(player => Vector3.Distance(player.transform.position, transform.root.position) > PlayersFarDistance);
     }
 
     public class RepulsionSystem : MonoBehaviour
@@ -444,7 +455,13 @@ namespace CG.Ship.Scanning
 
 namespace CG.Ship.Shield
 {
-    public class Shield : MonoBehaviour { }
+    /// <summary>A craft's shield: its recharge reads the ShieldRecharge stat on the craft's Stats.</summary>
+    public class Shield : MonoBehaviour
+    {
+        public ModifiableFloat Recharge = new ModifiableFloat(1f) { Stat = ResourceAssets.StatType.ShieldRecharge };
+
+        private void Awake() => Recharge.Stats = GetComponentInParent<SpaceCraft>()?.Stats;
+    }
     public class ShieldDamagable : MonoBehaviour { }
 }
 

@@ -9,7 +9,8 @@ using UnityEngine;
 
 namespace CG.Game
 {
-    /// <summary>The running client game; the host sets Current and PlayerShip. It starts with its scene's objects.</summary>
+    /// <summary>The running client game; the host sets Current and PlayerShip. It starts with its scene's objects; the players
+    /// not in space are aboard the player ship and ride with it.</summary>
     public class ClientGame : MonoBehaviour
     {
         public static ClientGame Current { get; set; }
@@ -22,7 +23,11 @@ namespace CG.Game
         public PlayerControlledShip PlayerShip
         {
             get => playerShip;
-            set => playerShip = value;
+            set
+            {
+                playerShip = value;
+                if (value != null) foreach (var player in Players) if (!player.IsInSpace) player.transform.SetParent(value.transform, false);
+            }
         }
     }
 

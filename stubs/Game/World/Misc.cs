@@ -92,6 +92,12 @@ namespace CG.Graphics
         private List<Renderer> _renderersToDisable = new List<Renderer>();
         private bool _isShowingRenderers = true;
 
+        /// <summary>The node lists the renderers under it (a room's, or a module's own).</summary>
+        private void Awake() => _renderersToDisable = new List<Renderer>(GetComponentsInChildren<Renderer>(true));
+
+        /// <summary>A module built in the node's room joins its list.</summary>
+        internal void Join(GameObject module) => _renderersToDisable.AddRange(module.GetComponentsInChildren<Renderer>(true));
+
         public void ToggleRenderers(bool show)
         {
             _isShowingRenderers = show;

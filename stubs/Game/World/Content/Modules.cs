@@ -55,6 +55,8 @@ namespace RuntimeAssets
 
             ContentKit.Piece(root, "Enhancement_StandingPanel", new Vector3(0.6f, 1.2f, 0.1f), new Vector3(-0.8f, 0.8f, 0.6f), ContentKit.Hull("Enhancement_Panel_Props"));
             ContentKit.Node(machine, "Light_Automechanic").AddComponent<Light>().color = new Color(1f, 0.6f, 0.1f);
+            // The module's own occlusion node, over its renderers.
+            module.gameObject.AddComponent<CG.Graphics.OcclusionNode>();
 
             ModuleContainer.Instance.RegisterRuntimeAsset(module.ContainerGuid, new ModuleDef { Asset = module, Category = ECategory.CloneProduct });
             var carryable = new CarryableDef { Asset = box };

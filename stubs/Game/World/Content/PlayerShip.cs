@@ -1,11 +1,13 @@
 // Stand-in for the game's content (not available here): the player ship a run starts with, its modules, sockets and hull breaches.
 using System.Reflection;
 using CG.Game.SpaceObjects.Controllers;
+using CG.Graphics;
 using CG.Objects;
 using CG.Ship.Hull;
 using CG.Ship.Modules;
 using CG.Ship.Repair;
 using CG.Ship.Scanning;
+using CG.Ship.Shield;
 using CG.Ship.TargetLocking;
 using CG.Space;
 using Gameplay.Carryables;
@@ -20,9 +22,9 @@ namespace RuntimeAssets
     internal static partial class GameContent
     {
         /// <summary>The player ship: its platform, void jump system, scanner and target locks on the root; its hull's collider; build
-        /// sockets holding the engine, cruise control (with its repulsion bumper, 20 m round the hull), helm, void drive, gravity
-        /// scoop and fabricator, and four empty weapon sockets; the relic socket; the hull with four breaches, each with its major
-        /// plate socket.</summary>
+        /// sockets holding the engine, cruise control (with its repulsion bumper, 20 m round the hull), helm (with its takeover chair),
+        /// void drive, gravity scoop and fabricator, and four empty weapon sockets, in one room with its occlusion node; the relic
+        /// socket; the shield; the hull with four breaches, each with its major plate socket.</summary>
         static partial void PlayerShip()
         {
             var ship = ContentKit.Prefab<PlayerControlledShip>("PlayerShip_Frigate", Kit1.Guid(0x200), "Frigate", "The crew's ship.");
@@ -55,7 +57,7 @@ namespace RuntimeAssets
             bumper.center = cruise.ShipRepulsion.transform.InverseTransformPoint(root.position);
             bumper.size = new Vector3(60f, 48f, 90f);
             var helm = Module<Helm>(ship, sockets, "Module_Helm", new Vector3(0f, 0f, 20f));
-            helm.Chair = ContentKit.Node(helm.transform, "Interactive_Chair_Helm").AddComponent<Chair>();
+            helm.Chair = ContentKit.Node(helm.transform, "Interactive_Chair_Helm").AddComponent<TakeoverChair>();
             Module<VoidDriveModule>(ship, sockets, "Module_VoidDrive", new Vector3(0f, 0f, -15f)).EngineChargingStates = new bool[2];
             var scoop = Module<GravityScoopModule>(ship, sockets, "Module_GravityScoop", new Vector3(0f, -3f, 10f));
             for (var i = 0; i < 2; i++)
@@ -72,6 +74,8 @@ namespace RuntimeAssets
                 Socket(sockets, "BuildSocket_Weapon_" + i, new Vector3(i % 2 == 0 ? -8f : 8f, 4f, i < 2 ? 10f : -10f));
 
             ContentKit.Node(root, "RelicSocket").AddComponent<ModSocket>();
+            ContentKit.Node(root, "Shield").AddComponent<Shield>();
+            sockets.gameObject.AddComponent<OcclusionNode>();
 
             var damage = ContentKit.Node(root, "Hull").AddComponent<HullDamageController>();
             for (var i = 0; i < 4; i++)
