@@ -33,12 +33,13 @@ namespace UnityEngine
         {
             var behaviours = Behaviours();
             foreach (var b in behaviours) if (Live(b)) b.RunStart();
-            // FixedUpdate once per fixedDeltaTime of elapsed time, with Time at the fixed step's values, as Unity does.
+            // FixedUpdate once per fixedDeltaTime of elapsed time, with Time at the fixed step's values, as Unity does: the
+            // steps catch up to the frame's time, so in Update fixedTime is the last step's time, at or below time.
             float frameTime = Time.time;
             Time.deltaTime = Time.fixedDeltaTime;
-            for (; Time.fixedTime <= frameTime; Time.fixedTime += Time.fixedDeltaTime)
+            while (Time.fixedTime + Time.fixedDeltaTime <= frameTime)
             {
-                Time.time = Time.fixedTime;
+                Time.time = Time.fixedTime += Time.fixedDeltaTime;
                 foreach (var b in behaviours) if (Live(b)) b.Call("FixedUpdate");
             }
             Time.time = frameTime;

@@ -60,7 +60,7 @@ namespace TMPro
         {
             get
             {
-                var links = System.Text.RegularExpressions.Regex.Matches(textValue, "<link=\"?([^\">]*)\"?>");
+                var links = LinkTags.Matches(textValue);
                 var info = new TMP_TextInfo { characterCount = textValue.Length, lineCount = textValue.Split('\n').Length, linkCount = links.Count, linkInfo = new TMP_LinkInfo[links.Count] };
                 for (int i = 0; i < links.Count; i++) info.linkInfo[i] = new TMP_LinkInfo { id = links[i].Groups[1].Value };
                 return info;
@@ -68,6 +68,9 @@ namespace TMPro
         }
 
         public void SetText(string sourceText) => text = sourceText;
+
+        /// <summary>The opening &lt;link&gt; tags, in the order of the text info's links.</summary>
+        internal static readonly System.Text.RegularExpressions.Regex LinkTags = new System.Text.RegularExpressions.Regex("<link=\"?([^\">]*)\"?>");
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -79,7 +82,25 @@ namespace TMPro
 
     public static class TMP_TextUtilities
     {
-        /// <summary>No glyphs are laid out here, so no point is over a link.</summary>
-        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera) => -1;
+        /// <summary>
+        /// The text's lines laid out plainly: one font size high each, from the rect's top. Gives the index of the link
+        /// that spans the line under the point, or -1 when the point is off the rect or its line holds no link.
+        /// </summary>
+        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera)
+        {
+            var rect = text.rectTransform;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, position, camera, out Vector2 local) || !rect.rect.Contains(local)) return -1;
+            int line = Mathf.FloorToInt((rect.rect.yMax - local.y) / text.fontSize);
+            string value = text.text;
+            var links = TMP_Text.LinkTags.Matches(value);
+            for (int i = 0; i < links.Count; i++)
+            {
+                int close = value.IndexOf("</link>", links[i].Index, System.StringComparison.Ordinal);
+                if (LineAt(value, links[i].Index) <= line && line <= LineAt(value, close < 0 ? value.Length : close)) return i;
+            }
+            return -1;
+        }
+
+        private static int LineAt(string value, int index) => value.Substring(0, index).Split('\n').Length - 1;
     }
 }

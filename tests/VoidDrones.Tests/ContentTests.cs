@@ -45,7 +45,7 @@ namespace VoidDrones.Tests
             host.Chat("/drones loot");
             Assert.Matches("Kinetic Void Drone Controller Mk1: [^;]*reward bucket", host.Output);
             host.Chat("/drones find benediction");
-            Assert.Contains("turret \"Benediction Autocannon", host.Output);
+            Assert.Contains("turret \"Benediction Autocannon\" path=Assets/Data/CompositeWeapons/Turret_Kinetic_Benediction_MK1.asset", host.Output);
             Assert.Contains("model tree in the BepInEx log", host.Chat("/drones model drone"));
             Assert.Contains("Model Drone_VoidDrones_Kinetic", host.Output);
         }

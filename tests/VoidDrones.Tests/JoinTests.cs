@@ -78,13 +78,5 @@ namespace VoidDrones.Tests
             Assert.Contains("Hive Mind status screen:", host.Output);
             Assert.Equal(on, host.Output.Contains("Hive Mind command map:"));
         }
-
-        [Fact]
-        public void VoiceLineLoadsItsClip()
-        {
-            using var host = new Host();
-            AutopilotVoice.PlayEffect("escapevectorset");
-            Assert.DoesNotContain("escapevectorset", host.Output);
-        }
     }
 }

@@ -1,5 +1,7 @@
+using System.Linq;
 using CG.Network;
 using CG.Objects;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VoidDrones.Content;
@@ -57,7 +59,17 @@ namespace VoidDrones.Tests
 
             bay.Weapon.TakeoverChair.IsAvailable = false;
             HostLoop.RunFrame();
-            Host.Tap(Key.Digit1 + pick);
+            // The mouse goes down the seat menu until the pick's line is marked as hovered, and clicks it.
+            var menu = Object.FindObjectsOfType<TMP_Text>().First(t => t.text.Contains("<link=\"w0\">"));
+            for (float y = Screen.height; y > 0f && !menu.text.Contains($"<link=\"w{pick}\"><mark"); y -= 5f)
+            {
+                Mouse.current.position.Set(new Vector2(Screen.width / 2f, y));
+                HostLoop.RunFrame();
+            }
+            Mouse.current.leftButton.Press();
+            HostLoop.RunFrame();
+            Mouse.current.leftButton.Release();
+            Mouse.current.position.Set(Vector2.zero);
             Assert.Same(options[pick].Variant, bay.PendingWeapon);
             Assert.NotNull(Host.Launch(bay));
             bay.Weapon.TakeoverChair.IsAvailable = true;

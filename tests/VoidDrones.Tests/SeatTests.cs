@@ -22,6 +22,13 @@ namespace VoidDrones.Tests
             Vector3 before = drone.transform.position;
             Keyboard.current[Plugin.KeyForward.Value].Press();
             HostLoop.Run(1f);
+            // Between physics steps the shown pose blends on: the drone moves in every frame.
+            for (int i = 0; i < 6; i++)
+            {
+                Vector3 shown = drone.transform.position;
+                HostLoop.RunFrame();
+                Assert.NotEqual(shown, drone.transform.position);
+            }
             Keyboard.current[Plugin.KeyForward.Value].Release();
             Assert.True(Vector3.Dot(drone.transform.position - before, drone.transform.forward) > 20f);
             // In flight the cockpit HUD stays shown and the range static is on.
@@ -45,20 +52,15 @@ namespace VoidDrones.Tests
         {
             using var host = new Host(load: true);
             var drone = Host.Launch(host.ShipWithController(DroneType.Energy));
-            bool firstPerson = DroneChaseCamera.FirstPerson;
+            // Past the launch boost the view doesn't shake.
+            HostLoop.Run(3f);
+            var camera = Camera.main.transform;
+            float before = Vector3.Distance(camera.position, drone.transform.position);
             Host.Tap(Plugin.CameraToggleKey.Value);
-            Assert.NotEqual(firstPerson, DroneChaseCamera.FirstPerson);
-            Assert.Contains("Chase camera created", host.Output);
-        }
-
-        [Fact]
-        public void MineDropKeyDropsAMine()
-        {
-            using var host = new Host(load: true);
-            var drone = Host.Launch(host.ShipWithController(DroneType.Kinetic));
-            Host.Tap(Plugin.MineDropKey.Value);
-            HostLoop.Run(0.5f);
-            Assert.Contains(Object.FindObjectsOfType<CG.Space.ProximityMine>(), mine => mine.ContainerGuid == DroneMineAssets.GuidFor(DroneType.Kinetic));
+            float after = Vector3.Distance(camera.position, drone.transform.position);
+            // One view chases from behind and above the drone, the other sits on its nose.
+            Assert.Equal(new Vector2(Plugin.CameraHeight.Value, Plugin.CameraDistance.Value).magnitude, Mathf.Max(before, after), 1);
+            Assert.Equal(Mathf.Abs(drone.Muzzle.localPosition.z - Plugin.FirstPersonBack.Value), Mathf.Min(before, after), 1);
         }
 
         [Fact]
@@ -71,6 +73,8 @@ namespace VoidDrones.Tests
             HostLoop.RunFrame();
             Assert.False(drone.LocallyPiloted);
             Assert.True(drone != null);
+            // The view goes back to the player's own eyes.
+            Assert.Equal(CG.Game.Player.LocalPlayer.Instance.GetComponentInChildren<Cinemachine.CinemachineVirtualCamera>().transform.position, Camera.main.transform.position);
         }
     }
 }

@@ -21,15 +21,6 @@ namespace VoidDrones.Tests
             drone.GetComponentsInChildren<Transform>(true).First(t => t.name == "FrostMorph_TurretWing_DESTROYABLE_00" + n);
 
         [Fact]
-        public void FindTurretListsCoresAndRecipes()
-        {
-            using var host = new Host(load: true);
-            host.Chat("/drones find turret");
-            Assert.Contains("object \"Beamcaster\" path=Assets/Prefabs/Modules/Module_Turret_Energy_Beamcaster.prefab", host.Output);
-            Assert.Contains("turret \"Litany Minigun Mk2\" path=Assets/Data/CompositeWeapons/Turret_Kinetic_Litany_MK2.asset", host.Output);
-        }
-
-        [Fact]
         public void DefaultLayoutAppliesToALaunchedDrone()
         {
             using var host = new Host(load: true);

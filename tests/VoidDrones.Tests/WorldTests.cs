@@ -26,7 +26,8 @@ namespace VoidDrones.Tests
         [Fact]
         public void CarrierHasItsHealthFiresAndKeepsItsWingCap()
         {
-            using var host = new Host(load: true);
+            // The carrier jumps in within its guns' reach of the ship.
+            using var host = new Host("[Carrier]\nDistance = 1500\n[Internal]\nConfigVersion = 30\n", load: true);
             var ship = host.ShipWithController(DroneType.Kinetic).GetComponentInParent<PlayerControlledShip>();
             host.Chat("/drones carrier");
             HostLoop.Run(1f);

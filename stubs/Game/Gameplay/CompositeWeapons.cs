@@ -51,12 +51,15 @@ namespace Gameplay.CompositeWeapons
         /// <summary>
         /// The player in the takeover chair works the trigger with the fire button. While it is held, a powered weapon's
         /// barrels each shoot the recipe's projectile from their pose: a round at the fire rate, a ray every frame with the
-        /// damage of the shots it stands for. Shots fired from the seat play the turret feed's fire feedback.
+        /// damage of the shots it stands for. Shots fired from the seat play the turret feed's fire feedback. The scope camera
+        /// is live only while the local player sits.
         /// </summary>
         private void Update()
         {
             var button = Mouse.current?.leftButton;
             bool seated = TakeoverChair != null && !TakeoverChair.IsAvailable && TakeoverChair.photonView.AmOwner;
+            var scope = GetComponentInChildren<Cinemachine.CinemachineVirtualCamera>(true);
+            if (scope != null) scope.enabled = seated;
             if (seated && button != null && button.wasPressedThisFrame) SendInput(WeaponActionType.PrimaryFire, true);
             else if (triggerHeld && (!seated || button == null || !button.isPressed)) SendInput(WeaponActionType.PrimaryFire, false);
             if (triggerHeld != shooting)

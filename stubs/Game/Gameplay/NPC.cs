@@ -117,18 +117,20 @@ namespace Gameplay.NPC.AI
 
         public TargetSelector(OrbitObject owner) { _owner = owner; }
 
-        /// <summary>The nearest enemy in the owner's sector, or null.</summary>
+        /// <summary>The nearest enemy in the owner's sector within the owner's range (the farthest reach of its guns' shots), or null.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public OrbitObject GetClosestOpponent()
         {
             OrbitObject best = null;
-            float bestDistance = float.MaxValue;
+            float bestDistance = float.MaxValue, range = 0f;
             if (_owner == null || _owner.Sector == null) return null;
+            foreach (NpcShooter shooter in _owner.GetComponentsInChildren<NpcShooter>())
+                foreach (ShotConfig shot in shooter.Shots) range = Mathf.Max(range, shot.Projectile?.Range?.Value ?? 0f);
             foreach (OrbitObject other in _owner.Sector.OrbitObjects)
             {
                 if (other == null || other == _owner || !_owner.IsObjectFromEnemyFaction(other)) continue;
                 float distance = Vector3.Distance(other.WorldPosition, _owner.WorldPosition);
-                if (distance < bestDistance) { bestDistance = distance; best = other; }
+                if (distance <= range && distance < bestDistance) { bestDistance = distance; best = other; }
             }
             return best;
         }

@@ -13,7 +13,7 @@ namespace CG.Game
     /// <summary>
     /// The scene a client game starts with: the main camera and its brain, the turret HUD with its unpowered screen,
     /// targeting frame, border and reticle, the turret feed effects with their volume, the projectile synchroniser and
-    /// the local player with its EVA handler.
+    /// the local player with its EVA handler and its first-person camera.
     /// </summary>
     internal static class ClientScene
     {
@@ -61,6 +61,11 @@ namespace CG.Game
 
             var player = new GameObject("LocalPlayer", typeof(PhotonView)).AddComponent<Player.LocalPlayer>();
             player.gameObject.AddComponent<Client.Player.Interactions.EvaHandler>();
+            // The player's own view, at eye height, below the seats' scope cameras.
+            var eyes = new GameObject("FirstPersonCamera").AddComponent<Cinemachine.CinemachineVirtualCamera>();
+            eyes.transform.SetParent(player.transform, false);
+            eyes.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+            eyes.Priority = 0;
             player.Faction = 1;
             player.OnPlayerShip = true;
             Player.LocalPlayer.Instance = player;
