@@ -1,6 +1,7 @@
 using System.Linq;
 using CG.Game.Scenarios;
 using CG.Game.Scenarios.Actions;
+using CG.Network;
 using CG.Ship.Hull;
 using CG.Ship.Repair;
 using CG.Ship.TargetLocking;
@@ -66,6 +67,16 @@ namespace VoidDrones.Tests
             Mouse.current.leftButton.Release();
             HostLoop.RunFrame();
             Assert.Equal(BreachCondition.Mended, breach.State.condition);
+
+            // A repair plate, sent to the breach gone major, comes off the stocked slot of the controller's shelf.
+            var plate = ObjectFactory.InstantiateSpaceObjectByGUID(DroneSupport.PlatePrefab.GetComponent<CG.Objects.CarryableObject>().ContainerGuid, Vector3.zero, Quaternion.identity, null);
+            DroneSupport.ShelfActors(supportBay)[0].Socket.TryInsertCarryable((CG.Objects.CarryableObject)plate);
+            breach.SetCondition(BreachCondition.Major);
+            DroneEquipment.Select(supportBay, Equipment.RepairPlate);
+            Host.Tap(Plugin.MineDropKey.Value);
+            Assert.Equal(0, DroneSupport.PlatesOnShelf(supportBay));
+            HostLoop.Run(5f);
+            Assert.True(DroneSupport.HasPlate(breach));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.Linq;
 using CG.Game;
+using CG.Network;
 using CG.Space;
 using ResourceAssets;
 using UnityEngine;
@@ -42,8 +43,12 @@ namespace VoidDrones.Tests
         public void LootFindAndModelReadTheContent()
         {
             using var host = new Host(load: true);
+            // In a run, a HOLLOW Reclaimer killed rolls its loot from the run's loot table.
+            host.ShipWithController(DroneType.Kinetic);
+            var reclaimer = (OrbitObject)ObjectFactory.InstantiateSpaceObjectByGUID(new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c63"), new Vector3(0f, 0f, 500f), Quaternion.identity, null);
+            reclaimer.ApplyRawDamage(reclaimer.HitPoints, null);
             host.Chat("/drones loot");
-            Assert.Matches("Kinetic Void Drone Controller Mk1: [^;]*reward bucket", host.Output);
+            Assert.Matches("Kinetic Void Drone Controller Mk1: LootTable_Survivor_Sector, [^;]*reward bucket", host.Output);
             host.Chat("/drones find benediction");
             Assert.Contains("turret \"Benediction Autocannon", host.Output);
             Assert.Contains("model tree in the BepInEx log", host.Chat("/drones model drone"));

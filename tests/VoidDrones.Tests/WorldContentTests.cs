@@ -81,8 +81,8 @@ namespace VoidDrones.Tests
             carrier.ApplyRawDamage(carrier.HitPoints, null);
             HostLoop.Run(1f);
             Assert.True(carrier == null);
-            var crate = Object.FindObjectsOfType<CompositeWeaponBuildBox>().Single();
-            Assert.True(DroneBayAssets.TryGetVariant(crate.WeaponDataRef.AssetGuid, out _));
+            // Beside what the Reclaimer's loot rolls drop, a controller crate.
+            var crate = Object.FindObjectsOfType<CompositeWeaponBuildBox>().First(c => DroneBayAssets.TryGetVariant(c.WeaponDataRef.AssetGuid, out _));
             var shell = crate.GetComponentInChildren<MeshRenderer>().sharedMaterials[0];
             Assert.Equal(ControllerStyle.Silver, shell.GetColor("_BaseColor"));
         }

@@ -44,14 +44,27 @@ namespace Gameplay.Loot
             }
         }
 
+        /// <summary>Takes out the entries that cannot drop: those without an item or with an amount of none.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ApplyLimiters() { }
+        public void ApplyLimiters() => Loot.RemoveAll(e => e?.ItemRef == null || e.Amount <= 0);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private List<LootTableEntry> GetLootOfRarity(LootRarities rarity) => Loot.FindAll(e => e != null && e.LootRarity == rarity);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private LootTableEntry AttemptRetrieveLoot(LootRarities rarity) => Loot.Find(e => e != null && e.LootRarity == rarity);
+        private LootTableEntry AttemptRetrieveLoot(LootRarities rarity)
+        {
+            List<LootTableEntry> loot = GetLootOfRarity(rarity);
+            return loot.Count > 0 ? loot[0] : null;
+        }
+
+        /// <summary>One roll of a rarity: the table is shuffled and limited, and the first entry of the rarity is taken; null when none is left.</summary>
+        internal LootTableEntry Roll(LootRarities rarity)
+        {
+            ShuffleTable();
+            ApplyLimiters();
+            return AttemptRetrieveLoot(rarity);
+        }
     }
 
     public class DropBucketEntry
@@ -89,10 +102,24 @@ namespace Gameplay.Quests
         public virtual Mission GetMission(int missionId) => Missions.TryGetValue(missionId, out var mission) ? mission : null;
     }
 
+    /// <summary>An Endless run: its chapter (an index into the endless chapters' drops) and difficulty pick a finished sector's reward bucket.</summary>
     public class EndlessQuest : Quest
     {
+        public int Chapter, Difficulty;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override Mission GetMission(int missionId) => base.GetMission(missionId);
+
+        /// <summary>A finished sector's reward: a drop from the bucket of the run's chapter and difficulty, spawned at the player ship.</summary>
+        internal void TakeSectorReward()
+        {
+            List<ChapterConfig> chapters = DataTable<RuntimeAssetTable>.Instance.EndlessChapterDropData.ChapterConfigs;
+            if (Chapter >= chapters.Count || !chapters[Chapter].DifficultyDrops.TryGetValue(Difficulty, out Loot.DropBucket bucket)) return;
+            Loot.DropBucketEntry drop = bucket.GetDrop();
+            CG.Space.PlayerControlledShip ship = CG.Game.ClientGame.Current?.PlayerShip;
+            for (int i = 0; drop != null && i < drop.Quantity; i++)
+                CG.Game.Scenarios.SpawnUtils.SpawnCarryable(drop.Item.AssetGuid, ship != null ? ship.WorldPosition : Vector3.zero, Quaternion.identity);
+        }
     }
 }
 
@@ -127,15 +154,28 @@ namespace Gameplay.Carryables
 {
     using CG.Objects;
 
-    /// <summary>A socket that holds one carryable (Payload) at CarryableStoreTransform.</summary>
+    /// <summary>A socket that holds one carryable (Payload) at CarryableStoreTransform (or at the socket, without one).</summary>
     public class CarryablesSocket : MonoBehaviour
     {
-        public CarryableObject Payload;
+        private CarryableObject payload;
         public bool IsInput;
         public bool IsOutput;
         public SocketState State;
         public Transform CarryableStoreTransform;
         private SocketAnchorType _anchorType;
+
+        public virtual CarryableObject Payload
+        {
+            get => payload;
+            set
+            {
+                payload = value;
+                if (value == null) return;
+                Transform store = CarryableStoreTransform != null ? CarryableStoreTransform : transform;
+                value.transform.SetPositionAndRotation(store.position, store.rotation);
+                value.transform.SetParent(store, true);
+            }
+        }
 
         public void SetState(SocketState state) => State = state;
 

@@ -93,8 +93,21 @@ public class GameSession
 /// <summary>The running session; the host sets ActiveSession and ActiveSector.</summary>
 public static class GameSessionManager
 {
+    private static CG.Space.GameSessionSector activeSector;
+
     public static GameSession ActiveSession { get; set; }
-    public static CG.Space.GameSessionSector ActiveSector { get; set; }
+
+    /// <summary>The sector the session is in; moving on from one finishes it, and an Endless run then takes the sector's reward.</summary>
+    public static CG.Space.GameSessionSector ActiveSector
+    {
+        get => activeSector;
+        set
+        {
+            bool finished = activeSector != null && value != activeSector;
+            activeSector = value;
+            if (finished && ActiveSession?.ActiveQuest is Gameplay.Quests.EndlessQuest endless) endless.TakeSectorReward();
+        }
+    }
 
     public static System.Collections.Generic.List<CG.Space.OrbitObject> ActiveOrbitObjects =>
         ActiveSector != null ? ActiveSector.OrbitObjects : new System.Collections.Generic.List<CG.Space.OrbitObject>();

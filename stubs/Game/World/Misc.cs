@@ -1,5 +1,6 @@
 // Stand-in for the game's assembly (not available here): CG.Network, CG.Objects, CG.Graphics, VFX and the namespaces only named in usings.
 using System.Collections.Generic;
+using System.Linq;
 using CG;
 using CG.Space;
 using Photon.Pun;
@@ -58,30 +59,49 @@ namespace CG.Objects
     }
 
     /// <summary>A socket that holds one mod; a mod's modifiers apply to the module or craft the socket sits on while it is in.</summary>
-    public class ModSocket : MonoBehaviour
+    public class ModSocket : Gameplay.Carryables.CarryablesSocket
     {
-        private CarryableObject payload;
-
-        public CarryableObject Payload
+        public override CarryableObject Payload
         {
-            get => payload;
+            get => base.Payload;
             set
             {
                 Stats stats = GetComponentInParent<CG.Ship.Modules.CellModule>()?.Stats ?? GetComponentInParent<SpaceCraft>()?.Stats;
-                if (payload is CarryableMod old) stats?.RemoveModifier(old);
-                payload = value;
-                if (payload is CarryableMod mod) stats?.ApplyModifiers(mod.Modifiers, mod, true);
+                if (base.Payload is CarryableMod old) stats?.RemoveModifier(old);
+                base.Payload = value;
+                if (value is CarryableMod mod) stats?.ApplyModifiers(mod.Modifiers, mod, true);
             }
         }
     }
 
-    /// <summary>Pulls carryables in range towards the ship.</summary>
+    /// <summary>Pulls the loose carryables in range towards the scoop it sits in, while the scoop is powered and has a free socket;
+    /// one that reaches it goes into the first free socket.</summary>
     public class CarryableAttractor : MonoBehaviour
     {
         public ModifiableFloat MaxRange = new ModifiableFloat(100f);
         public List<CarryableObject> AttractObjectList = new List<CarryableObject>();
+        /// <summary>The pull's speed (m/s), and how near the attractor an item is taken into a socket (m).</summary>
+        private const float PullSpeed = 10f, TakeDistance = 2f;
 
-        private bool AnySocketAccepts(CarryableObject item) => item != null;
+        private CG.Ship.Modules.GravityScoopModule Scoop => GetComponentInParent<CG.Ship.Modules.GravityScoopModule>();
+
+        private bool AnySocketAccepts(CarryableObject item) => item != null && Scoop != null && !Scoop.AreSocketsFull();
+
+        private void Update()
+        {
+            AttractObjectList.Clear();
+            CG.Ship.Modules.GravityScoopModule scoop = Scoop;
+            GameSessionSector sector = scoop != null && scoop.IsPowered ? scoop.Ship?.Sector : null;
+            if (sector == null) return;
+            foreach (CarryableObject item in sector.OrbitObjects.OfType<CarryableObject>().ToList())
+            {
+                if (!item.Valid() || item.transform.parent != null || Vector3.Distance(item.transform.position, transform.position) > MaxRange.Value) continue;
+                if (!AnySocketAccepts(item)) return;
+                item.transform.position = Vector3.MoveTowards(item.transform.position, transform.position, PullSpeed * Time.deltaTime);
+                if (Vector3.Distance(item.transform.position, transform.position) > TakeDistance) AttractObjectList.Add(item);
+                else scoop.CarryablesSockets.First(socket => socket != null && socket.Payload == null).TryInsertCarryable(item);
+            }
+        }
     }
 }
 

@@ -92,7 +92,7 @@ namespace CG.Space
         protected virtual float CalculateRawDamage(float damage, OrbitObject source) => damage;
 
         /// <summary>Lowers the hit points by the damage, unless invulnerable; a hit (damage above 0) signals the NPC AI; at 0 the object's
-        /// destruction begins, and at the frame's end it is gone, as in the game.</summary>
+        /// destruction begins (its loot dropper drops its loot), and at the frame's end it is gone, as in the game.</summary>
         public void ApplyRawDamage(float damageGiven, OrbitObject attacker)
         {
             if (IsInvulnerable) return;
@@ -100,6 +100,7 @@ namespace CG.Space
             if (attacker != null && damageGiven > 0f) GetComponent<Gameplay.NPC.AI.NpcAI>()?.OnHit(new Gameplay.NPC.AI.SignalHitFromSource(attacker, damageGiven));
             if (HitPoints > 0f || IsDestroyed) return;
             IsBeingDestroyed = true;
+            GetComponent<LootOnDeathDropper>()?.DropLoot();
             StartCoroutine(DestroyAtFrameEnd());
         }
 
@@ -333,6 +334,21 @@ namespace CG.Space
     public class LootOnDeathDropper : MonoBehaviour
     {
         public GUIDUnion ContainerGuid;
+
+        /// <summary>Each roll comes up by its chance (in percent) and takes an entry of its rarity from a copy of the run's loot table, spawned where the object died.</summary>
+        internal void DropLoot()
+        {
+            Gameplay.Loot.LootTable runTable = GameSessionManager.ActiveSession?.ActiveQuest?.Asset?.LootTable;
+            if (runTable == null) return;
+            Gameplay.Loot.LootTable table = Instantiate(runTable);
+            foreach (LootRollAttempt attempt in LootOnDeathDropperContainer.Instance.GetLootRollAttempts(ContainerGuid))
+            {
+                if (UnityEngine.Random.Range(0f, 100f) >= attempt.ChanceToRollLoot) continue;
+                Gameplay.Loot.LootTableEntry entry = table.Roll(attempt.Rarity);
+                if (entry != null) CG.Game.Scenarios.SpawnUtils.SpawnCarryable(entry.ItemRef.AssetGuid, transform.position + UnityEngine.Random.insideUnitSphere * 10f, UnityEngine.Random.rotation);
+            }
+            Destroy(table);
+        }
     }
 
 }

@@ -66,7 +66,7 @@ namespace RuntimeAssets
             {
                 var mod = Prefab<CarryableMod>(name, guid, header, body);
                 mod.assetGuid = mod.ContainerGuid;
-                mod.Modifiers.Add(new StatMod { Mod = new StatModifier { Value = bonus, InformationSource = header } });
+                mod.Modifiers.Add(new StatMod { Mod = new StatModifier { Value = bonus, Type = ModifierType.Multiplicative, InformationSource = header } });
                 Piece(mod.transform, "GFX_" + name, new Vector3(0.4f, 0.4f, 0.6f), Vector3.zero, Hull(name + "_Props"));
                 var carryable = new CarryableDef { Asset = mod };
                 carryable.SetPurchaseCategory(category);
