@@ -46,7 +46,9 @@ namespace VoidDrones.Tests
             // In a run, a HOLLOW Reclaimer killed rolls its loot from the run's loot table.
             host.ShipWithController(DroneType.Kinetic);
             var reclaimer = (OrbitObject)ObjectFactory.InstantiateSpaceObjectByGUID(new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c63"), new Vector3(0f, 0f, 500f), Quaternion.identity, null);
+            int carryables = Object.FindObjectsOfType<CG.Objects.CarryableObject>().Length;
             reclaimer.ApplyRawDamage(reclaimer.HitPoints, null);
+            Assert.True(Object.FindObjectsOfType<CG.Objects.CarryableObject>().Length > carryables);
             host.Chat("/drones loot");
             Assert.Matches("Kinetic Void Drone Controller Mk1: LootTable_Survivor_Sector, [^;]*reward bucket", host.Output);
             host.Chat("/drones find benediction");
