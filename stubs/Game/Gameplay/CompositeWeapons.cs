@@ -101,12 +101,12 @@ namespace Gameplay.CompositeWeapons
             return shots;
         }
 
-        /// <summary>Damage and fire rate read their modifiers in the module's own stats.</summary>
+        /// <summary>Damage, fire rate and range read their modifiers in the module's own stats.</summary>
         protected override void Awake()
         {
             base.Awake();
-            Damage.Stats = FireRate.Stats = Stats;
-            (Damage.Stat, FireRate.Stat) = (StatType.Damage, StatType.FireRate);
+            Damage.Stats = FireRate.Stats = Range.Stats = Stats;
+            (Damage.Stat, FireRate.Stat, Range.Stat) = (StatType.Damage, StatType.FireRate, StatType.Range);
         }
     }
 

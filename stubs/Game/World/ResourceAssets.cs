@@ -193,7 +193,7 @@ namespace ResourceAssets
     }
 
     /// <summary>The stats a modifier can change.</summary>
-    public enum StatType { Damage, FireRate, Accuracy, ShieldRecharge, ScanRadius, Thrust, TopSpeed, Turning }
+    public enum StatType { Damage, FireRate, Range, Accuracy, Shield, ShieldRecharge, ScanRadius, Thrust, TopSpeed, Turning }
 
     /// <summary>Additive: the value is added to the base; multiplicative: the value is multiplied by (1 + modifier).</summary>
     public enum ModifierType { Additive, Multiplicative }

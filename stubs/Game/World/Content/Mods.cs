@@ -17,18 +17,18 @@ namespace RuntimeAssets
             var mods = new[]
             {
                 ContentKit.Mod("Mod_Weapon_Damage_Tier_1", "b0a7c2e1d4f6480a9e3c5b7d1f2a4c81", PurchasableItemSubCategory.Mods, "Heavy Rounds",
-                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nDamage: <color=#3DDC5A>+15%</color>", 0.15f),
+                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nDamage: <color=#3DDC5A>+15%</color>", StatType.Damage, 0.15f),
                 ContentKit.Mod("Mod_Weapon_FireRate_Tier_2", "b0a7c2e1d4f6480a9e3c5b7d1f2a4c82", PurchasableItemSubCategory.Mods, "Rapid Loader",
-                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nFire Rate: <color=#3DDC5A>+20%</color>", 0.2f),
+                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nFire Rate: <color=#3DDC5A>+20%</color>", StatType.FireRate, 0.2f),
                 ContentKit.Mod("Mod_Weapon_Range_Tier_3", "b0a7c2e1d4f6480a9e3c5b7d1f2a4c83", PurchasableItemSubCategory.Mods, "Long Barrel",
-                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nRange: <color=#3DDC5A>+25%</color>", 0.25f),
+                    "Place in a " + keyword + "Weapon</color>'s mod socket.\n\nRange: <color=#3DDC5A>+25%</color>", StatType.Range, 0.25f),
             };
             var relics = new[]
             {
                 ContentKit.Mod("Relic_Ancient_Compass", "b0a7c2e1d4f6480a9e3c5b7d1f2a4c84", PurchasableItemSubCategory.Relic, "Ancient Compass",
-                    "While on the ship: " + keyword + "Scan range</color> <color=#3DDC5A>+10%</color>", 0.1f),
+                    "While on the ship: " + keyword + "Scan range</color> <color=#3DDC5A>+10%</color>", StatType.ScanRadius, 0.1f),
                 ContentKit.Mod("Relic_Void_Lens", "b0a7c2e1d4f6480a9e3c5b7d1f2a4c85", PurchasableItemSubCategory.Relic, "Void Lens",
-                    "While on the ship: " + keyword + "Shield</color> <color=#3DDC5A>+10%</color>", 0.1f),
+                    "While on the ship: " + keyword + "Shield</color> <color=#3DDC5A>+10%</color>", StatType.Shield, 0.1f),
             };
 
             // Two endless chapters: a reward bucket per difficulty and one for the boss, drawing on the mods, relics, module boxes and
@@ -61,12 +61,12 @@ namespace RuntimeAssets
 
         internal static partial class ContentKit
         {
-            /// <summary>A carryable mod with one stat modifier, registered as a carryable, craftable and unlockable item.</summary>
-            internal static CarryableMod Mod(string name, string guid, PurchasableItemSubCategory category, string header, string body, float bonus)
+            /// <summary>A carryable mod with one stat modifier on the stat it names, registered as a carryable, craftable and unlockable item.</summary>
+            internal static CarryableMod Mod(string name, string guid, PurchasableItemSubCategory category, string header, string body, StatType stat, float bonus)
             {
                 var mod = Prefab<CarryableMod>(name, guid, header, body);
                 mod.assetGuid = mod.ContainerGuid;
-                mod.Modifiers.Add(new StatMod { Mod = new StatModifier { Value = bonus, Type = ModifierType.Multiplicative, InformationSource = header } });
+                mod.Modifiers.Add(new StatMod { Type = stat, Mod = new StatModifier { Value = bonus, Type = ModifierType.Multiplicative, InformationSource = header } });
                 Piece(mod.transform, "GFX_" + name, new Vector3(0.4f, 0.4f, 0.6f), Vector3.zero, Hull(name + "_Props"));
                 var carryable = new CarryableDef { Asset = mod };
                 carryable.SetPurchaseCategory(category);
