@@ -17,14 +17,14 @@ namespace VoidDrones.Tests
     public class CombatTests
     {
         /// <summary>The game content's REMNANT interceptor (300 HP) and HOLLOW Reclaimer (6000 HP).</summary>
-        private static readonly GUIDUnion Interceptor = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c61");
+        internal static readonly GUIDUnion Interceptor = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c61");
         private static readonly GUIDUnion Reclaimer = new GUIDUnion("b0a7c2e1d4f6480a9e3c5b7d1f2a4c63");
 
         /// <summary>
         /// An enemy from the game content, spawned into the active sector as the game's scenarios do. Its guns are held: its
         /// return fire is not what these tests look at.
         /// </summary>
-        private static SpaceCraft Spawn(GUIDUnion guid, Vector3 position)
+        internal static SpaceCraft Spawn(GUIDUnion guid, Vector3 position)
         {
             var enemy = (SpaceCraft)SpawnUtils.Spawn(new SpawnSetup(new ResourceAssetRef(guid, false)),
                 new SpawnHandle(GameSessionManager.ActiveSector, position, Quaternion.identity)).Single();
@@ -43,6 +43,12 @@ namespace VoidDrones.Tests
             var damaged = Host.Launch(kineticBay);
             kineticBay.Weapon.TakeoverChair.IsAvailable = true;
             var supportBay = host.ShipWithController(DroneType.Support);
+            // An interceptor's volley on the ship's left side, which opens breaches there; it is gone before the drone comes out.
+            var breaches = supportBay.GetComponentInParent<PlayerControlledShip>().GetComponentInChildren<HullDamageController>().Breaches;
+            var enemy = Spawn(Interceptor, breaches[0].transform.position + Vector3.left * 200f);
+            foreach (var gun in enemy.GetComponentsInChildren<Gameplay.NPC.NpcWeapon>()) gun.enabled = true;
+            HostLoop.Run(1f);
+            Object.Destroy(enemy.gameObject);
             var support = Host.Launch(supportBay);
             // ...which its pilot turns off its controller's line, and the damaged drone comes into its sights.
             for (int i = 0; i < 60; i++)
@@ -58,9 +64,8 @@ namespace VoidDrones.Tests
             HostLoop.Run(1f);
             Assert.True(damaged.Craft.HitPoints > half);
 
-            // The weld: the beam on one of the ship's own hull breaches, a minor one.
-            var breach = supportBay.GetComponentInParent<PlayerControlledShip>().GetComponentInChildren<HullDamageController>().Breaches[0];
-            breach.SetCondition(BreachCondition.Minor);
+            // The weld: the beam on a breach the volley opened, a minor one.
+            var breach = breaches.First(b => b.State.condition == BreachCondition.Minor);
             support.transform.SetPositionAndRotation(breach.transform.position + Vector3.left * 40f, Quaternion.LookRotation(Vector3.right));
             HostLoop.Run(Plugin.WeldTime.Value + 0.5f);
             Mouse.current.leftButton.Release();

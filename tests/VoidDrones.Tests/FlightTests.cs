@@ -98,6 +98,18 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
+        public void HiveMindBreaksAwayFromASnipersLock()
+        {
+            using var host = new Host(load: true);
+            var (ship, cruise, _) = ShipWithHiveMind(host);
+            cruise.VelocityLocked.Value = true;
+            // While the Hive Mind flies the ship, an interceptor ahead takes the ship as its target and aims its sniper attack at it.
+            CombatTests.Spawn(CombatTests.Interceptor, ship.transform.position + Vector3.forward * 500f);
+            HostLoop.Run(2f);
+            Assert.Contains("dodging a big attack (Interceptor_REMNANT_Fighter_Small sniper lock)", host.Output);
+        }
+
+        [Fact]
         public void ParkCommandParksTheShipAtItsTarget()
         {
             using var host = new Host(load: true);

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using CG.Game.Missions;
 using CG.Network;
 using CG.Space;
@@ -56,12 +58,25 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
-        public void SweepAddsTheReconCalamityBonus()
+        public void SweepAddsTheReconCalamityBonusAndPaysWhenScanned()
         {
             using var host = new Host(load: true);
-            host.ShipWithController(DroneType.Kinetic);
+            var bay = host.ShipWithController(DroneType.Kinetic);
+            // One anomaly, no guards, and a control range that reaches it (up to 2500 m out).
+            Plugin.ReconSites.Value = 1;
+            Plugin.ReconWaveSize.Value = 0;
+            Plugin.MaxRange.Value = 3000f;
             Assert.Contains("Recon Sweep", host.Chat("/drones recon"));
             Assert.Equal(Plugin.ReconCalamityTime.Value, CalamityTime.BonusHere, 3);
+
+            // A drone, come to rest after its launch and moved to the anomaly, scans it; the finished sweep ends and pays.
+            var drone = Host.Launch(bay);
+            HostLoop.Run(3f);
+            var sites = new List<Transform>();
+            MissionManager.Instance.ActiveMissions.Single(m => m.ToString() == ReconSweep.MissionName).BehaviourStates[0].Behaviour.TryGetTransformsForMarkers(ref sites);
+            drone.transform.position = sites[0].position;
+            HostLoop.Run(Plugin.ReconScanTime.Value + 0.5f);
+            Assert.Contains($"complete: +{Plugin.ReconReward.Value} alloys", host.Output);
         }
 
         [Theory]

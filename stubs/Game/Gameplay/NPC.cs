@@ -75,8 +75,8 @@ namespace Gameplay.NPC.AI
             if (signal.Source != null) aggro[signal.Source] = (aggro.TryGetValue(signal.Source, out float sum) ? sum : 0f) + signal.Amount;
         }
 
-        /// <summary>Each fixed step the live attacker with the most aggro becomes the target, else the nearest enemy; with none, the
-        /// NPC patrols round PatrolAround or where it is.</summary>
+        /// <summary>Each fixed step the live attacker with the most aggro becomes the target, else the nearest enemy, and a sniper attack
+        /// runs at it as the active behaviour; with none, the NPC patrols round PatrolAround or where it is.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
@@ -84,6 +84,8 @@ namespace Gameplay.NPC.AI
             foreach (var entry in aggro)
                 if (entry.Key.Valid() && (HighestAggroEnemy == null || entry.Value > aggro[HighestAggroEnemy])) HighestAggroEnemy = entry.Key;
             if (HighestAggroEnemy == null) HighestAggroEnemy = (selector ??= new TargetSelector(GetComponent<OrbitObject>())).GetClosestOpponent();
+            ActiveBehaviour = Behaviours.Find(behaviour => behaviour is BehSniperAttack);
+            (ActiveBehaviour as BehSniperAttack)?.Step(HighestAggroEnemy, Time.fixedDeltaTime);
             if (HighestAggroEnemy != null)
             {
                 patrol = null;
@@ -100,11 +102,29 @@ namespace Gameplay.NPC.AI
 
     public abstract class AIBehaviour : MonoBehaviour { }
 
+    /// <summary>A sniper attack: at a new target it aims for 3 s, then shoots for 1 s, and aims again; without a target it is idle.</summary>
     public class BehSniperAttack : AIBehaviour
     {
         public enum SniperAttackStep { Idle, Aiming, Shooting }
         public SniperAttackStep ActiveBehaviourStep;
         public OrbitObject Target;
+        private float stepTime;
+
+        /// <summary>One fixed step of the attack at the target (not game API).</summary>
+        internal void Step(OrbitObject target, float deltaTime)
+        {
+            if (target == null || target != Target)
+            {
+                Target = target;
+                ActiveBehaviourStep = target != null ? SniperAttackStep.Aiming : SniperAttackStep.Idle;
+                stepTime = 0f;
+            }
+            else if ((stepTime += deltaTime) >= (ActiveBehaviourStep == SniperAttackStep.Aiming ? 3f : 1f))
+            {
+                ActiveBehaviourStep = ActiveBehaviourStep == SniperAttackStep.Aiming ? SniperAttackStep.Shooting : SniperAttackStep.Aiming;
+                stepTime = 0f;
+            }
+        }
     }
 
     public class AIBaseStateFX : MonoBehaviour { }

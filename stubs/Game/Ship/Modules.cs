@@ -1,6 +1,7 @@
 // Stand-in for the game's ship modules (CG.Ship.*; not available here): only the members this plug-in uses.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CG.Space;
 using Photon.Pun;
 using UnityEngine;
@@ -397,6 +398,15 @@ namespace CG.Ship.Repair
     public class HullDamageController : MonoBehaviour
     {
         public List<CG.Ship.Hull.HullBreach> Breaches = new List<CG.Ship.Hull.HullBreach>();
+
+        /// <summary>A hit on the hull (not game API): the mended breach nearest the hit opens as minor; with none mended, the nearest
+        /// minor one becomes major.</summary>
+        internal void Hit(Vector3 point)
+        {
+            var breach = Breaches.Where(b => b.State.condition != CG.Ship.Hull.BreachCondition.Major)
+                .OrderBy(b => b.State.condition).ThenBy(b => Vector3.Distance(point, b.transform.position)).FirstOrDefault();
+            breach?.SetCondition(breach.State.condition + 1);
+        }
     }
 }
 

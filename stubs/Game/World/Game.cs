@@ -78,6 +78,13 @@ namespace CG.Game.Missions
             ActiveMissions.Remove(mission);
             foreach (MissionBehaviourState state in mission.BehaviourStates) state.Behaviour?.End(result);
         }
+
+        /// <summary>Each frame a mission whose steps have all completed is ended with success, as the game ends a finished mission.</summary>
+        private void Update()
+        {
+            foreach (Mission mission in ActiveMissions.Where(m => m != null && m.BehaviourStates.All(s => s.Phase == MissionPhase.Completed)).ToList())
+                EndMission(mission.Id, MissionResult.Success);
+        }
     }
 
     public class Mission

@@ -109,9 +109,11 @@ namespace CG.Space
             CG.Network.ObjectFactory.DestroyCloneStarObject(this);
         }
 
+        /// <summary>The hit's damage; a hit on a ship's hull opens one of its breaches.</summary>
         public void ApplyHitDamage(float damage, OrbitObject source, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
         {
             ApplyRawDamage(CalculateRawDamage(damage, source), source);
+            if (damage > 0f && !IsInvulnerable) GetComponentInChildren<CG.Ship.Repair.HullDamageController>()?.Hit(point);
         }
 
         public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
