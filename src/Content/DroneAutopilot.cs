@@ -360,7 +360,7 @@ namespace VoidDrones.Content
             if (Engaged == this) { Engaged = null; }
             // Thrust and torque inputs are always written together in Steer, so the thrust key
             // stands for both.
-            if (engine != null && engine.ThrustInputs.ContainsKey(InputKey))
+            if (engine != null && Engaged == null && engine.ThrustInputs.ContainsKey(InputKey))
             {
                 engine.ThrustInputs.Remove(InputKey);
                 engine.TorqueInputs.Remove(InputKey);

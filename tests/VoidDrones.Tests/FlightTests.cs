@@ -97,6 +97,8 @@ namespace VoidDrones.Tests
             target.transform.position = ship.transform.position + new Vector3(400f, 0f, 1500f);
             ship.Sector.AddOrbitObject(target, true);
             float before = Vector3.Distance(ship.transform.position, target.WorldPosition);
+            // A second Hive Mind is built aboard and left unpowered: it keeps its hands off the engine.
+            Install((CellModule)ObjectFactory.InstantiateSpaceObjectByGUID(AutopilotAssets.AutopilotGuid, ship.transform.position, Quaternion.identity, null));
 
             cruise.VelocityLocked.Value = true;
             HostLoop.Run(20f);
