@@ -88,6 +88,10 @@ namespace VoidDrones.Content
         public static void ToggleView()
         {
             FirstPerson = !FirstPerson;
+            if (FirstPerson)
+            {
+                SetRearView(false);
+            }
             ApplyView();
         }
 
@@ -314,7 +318,8 @@ namespace VoidDrones.Content
             foreach (var behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 if (behaviour is CinemachineVirtualCameraBase || behaviour is CinemachineExtension ||
-                    behaviour is CinemachineComponentBase || behaviour is CinemachinePipeline)
+                    (behaviour is CinemachineComponentBase component && component.Stage != CinemachineCore.Stage.Noise) ||
+                    behaviour is CinemachinePipeline)
                 {
                     continue;
                 }
