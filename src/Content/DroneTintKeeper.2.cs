@@ -20,6 +20,8 @@ public class DroneTintKeeper : MonoBehaviour
     /// for each glow property.
     /// </summary>
     private readonly List<(Material material, int id)> glows = new List<(Material, int)>();
+    /// <summary>The colour last written to each glow property and the brightness it was written with.</summary>
+    private readonly Dictionary<(Material, int), (Color written, float strength)> lastWritten = new Dictionary<(Material, int), (Color, float)>();
 
     /// <summary>A light to tint.</summary>
     public void AddLight(Light light)
@@ -85,10 +87,16 @@ public class DroneTintKeeper : MonoBehaviour
             // The strongest channel is kept as the glow's brightness, so each glow keeps its own
             // intensity. A tint of (1,0.5,0) over (0,0,4) gives (4,2,0).
             float strength = current.maxColorComponent;
+            if (lastWritten.TryGetValue((material, id), out var last) && last.written == current)
+            {
+                strength = last.strength;
+            }
             // Glows at or near zero are left alone, because scaling by zero would lock them dark.
             if (strength > 0.0001f)
             {
-                material.SetColor(id, new Color(Tint.r * strength, Tint.g * strength, Tint.b * strength, current.a));
+                Color next = new Color(Tint.r * strength, Tint.g * strength, Tint.b * strength, current.a);
+                material.SetColor(id, next);
+                lastWritten[(material, id)] = (next, strength);
             }
         }
     }
