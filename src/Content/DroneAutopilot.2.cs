@@ -267,7 +267,7 @@ namespace VoidDrones.Content
             {
                 Engaged = null;
             }
-            if (engine != null && engine.ThrustInputs.ContainsKey(InputKey))
+            if (engine != null && Engaged == null && engine.ThrustInputs.ContainsKey(InputKey))
             {
                 engine.ThrustInputs.Remove(InputKey);
                 engine.TorqueInputs.Remove(InputKey);
