@@ -150,10 +150,10 @@ internal sealed class ParkingCore
         float accel = this.BrakeShare * this.Accel(this.Climbing ? vmax.Y : vmax.Z);
         // With defaults accel is 0.5 × 25 = 12.5, so 102 m out gives sqrt(2 × 12.5 × 100) = 50,
         // capped to 45. The 2 m margin brings the planned speed to zero 2 m short of the goal.
-        float spot = System.Math.Min(cap, (float)System.Math.Sqrt(2f * accel * System.Math.Max(0f, dist - 2f)));
+        float planned = System.Math.Min(cap, (float)System.Math.Sqrt(2f * accel * System.Math.Max(0f, dist - 2f)));
         // Under 0.3 m there is no reliable direction, so no speed is asked for rather than
         // dividing by a tiny distance.
-        V3 target = dist > 0.3f ? togo * (spot / dist) : V3.Zero;
+        V3 target = dist > 0.3f ? togo * (planned / dist) : V3.Zero;
         float off = speed > 0.1f && target.Length > 0.1f
             ? (this.Climbing ? Angle3D(vel, target) : AngleBetween(vel, target)) : 0f;
 
@@ -167,7 +167,7 @@ internal sealed class ParkingCore
 
         // Once braking, keep it that plainly until the speed is gone, rather than mixing in
         // a little forward speed or dropping it while any is left.
-        if (this.Killing ? speed > 1.5f : speed > 4f && (off > 45f || (speed > spot + 8f && dist < 60f)))
+        if (this.Killing ? speed > 1.5f : speed > 4f && (off > 45f || (speed > planned + 8f && dist < 60f)))
         {
             // Braking begins above 4 m/s when moving over 45 degrees off the target, or over 8 m/s
             // faster than planned within 60 m; it then lasts until under 1.5 m/s.
@@ -187,7 +187,7 @@ internal sealed class ParkingCore
         float ramp = this.Climbing ? 1f : Clamp((along - 0.5f) / 0.4f, 0f, 1f);
         // Example: planned 20, ramp 0.25, current 12 gives max(5, 12) = 12, so lining up never
         // sheds speed already held below the plan.
-        float t = System.Math.Max(spot * ramp, System.Math.Min(speed, spot));
+        float t = System.Math.Max(planned * ramp, System.Math.Min(speed, planned));
         this.DesiredVelocity = target.ClampLength(t);
     }
 
@@ -232,8 +232,8 @@ internal sealed class ParkingCore
         // A 0.3 m dead band, so it does not hunt around the goal.
         if (ahead < 0.3f) return 0f;
         // Example: accel 25 and 4 m left give sqrt(2 × 0.5 × 25 × 4) = 10 m/s.
-        float spot = (float)System.Math.Sqrt(2f * this.BrakeShare * accel * ahead);
-        return System.Math.Sign(distance) * spot;
+        float speed = (float)System.Math.Sqrt(2f * this.BrakeShare * accel * ahead);
+        return System.Math.Sign(distance) * speed;
     }
 
     /// <summary>Works out what to give against drag as well as for the speed we want.</summary>
