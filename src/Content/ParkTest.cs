@@ -169,14 +169,14 @@ internal static class ParkTest
     /// <summary>A point between 350 and 550 m away with nothing within 200 m of it.</summary>
     private static Vector3? OpenTarget(PlayerControlledShip ship)
     {
-        Vector3 spot = ship.transform.position;
+        Vector3 from = ship.transform.position;
         // Seeded by trial number, so trial n tries the same candidates on every run.
         System.Random random = new System.Random(Trial * 7919 + 17);
         for (int attempt = 0; attempt < 24; attempt++)
         {
             float bearing = (float)(random.NextDouble() * 360.0);
             float range = 350f + (float)random.NextDouble() * 200f;
-            Vector3 candidate = spot + Quaternion.AngleAxis(bearing, Vector3.up) * Vector3.forward * range
+            Vector3 candidate = from + Quaternion.AngleAxis(bearing, Vector3.up) * Vector3.forward * range
                 + Vector3.up * ((float)random.NextDouble() * 60f - 30f);
 
             // ~4 leaves out only layer 2; triggers are ignored.
