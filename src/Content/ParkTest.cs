@@ -212,7 +212,6 @@ internal static class ParkTest
         // nearest.
         Collider picked = structures[(Trial - 1) % Mathf.Min(structures.Count, 4)];
         // The target is the collider's surface point nearest the ship.
-        Vector3 nearest = picked.ClosestPoint(from);
-        return nearest;
+        return picked.ClosestPoint(from);
     }
 }
