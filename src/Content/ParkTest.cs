@@ -33,9 +33,9 @@ internal static class ParkTest
     {
         string[] words = (arguments ?? "").Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
         // Stop is handled before the host check, so any player can stop a test.
-        if (words.Length > 0 && (words[0] == "stop")) { Stop("stopped"); return ("stopped"); }
-        if (!PhotonNetwork.IsMasterClient) return ("host only");
-        if (DroneAutopilot.Engaged == null) return ("engage cruise mode with a powered Void Hive Mind first (it does the flying)");
+        if (words.Length > 0 && words[0] == "stop") { Stop("stopped"); return "stopped"; }
+        if (!PhotonNetwork.IsMasterClient) return "host only";
+        if (DroneAutopilot.Engaged == null) return "engage cruise mode with a powered Void Hive Mind first (it does the flying)";
         // The first word is the count, held to 1 to 50; anything else means 10.
         total = (words.Length > 0 && int.TryParse(words[0], out int requested)) ? Mathf.Clamp(requested, 1, 50) : 10;
 
@@ -48,8 +48,8 @@ internal static class ParkTest
         Active = true;
         Plugin.Log.LogInfo($"Park test: {total} parkings {(nearStructures ? "beside structures" : "in open space")}; flight recorded to {ParkLog.FilePath}");
         // Next starts trial 1; when it finds no target the test is already stopped.
-        if (!Next(CG.Game.ClientGame.Current?.PlayerShip)) return ("no target found");
-        return ($"{total} parkings {(nearStructures ? "beside structures" : "in open space")}; results in chat");
+        if (!Next(CG.Game.ClientGame.Current?.PlayerShip)) return "no target found";
+        return $"{total} parkings {(nearStructures ? "beside structures" : "in open space")}; results in chat";
     }
 
     public static void Tick(PlayerControlledShip ship, ParkingCore core, Vector3 position, Vector3 velocity, Vector3 flatForward)
