@@ -1122,7 +1122,7 @@ namespace VoidDrones.Content
 
             // Fire dodging works on every focus; the evasive focus reaches further
             bool evasive = focus == Focus.Evasive;
-            Vector3 steered = desired;
+            Vector3 baseDesired = desired;
             // Evasion reaches 1.5× further and keeps a 2× wider miss margin on the evasive focus.
             Vector3 evade = crewOutside ? Vector3.zero : Evade(ship, position, velocity, evasive ? 1.5f : 1f, evasive ? 2f : 1f);
             if (Time.time >= nextCrampedCheck)
@@ -1326,7 +1326,7 @@ namespace VoidDrones.Content
             // While jinking, and not avoiding or turning nose first, the nose follows the course
             // from before the weave, so the weave moves the ship sideways without swinging the
             // nose.
-            Vector3 heading = Vector3.ProjectOnPlane(jinking && !avoiding && Time.time >= noseFirstUntil ? steered : desired, Vector3.up);
+            Vector3 heading = Vector3.ProjectOnPlane(jinking && !avoiding && Time.time >= noseFirstUntil ? baseDesired : desired, Vector3.up);
             // 25 is 5 m/s squared. Under that, nose-first turning follows the actual travel
             // instead.
             if (Time.time < noseFirstUntil && heading.sqrMagnitude <= 25f)
