@@ -746,7 +746,7 @@ namespace VoidDrones.Content
                 }
                 // Pulls along the nose at no less than 12 m/s, or faster if already moving that
                 // way. The vertical part of the course is kept.
-                desired = flatForward.normalized * Mathf.Max(MemorySeconds,
+                desired = flatForward.normalized * Mathf.Max(12f,
                     Vector3.Dot(velocity, flatForward.normalized))
                     + Vector3.up * desired.y;
                 return true;
@@ -783,7 +783,7 @@ namespace VoidDrones.Content
             _pullAwayUntil = Time.time + 4f;
             _pullAwayFrom = position;
             Plugin.Log.LogInfo("Autopilot: pulling straight out before turning");
-            desired = flatForward.normalized * MemorySeconds + Vector3.up * desired.y;
+            desired = flatForward.normalized * 12f + Vector3.up * desired.y;
             return true;
         }
 

@@ -533,7 +533,7 @@ namespace VoidDrones.Content
 
             Vector3 offset = exploreTarget.WorldPosition - position;
             // Inside the ship's own scanning circle there is nothing left to do
-            float stopAt = Mathf.Max(StageDistance, ship.passiveScanRadius.Value * 0.6f);
+            float stopAt = Mathf.Max(100f, ship.passiveScanRadius.Value * 0.6f);
             float remaining = Mathf.Max(0f, offset.magnitude - stopAt);
             // Slows at 0.25/s on the remaining distance, plus 5 m/s: 200 m to go gives 55 m/s,
             // capped at the cruise speed.
