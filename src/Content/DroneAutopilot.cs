@@ -1039,7 +1039,7 @@ namespace VoidDrones.Content
                 {
                     next = Mode.ParkForEva;
                     desired = ParkForEva(ship, position, velocity, movement.SyncedTransform.forward, maxVelocity, topSpeed, out float parkTurn);
-                    turn = float.IsNaN(parkTurn) ? (float?)null : parkTurn;
+                    turn = float.IsNaN(parkTurn) ? null : parkTurn;
                     facing = null;
                 }
                 else if (defendPoint.HasValue)
@@ -1106,7 +1106,7 @@ namespace VoidDrones.Content
                 evaText = string.Format("park test {0}", ParkTest.Trial);
                 next = Mode.ParkForEva;
                 desired = ParkForEva(ship, position, velocity, movement.SyncedTransform.forward, maxVelocity, topSpeed, out float testTurn);
-                turn = float.IsNaN(testTurn) ? (float?)null : testTurn;
+                turn = float.IsNaN(testTurn) ? null : testTurn;
                 facing = null;
             }
 
