@@ -727,8 +727,8 @@ namespace VoidDrones.Content
             Vector3 flatForward, bool dodgingNow, ref Vector3 desired)
         {
             float delta = Time.deltaTime;
-            // "backUp" here means the course asks for more than 6 m/s.
-            bool backUp = desired.magnitude > 6f;
+            // "wantsMove" here means the course asks for more than 6 m/s.
+            bool wantsMove = desired.magnitude > 6f;
             if (dodgingNow)
             {
                 _pullAwayUntil = 0f;
@@ -739,7 +739,7 @@ namespace VoidDrones.Content
             {
                 // A pull-out ends after 35 m of travel or once the course no longer asks for
                 // speed. It is at most 4 s long.
-                if ((position - _pullAwayFrom).magnitude > 35f || !backUp)
+                if ((position - _pullAwayFrom).magnitude > 35f || !wantsMove)
                 {
                     _pullAwayUntil = 0f;
                     return false;
@@ -753,15 +753,15 @@ namespace VoidDrones.Content
             }
             // Time spent still while nothing is asked counts towards the 2 s that allows a
             // pull-out.
-            if (velocity.magnitude < 3f && !backUp)
+            if (velocity.magnitude < 3f && !wantsMove)
             {
                 _stoppedFor += delta;
                 return false;
             }
-            bool turning = _stoppedFor > 2f;
+            bool actuallyStopped = _stoppedFor > 2f;
             // Any movement above 3 m/s resets the count.
             _stoppedFor = velocity.magnitude < 3f ? _stoppedFor : 0f;
-            if (!turning || !backUp)
+            if (!actuallyStopped || !wantsMove)
             {
                 return false;
             }
