@@ -344,13 +344,13 @@ namespace VoidDrones.Content
 
             float? lookYaw = null;
             // With the objectives focus, loot is only taken on the way to the current goal.
-            Vector3? keepFromCentre = focus == Focus.Objectives
+            Vector3? desiredGoal = focus == Focus.Objectives
                 ? _flyToPoint ?? _evaPoint ?? _attackPoint ?? _defendPoint ?? _objectiveCentre
                 : null;
             // Loot overrides the base task except under the evasive focus. While drones are alive,
             // only items near them are considered.
             if (focus != Focus.Evasive && Loot(ship, position, haveDrones ? new Vector3?(dronesAt) : null,
-                keepFromCentre, topSpeed, out var lootVelocity, out Vector3 lootFacing))
+                desiredGoal, topSpeed, out var lootVelocity, out Vector3 lootFacing))
             {
                 mode = Mode.CollectLoot;
                 desired = lootVelocity;
@@ -1103,7 +1103,7 @@ namespace VoidDrones.Content
             float range = Plugin.AutopilotLootRange.Value;
             // With drones alive, only items within 60% of DroneRelics.MaxRange of the drone centre
             // qualify.
-            float standoff = DroneRelics.MaxRange * 0.6f;
+            float droneRange = DroneRelics.MaxRange * 0.6f;
             var shipRoot = ClientGame.Current?.PlayerShip != null
                 ? ClientGame.Current.PlayerShip.transform.root : null;
             float pathLength = goal != null ? Vector3.Distance(position, goal.Value) : 0f;
@@ -1132,7 +1132,7 @@ namespace VoidDrones.Content
                 {
                     continue;
                 }
-                if (drones != null && Vector3.Distance(at, drones.Value) > standoff)
+                if (drones != null && Vector3.Distance(at, drones.Value) > droneRange)
                 {
                     continue;
                 }
@@ -2169,8 +2169,8 @@ namespace VoidDrones.Content
             {
                 // Points lie within 60% of the area radius and within 100 m above or below the
                 // centre.
-                Vector2 spot = UnityEngine.Random.insideUnitCircle * _areaRadius * 0.6f;
-                _roamPoint = _areaCentre.Value + new Vector3(spot.x, UnityEngine.Random.Range(-100f, 100f), spot.y);
+                Vector2 offset = UnityEngine.Random.insideUnitCircle * _areaRadius * 0.6f;
+                _roamPoint = _areaCentre.Value + new Vector3(offset.x, UnityEngine.Random.Range(-100f, 100f), offset.y);
                 _roamSince = Time.time;
             }
             Vector3 towards = _roamPoint.Value - position;
