@@ -1507,8 +1507,8 @@ namespace VoidDrones.Content
                 return;
             }
             Vector3 position = ship.transform.position;
-            Vector3 weightedSum = Vector3.zero;
-            int weight = 0;
+            Vector3 sum = Vector3.zero;
+            int count = 0;
             // The marker list is reused across behaviours; TryGetTransformsForMarkers fills it by
             // ref.
             List<Transform>? markers = null;
@@ -1540,15 +1540,15 @@ namespace VoidDrones.Content
                                 continue;
                             }
                             _missionTargets.Add(marker);
-                            weightedSum += marker.position;
-                            weight++;
+                            sum += marker.position;
+                            count++;
                         }
                     }
                 }
             }
-            if (weight > 0)
+            if (count > 0)
             {
-                _objectiveCentre = weightedSum / weight;
+                _objectiveCentre = sum / count;
             }
         }
 
