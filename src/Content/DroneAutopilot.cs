@@ -74,7 +74,7 @@ namespace VoidDrones.Content
                 int position = lever != null && lever.TriSwitch != null ? lever.TriSwitch.Value : 0;
                 // A missing lever or switch reads as 0 (Objectives). Out-of-range switch values
                 // are clamped onto the three foci.
-                return (Focus)Mathf.Clamp(position, 0, 2);
+                return (Focus)Mathf.Clamp(position, 0, (int)Focus.Evasive);
             }
         }
         /// <summary>
