@@ -1922,14 +1922,14 @@ namespace VoidDrones.Content
             return ToVector3(ParkingCore.ToLevel(ToV3(world), ToV3(Vector3.ProjectOnPlane(forward, Vector3.up).normalized)));
         }
 
-        private bool ReverseClear(PlayerControlledShip ship, Vector3 from, Vector3 to)
+        private bool PathClear(PlayerControlledShip ship, Vector3 from, Vector3 to)
         {
-            return ReverseClear(ship, from, to, float.MaxValue, out _);
+            return PathClear(ship, from, to, float.MaxValue, out _);
         }
 
         /// <summary>True when the ship's width can travel from one point to the other without
         /// meeting an obstacle.</summary>
-        private bool ReverseClear(PlayerControlledShip ship, Vector3 from, Vector3 to, float maxRadius, out string what)
+        private bool PathClear(PlayerControlledShip ship, Vector3 from, Vector3 to, float maxRadius, out string what)
         {
             what = "";
             Vector3 path = to - from;
@@ -2036,7 +2036,7 @@ namespace VoidDrones.Content
                         // larger half extent, at least 25 m.
                         string problem = ObstacleNear(spot, spotClearance, shipRoot, out blocker) ? "spot"
                             : ObstacleNear(stage, stageClearance, shipRoot, out blocker) ? "staging point"
-                            : !ReverseClear(ship, stage, spot, spotClearance, out blocker) ? "way in"
+                            : !PathClear(ship, stage, spot, spotClearance, out blocker) ? "way in"
                             : null;
                         if (problem != null)
                         {
@@ -2146,7 +2146,7 @@ namespace VoidDrones.Content
             nextViaCheck = Time.time + 1f;
             Vector3 toStage = parkStage - position;
             // Within 60 m of the staging point, or with a clear sweep to it, no detour is needed.
-            if (toStage.magnitude < 60f || ReverseClear(ship, position, parkStage))
+            if (toStage.magnitude < 60f || PathClear(ship, position, parkStage))
             {
                 if (parkVia.HasValue)
                 {
@@ -2156,7 +2156,7 @@ namespace VoidDrones.Content
                 return null;
             }
             // A waypoint still clear from here is kept, so the route doesn't change mid-detour.
-            if (parkVia.HasValue && ReverseClear(ship, position, parkVia.Value)) { return parkVia; }
+            if (parkVia.HasValue && PathClear(ship, position, parkVia.Value)) { return parkVia; }
             Vector3 middle = (position + parkStage) * 0.5f;
             Vector3 side = Vector3.Cross(Vector3.up, toStage).normalized;
             Transform shipRoot = ship.transform.root;
@@ -2170,7 +2170,7 @@ namespace VoidDrones.Content
                 {
                     Vector3 via = middle + offset;
                     // A waypoint needs clearance around itself and clear sweeps on both legs.
-                    if (ObstacleNear(via, clearance, shipRoot, out _) || !ReverseClear(ship, position, via) || !ReverseClear(ship, via, parkStage)) { continue; }
+                    if (ObstacleNear(via, clearance, shipRoot, out _) || !PathClear(ship, position, via) || !PathClear(ship, via, parkStage)) { continue; }
                     parkVia = via;
                     string way = offset.y > 1f ? (Mathf.Abs(Vector3.Dot(offset, side)) > 1f ? "up and round" : "over") : "round";
                     Plugin.Log.LogInfo("Autopilot parking: something is between the ship and the staging point, going " + string.Format("{0} it ({1:0} m out)", way, distance));
