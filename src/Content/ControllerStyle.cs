@@ -51,8 +51,8 @@ namespace VoidDrones.Content
             DronePalette palette = type.Palette;
             // The seat has to be adopted before the crystals are added, because AddCrystals looks
             // for the shell and its glass, and both exist only after the seat copy.
-            string beamcasterSeat = AdoptBeamcasterSeat(core);
-            beamcasterSeat = beamcasterSeat + ", " + AddCrystals(core, type);
+            string seatNotes = AdoptBeamcasterSeat(core);
+            seatNotes = seatNotes + ", " + AddCrystals(core, type);
             // Reuses an existing keeper, so running this twice on one core does not stack
             // components.
             DroneTintKeeper keeper = core.GetComponent<DroneTintKeeper>() ?? core.AddComponent<DroneTintKeeper>();
@@ -95,8 +95,8 @@ namespace VoidDrones.Content
                 }
 
                 // The MK2 upgrade is its own renderer, with the black back wall on it.
-                bool Mk2Visor = renderer.name == FrameName;
-                if (Mk2Visor)
+                bool isMk2Frame = renderer.name == FrameName;
+                if (isMk2Frame)
                 {
                     frameSlots = DescribeSlots(renderer);
                 }
@@ -111,7 +111,7 @@ namespace VoidDrones.Content
                     }
                     // Back wall slots on the MK2 frame are painted black and then skipped, so they
                     // never take the tint or the silver from the branches that follow.
-                    if (Mk2Visor && !IsGlow(material) && ContainsAny(material.name, BackWallMaterials))
+                    if (isMk2Frame && !IsGlow(material) && ContainsAny(material.name, BackWallMaterials))
                     {
                         // The count of silver materials also includes the ones painted black.
                         if (MakePaint(material, Black, 0.6f, 0.55f))
@@ -203,7 +203,7 @@ namespace VoidDrones.Content
             if (Logged.Add(instance))
             {
                 Plugin.Log.LogInfo($"Controller style on {instance}: hid {hidden.Count} machinery renderers, {silver} materials " +
-                    $"silver, {lit} glowing {palette.StrongTint}, {colored} lights tinted, {glows} glow colours kept. Seat: {beamcasterSeat}. " +
+                    $"silver, {lit} glowing {palette.StrongTint}, {colored} lights tinted, {glows} glow colours kept. Seat: {seatNotes}. " +
                     $"MK2 frame (black: {Plugin.BackWallMaterials.Value}): {frameSlots}. Hidden: {string.Join(", ", hidden)}");
             }
         }
@@ -394,11 +394,11 @@ namespace VoidDrones.Content
         private static string AddCrystals(GameObject core, DroneTypeDef type)
         {
             Transform shell = core.transform.Find(ShellName);
-            Transform wingGlass = shell?.Find("VoidDrones_GFX_Weapon_Core_S_Ray_Glass");
+            Transform glass = shell?.Find("VoidDrones_GFX_Weapon_Core_S_Ray_Glass");
             GameObject template = DroneAssets.TemplateOf(type.Type);
             // Skipped when there is no shell, no glass copy or no template, and also when crystals
             // are already present, so a repeat call adds none.
-            if (shell == null || wingGlass == null || template == null || shell.Find("VoidDrones_Crystals") != null)
+            if (shell == null || glass == null || template == null || shell.Find("VoidDrones_Crystals") != null)
             {
                 return "crystals skipped";
             }
@@ -411,14 +411,14 @@ namespace VoidDrones.Content
             }
             List<Crystal> shards = FindCrystalShards(wing);
 
-            Mesh glassMesh = wingGlass.GetComponent<MeshFilter>().sharedMesh;
+            Mesh glassMesh = glass.GetComponent<MeshFilter>().sharedMesh;
             // The glass centre is taken in the core's space, and every crystal position below is
             // expressed in that same space.
-            Vector3 wingCenter = core.transform.InverseTransformPoint(wingGlass.TransformPoint(glassMesh.bounds.center));
+            Vector3 glassCenter = core.transform.InverseTransformPoint(glass.TransformPoint(glassMesh.bounds.center));
             Transform chair = FindByPrefix(core.transform, "Interactive_Chair");
             // Without a chair, the seat is assumed to lie 2 units behind the glass.
-            Vector3 seatPosition = chair != null ? core.transform.InverseTransformPoint(chair.position) : wingCenter + Vector3.back * 2f;
-            Vector3 backward = seatPosition - wingCenter;
+            Vector3 seatPosition = chair != null ? core.transform.InverseTransformPoint(chair.position) : glassCenter + Vector3.back * 2f;
+            Vector3 backward = seatPosition - glassCenter;
             // Flattened to the horizontal plane, so the fan points backward without tilting. If
             // the result is nearly zero, for example when the seat lies above the glass,
             // Vector3.back is used instead.
@@ -454,7 +454,7 @@ namespace VoidDrones.Content
             }
 
             // Fan: the outermost one angles inward, the others flare outward.
-            Vector3 crownMiddle = wingCenter;
+            Vector3 crownMiddle = glassCenter;
             Transform crown = shell.Find("VoidDrones_GFX_Weapon_Core_S_Ray_Interior_LOD0");
             Mesh crownMesh = crown != null ? crown.GetComponent<MeshFilter>()?.sharedMesh : null;
             if (crownMesh != null)
@@ -469,11 +469,11 @@ namespace VoidDrones.Content
                     Vector3 local = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                         (corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                     Vector3 world = core.transform.InverseTransformPoint(crown.TransformPoint(local));
-                    farthest = Mathf.Max(farthest, Vector3.Dot(world - wingCenter, backward));
+                    farthest = Mathf.Max(farthest, Vector3.Dot(world - glassCenter, backward));
                 }
                 // Capped at 60% of the glass-to-seat distance, so the fan never reaches the seat.
-                farthest = Mathf.Min(farthest, Vector3.Dot(seatPosition - wingCenter, backward) * 0.6f);
-                crownMiddle = wingCenter + backward * farthest;
+                farthest = Mathf.Min(farthest, Vector3.Dot(seatPosition - glassCenter, backward) * 0.6f);
+                crownMiddle = glassCenter + backward * farthest;
             }
             Vector3 spread = crownMiddle;
             placed += PlaceClear(Shard(shards, 0, wing), spread + backward * Plugin.CrystalDepth.Value - across * 1.2f + Vector3.up * -0.2f,
@@ -484,10 +484,10 @@ namespace VoidDrones.Content
                 facing * Quaternion.Euler(0f, 60f, 18f), size);
 
             // Lying crystals beside the seat.
-            Vector3 face = new Vector3(seatPosition.x, -0.28f + size * 0.25f, seatPosition.z);
-            placed += PlaceClear(Shard(shards, 3, wing), face - across * 1.1f,
+            Vector3 seatFloor = new Vector3(seatPosition.x, -0.28f + size * 0.25f, seatPosition.z);
+            placed += PlaceClear(Shard(shards, 3, wing), seatFloor - across * 1.1f,
                 facing * Quaternion.Euler(0f, 0f, 20f), size);
-            placed += PlaceClear(Shard(shards, 4, wing), face + across * 1.1f,
+            placed += PlaceClear(Shard(shards, 4, wing), seatFloor + across * 1.1f,
                 facing * Quaternion.Euler(0f, 0f, -20f), size);
 
             // A power core above the screen.
@@ -542,16 +542,16 @@ namespace VoidDrones.Content
         /// </summary>
         private static Crystal FindCrystal(GameObject drone)
         {
-            foreach (Renderer any in drone.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer renderer in drone.GetComponentsInChildren<Renderer>(true))
             {
-                Mesh mesh = any is SkinnedMeshRenderer skinned ? skinned.sharedMesh : any.GetComponent<MeshFilter>()?.sharedMesh;
+                Mesh mesh = renderer is SkinnedMeshRenderer skinned ? skinned.sharedMesh : renderer.GetComponent<MeshFilter>()?.sharedMesh;
                 // LOD1 and LOD2 meshes are skipped, so the first slot found is on a full-detail
                 // mesh.
                 if (mesh == null || mesh.name.Contains("LOD1") || mesh.name.Contains("LOD2"))
                 {
                     continue;
                 }
-                Material[] materials = any.sharedMaterials;
+                Material[] materials = renderer.sharedMaterials;
                 // Stops at the smaller of the slot count and the sub-mesh count, because slots
                 // past the sub-meshes draw nothing.
                 for (int slot = 0; slot < materials.Length && slot < mesh.subMeshCount; slot++)
@@ -799,20 +799,20 @@ namespace VoidDrones.Content
                 {
                     float extent = max[axis] - min[axis];
                     // The length left below the lever (minus the margin) on this axis.
-                    float clearRemain = lever[axis] - margin[axis] - min[axis];
-                    float rightRemain = max[axis] - (lever[axis] + margin[axis]);
+                    float belowRemain = lever[axis] - margin[axis] - min[axis];
+                    float aboveRemain = max[axis] - (lever[axis] + margin[axis]);
                     // A cut is accepted only if it keeps more than 20% of the axis length. Among
                     // all sides and axes, the one that keeps the longest part wins.
-                    if (clearRemain > best && clearRemain > extent * 0.2f)
+                    if (belowRemain > best && belowRemain > extent * 0.2f)
                     {
-                        best = clearRemain;
+                        best = belowRemain;
                         bestMin = min;
                         bestMax = max;
                         bestMax[axis] = lever[axis] - margin[axis];
                     }
-                    if (rightRemain > best && rightRemain > extent * 0.2f)
+                    if (aboveRemain > best && aboveRemain > extent * 0.2f)
                     {
-                        best = rightRemain;
+                        best = aboveRemain;
                         bestMin = min;
                         bestMax = max;
                         bestMin[axis] = lever[axis] + margin[axis];
@@ -925,7 +925,7 @@ namespace VoidDrones.Content
         /// without a metallic property are only painted when they use a carryable shader and
         /// are not lamps, emissives, decals, diodes or glass.
         /// </summary>
-        public static bool MakePaint(Material material, Color silver, float metallic, float smoothness, bool killGlow = false, bool keepGrain = false)
+        public static bool MakePaint(Material material, Color colour, float metallic, float smoothness, bool killGlow = false, bool keepGrain = false)
         {
             if (material == null)
             {
@@ -941,7 +941,7 @@ namespace VoidDrones.Content
                     return false;
                 }
                 Color baseColor = material.GetColor("_BaseColor");
-                material.SetColor("_BaseColor", new Color(silver.r, silver.g, silver.b, baseColor.a));
+                material.SetColor("_BaseColor", new Color(colour.r, colour.g, colour.b, baseColor.a));
                 if (material.HasProperty("_Smoothness"))
                 {
                     material.SetFloat("_Smoothness", smoothness);
@@ -950,11 +950,11 @@ namespace VoidDrones.Content
             }
             if (material.HasProperty("_BaseColor"))
             {
-                material.SetColor("_BaseColor", silver);
+                material.SetColor("_BaseColor", colour);
             }
             if (material.HasProperty("_Color"))
             {
-                material.SetColor("_Color", silver);
+                material.SetColor("_Color", colour);
             }
             if (!keepGrain && material.HasProperty("_BaseColorMap"))
             {
