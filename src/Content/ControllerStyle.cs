@@ -631,7 +631,7 @@ namespace VoidDrones.Content
                 var table = Traverse.Create(ResourcePaths.Instance).Field("guidTable").GetValue() as
                     System.Collections.IDictionary;
                 var seen = new HashSet<Mesh>();
-                foreach (object value in (System.Collections.ICollection)table?.Values ?? new object[0])
+                foreach (object value in table?.Values ?? new object[0])
                 {
                     string name = value as string;
                     if (string.IsNullOrEmpty(name) || name.IndexOf("crystal", StringComparison.OrdinalIgnoreCase) < 0)
