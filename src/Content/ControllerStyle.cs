@@ -475,12 +475,11 @@ namespace VoidDrones.Content
                 farthest = Mathf.Min(farthest, Vector3.Dot(seatPosition - glassCenter, backward) * 0.6f);
                 crownMiddle = glassCenter + backward * farthest;
             }
-            Vector3 spread = crownMiddle;
-            placed += PlaceClear(Shard(shards, 0, wing), spread + backward * Plugin.CrystalDepth.Value - across * 1.2f + Vector3.up * -0.2f,
+            placed += PlaceClear(Shard(shards, 0, wing), crownMiddle + backward * Plugin.CrystalDepth.Value - across * 1.2f + Vector3.up * -0.2f,
                 facing * Quaternion.Euler(0f, 0f, -14f), size);
-            placed += PlaceClear(Shard(shards, 1, wing), spread + backward * Plugin.CrystalDepth.Value + Vector3.up * 0.25f,
+            placed += PlaceClear(Shard(shards, 1, wing), crownMiddle + backward * Plugin.CrystalDepth.Value + Vector3.up * 0.25f,
                 facing * Quaternion.Euler(0f, 30f, 4f), size);
-            placed += PlaceClear(Shard(shards, 2, wing), spread + backward * Plugin.CrystalDepth.Value + across * 1.2f + Vector3.up * -0.1f,
+            placed += PlaceClear(Shard(shards, 2, wing), crownMiddle + backward * Plugin.CrystalDepth.Value + across * 1.2f + Vector3.up * -0.1f,
                 facing * Quaternion.Euler(0f, 60f, 18f), size);
 
             // Lying crystals beside the seat.

@@ -166,7 +166,7 @@ namespace VoidDrones.Content
             float dt = LastTick.TryGetValue(rayId, out float last) ? Mathf.Clamp(now - last, 0f, 0.25f) : 0f;
             LastTick[rayId] = now;
 
-            DroneController self = null; DroneController.ByBay.TryGetValue(weapon.photonView.ViewID, out self);
+            DroneController.ByBay.TryGetValue(weapon.photonView.ViewID, out DroneController self);
 
             // The first thing in the way; our own drone is skipped, so it never heals itself.
             Vector3 origin = ray.transform.position;

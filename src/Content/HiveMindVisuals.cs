@@ -405,7 +405,7 @@ namespace VoidDrones.Content
             {
                 // The display's own material with each tile on it, or a plain unlit one.
                 var tileIcons = new[] { Reticle(), Drone(), Zigzag() };
-                var display = DisplayMaterial(root, out var displayInfo);
+                var display = DisplayMaterial(root, out _);
                 tileMaterials = new Material[3];
                 for (var i = 0; i < 3; i++)
                     tileMaterials[i] = display != null ? TileOn(display, tileIcons[i], AutopilotAssets.FocusNames[i])
