@@ -453,10 +453,10 @@ namespace VoidDrones.Content
         public static void SetBeamVisible(WeaponProjectile beam, bool visible)
         {
             int id = beam.GetInstanceID();
-            // `idle` means this method hid the beam earlier. Hiding twice or showing a beam that
+            // `hidden` means this method hid the beam earlier. Hiding twice or showing a beam that
             // isn't hidden does nothing.
-            bool idle = HiddenRenderers.ContainsKey(id);
-            if (!visible && !idle)
+            bool hidden = HiddenRenderers.ContainsKey(id);
+            if (!visible && !hidden)
             {
                 // Only components that are enabled now are recorded, so parts that were already
                 // off stay off when the beam is shown again.
@@ -468,7 +468,7 @@ namespace VoidDrones.Content
                 HiddenRenderers[id] = renderers;
                 HiddenBehaviours[id] = behaviours;
             }
-            else if (visible && idle)
+            else if (visible && hidden)
             {
                 // Entries destroyed while the beam was hidden are skipped.
                 foreach (Renderer r in HiddenRenderers[id]) if (r != null) r.enabled = true;
@@ -993,8 +993,8 @@ namespace VoidDrones.Content
         {
             var flight = new GameObject(kind == Equipment.RepairPlate
                 ? "VoidDrones_RepairPlateFlight" : "VoidDrones_ShieldDeviceFlight") { transform = { position = start } };
-            DeviceFlight m = flight.AddComponent<DeviceFlight>();
-            m.Kind = kind; m.Target = target; m.Host = host;
+            DeviceFlight device = flight.AddComponent<DeviceFlight>();
+            device.Kind = kind; device.Target = target; device.Host = host;
             BuildDeviceModel(flight.transform, kind);
 
             // Only the sender's pilot gets the feed line.
@@ -1122,11 +1122,11 @@ namespace VoidDrones.Content
         private static void UpdateMarkers()
         {
             DroneController local = DroneController.LocalPiloted;
-            bool perSystem = local != null && local.Type == DroneType.Support
+            bool showMarkers = local != null && local.Type == DroneType.Support
                              && !Plugin.InputBlocked && !DroneRangeOverlay.HudHidden;
-            Camera cam = perSystem ? CinemachineBrainUpdater.Instance != null
+            Camera cam = showMarkers ? CinemachineBrainUpdater.Instance != null
                          ? CinemachineBrainUpdater.Instance.GetCamera() : Camera.main : null;
-            List<HullBreach> breaches = perSystem && cam != null ? Breaches : null;
+            List<HullBreach> breaches = showMarkers && cam != null ? Breaches : null;
             int used = 0;
             if (breaches != null)
             {
