@@ -84,8 +84,8 @@ namespace VoidDrones.Content
                 // +Z is used.
                 var side = lever != null ? root.InverseTransformPoint(lever.position) - centre : Vector3.forward;
                 side.y = 0f;
-                var across = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
-                var down = -across;
+                var leverAxis = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
+                var down = -leverAxis;
                 // Cross of up and down gives the panel's left-to-right direction, so sorting by
                 // the dot product along it puts the leftmost icon in slot 0.
                 var right = Vector3.Cross(Vector3.up, down);
@@ -600,22 +600,22 @@ namespace VoidDrones.Content
             // the front.
             var side = lever != null ? root.InverseTransformPoint(lever.position) - box.center : Vector3.forward;
             side.y = 0f;
-            var across = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
-            var right = Vector3.Cross(Vector3.up, across);
+            var front = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
+            var right = Vector3.Cross(Vector3.up, front);
             // Half the machine's width along the right direction. Right is axis-aligned, so the
             // dot product picks out that one extent.
             var sideReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(right.x), 0f, Mathf.Abs(right.z))));
-            var forwardReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(across.x), 0f, Mathf.Abs(across.z))));
+            var forwardReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(front.x), 0f, Mathf.Abs(front.z))));
             // A large crystal is 35% of the machine's height, kept between 0.5 and 1.4 units; a 2
             // unit tall casing gives 0.7, and the small crystals are half that.
             var large = Mathf.Clamp(box.size.y * 0.35f, 0.5f, 1.4f);
             var small = large * 0.5f;
             var bottom = box.min.y;
-            var tilt = Quaternion.LookRotation(across, Vector3.up);
+            var tilt = Quaternion.LookRotation(front, Vector3.up);
             var entries = new List<(Vector3, Quaternion, float)>
             {
-                (box.center + right * (sideReach + large * 0.45f) + across * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, -18), large),
-                (box.center - right * (sideReach + large * 0.45f) + across * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, 18), large),
+                (box.center + right * (sideReach + large * 0.45f) + front * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, -18), large),
+                (box.center - right * (sideReach + large * 0.45f) + front * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, 18), large),
                 (box.center + right * (sideReach * 0.75f) + Vector3.up * (box.extents.y + small * 0.2f), tilt * Quaternion.Euler(0, 40, -10), small),
                 (box.center - right * (sideReach * 0.75f) + Vector3.up * (box.extents.y + small * 0.2f), tilt * Quaternion.Euler(0, -40, 10), small),
             };
