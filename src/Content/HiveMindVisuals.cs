@@ -266,7 +266,7 @@ namespace VoidDrones.Content
                         // Icon pixels whose alpha is below 128 are left out, so only the tile's
                         // body overwrites the texture; the transparent corners of the UI-style
                         // tile keep the original art underneath.
-                        if (p.a < IconSize) continue;
+                        if (p.a < 128) continue;
                         var dx = slot.x + x;
                         var dy = slot.y + y;
                         // A patch found on the coarse grid can reach past the texture's right or
