@@ -368,12 +368,12 @@ namespace VoidDrones.Content
             if (startAt > 0f && Time.time >= startAt)
             {
                 startAt = -1f;
-                string zone = ControllerAvailability(ship);
+                string availability = ControllerAvailability(ship);
                 // At most one sweep per sector visit, and none unless a drone controller can be
                 // had.
-                if (sweepsThisSector == 0 && zone != null)
+                if (sweepsThisSector == 0 && availability != null)
                 {
-                    Plugin.Log.LogInfo($"Recon Sweep: drone controller {zone}");
+                    Plugin.Log.LogInfo($"Recon Sweep: drone controller {availability}");
                     StartSweep(ship, sectorId);
                 }
                 else
