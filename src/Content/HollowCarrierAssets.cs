@@ -51,20 +51,20 @@ namespace VoidDrones.Content
             var levels = ResourceAssetContainer<LevelScalingObjectContainer, OrbitObject, LevelScalingObjectDef>.Instance;
 
             // The exact name is tried first, else the first craft whose name contains "Reclaimer".
-            var core = cloneStarObjects.AssetDescriptions.FirstOrDefault(def =>
+            var reclaimer = cloneStarObjects.AssetDescriptions.FirstOrDefault(def =>
                 def?.Asset is SpaceCraft && def.Asset.name == "Interceptor_HOLLOW_Reclaimer")
                 ?? cloneStarObjects.AssetDescriptions.FirstOrDefault(def =>
                     def?.Asset is SpaceCraft && def.Asset.name.Contains("Reclaimer"));
-            if (core == null)
+            if (reclaimer == null)
             {
                 Plugin.Log.LogError($"HOLLOW Reclaimer not found in the game data; {CarrierName} not registered");
                 return;
             }
 
-            var carrier = PrefabCloner.Clone(core.Asset.gameObject, "Carrier_VoidDrones_HOLLOW", CarrierGuid);
+            var carrier = PrefabCloner.Clone(reclaimer.Asset.gameObject, "Carrier_VoidDrones_HOLLOW", CarrierGuid);
             // The setting is clamped to 0.1..2 and multiplies the Reclaimer's own scale, so a
             // setting of 5 gives twice the Reclaimer's size.
-            carrier.transform.localScale = core.Asset.transform.localScale * Mathf.Clamp(Plugin.CarrierScale.Value, 0.1f, 2f);
+            carrier.transform.localScale = reclaimer.Asset.transform.localScale * Mathf.Clamp(Plugin.CarrierScale.Value, 0.1f, 2f);
 
             // The count is taken before any collider is removed or added. It reads like "before: 5
             // (layer 12 x3, layer 12 trigger x2)".
@@ -112,17 +112,17 @@ namespace VoidDrones.Content
             cloneStarObjects.RegisterRuntimeAsset(CarrierGuid, new CloneStarObjectDef
             {
                 Ref = new CloneStarObjectRef { AssetGuid = CarrierGuid },
-                ContextInfo = Client.Player.Interactions.ContextInfo.Create(core.ContextInfo?.Icon,
+                ContextInfo = Client.Player.Interactions.ContextInfo.Create(reclaimer.ContextInfo?.Icon,
                     CarrierName,
                     "A lesser HOLLOW vessel that tends a brood of stolen drones. Unlike the Reclaimer it can be destroyed, and what it carries can be salvaged.")
             });
 
             // Level data is copied only when the Reclaimer has an entry; otherwise the carrier
             // gets none.
-            if (levels.TryGetByGuid(core.AssetGuid, out var coreLevel))
-                levels.RegisterRuntimeAsset(CarrierGuid, new LevelScalingObjectDef { AssetGuid = CarrierGuid, LevelData = coreLevel.LevelData });
+            if (levels.TryGetByGuid(reclaimer.AssetGuid, out var reclaimerLevel))
+                levels.RegisterRuntimeAsset(CarrierGuid, new LevelScalingObjectDef { AssetGuid = CarrierGuid, LevelData = reclaimerLevel.LevelData });
 
-            Plugin.Log.LogInfo($"Registered {CarrierName} {CarrierGuid} from {core.Asset.name} ({core.AssetGuid}), scale {Plugin.CarrierScale.Value}, {shields}, {recolor} materials red; colliders {colliders}; {hull}; " +
+            Plugin.Log.LogInfo($"Registered {CarrierName} {CarrierGuid} from {reclaimer.Asset.name} ({reclaimer.AssetGuid}), scale {Plugin.CarrierScale.Value}, {shields}, {recolor} materials red; colliders {colliders}; {hull}; " +
                 $"parts: {Describe(carrier)}");
 
             // The drone must be registered before the wing. RegisterWing reads the drone's model
@@ -392,7 +392,7 @@ namespace VoidDrones.Content
 
             // The model is copied from the red HOLLOW Drone, so its recoloured materials carry
             // over.
-            var droneModel = CopyModel(model, member.transform);
+            var modelPieces = CopyModel(model, member.transform);
 
             // A hit box over every model piece, on the hull hit layer.
             var hitLayer = HullLayer(cloneStarObjects);
@@ -446,7 +446,7 @@ namespace VoidDrones.Content
 
             WingRegistered = true;
             Plugin.Log.LogInfo(
-                $"Registered HOLLOW Drone Wing {WingGuid} from {baseSwarm.Asset.name} (fighter {baseDrone.Asset.name}: {hidden} renderers hidden, {droneModel} drone parts added, {hitBoxes} hit boxes; own hit box {ownHitBox})");
+                $"Registered HOLLOW Drone Wing {WingGuid} from {baseSwarm.Asset.name} (fighter {baseDrone.Asset.name}: {hidden} renderers hidden, {modelPieces} drone parts added, {hitBoxes} hit boxes; own hit box {ownHitBox})");
         }
 
         /// <summary>
@@ -459,7 +459,7 @@ namespace VoidDrones.Content
                 return "unchanged (no model)";
 
             // the union of every model piece's box, in the fighter root's frame
-            var drone = default(Bounds);
+            var modelBox = default(Bounds);
             var any = false;
             foreach (var filter in modelRoot.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -471,8 +471,8 @@ namespace VoidDrones.Content
                     var corner = b.center + Vector3.Scale(b.extents, new Vector3(
                         (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     var local = member.transform.InverseTransformPoint(filter.transform.TransformPoint(corner));
-                    if (!any) { drone = new Bounds(local, Vector3.zero); any = true; }
-                    else drone.Encapsulate(local);
+                    if (!any) { modelBox = new Bounds(local, Vector3.zero); any = true; }
+                    else modelBox.Encapsulate(local);
                 }
             }
             if (!any)
@@ -490,9 +490,9 @@ namespace VoidDrones.Content
                 var xf = col.transform;
                 // The model box's centre is carried from the fighter root's frame into the
                 // collider's own frame.
-                var center = xf.InverseTransformPoint(member.transform.TransformPoint(drone.center));
+                var center = xf.InverseTransformPoint(member.transform.TransformPoint(modelBox.center));
                 // the model box's size, taken into the collider's own frame
-                var size = xf.InverseTransformVector(member.transform.TransformVector(drone.size));
+                var size = xf.InverseTransformVector(member.transform.TransformVector(modelBox.size));
                 // A rotated or mirrored collider frame can give negative components, and sizes
                 // must be positive.
                 size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
@@ -595,10 +595,10 @@ namespace VoidDrones.Content
                 piece.localPosition = modelRoot.InverseTransformPoint(renderer.transform.position);
                 piece.localRotation = Quaternion.Inverse(modelRoot.rotation) * renderer.transform.rotation;
                 // the piece's world scale relative to the source root's world scale
-                var m = renderer.transform.lossyScale;
-                var p = modelRoot.lossyScale;
+                var pieceScale = renderer.transform.lossyScale;
+                var rootScale = modelRoot.lossyScale;
                 // A piece at world scale 2 under a root at world scale 0.5 gets local scale 4.
-                piece.localScale = new Vector3(m.x / p.x, m.y / p.y, m.z / p.z);
+                piece.localScale = new Vector3(pieceScale.x / rootScale.x, pieceScale.y / rootScale.y, pieceScale.z / rootScale.z);
 
                 piece.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var pieceRenderer = piece.gameObject.AddComponent<MeshRenderer>();
@@ -641,8 +641,8 @@ namespace VoidDrones.Content
             var shader = material != null && material.shader != null ? material.shader.name : string.Empty;
             // "GlowPalette" in a material name does not mark it as a glow effect
             var materialName = material != null ? material.name.Replace("GlowPalette", "") : string.Empty;
-            foreach (var keep in new[] { "Beam", "Shield", "Glow", "Flare", "VFX", "Particle", "Collider" })
-                if (shader.Contains(keep) || materialName.Contains(keep))
+            foreach (var marker in new[] { "Beam", "Shield", "Glow", "Flare", "VFX", "Particle", "Collider" })
+                if (shader.Contains(marker) || materialName.Contains(marker))
                     return true;
 
             return false;
