@@ -49,7 +49,7 @@ namespace VoidDrones.Content
         {
             nextLaunch = Time.time + 8f;
             DroneVfxRecolor.Apply(gameObject, HollowCarrierAssets.Red);
-            Messaging.Notification("A " + "HOLLOW Carrier".ToUpperInvariant()
+            Messaging.Notification("A " + HollowCarrierAssets.CarrierName.ToUpperInvariant()
                 + " has jumped in. Destroy it before its drones swarm you.", false);
             AutopilotVoice.PlayEffect("minelock");
         }
@@ -94,7 +94,7 @@ namespace VoidDrones.Content
             };
             style.normal.textColor = new Color(1f, 0.8f, 0.75f, 1f);
             GUI.Label(new Rect(x, y - 26f * scale, width, 24f * scale),
-                $"{"HOLLOW Carrier".ToUpperInvariant()}   {craft.HitPoints:0} / {max:0}", style);
+                $"{HollowCarrierAssets.CarrierName.ToUpperInvariant()}   {craft.HitPoints:0} / {max:0}", style);
         }
 
         private void Tune()
