@@ -84,8 +84,8 @@ namespace VoidDrones.Content
                 // +Z is used.
                 var side = lever != null ? root.InverseTransformPoint(lever.position) - centre : Vector3.forward;
                 side.y = 0f;
-                var across = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
-                var down = -across;
+                var leverAxis = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
+                var down = -leverAxis;
                 // Cross of up and down gives the panel's left-to-right direction, so sorting by
                 // the dot product along it puts the leftmost icon in slot 0.
                 var right = Vector3.Cross(Vector3.up, down);
@@ -266,7 +266,7 @@ namespace VoidDrones.Content
                         // Icon pixels whose alpha is below 128 are left out, so only the tile's
                         // body overwrites the texture; the transparent corners of the UI-style
                         // tile keep the original art underneath.
-                        if (p.a < IconSize) continue;
+                        if (p.a < 128) continue;
                         var dx = slot.x + x;
                         var dy = slot.y + y;
                         // A patch found on the coarse grid can reach past the texture's right or
@@ -405,7 +405,7 @@ namespace VoidDrones.Content
             {
                 // The display's own material with each tile on it, or a plain unlit one.
                 var tileIcons = new[] { Reticle(), Drone(), Zigzag() };
-                var display = DisplayMaterial(root, out var displayInfo);
+                var display = DisplayMaterial(root, out _);
                 tileMaterials = new Material[3];
                 for (var i = 0; i < 3; i++)
                     tileMaterials[i] = display != null ? TileOn(display, tileIcons[i], AutopilotAssets.FocusNames[i])
@@ -600,22 +600,22 @@ namespace VoidDrones.Content
             // the front.
             var side = lever != null ? root.InverseTransformPoint(lever.position) - box.center : Vector3.forward;
             side.y = 0f;
-            var across = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
-            var right = Vector3.Cross(Vector3.up, across);
+            var front = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(side.z));
+            var right = Vector3.Cross(Vector3.up, front);
             // Half the machine's width along the right direction. Right is axis-aligned, so the
             // dot product picks out that one extent.
             var sideReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(right.x), 0f, Mathf.Abs(right.z))));
-            var forwardReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(across.x), 0f, Mathf.Abs(across.z))));
+            var forwardReach = Mathf.Abs(Vector3.Dot(box.extents, new Vector3(Mathf.Abs(front.x), 0f, Mathf.Abs(front.z))));
             // A large crystal is 35% of the machine's height, kept between 0.5 and 1.4 units; a 2
             // unit tall casing gives 0.7, and the small crystals are half that.
             var large = Mathf.Clamp(box.size.y * 0.35f, 0.5f, 1.4f);
             var small = large * 0.5f;
             var bottom = box.min.y;
-            var tilt = Quaternion.LookRotation(across, Vector3.up);
+            var tilt = Quaternion.LookRotation(front, Vector3.up);
             var entries = new List<(Vector3, Quaternion, float)>
             {
-                (box.center + right * (sideReach + large * 0.45f) + across * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, -18), large),
-                (box.center - right * (sideReach + large * 0.45f) + across * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, 18), large),
+                (box.center + right * (sideReach + large * 0.45f) + front * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, -18), large),
+                (box.center - right * (sideReach + large * 0.45f) + front * (forwardReach * 0.3f) + Vector3.up * (bottom - box.center.y + large * 0.25f), tilt * Quaternion.Euler(0, 0, 18), large),
                 (box.center + right * (sideReach * 0.75f) + Vector3.up * (box.extents.y + small * 0.2f), tilt * Quaternion.Euler(0, 40, -10), small),
                 (box.center - right * (sideReach * 0.75f) + Vector3.up * (box.extents.y + small * 0.2f), tilt * Quaternion.Euler(0, -40, 10), small),
             };
