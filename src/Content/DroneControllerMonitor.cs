@@ -21,7 +21,7 @@ namespace VoidDrones.Content
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogError((object)("Controller monitor not available: " + ex));
+				Plugin.Log.LogError("Controller monitor not available: " + ex);
 			}
 		}
 
@@ -110,7 +110,7 @@ namespace VoidDrones.Content
 			{
 				this.loggedShown = true;
 				Camera camera = DroneControllerMonitor.ViewCamera();
-				Plugin.Log.LogInfo((object)("Controller monitor shown on " + base.name + ", camera " + ((camera != null) ? Vector3.Distance(camera.transform.position, this.display.transform.position).ToString("F1") + " m away" : "none")));
+				Plugin.Log.LogInfo("Controller monitor shown on " + base.name + ", camera " + ((camera != null) ? Vector3.Distance(camera.transform.position, this.display.transform.position).ToString("F1") + " m away" : "none"));
 			}
 		}
 
@@ -170,7 +170,7 @@ namespace VoidDrones.Content
 			MeshRenderer meshRenderer = (meshFilter != null) ? meshFilter.GetComponent<MeshRenderer>() : null;
 			if (mesh == null || meshRenderer == null || meshRenderer.sharedMaterial == null)
 			{
-				Plugin.Log.LogWarning((object)"Controller monitor: no Screen_On mesh found on the controller");
+				Plugin.Log.LogWarning("Controller monitor: no Screen_On mesh found on the controller");
 				return false;
 			}
 			bool isReadable = mesh.isReadable;
@@ -183,7 +183,7 @@ namespace VoidDrones.Content
 			int[] triangles = isReadable ? mesh.triangles : new int[0];
             if (isReadable && (array == null || array.Length != array2.Length || array.Length == 0))
 			{
-				Plugin.Log.LogWarning((object)("Controller monitor: screen mesh " + mesh.name + " has no UVs"));
+				Plugin.Log.LogWarning("Controller monitor: screen mesh " + mesh.name + " has no UVs");
 				return false;
 			}
             Vector2 vector = array[0];
@@ -295,7 +295,7 @@ namespace VoidDrones.Content
 			this.BuildRig(num3);
 			this.display.SetActive(false);
 			this.rig.SetActive(false);
-			Plugin.Log.LogInfo((object)(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
+			Plugin.Log.LogInfo(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
 			{
 				meshFilter.name,
 				isReadable ? "" : " (mesh not readable: own UVs)",
@@ -310,7 +310,7 @@ namespace VoidDrones.Content
 				sharedMaterial.name,
 				sharedMaterial.shader.name,
 				slots
-			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", list), transform.name)));
+			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", list), transform.name));
 			return true;
 		}
 
@@ -477,7 +477,7 @@ namespace VoidDrones.Content
 			};
 			// The rig is kept across scene loads, so OnDestroy must destroy it explicitly.
 			UnityEngine.Object.DontDestroyOnLoad(this.rig);
-			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * (float)DroneControllerMonitor.rigCount++);
+			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * DroneControllerMonitor.rigCount++);
 			GameObject gameObject = new GameObject("Camera")
 			{
 				layer = 31
