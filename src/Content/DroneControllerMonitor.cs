@@ -174,143 +174,143 @@ namespace VoidDrones.Content
 				return false;
 			}
 			bool isReadable = mesh.isReadable;
-			Vector2[] array = isReadable ? mesh.uv : new Vector2[]
+			Vector2[] uvs = isReadable ? mesh.uv : new Vector2[]
 			{
 				Vector2.zero,
 				Vector2.one
 			};
-			Vector3[] array2 = isReadable ? mesh.vertices : new Vector3[2];
+			Vector3[] vertices = isReadable ? mesh.vertices : new Vector3[2];
 			int[] triangles = isReadable ? mesh.triangles : new int[0];
-            if (isReadable && (array == null || array.Length != array2.Length || array.Length == 0))
+            if (isReadable && (uvs == null || uvs.Length != vertices.Length || uvs.Length == 0))
 			{
 				Plugin.Log.LogWarning("Controller monitor: screen mesh " + mesh.name + " has no UVs");
 				return false;
 			}
-            Vector2 vector = array[0];
-            Vector2 vector2 = array[0];
-			foreach (Vector2 vector3 in array)
+            Vector2 uvMin = uvs[0];
+            Vector2 uvMax = uvs[0];
+			foreach (Vector2 uv in uvs)
 			{
-				vector = Vector2.Min(vector, vector3);
-				vector2 = Vector2.Max(vector2, vector3);
+				uvMin = Vector2.Min(uvMin, uv);
+				uvMax = Vector2.Max(uvMax, uv);
 			}
 			// The UV span is kept at least 0.0001 so that a flat or single-point UV set cannot
 			// cause a division by zero below.
-			Vector2 vector4 = Vector2.Max(vector2 - vector, new Vector2(0.0001f, 0.0001f));
-			Vector2[] array4 = new Vector2[array.Length];
-			for (int l = 0; l < array.Length; l++)
+			Vector2 uvSpan = Vector2.Max(uvMax - uvMin, new Vector2(0.0001f, 0.0001f));
+			Vector2[] fittedUvs = new Vector2[uvs.Length];
+			for (int i = 0; i < uvs.Length; i++)
 			{
 				// UVs are rescaled so that the screen's own UV island covers the whole texture,
 				// from 0 to 1.
-				Vector2 vector5 = new Vector2((array[l].x - vector.x) / vector4.x, (array[l].y - vector.y) / vector4.y);
+				Vector2 fitted = new Vector2((uvs[i].x - uvMin.x) / uvSpan.x, (uvs[i].y - uvMin.y) / uvSpan.y);
 				if (Plugin.ControllerMonitorFlipX.Value)
 				{
-					vector5.x = 1f - vector5.x;
+					fitted.x = 1f - fitted.x;
 				}
 				if (Plugin.ControllerMonitorFlipY.Value)
 				{
-					vector5.y = 1f - vector5.y;
+					fitted.y = 1f - fitted.y;
 				}
-				array4[l] = vector5;
+				fittedUvs[i] = fitted;
 			}
-			Vector2 vector6 = isReadable ? DroneControllerMonitor.MetresPerUv(meshFilter.transform, array2, array, triangles) : DroneControllerMonitor.BoundsSize(meshFilter.transform, mesh.bounds);
-			float num = vector6.x * vector4.x;
-			float num2 = vector6.y * vector4.y;
+			Vector2 metresPerUv = isReadable ? DroneControllerMonitor.MetresPerUv(meshFilter.transform, vertices, uvs, triangles) : DroneControllerMonitor.BoundsSize(meshFilter.transform, mesh.bounds);
+			float width = metresPerUv.x * uvSpan.x;
+			float height = metresPerUv.y * uvSpan.y;
 			// Falls back to 0.625 when the size could not be measured, and is then clamped to
 			// 0.2–3 so the texture never becomes extreme.
-			float num3 = (num > 0.01f && num2 > 0.01f) ? (num2 / num) : 0.625f;
-			num3 = Mathf.Clamp(num3, 0.2f, 3f);
-			Mesh mesh2 = mesh;
+			float aspect = (width > 0.01f && height > 0.01f) ? (height / width) : 0.625f;
+			aspect = Mathf.Clamp(aspect, 0.2f, 3f);
+			Mesh displayMesh = mesh;
 			if (isReadable)
 			{
 				// The copy is edited instead of the shared mesh, so other objects that use the
 				// original mesh keep their UVs.
-				mesh2 = UnityEngine.Object.Instantiate<Mesh>(mesh);
-				mesh2.name = mesh.name + "_VoidDronesMonitor";
-				mesh2.uv = array4;
+				displayMesh = UnityEngine.Object.Instantiate<Mesh>(mesh);
+				displayMesh.name = mesh.name + "_VoidDronesMonitor";
+				displayMesh.uv = fittedUvs;
 			}
-			Transform transform = meshFilter.transform.parent;
+			Transform parent = meshFilter.transform.parent;
 			// Climbs past parents whose names contain "Screen", so the display does not sit under
 			// a screen object that may be hidden or toggled. It stops at this object.
-			while (transform != null && transform != base.transform && transform.name.IndexOf("Screen", StringComparison.OrdinalIgnoreCase) >= 0)
+			while (parent != null && parent != base.transform && parent.name.IndexOf("Screen", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
-				transform = transform.parent;
+				parent = parent.parent;
 			}
-			if (transform == null)
+			if (parent == null)
 			{
-				transform = base.transform;
+				parent = base.transform;
 			}
-			Vector3 vector7 = this.ScreenNormal(meshFilter, array2, triangles, isReadable);
+			Vector3 normal = this.ScreenNormal(meshFilter, vertices, triangles, isReadable);
 			this.display = new GameObject("VoidDrones_ControllerMonitor")
 			{
 				layer = meshFilter.gameObject.layer
 			};
-			this.display.transform.SetParent(transform, false);
+			this.display.transform.SetParent(parent, false);
 			// Offset 1 mm along the outward normal to avoid z-fighting with the original screen,
 			// which is also hidden while the display shows.
-			this.display.transform.SetPositionAndRotation(meshFilter.transform.position + vector7 * 0.001f, meshFilter.transform.rotation);
-			Vector3 lossyScale = transform.lossyScale;
-			Vector3 lossyScale2 = meshFilter.transform.lossyScale;
+			this.display.transform.SetPositionAndRotation(meshFilter.transform.position + normal * 0.001f, meshFilter.transform.rotation);
+			Vector3 parentScale = parent.lossyScale;
+			Vector3 screenScale = meshFilter.transform.lossyScale;
 			// Matches the source screen's world scale under the new parent, using NonZero to avoid
 			// dividing by a zero scale.
-			this.display.transform.localScale = new Vector3(lossyScale2.x / DroneControllerMonitor.NonZero(lossyScale.x), lossyScale2.y / DroneControllerMonitor.NonZero(lossyScale.y), lossyScale2.z / DroneControllerMonitor.NonZero(lossyScale.z));
-			this.display.AddComponent<MeshFilter>().sharedMesh = mesh2;
-			MeshRenderer meshRenderer2 = this.display.AddComponent<MeshRenderer>();
-			meshRenderer2.shadowCastingMode = ShadowCastingMode.Off;
+			this.display.transform.localScale = new Vector3(screenScale.x / DroneControllerMonitor.NonZero(parentScale.x), screenScale.y / DroneControllerMonitor.NonZero(parentScale.y), screenScale.z / DroneControllerMonitor.NonZero(parentScale.z));
+			this.display.AddComponent<MeshFilter>().sharedMesh = displayMesh;
+			MeshRenderer displayRenderer = this.display.AddComponent<MeshRenderer>();
+			displayRenderer.shadowCastingMode = ShadowCastingMode.Off;
 			this.originals.Add(meshRenderer);
-			Bounds bounds = meshRenderer.bounds;
-			bounds.Expand(0.02f);
-            List<string> list = new List<string>
+			Bounds screenBounds = meshRenderer.bounds;
+			screenBounds.Expand(0.02f);
+            List<string> replacedNames = new List<string>
 			{
 				meshRenderer.name
 			};
 			foreach (Renderer renderer in base.GetComponentsInChildren<Renderer>(true))
 			{
-				if (!(renderer == meshRenderer) && !(renderer == meshRenderer2) && renderer is MeshRenderer && renderer.bounds.Intersects(bounds))
+				if (!(renderer == meshRenderer) && !(renderer == displayRenderer) && renderer is MeshRenderer && renderer.bounds.Intersects(screenBounds))
 				{
-					Bounds bounds2 = renderer.bounds;
+					Bounds partBounds = renderer.bounds;
 					// This is the renderer's thickness along the screen normal. Thin parts (under
 					// 3 cm) lying close to the screen plane (under 4 cm) are treated as screen
 					// layers and hidden together with it.
-					float num4 = Mathf.Abs(vector7.x) * bounds2.size.x + Mathf.Abs(vector7.y) * bounds2.size.y + Mathf.Abs(vector7.z) * bounds2.size.z;
-					float num5 = Mathf.Abs(Vector3.Dot(bounds2.center - bounds.center, vector7));
-					if (renderer.name.IndexOf("Screen_Active", StringComparison.OrdinalIgnoreCase) >= 0 || (num4 < 0.03f && num5 < 0.04f))
+					float thickness = Mathf.Abs(normal.x) * partBounds.size.x + Mathf.Abs(normal.y) * partBounds.size.y + Mathf.Abs(normal.z) * partBounds.size.z;
+					float planeDistance = Mathf.Abs(Vector3.Dot(partBounds.center - screenBounds.center, normal));
+					if (renderer.name.IndexOf("Screen_Active", StringComparison.OrdinalIgnoreCase) >= 0 || (thickness < 0.03f && planeDistance < 0.04f))
 					{
 						this.originals.Add(renderer);
-						list.Add(renderer.name);
+						replacedNames.Add(renderer.name);
 					}
 				}
 			}
-            int num6 = 1024;
+            int textureWidth = 1024;
             // The texture height follows the screen's height-to-width ratio, so 0.625 gives
             // 1024x640.
-            int num7 = Mathf.RoundToInt(1024f * num3);
-			this.texture = new RenderTexture(num6, num7, 24, RenderTextureFormat.ARGB32)
+            int textureHeight = Mathf.RoundToInt(1024f * aspect);
+			this.texture = new RenderTexture(textureWidth, textureHeight, 24, RenderTextureFormat.ARGB32)
 			{
 				name = "VoidDrones_ControllerMonitor"
 			};
 			this.texture.Create();
 			Material sharedMaterial = meshRenderer.sharedMaterial;
 			string slots;
-			meshRenderer2.sharedMaterial = DroneControllerMonitor.OnScreen(sharedMaterial, this.texture, out slots);
-			this.BuildRig(num3);
+			displayRenderer.sharedMaterial = DroneControllerMonitor.OnScreen(sharedMaterial, this.texture, out slots);
+			this.BuildRig(aspect);
 			this.display.SetActive(false);
 			this.rig.SetActive(false);
 			Plugin.Log.LogInfo(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
 			{
 				meshFilter.name,
 				isReadable ? "" : " (mesh not readable: own UVs)",
-				num,
-				num2,
-				num6,
-				num7
+				width,
+				height,
+				textureWidth,
+				textureHeight
 			}) + string.Format("UVs {0:F2}-{1:F2}, material {2} [{3}; {4}], ", new object[]
 			{
-				vector,
-				vector2,
+				uvMin,
+				uvMax,
 				sharedMaterial.name,
 				sharedMaterial.shader.name,
 				slots
-			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", list), transform.name));
+			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", replacedNames), parent.name));
 			return true;
 		}
 
