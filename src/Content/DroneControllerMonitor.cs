@@ -325,7 +325,7 @@ namespace VoidDrones.Content
 
 		private Vector3 ScreenNormal(MeshFilter screen, Vector3[] vertices, int[] triangles, bool readable)
 		{
-			Vector3 vector = Vector3.zero;
+			Vector3 normal = Vector3.zero;
 			if (readable)
 			{
 				for (int i = 0; i + 2 < triangles.Length; i += 3)
@@ -336,51 +336,51 @@ namespace VoidDrones.Content
 					// The first triangle with a non-degenerate area gives the normal. If every
 					// triangle is degenerate, or the mesh is unreadable, the thinnest bounds axis
 					// is used instead.
-					vector = Vector3.Cross(b - a, c - a);
-					if (vector.sqrMagnitude >= 1E-10f)
+					normal = Vector3.Cross(b - a, c - a);
+					if (normal.sqrMagnitude >= 1E-10f)
 					{
 						break;
 					}
 				}
 			}
-			if (vector.sqrMagnitude < 1E-10f)
+			if (normal.sqrMagnitude < 1E-10f)
 			{
 				Vector3 size = screen.sharedMesh.bounds.size;
-				int num;
+				int thinnestAxis;
 				if (size.x <= size.y && size.x <= size.z)
 				{
-					num = 0;
+					thinnestAxis = 0;
 				}
 				else if (size.y <= size.z)
 				{
-					num = 1;
+					thinnestAxis = 1;
 				}
 				else
 				{
-					num = 2;
+					thinnestAxis = 2;
 				}
-				int num2 = num;
-				vector = screen.transform.TransformDirection((num2 == 0) ? Vector3.right : ((num2 == 1) ? Vector3.up : Vector3.forward));
+				int axis = thinnestAxis;
+				normal = screen.transform.TransformDirection((axis == 0) ? Vector3.right : ((axis == 1) ? Vector3.up : Vector3.forward));
 			}
-			vector.Normalize();
-			Transform transform = null;
-			foreach (Transform transform2 in base.GetComponentsInChildren<Transform>(true))
+			normal.Normalize();
+			Transform seat = null;
+			foreach (Transform child in base.GetComponentsInChildren<Transform>(true))
 			{
-				if (transform2.name == "SeatedPoint")
+				if (child.name == "SeatedPoint")
 				{
-					transform = transform2;
+					seat = child;
 					break;
 				}
 			}
 			// The normal is flipped to face a point 1.2 m above the seat, or one metre behind the
 			// controller when there is no SeatedPoint, so the overlay is pushed out of the visible
 			// face.
-			Vector3 position = (transform != null) ? (transform.position + transform.up * 1.2f) : (screen.transform.position - base.transform.forward);
-			if (!(Vector3.Dot(position - screen.transform.position, vector) >= 0f))
+			Vector3 viewPoint = (seat != null) ? (seat.position + seat.up * 1.2f) : (screen.transform.position - base.transform.forward);
+			if (!(Vector3.Dot(viewPoint - screen.transform.position, normal) >= 0f))
 			{
-				return -vector;
+				return -normal;
 			}
-			return vector;
+			return normal;
 		}
 
 		/// <summary>
@@ -389,17 +389,17 @@ namespace VoidDrones.Content
 		/// </summary>
 		private static Vector2 BoundsSize(Transform transform, Bounds bounds)
 		{
-			Vector3 vector = Vector3.Scale(bounds.size, transform.lossyScale);
-			vector = new Vector3(Mathf.Abs(vector.x), Mathf.Abs(vector.y), Mathf.Abs(vector.z));
-			if (vector.x <= vector.y && vector.x <= vector.z)
+			Vector3 size = Vector3.Scale(bounds.size, transform.lossyScale);
+			size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
+			if (size.x <= size.y && size.x <= size.z)
 			{
-				return new Vector2(vector.z, vector.y);
+				return new Vector2(size.z, size.y);
 			}
-			if (vector.y <= vector.z)
+			if (size.y <= size.z)
 			{
-				return new Vector2(vector.x, vector.z);
+				return new Vector2(size.x, size.z);
 			}
-			return new Vector2(vector.x, vector.y);
+			return new Vector2(size.x, size.y);
 		}
 
 		/// <summary>
@@ -411,16 +411,16 @@ namespace VoidDrones.Content
 			for (int i = 0; i + 2 < triangles.Length; i += 3)
 			{
 				Vector3 a = transform.TransformPoint(vertices[triangles[i]]);
-				Vector3 vector = transform.TransformPoint(vertices[triangles[i + 1]]) - a;
-				Vector3 vector2 = transform.TransformPoint(vertices[triangles[i + 2]]) - a;
-				Vector2 vector3 = uvs[triangles[i + 1]] - uvs[triangles[i]];
-				Vector2 vector4 = uvs[triangles[i + 2]] - uvs[triangles[i]];
-				float num = vector3.x * vector4.y - vector3.y * vector4.x;
-				if (Mathf.Abs(num) >= 1E-08f)
+				Vector3 edge1 = transform.TransformPoint(vertices[triangles[i + 1]]) - a;
+				Vector3 edge2 = transform.TransformPoint(vertices[triangles[i + 2]]) - a;
+				Vector2 uvEdge1 = uvs[triangles[i + 1]] - uvs[triangles[i]];
+				Vector2 uvEdge2 = uvs[triangles[i + 2]] - uvs[triangles[i]];
+				float determinant = uvEdge1.x * uvEdge2.y - uvEdge1.y * uvEdge2.x;
+				if (Mathf.Abs(determinant) >= 1E-08f)
 				{
-					Vector3 vector5 = (vector * vector4.y - vector2 * vector3.y) / num;
-					Vector3 vector6 = (vector2 * vector3.x - vector * vector4.x) / num;
-					return new Vector2(vector5.magnitude, vector6.magnitude);
+					Vector3 perU = (edge1 * uvEdge2.y - edge2 * uvEdge1.y) / determinant;
+					Vector3 perV = (edge2 * uvEdge1.x - edge1 * uvEdge2.x) / determinant;
+					return new Vector2(perU.magnitude, perV.magnitude);
 				}
 			}
             return Vector2.zero;
@@ -432,37 +432,37 @@ namespace VoidDrones.Content
             {
                 name = original.name + "_VoidDronesMonitor"
             };
-            List<string> list = new List<string>();
+            List<string> replaced = new List<string>();
             Texture mainTexture = original.mainTexture;
-            foreach (string text in original.GetTexturePropertyNames())
+            foreach (string property in original.GetTexturePropertyNames())
             {
-                Texture texture = original.GetTexture(text);
+                Texture texture = original.GetTexture(property);
                 // Main or main-named colour, emissive and unlit slots are replaced with the menu
                 // texture, and their tiling is reset so the rescaled UVs map it 1:1.
-                bool flag = text.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Main", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Emissive", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (texture != null && (texture == mainTexture || flag))
+                bool namedSlot = property.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Main", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Emissive", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (texture != null && (texture == mainTexture || namedSlot))
                 {
-                    material.SetTexture(text, menu);
-                    material.SetTextureScale(text, Vector2.one);
-                    material.SetTextureOffset(text, Vector2.zero);
-                    list.Add(text);
+                    material.SetTexture(property, menu);
+                    material.SetTextureScale(property, Vector2.one);
+                    material.SetTextureOffset(property, Vector2.zero);
+                    replaced.Add(property);
                 }
             }
-            string[] array = new string[]
+            string[] tilingProperties = new string[]
             {
                 "_UnlitColorMap_ST",
                 "_EmissiveColorMap_ST",
                 "_MainTex_ST",
                 "_BaseColorMap_ST"
             };
-            foreach (string text2 in array)
+            foreach (string tilingProperty in tilingProperties)
             {
-                if (material.HasProperty(text2))
+                if (material.HasProperty(tilingProperty))
                 {
-                    material.SetVector(text2, new Vector4(1f, 1f, 0f, 0f));
+                    material.SetVector(tilingProperty, new Vector4(1f, 1f, 0f, 0f));
                 }
             }
-            slots = ((list.Count > 0) ? string.Join(", ", list) : "no texture slots");
+            slots = ((replaced.Count > 0) ? string.Join(", ", replaced) : "no texture slots");
             return material;
         }
 
