@@ -359,8 +359,7 @@ namespace VoidDrones.Content
 				{
 					thinnestAxis = 2;
 				}
-				int axis = thinnestAxis;
-				normal = screen.transform.TransformDirection((axis == 0) ? Vector3.right : ((axis == 1) ? Vector3.up : Vector3.forward));
+				normal = screen.transform.TransformDirection((thinnestAxis == 0) ? Vector3.right : ((thinnestAxis == 1) ? Vector3.up : Vector3.forward));
 			}
 			normal.Normalize();
 			Transform seat = null;
