@@ -52,12 +52,12 @@ namespace VoidDrones.Content
 			{
 				return;
 			}
-			bool flag = Plugin.ControllerMonitor.Value && this.bay != null && this.bay.Weapon != null && this.bay.Weapon.IsPowered && this.bay.Variant != null && !this.bay.SeatedLocally && this.Near();
-			if (flag != this.shown)
+			bool visible = Plugin.ControllerMonitor.Value && this.bay != null && this.bay.Weapon != null && this.bay.Weapon.IsPowered && this.bay.Variant != null && !this.bay.SeatedLocally && this.Near();
+			if (visible != this.shown)
 			{
-				this.SetShown(flag);
+				this.SetShown(visible);
 			}
-			if (!flag)
+			if (!visible)
 			{
 				return;
 			}
@@ -88,8 +88,8 @@ namespace VoidDrones.Content
 				}
 				// The bay is treated as deployed while DroneController.ByBay has an entry under
 				// the weapon's Photon view ID.
-				bool flag2 = DroneController.ByBay.ContainsKey(this.bay.Weapon.photonView.ViewID);
-				this.text.text = (flag2 ? "<size=80%><color=#4DE6FF><b>DRONE DEPLOYED</b></color></size>\n" : "") + DroneWeaponMenu.MenuText(this.bay, DroneWeaponSwap.Options(variant), false, -1);
+				bool deployed = DroneController.ByBay.ContainsKey(this.bay.Weapon.photonView.ViewID);
+				this.text.text = (deployed ? "<size=80%><color=#4DE6FF><b>DRONE DEPLOYED</b></color></size>\n" : "") + DroneWeaponMenu.MenuText(this.bay, DroneWeaponSwap.Options(variant), false, -1);
 			}
 			this.Animate();
 		}
@@ -141,26 +141,26 @@ namespace VoidDrones.Content
 			{
 				return false;
 			}
-			float num = Plugin.ControllerMonitorRange.Value;
+			float range = Plugin.ControllerMonitorRange.Value;
 			// The check compares squared distances, which avoids a square root. The range is the
 			// configured value in metres.
-			return (camera.transform.position - this.display.transform.position).sqrMagnitude < num * num;
+			return (camera.transform.position - this.display.transform.position).sqrMagnitude < range * range;
 		}
 
 		private void Animate()
 		{
-			float num = Mathf.Clamp01(Plugin.MenuStatic.Value);
-			this.noise.enabled = (num > 0f);
+			float strength = Mathf.Clamp01(Plugin.MenuStatic.Value);
+			this.noise.enabled = (strength > 0f);
 			// Static opacity flickers ±25% around the configured amount, and the random offset
 			// reshuffles the tiled noise each frame.
-			this.noise.color = new Color(1f, 1f, 1f, num * UnityEngine.Random.Range(0.75f, 1.25f));
+			this.noise.color = new Color(1f, 1f, 1f, strength * UnityEngine.Random.Range(0.75f, 1.25f));
 			this.noise.uvRect = new Rect(UnityEngine.Random.value, UnityEngine.Random.value, 2f, 1.5f);
 			this.scanlines.uvRect = new Rect(0f, Mathf.Repeat(Time.unscaledTime * 0.6f, 1f), 1f, 160f);
 			// Background brightness jitters by up to ±24% at full static, scaled down linearly
 			// with the static setting.
-			float num2 = 1f + (UnityEngine.Random.value - 0.5f) * 0.12f * num * 4f;
+			float flicker = 1f + (UnityEngine.Random.value - 0.5f) * 0.12f * strength * 4f;
 			Color screenColour = DroneWeaponMenu.ScreenColour;
-			this.background.color = new Color(screenColour.r * num2, screenColour.g * num2, screenColour.b * num2, 1f);
+			this.background.color = new Color(screenColour.r * flicker, screenColour.g * flicker, screenColour.b * flicker, 1f);
 		}
 
 		private bool Build()
@@ -594,13 +594,13 @@ namespace VoidDrones.Content
 		private MeshFilter FindScreen()
 		{
 			MeshFilter meshFilter = null;
-			foreach (MeshFilter meshFilter2 in base.GetComponentsInChildren<MeshFilter>(true))
+			foreach (MeshFilter candidate in base.GetComponentsInChildren<MeshFilter>(true))
 			{
 				// Skips this component's own display mesh. When several candidates match, a
 				// "VoidDrones_"-prefixed one wins over the others.
-				if (!(meshFilter2.sharedMesh == null) && meshFilter2.name.IndexOf("Screen_On", StringComparison.OrdinalIgnoreCase) >= 0 && !meshFilter2.name.EndsWith("_VoidDronesMonitor") && (meshFilter == null || meshFilter2.name.StartsWith("VoidDrones_")))
+				if (!(candidate.sharedMesh == null) && candidate.name.IndexOf("Screen_On", StringComparison.OrdinalIgnoreCase) >= 0 && !candidate.name.EndsWith("_VoidDronesMonitor") && (meshFilter == null || candidate.name.StartsWith("VoidDrones_")))
 				{
-					meshFilter = meshFilter2;
+					meshFilter = candidate;
 				}
 			}
 			return meshFilter;
@@ -615,13 +615,13 @@ namespace VoidDrones.Content
 
 		private static T NewImage<T>(string name, Transform parent) where T : Graphic
 		{
-			T t = new GameObject(name, new Type[]
+			T image = new GameObject(name, new Type[]
 			{
 				typeof(RectTransform)
 			}).AddComponent<T>();
-			t.rectTransform.SetParent(parent, false);
-			t.raycastTarget = false;
-			return t;
+			image.rectTransform.SetParent(parent, false);
+			image.raycastTarget = false;
+			return image;
 		}
 
 		private static void Stretch(RectTransform rect)
