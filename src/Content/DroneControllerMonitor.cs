@@ -469,7 +469,7 @@ namespace VoidDrones.Content
 		{
 			// The canvas is always 820 wide, and its height follows the physical screen's aspect,
 			// so 0.625 gives 512.5.
-			float num = 820f * aspect;
+			float canvasHeight = 820f * aspect;
 			this.rig = new GameObject(string.Format("VoidDrones_ControllerMonitorRig_{0}", DroneControllerMonitor.rigCount))
 			{
 				layer = 31
@@ -477,12 +477,12 @@ namespace VoidDrones.Content
 			// The rig is kept across scene loads, so OnDestroy must destroy it explicitly.
 			UnityEngine.Object.DontDestroyOnLoad(this.rig);
 			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * DroneControllerMonitor.rigCount++);
-			GameObject gameObject = new GameObject("Camera")
+			GameObject cameraObject = new GameObject("Camera")
 			{
 				layer = 31
 			};
-			gameObject.transform.SetParent(this.rig.transform, false);
-			Camera camera = gameObject.AddComponent<Camera>();
+			cameraObject.transform.SetParent(this.rig.transform, false);
+			Camera camera = cameraObject.AddComponent<Camera>();
 			camera.targetTexture = this.texture;
 			// int.MinValue sets only bit 31, so this camera renders only layer 31, which the rig's
 			// objects are put on.
@@ -491,21 +491,21 @@ namespace VoidDrones.Content
 			camera.backgroundColor = DroneWeaponMenu.ScreenColour;
 			camera.nearClipPlane = 0.05f;
 			camera.farClipPlane = 5f;
-			HDAdditionalCameraData hdadditionalCameraData = gameObject.AddComponent<HDAdditionalCameraData>();
-			hdadditionalCameraData.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
-			hdadditionalCameraData.backgroundColorHDR = DroneWeaponMenu.ScreenColour;
+			HDAdditionalCameraData hdCamera = cameraObject.AddComponent<HDAdditionalCameraData>();
+			hdCamera.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
+			hdCamera.backgroundColorHDR = DroneWeaponMenu.ScreenColour;
 			// Restricting volumes to layer 31 keeps the ship's post-processing off the menu; only
 			// the fixed-exposure volume below applies.
-			hdadditionalCameraData.volumeLayerMask = int.MinValue;
-			GameObject gameObject2 = new GameObject("Volume")
+			hdCamera.volumeLayerMask = int.MinValue;
+			GameObject volumeObject = new GameObject("Volume")
 			{
 				layer = 31
 			};
-			gameObject2.transform.SetParent(this.rig.transform, false);
-			BoxCollider boxCollider = gameObject2.AddComponent<BoxCollider>();
+			volumeObject.transform.SetParent(this.rig.transform, false);
+			BoxCollider boxCollider = volumeObject.AddComponent<BoxCollider>();
 			boxCollider.isTrigger = true;
 			boxCollider.size = Vector3.one * 50f;
-			Volume volume = gameObject2.AddComponent<Volume>();
+			Volume volume = volumeObject.AddComponent<Volume>();
 			volume.isGlobal = false;
 			volume.priority = 1000f;
 			volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
@@ -514,56 +514,56 @@ namespace VoidDrones.Content
 			// A fixed exposure of 0 keeps HDRP auto-exposure from brightening or darkening the
 			// menu texture as the scene light changes.
 			exposure.fixedExposure.Override(0f);
-			GameObject gameObject3 = new GameObject("Canvas", new Type[]
+			GameObject canvasObject = new GameObject("Canvas", new Type[]
 			{
 				typeof(RectTransform)
 			})
 			{
 				layer = 31
 			};
-			gameObject3.transform.SetParent(this.rig.transform, false);
-			Canvas canvas = gameObject3.AddComponent<Canvas>();
+			canvasObject.transform.SetParent(this.rig.transform, false);
+			Canvas canvas = canvasObject.AddComponent<Canvas>();
 			canvas.renderMode = RenderMode.ScreenSpaceCamera;
 			canvas.worldCamera = camera;
 			canvas.planeDistance = 1f;
-			CanvasScaler canvasScaler = gameObject3.AddComponent<CanvasScaler>();
+			CanvasScaler canvasScaler = canvasObject.AddComponent<CanvasScaler>();
 			canvasScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-			canvasScaler.referenceResolution = new Vector2(820f, num);
+			canvasScaler.referenceResolution = new Vector2(820f, canvasHeight);
 			canvasScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
 			canvasScaler.matchWidthOrHeight = 0f;
-			RectTransform rectTransform = (RectTransform)gameObject3.transform;
-			this.background = DroneControllerMonitor.NewImage<Image>("Screen", rectTransform);
+			RectTransform canvasRect = (RectTransform)canvasObject.transform;
+			this.background = DroneControllerMonitor.NewImage<Image>("Screen", canvasRect);
 			DroneControllerMonitor.Stretch(this.background.rectTransform);
 			this.background.color = DroneWeaponMenu.ScreenColour;
 			// A canvas height under 656 (aspect below 0.8) counts as a wide screen: the preview
 			// goes to the left of the text rather than above it.
-			bool flag = num < 656f;
-			this.preview = DroneControllerMonitor.NewImage<RawImage>("DronePreview", rectTransform);
+			bool wide = canvasHeight < 656f;
+			this.preview = DroneControllerMonitor.NewImage<RawImage>("DronePreview", canvasRect);
 			this.text = new GameObject("Text", new Type[]
 			{
 				typeof(RectTransform)
 			}).AddComponent<TextMeshProUGUI>();
-			this.text.rectTransform.SetParent(rectTransform, false);
-			if (flag)
+			this.text.rectTransform.SetParent(canvasRect, false);
+			if (wide)
 			{
 				// The preview keeps a 1.6:1 ratio within the canvas height minus 40 of margin,
 				// capped at 344.4 wide. For example, at a height of 512.5 the width is min(344.4,
 				// 756) = 344.4.
-				float num2 = Mathf.Min(344.4f, (num - 40f) * 1.6f);
-				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0f, 0.5f), new Vector2(20f, 0f), new Vector2(num2, num2 / 1.6f));
+				float previewWidth = Mathf.Min(344.4f, (canvasHeight - 40f) * 1.6f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0f, 0.5f), new Vector2(20f, 0f), new Vector2(previewWidth, previewWidth / 1.6f));
 				this.text.rectTransform.anchorMin = Vector2.zero;
 				this.text.rectTransform.anchorMax = Vector2.one;
-				this.text.rectTransform.offsetMin = new Vector2(40f + num2, 20f);
+				this.text.rectTransform.offsetMin = new Vector2(40f + previewWidth, 20f);
 				this.text.rectTransform.offsetMax = new Vector2(-20f, -20f);
 			}
 			else
 			{
-				float num3 = Mathf.Min(num * 0.38f, 487.5f);
-				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(num3 * 1.6f, num3));
+				float previewHeight = Mathf.Min(canvasHeight * 0.38f, 487.5f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(previewHeight * 1.6f, previewHeight));
 				this.text.rectTransform.anchorMin = Vector2.zero;
 				this.text.rectTransform.anchorMax = Vector2.one;
 				this.text.rectTransform.offsetMin = new Vector2(20f, 20f);
-				this.text.rectTransform.offsetMax = new Vector2(-20f, -(40f + num3));
+				this.text.rectTransform.offsetMax = new Vector2(-20f, -(40f + previewHeight));
 			}
 			this.text.alignment = TextAlignmentOptions.TopLeft;
 			this.text.enableAutoSizing = true;
@@ -576,10 +576,10 @@ namespace VoidDrones.Content
 			{
 				this.text.font = DroneWeaponMenu.Font;
 			}
-			this.noise = DroneControllerMonitor.NewImage<RawImage>("Static", rectTransform);
+			this.noise = DroneControllerMonitor.NewImage<RawImage>("Static", canvasRect);
 			DroneControllerMonitor.Stretch(this.noise.rectTransform);
 			this.noise.texture = DroneRangeOverlay.CreateNoiseTexture();
-			this.scanlines = DroneControllerMonitor.NewImage<RawImage>("Scanlines", rectTransform);
+			this.scanlines = DroneControllerMonitor.NewImage<RawImage>("Scanlines", canvasRect);
 			DroneControllerMonitor.Stretch(this.scanlines.rectTransform);
 			this.scanlines.texture = DroneWeaponMenu.ScanlineTexture;
 			this.scanlines.color = new Color(1f, 1f, 1f, 0.35f);
