@@ -283,7 +283,7 @@ namespace VoidDrones.Content
             int textureWidth = 1024;
             // The texture height follows the screen's height-to-width ratio, so 0.625 gives
             // 1024x640.
-            int textureHeight = Mathf.RoundToInt(1024f * aspect);
+            int textureHeight = Mathf.RoundToInt(textureWidth * aspect);
 			this.texture = new RenderTexture(textureWidth, textureHeight, 24, RenderTextureFormat.ARGB32)
 			{
 				name = "VoidDrones_ControllerMonitor"
@@ -469,17 +469,17 @@ namespace VoidDrones.Content
 		{
 			// The canvas is always 820 wide, and its height follows the physical screen's aspect,
 			// so 0.625 gives 512.5.
-			float canvasHeight = 820f * aspect;
+			float canvasHeight = DroneControllerMonitor.CanvasWidth * aspect;
 			this.rig = new GameObject(string.Format("VoidDrones_ControllerMonitorRig_{0}", DroneControllerMonitor.rigCount))
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
 			// The rig is kept across scene loads, so OnDestroy must destroy it explicitly.
 			UnityEngine.Object.DontDestroyOnLoad(this.rig);
 			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * DroneControllerMonitor.rigCount++);
 			GameObject cameraObject = new GameObject("Camera")
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
 			cameraObject.transform.SetParent(this.rig.transform, false);
 			Camera camera = cameraObject.AddComponent<Camera>();
@@ -499,7 +499,7 @@ namespace VoidDrones.Content
 			hdCamera.volumeLayerMask = int.MinValue;
 			GameObject volumeObject = new GameObject("Volume")
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
 			volumeObject.transform.SetParent(this.rig.transform, false);
 			BoxCollider boxCollider = volumeObject.AddComponent<BoxCollider>();
@@ -519,7 +519,7 @@ namespace VoidDrones.Content
 				typeof(RectTransform)
 			})
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
 			canvasObject.transform.SetParent(this.rig.transform, false);
 			Canvas canvas = canvasObject.AddComponent<Canvas>();
@@ -528,7 +528,7 @@ namespace VoidDrones.Content
 			canvas.planeDistance = 1f;
 			CanvasScaler canvasScaler = canvasObject.AddComponent<CanvasScaler>();
 			canvasScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-			canvasScaler.referenceResolution = new Vector2(820f, canvasHeight);
+			canvasScaler.referenceResolution = new Vector2(DroneControllerMonitor.CanvasWidth, canvasHeight);
 			canvasScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
 			canvasScaler.matchWidthOrHeight = 0f;
 			RectTransform canvasRect = (RectTransform)canvasObject.transform;
@@ -587,7 +587,7 @@ namespace VoidDrones.Content
 			// get layer 31 here; without this the rig camera would not see them.
 			foreach (Transform transform in this.rig.GetComponentsInChildren<Transform>(true))
 			{
-				transform.gameObject.layer = 31;
+				transform.gameObject.layer = DroneControllerMonitor.Layer;
 			}
 		}
 
