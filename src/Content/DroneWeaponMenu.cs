@@ -125,8 +125,8 @@ internal static class DroneWeaponMenu
 			return null;
 		}
 		/// The TextMeshProUGUI under the menu isn't raycast-visible, so a link click is read from the mouse against the same text's own link boxes.
-		bool clickedAt = Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame;
-		if (clickedAt && hoveringButton)
+		bool clicked = Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame;
+		if (clicked && hoveringButton)
 		{
 			launchClicked = true;
 			AutopilotVoice.PlayEffect("menuselect");
@@ -135,7 +135,7 @@ internal static class DroneWeaponMenu
 		// equipment in the same frame.
 		for (int i = 0; i < options.Count && i < NumberKeys.Length; i++)
 		{
-			if (Keyboard.current[NumberKeys[i]].wasPressedThisFrame || (clickedAt && hoveredOption == i))
+			if (Keyboard.current[NumberKeys[i]].wasPressedThisFrame || (clicked && hoveredOption == i))
 			{
 				(ControllerVariant item, bool unlocked) = options[i];
 				AutopilotVoice.PlayEffect("menuselect");
@@ -161,7 +161,7 @@ internal static class DroneWeaponMenu
 			int key = options.Count + j;
 			// && binds tighter than ||, so the bound check guards only the number key. A click
 			// reaches every tile, including any past key 9.
-			if (key < NumberKeys.Length && Keyboard.current[NumberKeys[key]].wasPressedThisFrame || (clickedAt && hoveredEquipment == j))
+			if (key < NumberKeys.Length && Keyboard.current[NumberKeys[key]].wasPressedThisFrame || (clicked && hoveredEquipment == j))
 			{
 				AutopilotVoice.PlayEffect("menuselect");
 				if (!DroneEquipment.IsUnlocked(shelf[j], variant.Type.Type))
@@ -287,11 +287,11 @@ internal static class DroneWeaponMenu
 			? "<size=80%><color=#4DE6FF>POWER ON</color></size>\n"
 			: $"<size=80%><color=#{ColorUtility.ToHtmlStringRGB(TitleColour)}>POWER OFF - SWITCH THE CONTROLLER ON TO LAUNCH</color></size>\n");
 		/// The bay's installed upgrades.
-		HashSet<DroneUpgrade> instruments = DroneUpgrades.Installed(bay);
-		if (instruments.Count > 0)
+		HashSet<DroneUpgrade> upgrades = DroneUpgrades.Installed(bay);
+		if (upgrades.Count > 0)
 		{
 			sb.Append("<size=80%><color=#4DE6FF>UPGRADES: "
-				+ string.Join(",  ", instruments.Select(u => DroneUpgrades.NameOf(u).Replace("Drone ", "").ToUpperInvariant() + " (" + DroneUpgrades.BonusOf(u) + ")"))
+				+ string.Join(",  ", upgrades.Select(u => DroneUpgrades.NameOf(u).Replace("Drone ", "").ToUpperInvariant() + " (" + DroneUpgrades.BonusOf(u) + ")"))
 				+ "</color></size>\n");
 		}
 		/// The seated player's drone kills this run, named when it isn't the local player.
