@@ -197,12 +197,12 @@ namespace VoidDrones.Content
 
         private static string StatsText(ControllerVariant variant, ControllerVariant current)
         {
-            if (!SeenStats.TryGetValue(variant.BaseRecipeGuid, out (float damage, float rate, float range) mine))
+            if (!SeenStats.TryGetValue(variant.BaseRecipeGuid, out (float damage, float rate, float range) stats))
             {
                 return "";
             }
             // Damage times shots per second, e.g. 40 damage at 2.5 shots/s gives DPS 100.
-            float dps = mine.damage * mine.rate;
+            float dps = stats.damage * stats.rate;
             string text = string.Format("  <size=65%>DPS {0:0}", dps);
             // Deltas are shown only when both this choice and the installed weapon have been seen.
             // Otherwise the row shows its own DPS and range alone.
@@ -210,11 +210,11 @@ namespace VoidDrones.Content
             {
                 float nowDps = now.damage * now.rate;
                 text += Delta(dps - nowDps, "0");
-                text += string.Format("  RANGE {0:0}{1}", mine.range, Delta(mine.range - now.range, "0"));
+                text += string.Format("  RANGE {0:0}{1}", stats.range, Delta(stats.range - now.range, "0"));
             }
             else
             {
-                text += string.Format("  RANGE {0:0}", mine.range);
+                text += string.Format("  RANGE {0:0}", stats.range);
             }
             return text + "</size>";
         }
