@@ -416,22 +416,22 @@ namespace VoidDrones.Content
                 // Larger network corrections drain faster: the rate goes from 5 m/s when the
                 // offset is zero up to 40 m/s at 10 m and beyond. A 5 m offset drains at 22.5 m/s,
                 // which is 0.45 m in a 0.02 s step.
-                var decayExp = Mathf.Lerp(5f, 40f, posOffset.magnitude / 10f);
-                var posDecay = Vector3.MoveTowards(posOffset, Vector3.zero, dt * decayExp);
+                var posDrainRate = Mathf.Lerp(5f, 40f, posOffset.magnitude / 10f);
+                var posLeft = Vector3.MoveTowards(posOffset, Vector3.zero, dt * posDrainRate);
                 // Only the part drained this step is added to the pose, so the whole offset is
                 // applied gradually over several steps rather than all at once.
-                movement.Transform.position += posOffset - posDecay;
-                posOffset = posDecay;
+                movement.Transform.position += posOffset - posLeft;
+                posOffset = posLeft;
 
                 ref var rotOffset = ref RotationOffset(movement);
                 // The same scheme for rotation: from 5 deg/s at no offset up to 75 deg/s once the
                 // offset reaches 15 degrees.
-                var rotExp = Mathf.Lerp(5f, 75f, Quaternion.Angle(rotOffset, Quaternion.identity) / 15f);
-                var rotDecay = Quaternion.RotateTowards(rotOffset, Quaternion.identity, dt * rotExp);
+                var rotDrainRate = Mathf.Lerp(5f, 75f, Quaternion.Angle(rotOffset, Quaternion.identity) / 15f);
+                var rotLeft = Quaternion.RotateTowards(rotOffset, Quaternion.identity, dt * rotDrainRate);
                 // Rotates by the part of the offset drained this step, which is offset times the
                 // inverse of what is left.
-                movement.Transform.rotation *= rotOffset * Quaternion.Inverse(rotDecay);
-                rotOffset = rotDecay;
+                movement.Transform.rotation *= rotOffset * Quaternion.Inverse(rotLeft);
+                rotOffset = rotLeft;
             }
 
             // The craft's velocity is reported in world space, after any collision has adjusted
