@@ -535,15 +535,15 @@ namespace VoidDrones.Content
         private static bool MeshBounds(Transform root, MeshRenderer renderer, out Vector3 min, out Vector3 max)
         {
             min = max = Vector3.zero;
-            var bounds = renderer.GetComponent<MeshFilter>();
+            var meshFilter = renderer.GetComponent<MeshFilter>();
             // A renderer without a mesh reports false and is dropped from the hull list.
-            if (bounds == null || bounds.sharedMesh == null) return false;
-            var b = bounds.sharedMesh.bounds;
+            if (meshFilter == null || meshFilter.sharedMesh == null) return false;
+            var bounds = meshFilter.sharedMesh.bounds;
             // The bits of i select each of the 8 corners. Every corner is taken through both
             // transforms, so rotated or scaled parts still give a correct box in drone space.
             for (int i = 0; i < 8; i++)
             {
-                var corner = b.center + Vector3.Scale(b.extents, new Vector3(
+                var corner = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                     (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 var local = root.InverseTransformPoint(renderer.transform.TransformPoint(corner));
                 // The first corner sets both min and max, so the result never includes the zero
