@@ -111,7 +111,7 @@ namespace VoidDrones.Content
             }
         }
 
-        public static void Register(List<(string tree, int clas, CraftableDataList list)> fabricatorLists)
+        public static void Register(List<(string tree, int tier, CraftableDataList list)> fabricatorLists)
         {
             // The flag is set only after a successful pass, so an early return on an empty mod
             // list leaves it false and a later call tries again.
@@ -149,7 +149,7 @@ namespace VoidDrones.Content
         }
 
         private static string RegisterUpgrade(DroneUpgrade upgrade, int level, CarryableDef baseDef,
-            List<(string tree, int clas, CraftableDataList list)> fabricatorLists)
+            List<(string tree, int tier, CraftableDataList list)> fabricatorLists)
         {
             var guid = Guids[upgrade];
             var displayName = NameOf(upgrade);
