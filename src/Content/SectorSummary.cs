@@ -87,7 +87,7 @@ namespace VoidDrones.Content
         {
             int loot = Loot;
             int killsAll = DroneFeed.SectorKills;
-            int kills = DroneFeed.SectorKillsByMe;
+            int myKills = DroneFeed.SectorKillsByMe;
             float seconds = flightSeconds;
 
             // Reset before the empty check, so a quiet sector still starts the next one from zero.
@@ -109,7 +109,7 @@ namespace VoidDrones.Content
             // Flight time is shown as m:ss, for example 125.7 s gives "2:05".
             text.text =
                 "<color=#EE7C1A><b>SECTOR SUMMARY</b></color>\n" +
-                $"Drone kills: <b>{killsAll}</b>{(kills > 0 ? $"  (yours: {kills})" : "")}\n" +
+                $"Drone kills: <b>{killsAll}</b>{(myKills > 0 ? $"  (yours: {myKills})" : "")}\n" +
                 $"Loot collected by the Void Hive Mind: <b>{loot}</b>\n" +
                 $"Your drone flight time: <b>{(int)(seconds / 60f)}:{(int)(seconds % 60f):00}</b>";
 
@@ -117,7 +117,7 @@ namespace VoidDrones.Content
             hideAt = Time.unscaledTime + 12f;
             root.SetActive(true);
 
-            Plugin.Log.LogInfo($"Sector summary: {killsAll} drone kills ({kills} yours), {loot} loot, {seconds:0} s flown");
+            Plugin.Log.LogInfo($"Sector summary: {killsAll} drone kills ({myKills} yours), {loot} loot, {seconds:0} s flown");
         }
 
         private static void Create()
