@@ -21,7 +21,7 @@ namespace VoidDrones.Content
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogError((object)("Controller monitor not available: " + ex));
+				Plugin.Log.LogError("Controller monitor not available: " + ex);
 			}
 		}
 
@@ -52,12 +52,12 @@ namespace VoidDrones.Content
 			{
 				return;
 			}
-			bool flag = Plugin.ControllerMonitor.Value && this.bay != null && this.bay.Weapon != null && this.bay.Weapon.IsPowered && this.bay.Variant != null && !this.bay.SeatedLocally && this.Near();
-			if (flag != this.shown)
+			bool visible = Plugin.ControllerMonitor.Value && this.bay != null && this.bay.Weapon != null && this.bay.Weapon.IsPowered && this.bay.Variant != null && !this.bay.SeatedLocally && this.Near();
+			if (visible != this.shown)
 			{
-				this.SetShown(flag);
+				this.SetShown(visible);
 			}
-			if (!flag)
+			if (!visible)
 			{
 				return;
 			}
@@ -88,8 +88,8 @@ namespace VoidDrones.Content
 				}
 				// The bay is treated as deployed while DroneController.ByBay has an entry under
 				// the weapon's Photon view ID.
-				bool flag2 = DroneController.ByBay.ContainsKey(this.bay.Weapon.photonView.ViewID);
-				this.text.text = (flag2 ? "<size=80%><color=#4DE6FF><b>DRONE DEPLOYED</b></color></size>\n" : "") + DroneWeaponMenu.MenuText(this.bay, DroneWeaponSwap.Options(variant), false, -1);
+				bool deployed = DroneController.ByBay.ContainsKey(this.bay.Weapon.photonView.ViewID);
+				this.text.text = (deployed ? "<size=80%><color=#4DE6FF><b>DRONE DEPLOYED</b></color></size>\n" : "") + DroneWeaponMenu.MenuText(this.bay, DroneWeaponSwap.Options(variant), false, -1);
 			}
 			this.Animate();
 		}
@@ -110,7 +110,7 @@ namespace VoidDrones.Content
 			{
 				this.loggedShown = true;
 				Camera camera = DroneControllerMonitor.ViewCamera();
-				Plugin.Log.LogInfo((object)("Controller monitor shown on " + base.name + ", camera " + ((camera != null) ? Vector3.Distance(camera.transform.position, this.display.transform.position).ToString("F1") + " m away" : "none")));
+				Plugin.Log.LogInfo("Controller monitor shown on " + base.name + ", camera " + ((camera != null) ? Vector3.Distance(camera.transform.position, this.display.transform.position).ToString("F1") + " m away" : "none"));
 			}
 		}
 
@@ -141,26 +141,26 @@ namespace VoidDrones.Content
 			{
 				return false;
 			}
-			float num = Plugin.ControllerMonitorRange.Value;
+			float range = Plugin.ControllerMonitorRange.Value;
 			// The check compares squared distances, which avoids a square root. The range is the
 			// configured value in metres.
-			return (camera.transform.position - this.display.transform.position).sqrMagnitude < num * num;
+			return (camera.transform.position - this.display.transform.position).sqrMagnitude < range * range;
 		}
 
 		private void Animate()
 		{
-			float num = Mathf.Clamp01(Plugin.MenuStatic.Value);
-			this.noise.enabled = (num > 0f);
+			float strength = Mathf.Clamp01(Plugin.MenuStatic.Value);
+			this.noise.enabled = (strength > 0f);
 			// Static opacity flickers ±25% around the configured amount, and the random offset
 			// reshuffles the tiled noise each frame.
-			this.noise.color = new Color(1f, 1f, 1f, num * UnityEngine.Random.Range(0.75f, 1.25f));
+			this.noise.color = new Color(1f, 1f, 1f, strength * UnityEngine.Random.Range(0.75f, 1.25f));
 			this.noise.uvRect = new Rect(UnityEngine.Random.value, UnityEngine.Random.value, 2f, 1.5f);
 			this.scanlines.uvRect = new Rect(0f, Mathf.Repeat(Time.unscaledTime * 0.6f, 1f), 1f, 160f);
 			// Background brightness jitters by up to ±24% at full static, scaled down linearly
 			// with the static setting.
-			float num2 = 1f + (UnityEngine.Random.value - 0.5f) * 0.12f * num * 4f;
+			float flicker = 1f + (UnityEngine.Random.value - 0.5f) * 0.12f * strength * 4f;
 			Color screenColour = DroneWeaponMenu.ScreenColour;
-			this.background.color = new Color(screenColour.r * num2, screenColour.g * num2, screenColour.b * num2, 1f);
+			this.background.color = new Color(screenColour.r * flicker, screenColour.g * flicker, screenColour.b * flicker, 1f);
 		}
 
 		private bool Build()
@@ -170,147 +170,147 @@ namespace VoidDrones.Content
 			MeshRenderer meshRenderer = (meshFilter != null) ? meshFilter.GetComponent<MeshRenderer>() : null;
 			if (mesh == null || meshRenderer == null || meshRenderer.sharedMaterial == null)
 			{
-				Plugin.Log.LogWarning((object)"Controller monitor: no Screen_On mesh found on the controller");
+				Plugin.Log.LogWarning("Controller monitor: no Screen_On mesh found on the controller");
 				return false;
 			}
 			bool isReadable = mesh.isReadable;
-			Vector2[] array = isReadable ? mesh.uv : new Vector2[]
+			Vector2[] uvs = isReadable ? mesh.uv : new Vector2[]
 			{
 				Vector2.zero,
 				Vector2.one
 			};
-			Vector3[] array2 = isReadable ? mesh.vertices : new Vector3[2];
+			Vector3[] vertices = isReadable ? mesh.vertices : new Vector3[2];
 			int[] triangles = isReadable ? mesh.triangles : new int[0];
-            if (isReadable && (array == null || array.Length != array2.Length || array.Length == 0))
+            if (isReadable && (uvs == null || uvs.Length != vertices.Length || uvs.Length == 0))
 			{
-				Plugin.Log.LogWarning((object)("Controller monitor: screen mesh " + mesh.name + " has no UVs"));
+				Plugin.Log.LogWarning("Controller monitor: screen mesh " + mesh.name + " has no UVs");
 				return false;
 			}
-            Vector2 vector = array[0];
-            Vector2 vector2 = array[0];
-			foreach (Vector2 vector3 in array)
+            Vector2 uvMin = uvs[0];
+            Vector2 uvMax = uvs[0];
+			foreach (Vector2 uv in uvs)
 			{
-				vector = Vector2.Min(vector, vector3);
-				vector2 = Vector2.Max(vector2, vector3);
+				uvMin = Vector2.Min(uvMin, uv);
+				uvMax = Vector2.Max(uvMax, uv);
 			}
 			// The UV span is kept at least 0.0001 so that a flat or single-point UV set cannot
 			// cause a division by zero below.
-			Vector2 vector4 = Vector2.Max(vector2 - vector, new Vector2(0.0001f, 0.0001f));
-			Vector2[] array4 = new Vector2[array.Length];
-			for (int l = 0; l < array.Length; l++)
+			Vector2 uvSpan = Vector2.Max(uvMax - uvMin, new Vector2(0.0001f, 0.0001f));
+			Vector2[] fittedUvs = new Vector2[uvs.Length];
+			for (int i = 0; i < uvs.Length; i++)
 			{
 				// UVs are rescaled so that the screen's own UV island covers the whole texture,
 				// from 0 to 1.
-				Vector2 vector5 = new Vector2((array[l].x - vector.x) / vector4.x, (array[l].y - vector.y) / vector4.y);
+				Vector2 fitted = new Vector2((uvs[i].x - uvMin.x) / uvSpan.x, (uvs[i].y - uvMin.y) / uvSpan.y);
 				if (Plugin.ControllerMonitorFlipX.Value)
 				{
-					vector5.x = 1f - vector5.x;
+					fitted.x = 1f - fitted.x;
 				}
 				if (Plugin.ControllerMonitorFlipY.Value)
 				{
-					vector5.y = 1f - vector5.y;
+					fitted.y = 1f - fitted.y;
 				}
-				array4[l] = vector5;
+				fittedUvs[i] = fitted;
 			}
-			Vector2 vector6 = isReadable ? DroneControllerMonitor.MetresPerUv(meshFilter.transform, array2, array, triangles) : DroneControllerMonitor.BoundsSize(meshFilter.transform, mesh.bounds);
-			float num = vector6.x * vector4.x;
-			float num2 = vector6.y * vector4.y;
+			Vector2 metresPerUv = isReadable ? DroneControllerMonitor.MetresPerUv(meshFilter.transform, vertices, uvs, triangles) : DroneControllerMonitor.BoundsSize(meshFilter.transform, mesh.bounds);
+			float width = metresPerUv.x * uvSpan.x;
+			float height = metresPerUv.y * uvSpan.y;
 			// Falls back to 0.625 when the size could not be measured, and is then clamped to
 			// 0.2–3 so the texture never becomes extreme.
-			float num3 = (num > 0.01f && num2 > 0.01f) ? (num2 / num) : 0.625f;
-			num3 = Mathf.Clamp(num3, 0.2f, 3f);
-			Mesh mesh2 = mesh;
+			float aspect = (width > 0.01f && height > 0.01f) ? (height / width) : 0.625f;
+			aspect = Mathf.Clamp(aspect, 0.2f, 3f);
+			Mesh displayMesh = mesh;
 			if (isReadable)
 			{
 				// The copy is edited instead of the shared mesh, so other objects that use the
 				// original mesh keep their UVs.
-				mesh2 = UnityEngine.Object.Instantiate<Mesh>(mesh);
-				mesh2.name = mesh.name + "_VoidDronesMonitor";
-				mesh2.uv = array4;
+				displayMesh = UnityEngine.Object.Instantiate<Mesh>(mesh);
+				displayMesh.name = mesh.name + "_VoidDronesMonitor";
+				displayMesh.uv = fittedUvs;
 			}
-			Transform transform = meshFilter.transform.parent;
+			Transform parent = meshFilter.transform.parent;
 			// Climbs past parents whose names contain "Screen", so the display does not sit under
 			// a screen object that may be hidden or toggled. It stops at this object.
-			while (transform != null && transform != base.transform && transform.name.IndexOf("Screen", StringComparison.OrdinalIgnoreCase) >= 0)
+			while (parent != null && parent != base.transform && parent.name.IndexOf("Screen", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
-				transform = transform.parent;
+				parent = parent.parent;
 			}
-			if (transform == null)
+			if (parent == null)
 			{
-				transform = base.transform;
+				parent = base.transform;
 			}
-			Vector3 vector7 = this.ScreenNormal(meshFilter, array2, triangles, isReadable);
+			Vector3 normal = this.ScreenNormal(meshFilter, vertices, triangles, isReadable);
 			this.display = new GameObject("VoidDrones_ControllerMonitor")
 			{
 				layer = meshFilter.gameObject.layer
 			};
-			this.display.transform.SetParent(transform, false);
+			this.display.transform.SetParent(parent, false);
 			// Offset 1 mm along the outward normal to avoid z-fighting with the original screen,
 			// which is also hidden while the display shows.
-			this.display.transform.SetPositionAndRotation(meshFilter.transform.position + vector7 * 0.001f, meshFilter.transform.rotation);
-			Vector3 lossyScale = transform.lossyScale;
-			Vector3 lossyScale2 = meshFilter.transform.lossyScale;
+			this.display.transform.SetPositionAndRotation(meshFilter.transform.position + normal * 0.001f, meshFilter.transform.rotation);
+			Vector3 parentScale = parent.lossyScale;
+			Vector3 screenScale = meshFilter.transform.lossyScale;
 			// Matches the source screen's world scale under the new parent, using NonZero to avoid
 			// dividing by a zero scale.
-			this.display.transform.localScale = new Vector3(lossyScale2.x / DroneControllerMonitor.NonZero(lossyScale.x), lossyScale2.y / DroneControllerMonitor.NonZero(lossyScale.y), lossyScale2.z / DroneControllerMonitor.NonZero(lossyScale.z));
-			this.display.AddComponent<MeshFilter>().sharedMesh = mesh2;
-			MeshRenderer meshRenderer2 = this.display.AddComponent<MeshRenderer>();
-			meshRenderer2.shadowCastingMode = ShadowCastingMode.Off;
+			this.display.transform.localScale = new Vector3(screenScale.x / DroneControllerMonitor.NonZero(parentScale.x), screenScale.y / DroneControllerMonitor.NonZero(parentScale.y), screenScale.z / DroneControllerMonitor.NonZero(parentScale.z));
+			this.display.AddComponent<MeshFilter>().sharedMesh = displayMesh;
+			MeshRenderer displayRenderer = this.display.AddComponent<MeshRenderer>();
+			displayRenderer.shadowCastingMode = ShadowCastingMode.Off;
 			this.originals.Add(meshRenderer);
-			Bounds bounds = meshRenderer.bounds;
-			bounds.Expand(0.02f);
-            List<string> list = new List<string>
+			Bounds screenBounds = meshRenderer.bounds;
+			screenBounds.Expand(0.02f);
+            List<string> replacedNames = new List<string>
 			{
 				meshRenderer.name
 			};
 			foreach (Renderer renderer in base.GetComponentsInChildren<Renderer>(true))
 			{
-				if (!(renderer == meshRenderer) && !(renderer == meshRenderer2) && renderer is MeshRenderer && renderer.bounds.Intersects(bounds))
+				if (!(renderer == meshRenderer) && !(renderer == displayRenderer) && renderer is MeshRenderer && renderer.bounds.Intersects(screenBounds))
 				{
-					Bounds bounds2 = renderer.bounds;
+					Bounds partBounds = renderer.bounds;
 					// This is the renderer's thickness along the screen normal. Thin parts (under
 					// 3 cm) lying close to the screen plane (under 4 cm) are treated as screen
 					// layers and hidden together with it.
-					float num4 = Mathf.Abs(vector7.x) * bounds2.size.x + Mathf.Abs(vector7.y) * bounds2.size.y + Mathf.Abs(vector7.z) * bounds2.size.z;
-					float num5 = Mathf.Abs(Vector3.Dot(bounds2.center - bounds.center, vector7));
-					if (renderer.name.IndexOf("Screen_Active", StringComparison.OrdinalIgnoreCase) >= 0 || (num4 < 0.03f && num5 < 0.04f))
+					float thickness = Mathf.Abs(normal.x) * partBounds.size.x + Mathf.Abs(normal.y) * partBounds.size.y + Mathf.Abs(normal.z) * partBounds.size.z;
+					float planeDistance = Mathf.Abs(Vector3.Dot(partBounds.center - screenBounds.center, normal));
+					if (renderer.name.IndexOf("Screen_Active", StringComparison.OrdinalIgnoreCase) >= 0 || (thickness < 0.03f && planeDistance < 0.04f))
 					{
 						this.originals.Add(renderer);
-						list.Add(renderer.name);
+						replacedNames.Add(renderer.name);
 					}
 				}
 			}
-            int num6 = 1024;
+            int textureWidth = 1024;
             // The texture height follows the screen's height-to-width ratio, so 0.625 gives
             // 1024x640.
-            int num7 = Mathf.RoundToInt(1024f * num3);
-			this.texture = new RenderTexture(num6, num7, 24, RenderTextureFormat.ARGB32)
+            int textureHeight = Mathf.RoundToInt(textureWidth * aspect);
+			this.texture = new RenderTexture(textureWidth, textureHeight, 24, RenderTextureFormat.ARGB32)
 			{
 				name = "VoidDrones_ControllerMonitor"
 			};
 			this.texture.Create();
 			Material sharedMaterial = meshRenderer.sharedMaterial;
 			string slots;
-			meshRenderer2.sharedMaterial = DroneControllerMonitor.OnScreen(sharedMaterial, this.texture, out slots);
-			this.BuildRig(num3);
+			displayRenderer.sharedMaterial = DroneControllerMonitor.OnScreen(sharedMaterial, this.texture, out slots);
+			this.BuildRig(aspect);
 			this.display.SetActive(false);
 			this.rig.SetActive(false);
-			Plugin.Log.LogInfo((object)(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
+			Plugin.Log.LogInfo(string.Format("Controller monitor on {0}{1}: {2:F2} x {3:F2} m, texture {4}x{5}, ", new object[]
 			{
 				meshFilter.name,
 				isReadable ? "" : " (mesh not readable: own UVs)",
-				num,
-				num2,
-				num6,
-				num7
+				width,
+				height,
+				textureWidth,
+				textureHeight
 			}) + string.Format("UVs {0:F2}-{1:F2}, material {2} [{3}; {4}], ", new object[]
 			{
-				vector,
-				vector2,
+				uvMin,
+				uvMax,
 				sharedMaterial.name,
 				sharedMaterial.shader.name,
 				slots
-			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", list), transform.name)));
+			}) + string.Format("{0} screen parts replaced ({1}), under {2}", this.originals.Count, string.Join(", ", replacedNames), parent.name));
 			return true;
 		}
 
@@ -325,7 +325,7 @@ namespace VoidDrones.Content
 
 		private Vector3 ScreenNormal(MeshFilter screen, Vector3[] vertices, int[] triangles, bool readable)
 		{
-			Vector3 vector = Vector3.zero;
+			Vector3 normal = Vector3.zero;
 			if (readable)
 			{
 				for (int i = 0; i + 2 < triangles.Length; i += 3)
@@ -336,51 +336,50 @@ namespace VoidDrones.Content
 					// The first triangle with a non-degenerate area gives the normal. If every
 					// triangle is degenerate, or the mesh is unreadable, the thinnest bounds axis
 					// is used instead.
-					vector = Vector3.Cross(b - a, c - a);
-					if (vector.sqrMagnitude >= 1E-10f)
+					normal = Vector3.Cross(b - a, c - a);
+					if (normal.sqrMagnitude >= 1E-10f)
 					{
 						break;
 					}
 				}
 			}
-			if (vector.sqrMagnitude < 1E-10f)
+			if (normal.sqrMagnitude < 1E-10f)
 			{
 				Vector3 size = screen.sharedMesh.bounds.size;
-				int num;
+				int thinnestAxis;
 				if (size.x <= size.y && size.x <= size.z)
 				{
-					num = 0;
+					thinnestAxis = 0;
 				}
 				else if (size.y <= size.z)
 				{
-					num = 1;
+					thinnestAxis = 1;
 				}
 				else
 				{
-					num = 2;
+					thinnestAxis = 2;
 				}
-				int num2 = num;
-				vector = screen.transform.TransformDirection((num2 == 0) ? Vector3.right : ((num2 == 1) ? Vector3.up : Vector3.forward));
+				normal = screen.transform.TransformDirection((thinnestAxis == 0) ? Vector3.right : ((thinnestAxis == 1) ? Vector3.up : Vector3.forward));
 			}
-			vector.Normalize();
-			Transform transform = null;
-			foreach (Transform transform2 in base.GetComponentsInChildren<Transform>(true))
+			normal.Normalize();
+			Transform seat = null;
+			foreach (Transform child in base.GetComponentsInChildren<Transform>(true))
 			{
-				if (transform2.name == "SeatedPoint")
+				if (child.name == "SeatedPoint")
 				{
-					transform = transform2;
+					seat = child;
 					break;
 				}
 			}
 			// The normal is flipped to face a point 1.2 m above the seat, or one metre behind the
 			// controller when there is no SeatedPoint, so the overlay is pushed out of the visible
 			// face.
-			Vector3 position = (transform != null) ? (transform.position + transform.up * 1.2f) : (screen.transform.position - base.transform.forward);
-			if (!(Vector3.Dot(position - screen.transform.position, vector) >= 0f))
+			Vector3 viewPoint = (seat != null) ? (seat.position + seat.up * 1.2f) : (screen.transform.position - base.transform.forward);
+			if (!(Vector3.Dot(viewPoint - screen.transform.position, normal) >= 0f))
 			{
-				return -vector;
+				return -normal;
 			}
-			return vector;
+			return normal;
 		}
 
 		/// <summary>
@@ -389,17 +388,17 @@ namespace VoidDrones.Content
 		/// </summary>
 		private static Vector2 BoundsSize(Transform transform, Bounds bounds)
 		{
-			Vector3 vector = Vector3.Scale(bounds.size, transform.lossyScale);
-			vector = new Vector3(Mathf.Abs(vector.x), Mathf.Abs(vector.y), Mathf.Abs(vector.z));
-			if (vector.x <= vector.y && vector.x <= vector.z)
+			Vector3 size = Vector3.Scale(bounds.size, transform.lossyScale);
+			size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
+			if (size.x <= size.y && size.x <= size.z)
 			{
-				return new Vector2(vector.z, vector.y);
+				return new Vector2(size.z, size.y);
 			}
-			if (vector.y <= vector.z)
+			if (size.y <= size.z)
 			{
-				return new Vector2(vector.x, vector.z);
+				return new Vector2(size.x, size.z);
 			}
-			return new Vector2(vector.x, vector.y);
+			return new Vector2(size.x, size.y);
 		}
 
 		/// <summary>
@@ -411,16 +410,16 @@ namespace VoidDrones.Content
 			for (int i = 0; i + 2 < triangles.Length; i += 3)
 			{
 				Vector3 a = transform.TransformPoint(vertices[triangles[i]]);
-				Vector3 vector = transform.TransformPoint(vertices[triangles[i + 1]]) - a;
-				Vector3 vector2 = transform.TransformPoint(vertices[triangles[i + 2]]) - a;
-				Vector2 vector3 = uvs[triangles[i + 1]] - uvs[triangles[i]];
-				Vector2 vector4 = uvs[triangles[i + 2]] - uvs[triangles[i]];
-				float num = vector3.x * vector4.y - vector3.y * vector4.x;
-				if (Mathf.Abs(num) >= 1E-08f)
+				Vector3 edge1 = transform.TransformPoint(vertices[triangles[i + 1]]) - a;
+				Vector3 edge2 = transform.TransformPoint(vertices[triangles[i + 2]]) - a;
+				Vector2 uvEdge1 = uvs[triangles[i + 1]] - uvs[triangles[i]];
+				Vector2 uvEdge2 = uvs[triangles[i + 2]] - uvs[triangles[i]];
+				float determinant = uvEdge1.x * uvEdge2.y - uvEdge1.y * uvEdge2.x;
+				if (Mathf.Abs(determinant) >= 1E-08f)
 				{
-					Vector3 vector5 = (vector * vector4.y - vector2 * vector3.y) / num;
-					Vector3 vector6 = (vector2 * vector3.x - vector * vector4.x) / num;
-					return new Vector2(vector5.magnitude, vector6.magnitude);
+					Vector3 perU = (edge1 * uvEdge2.y - edge2 * uvEdge1.y) / determinant;
+					Vector3 perV = (edge2 * uvEdge1.x - edge1 * uvEdge2.x) / determinant;
+					return new Vector2(perU.magnitude, perV.magnitude);
 				}
 			}
             return Vector2.zero;
@@ -432,37 +431,37 @@ namespace VoidDrones.Content
             {
                 name = original.name + "_VoidDronesMonitor"
             };
-            List<string> list = new List<string>();
+            List<string> replaced = new List<string>();
             Texture mainTexture = original.mainTexture;
-            foreach (string text in original.GetTexturePropertyNames())
+            foreach (string property in original.GetTexturePropertyNames())
             {
-                Texture texture = original.GetTexture(text);
+                Texture texture = original.GetTexture(property);
                 // Main or main-named colour, emissive and unlit slots are replaced with the menu
                 // texture, and their tiling is reset so the rescaled UVs map it 1:1.
-                bool flag = text.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Main", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Emissive", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (texture != null && (texture == mainTexture || flag))
+                bool namedSlot = property.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Main", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Emissive", StringComparison.OrdinalIgnoreCase) >= 0 || property.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (texture != null && (texture == mainTexture || namedSlot))
                 {
-                    material.SetTexture(text, menu);
-                    material.SetTextureScale(text, Vector2.one);
-                    material.SetTextureOffset(text, Vector2.zero);
-                    list.Add(text);
+                    material.SetTexture(property, menu);
+                    material.SetTextureScale(property, Vector2.one);
+                    material.SetTextureOffset(property, Vector2.zero);
+                    replaced.Add(property);
                 }
             }
-            string[] array = new string[]
+            string[] tilingProperties = new string[]
             {
                 "_UnlitColorMap_ST",
                 "_EmissiveColorMap_ST",
                 "_MainTex_ST",
                 "_BaseColorMap_ST"
             };
-            foreach (string text2 in array)
+            foreach (string tilingProperty in tilingProperties)
             {
-                if (material.HasProperty(text2))
+                if (material.HasProperty(tilingProperty))
                 {
-                    material.SetVector(text2, new Vector4(1f, 1f, 0f, 0f));
+                    material.SetVector(tilingProperty, new Vector4(1f, 1f, 0f, 0f));
                 }
             }
-            slots = ((list.Count > 0) ? string.Join(", ", list) : "no texture slots");
+            slots = ((replaced.Count > 0) ? string.Join(", ", replaced) : "no texture slots");
             return material;
         }
 
@@ -470,20 +469,20 @@ namespace VoidDrones.Content
 		{
 			// The canvas is always 820 wide, and its height follows the physical screen's aspect,
 			// so 0.625 gives 512.5.
-			float num = 820f * aspect;
+			float canvasHeight = DroneControllerMonitor.CanvasWidth * aspect;
 			this.rig = new GameObject(string.Format("VoidDrones_ControllerMonitorRig_{0}", DroneControllerMonitor.rigCount))
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
 			// The rig is kept across scene loads, so OnDestroy must destroy it explicitly.
 			UnityEngine.Object.DontDestroyOnLoad(this.rig);
-			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * (float)DroneControllerMonitor.rigCount++);
-			GameObject gameObject = new GameObject("Camera")
+			this.rig.transform.position = DroneControllerMonitor.RigOrigin + Vector3.right * (100f * DroneControllerMonitor.rigCount++);
+			GameObject cameraObject = new GameObject("Camera")
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
-			gameObject.transform.SetParent(this.rig.transform, false);
-			Camera camera = gameObject.AddComponent<Camera>();
+			cameraObject.transform.SetParent(this.rig.transform, false);
+			Camera camera = cameraObject.AddComponent<Camera>();
 			camera.targetTexture = this.texture;
 			// int.MinValue sets only bit 31, so this camera renders only layer 31, which the rig's
 			// objects are put on.
@@ -492,21 +491,21 @@ namespace VoidDrones.Content
 			camera.backgroundColor = DroneWeaponMenu.ScreenColour;
 			camera.nearClipPlane = 0.05f;
 			camera.farClipPlane = 5f;
-			HDAdditionalCameraData hdadditionalCameraData = gameObject.AddComponent<HDAdditionalCameraData>();
-			hdadditionalCameraData.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
-			hdadditionalCameraData.backgroundColorHDR = DroneWeaponMenu.ScreenColour;
+			HDAdditionalCameraData hdCamera = cameraObject.AddComponent<HDAdditionalCameraData>();
+			hdCamera.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
+			hdCamera.backgroundColorHDR = DroneWeaponMenu.ScreenColour;
 			// Restricting volumes to layer 31 keeps the ship's post-processing off the menu; only
 			// the fixed-exposure volume below applies.
-			hdadditionalCameraData.volumeLayerMask = int.MinValue;
-			GameObject gameObject2 = new GameObject("Volume")
+			hdCamera.volumeLayerMask = int.MinValue;
+			GameObject volumeObject = new GameObject("Volume")
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
-			gameObject2.transform.SetParent(this.rig.transform, false);
-			BoxCollider boxCollider = gameObject2.AddComponent<BoxCollider>();
+			volumeObject.transform.SetParent(this.rig.transform, false);
+			BoxCollider boxCollider = volumeObject.AddComponent<BoxCollider>();
 			boxCollider.isTrigger = true;
 			boxCollider.size = Vector3.one * 50f;
-			Volume volume = gameObject2.AddComponent<Volume>();
+			Volume volume = volumeObject.AddComponent<Volume>();
 			volume.isGlobal = false;
 			volume.priority = 1000f;
 			volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
@@ -515,56 +514,56 @@ namespace VoidDrones.Content
 			// A fixed exposure of 0 keeps HDRP auto-exposure from brightening or darkening the
 			// menu texture as the scene light changes.
 			exposure.fixedExposure.Override(0f);
-			GameObject gameObject3 = new GameObject("Canvas", new Type[]
+			GameObject canvasObject = new GameObject("Canvas", new Type[]
 			{
 				typeof(RectTransform)
 			})
 			{
-				layer = 31
+				layer = DroneControllerMonitor.Layer
 			};
-			gameObject3.transform.SetParent(this.rig.transform, false);
-			Canvas canvas = gameObject3.AddComponent<Canvas>();
+			canvasObject.transform.SetParent(this.rig.transform, false);
+			Canvas canvas = canvasObject.AddComponent<Canvas>();
 			canvas.renderMode = RenderMode.ScreenSpaceCamera;
 			canvas.worldCamera = camera;
 			canvas.planeDistance = 1f;
-			CanvasScaler canvasScaler = gameObject3.AddComponent<CanvasScaler>();
+			CanvasScaler canvasScaler = canvasObject.AddComponent<CanvasScaler>();
 			canvasScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-			canvasScaler.referenceResolution = new Vector2(820f, num);
+			canvasScaler.referenceResolution = new Vector2(DroneControllerMonitor.CanvasWidth, canvasHeight);
 			canvasScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
 			canvasScaler.matchWidthOrHeight = 0f;
-			RectTransform rectTransform = (RectTransform)gameObject3.transform;
-			this.background = DroneControllerMonitor.NewImage<Image>("Screen", rectTransform);
+			RectTransform canvasRect = (RectTransform)canvasObject.transform;
+			this.background = DroneControllerMonitor.NewImage<Image>("Screen", canvasRect);
 			DroneControllerMonitor.Stretch(this.background.rectTransform);
 			this.background.color = DroneWeaponMenu.ScreenColour;
 			// A canvas height under 656 (aspect below 0.8) counts as a wide screen: the preview
 			// goes to the left of the text rather than above it.
-			bool flag = num < 656f;
-			this.preview = DroneControllerMonitor.NewImage<RawImage>("DronePreview", rectTransform);
+			bool wide = canvasHeight < 656f;
+			this.preview = DroneControllerMonitor.NewImage<RawImage>("DronePreview", canvasRect);
 			this.text = new GameObject("Text", new Type[]
 			{
 				typeof(RectTransform)
 			}).AddComponent<TextMeshProUGUI>();
-			this.text.rectTransform.SetParent(rectTransform, false);
-			if (flag)
+			this.text.rectTransform.SetParent(canvasRect, false);
+			if (wide)
 			{
 				// The preview keeps a 1.6:1 ratio within the canvas height minus 40 of margin,
 				// capped at 344.4 wide. For example, at a height of 512.5 the width is min(344.4,
 				// 756) = 344.4.
-				float num2 = Mathf.Min(344.4f, (num - 40f) * 1.6f);
-				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0f, 0.5f), new Vector2(20f, 0f), new Vector2(num2, num2 / 1.6f));
+				float previewWidth = Mathf.Min(344.4f, (canvasHeight - 40f) * 1.6f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0f, 0.5f), new Vector2(20f, 0f), new Vector2(previewWidth, previewWidth / 1.6f));
 				this.text.rectTransform.anchorMin = Vector2.zero;
 				this.text.rectTransform.anchorMax = Vector2.one;
-				this.text.rectTransform.offsetMin = new Vector2(40f + num2, 20f);
+				this.text.rectTransform.offsetMin = new Vector2(40f + previewWidth, 20f);
 				this.text.rectTransform.offsetMax = new Vector2(-20f, -20f);
 			}
 			else
 			{
-				float num3 = Mathf.Min(num * 0.38f, 487.5f);
-				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(num3 * 1.6f, num3));
+				float previewHeight = Mathf.Min(canvasHeight * 0.38f, 487.5f);
+				DroneControllerMonitor.Place(this.preview.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(previewHeight * 1.6f, previewHeight));
 				this.text.rectTransform.anchorMin = Vector2.zero;
 				this.text.rectTransform.anchorMax = Vector2.one;
 				this.text.rectTransform.offsetMin = new Vector2(20f, 20f);
-				this.text.rectTransform.offsetMax = new Vector2(-20f, -(40f + num3));
+				this.text.rectTransform.offsetMax = new Vector2(-20f, -(40f + previewHeight));
 			}
 			this.text.alignment = TextAlignmentOptions.TopLeft;
 			this.text.enableAutoSizing = true;
@@ -577,10 +576,10 @@ namespace VoidDrones.Content
 			{
 				this.text.font = DroneWeaponMenu.Font;
 			}
-			this.noise = DroneControllerMonitor.NewImage<RawImage>("Static", rectTransform);
+			this.noise = DroneControllerMonitor.NewImage<RawImage>("Static", canvasRect);
 			DroneControllerMonitor.Stretch(this.noise.rectTransform);
 			this.noise.texture = DroneRangeOverlay.CreateNoiseTexture();
-			this.scanlines = DroneControllerMonitor.NewImage<RawImage>("Scanlines", rectTransform);
+			this.scanlines = DroneControllerMonitor.NewImage<RawImage>("Scanlines", canvasRect);
 			DroneControllerMonitor.Stretch(this.scanlines.rectTransform);
 			this.scanlines.texture = DroneWeaponMenu.ScanlineTexture;
 			this.scanlines.color = new Color(1f, 1f, 1f, 0.35f);
@@ -588,20 +587,20 @@ namespace VoidDrones.Content
 			// get layer 31 here; without this the rig camera would not see them.
 			foreach (Transform transform in this.rig.GetComponentsInChildren<Transform>(true))
 			{
-				transform.gameObject.layer = 31;
+				transform.gameObject.layer = DroneControllerMonitor.Layer;
 			}
 		}
 
 		private MeshFilter FindScreen()
 		{
 			MeshFilter meshFilter = null;
-			foreach (MeshFilter meshFilter2 in base.GetComponentsInChildren<MeshFilter>(true))
+			foreach (MeshFilter candidate in base.GetComponentsInChildren<MeshFilter>(true))
 			{
 				// Skips this component's own display mesh. When several candidates match, a
 				// "VoidDrones_"-prefixed one wins over the others.
-				if (!(meshFilter2.sharedMesh == null) && meshFilter2.name.IndexOf("Screen_On", StringComparison.OrdinalIgnoreCase) >= 0 && !meshFilter2.name.EndsWith("_VoidDronesMonitor") && (meshFilter == null || meshFilter2.name.StartsWith("VoidDrones_")))
+				if (!(candidate.sharedMesh == null) && candidate.name.IndexOf("Screen_On", StringComparison.OrdinalIgnoreCase) >= 0 && !candidate.name.EndsWith("_VoidDronesMonitor") && (meshFilter == null || candidate.name.StartsWith("VoidDrones_")))
 				{
-					meshFilter = meshFilter2;
+					meshFilter = candidate;
 				}
 			}
 			return meshFilter;
@@ -616,13 +615,13 @@ namespace VoidDrones.Content
 
 		private static T NewImage<T>(string name, Transform parent) where T : Graphic
 		{
-			T t = new GameObject(name, new Type[]
+			T image = new GameObject(name, new Type[]
 			{
 				typeof(RectTransform)
 			}).AddComponent<T>();
-			t.rectTransform.SetParent(parent, false);
-			t.raycastTarget = false;
-			return t;
+			image.rectTransform.SetParent(parent, false);
+			image.raycastTarget = false;
+			return image;
 		}
 
 		private static void Stretch(RectTransform rect)
