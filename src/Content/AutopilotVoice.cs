@@ -11,9 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityChannel = FMOD.Channel;
-using UnityChannelGroup = FMOD.ChannelGroup;
-using UnityMode = FMOD.MODE;
 
 #nullable disable
 
@@ -53,10 +50,10 @@ namespace VoidDrones.Content
         private const float MaxWait = 8f;
         private const int MaxQueued = 2;
 
-        private static UnityChannel playing;
-        private static UnityChannelGroup group;
+        private static FMOD.Channel playing;
+        private static ChannelGroup group;
         private static bool groupFound;
-        private static UnityChannelGroup effectsGroup;
+        private static ChannelGroup effectsGroup;
         private static readonly Dictionary<string, Sound> Clips = new Dictionary<string, Sound>();
         private static readonly Queue<(string name, float when)> Queued = new Queue<(string name, float when)>();
         private static readonly Dictionary<string, Loop> Loops = new Dictionary<string, Loop>();
@@ -271,11 +268,11 @@ namespace VoidDrones.Content
             if (volume <= 0f || !TryGetClip(name, out Sound clip)) return;
             if (!effectsGroup.hasHandle())
                 RuntimeManager.CoreSystem.getMasterChannelGroup(out effectsGroup);
-            if (RuntimeManager.CoreSystem.playSound(clip, effectsGroup, false, out UnityChannel channel) == RESULT.OK)
+            if (RuntimeManager.CoreSystem.playSound(clip, effectsGroup, false, out FMOD.Channel channel) == RESULT.OK)
                 channel.setVolume(volume);
         }
 
-        private static bool IsPlaying(UnityChannel channel)
+        private static bool IsPlaying(FMOD.Channel channel)
             => channel.hasHandle() && channel.isPlaying(out bool playingNow) == RESULT.OK && playingNow;
 
         // A held sound: two channels on the same clip, half a loop apart, each
@@ -308,7 +305,7 @@ namespace VoidDrones.Content
                 // wrapping below zero as a uint.
                 if (!TryGetClip(name, out Sound clip) || clip.getLength(out uint length, TIMEUNIT.MS) != RESULT.OK || length < 400u)
                     return;
-                clip.setMode(UnityMode.LOOP_NORMAL);
+                clip.setMode(MODE.LOOP_NORMAL);
                 loop = new Loop { Start = 60u, Span = length - 120u };
                 clip.setLoopPoints(loop.Start, TIMEUNIT.MS, loop.Start + loop.Span, TIMEUNIT.MS);
                 if (!effectsGroup.hasHandle())
@@ -338,7 +335,7 @@ namespace VoidDrones.Content
             loop.B.setVolume(volume * SeamWeight(loop, loop.B));
         }
 
-        private static float SeamWeight(Loop loop, UnityChannel channel)
+        private static float SeamWeight(Loop loop, FMOD.Channel channel)
         {
             if (channel.getPosition(out uint position, TIMEUNIT.MS) != RESULT.OK) return 0.7f;
             // Positions before Start clamp to a weight of 0.
@@ -360,7 +357,7 @@ namespace VoidDrones.Content
                 else
                 {
                     // CREATESAMPLE decodes the whole file into memory at load.
-                    RESULT r = RuntimeManager.CoreSystem.createSound(path, UnityMode.CREATESAMPLE | UnityMode._2D, out sound);
+                    RESULT r = RuntimeManager.CoreSystem.createSound(path, MODE.CREATESAMPLE | MODE._2D, out sound);
                     if (r != RESULT.OK)
                     { Plugin.Log.LogWarning($"Voice line: {name}.mp3 not loaded ({r})"); sound = default; }
                 }
@@ -397,7 +394,7 @@ namespace VoidDrones.Content
                         // only takes effect once the Studio commands are flushed.
                         bus.lockChannelGroup();
                         RuntimeManager.StudioSystem.flushCommands();
-                        if (bus.getChannelGroup(out UnityChannelGroup grp) == RESULT.OK && grp.hasHandle())
+                        if (bus.getChannelGroup(out ChannelGroup grp) == RESULT.OK && grp.hasHandle())
                         {
                             group = grp;
                             vo = busPath;
@@ -414,8 +411,8 @@ namespace VoidDrones.Content
 
         private class Loop
         {
-            public UnityChannel A;
-            public UnityChannel B;
+            public FMOD.Channel A;
+            public FMOD.Channel B;
             public uint Start;
             public uint Span;
         }
