@@ -108,13 +108,13 @@ namespace VoidDrones.Content
                 initialized = true;
                 hiveMind = hiveMindNow;
                 autopilot = autopilotNow;
-                VoidDriveModule drive0 = ship.GetModule<VoidDriveModule>();
+                VoidDriveModule drive = ship.GetModule<VoidDriveModule>();
                 // Counts as charging only while not yet full, so the report comes once per start
                 // of a charge.
-                charging = hiveMindNow && drive0 != null && drive0.IsCharging && !drive0.IsFullyCharged;
-                var jump0 = ship.GetComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
-                vectorSet = hiveMindNow && jump0 != null &&
-                    jump0.ActiveState is Gameplay.Ship.VoidJump.VoidJumpExitVectorSet;
+                charging = hiveMindNow && drive != null && drive.IsCharging && !drive.IsFullyCharged;
+                var jump = ship.GetComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
+                vectorSet = hiveMindNow && jump != null &&
+                    jump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpExitVectorSet;
                 // Taken whether or not the hive mind runs, unlike the other states.
                 jumpReady = HiveMindJump.JumpReady;
                 Controllers.Clear();
@@ -139,11 +139,11 @@ namespace VoidDrones.Content
                 Controllers[bay.GetInstanceID()] = powered;
             }
 
-            VoidDriveModule drive = ship.GetModule<VoidDriveModule>();
-            bool chargingNow = hiveMindNow && drive != null && drive.IsCharging && !drive.IsFullyCharged;
-            var vjump = ship.GetComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
-            bool vectorSetNow = hiveMindNow && vjump != null &&
-                vjump.ActiveState is Gameplay.Ship.VoidJump.VoidJumpExitVectorSet;
+            VoidDriveModule driveNow = ship.GetModule<VoidDriveModule>();
+            bool chargingNow = hiveMindNow && driveNow != null && driveNow.IsCharging && !driveNow.IsFullyCharged;
+            var jumpNow = ship.GetComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
+            bool vectorSetNow = hiveMindNow && jumpNow != null &&
+                jumpNow.ActiveState is Gameplay.Ship.VoidJump.VoidJumpExitVectorSet;
             bool readyNow = HiveMindJump.JumpReady;
             if (chargingNow && !charging) Queue("voiddrivecharging");
             if (vectorSetNow && !vectorSet) Queue("escapevectorset");
