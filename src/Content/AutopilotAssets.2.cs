@@ -104,7 +104,7 @@ namespace VoidDrones.Content
         // Copies the Auto-Mechanic's build box as a build box for the Hive Mind, with the Auto-Mechanic's
         // purchase category and crafting rules, and offers it in the fabricator tabs.
         private static string RegisterBuildBox(CellModule baseModule, GameObject moduleTemplate,
-            List<(string Parent, int Category, CraftableDataList List)> fabricatorLists, Sprite icon)
+            List<(string label, int tier, CraftableDataList list)> fabricatorLists, Sprite icon)
         {
             // With no BuildBoxRef the default GUID is used, the lookup fails and the module is
             // left without a build box.

@@ -42,7 +42,7 @@ namespace VoidDrones.Content
             "Focus: EVASIVE - retreat from enemies and hold for repairs",
         };
 
-        public static void Register(List<(string listName, int listPage, CraftableDataList list)> fabricatorLists)
+        public static void Register(List<(string label, int tier, CraftableDataList list)> fabricatorLists)
         {
             if (registered)
             {
@@ -60,11 +60,11 @@ namespace VoidDrones.Content
             }
             // The one with the shortest asset name.
             var baseDef = autoMechanics.OrderBy(def => def.Asset.name.Length).First();
-            var designTemplate = (AutoMechanicModule)baseDef.Asset;
-            var template = PrefabCloner.Clone(designTemplate.gameObject, "Module_VoidDrones_Autopilot", AutopilotGuid);
+            var baseModule = (AutoMechanicModule)baseDef.Asset;
+            var template = PrefabCloner.Clone(baseModule.gameObject, "Module_VoidDrones_Autopilot", AutopilotGuid);
 
             // All edits go onto the template before it is registered below.
-            var lleverNote = RelabelLever(template);
+            var leverNote = RelabelLever(template);
             var iconNote = "colours " + HiveMindVisuals.ApplyColours(template) + "; "
                 + HiveMindVisuals.AddCrystals(template) + "; "
                 + RemoveEnhancementPanel(template);
@@ -96,11 +96,11 @@ namespace VoidDrones.Content
             // Build box: a clone of the Auto-Mechanic's crate that builds this
             // module.
             // =================================================================
-            var boxResult = RegisterBuildBox(designTemplate, template, fabricatorLists, icon);
+            var boxResult = RegisterBuildBox(baseModule, template, fabricatorLists, icon);
             // Set even when the build box failed, so that failure is never retried.
             registered = true;
-            Plugin.Log.LogInfo($"Registered {DisplayName} {AutopilotGuid} from {designTemplate.name} "
-                + $"({baseDef.AssetGuid}, category {baseDef.Category}; lever: {lleverNote}; {boxResult}). "
+            Plugin.Log.LogInfo($"Registered {DisplayName} {AutopilotGuid} from {baseModule.name} "
+                + $"({baseDef.AssetGuid}, category {baseDef.Category}; lever: {leverNote}; {boxResult}). "
                 + $"Icons: {iconNote}. "
                 + $"Auto-Mechanics: {string.Join(", ", autoMechanics.Select(def => def.Asset.name))}");
         }
@@ -109,7 +109,7 @@ namespace VoidDrones.Content
         // module its box. Carryable, crafting, unlock and loot records are
         // all registered here.
         private static string RegisterBuildBox(CellModule baseModule, GameObject moduleTemplate,
-            List<(string listName, int listPage, CraftableDataList list)> fabricatorLists, Sprite icon)
+            List<(string label, int tier, CraftableDataList list)> fabricatorLists, Sprite icon)
         {
             // With no box reference the default guid is looked up, which leads to the error below.
             var baseBoxGuid = baseModule.BuildBoxRef?.AssetGuid
