@@ -115,7 +115,7 @@ namespace VoidDrones.Content
                 return pick;
             }
 
-            var core = FindWeapon(type.DefaultWeapon);
+            var defaultWeapon = FindWeapon(type.DefaultWeapon);
             var coreSource = FindWeapon(type.CoreWeapon);
 
             // The core is cloned from the source weapon's turret core.
@@ -178,28 +178,28 @@ namespace VoidDrones.Content
 
             // Every tier of the default weapon's chain is offered, mirrored in loot
             // and at the fabricator.
-            ControllerVariant tierVariant = Variants[VariantGuid(type, core.Def.AssetGuid)];
+            ControllerVariant defaultVariant = Variants[VariantGuid(type, defaultWeapon.Def.AssetGuid)];
             // A default weapon outside any chain has no Family, so only its own variant is
             // offered, at tier 0.
-            foreach (GUIDUnion tierGuid in tierVariant.Family ?? new[] { tierVariant.Guid })
+            foreach (GUIDUnion tierGuid in defaultVariant.Family ?? new[] { defaultVariant.Guid })
             {
-                ControllerVariant top = Variants[tierGuid];
-                top.Offered = true;
+                ControllerVariant tierVariant = Variants[tierGuid];
+                tierVariant.Offered = true;
                 // Tier is zero-based, so tier 0 is shown as Mk1 and tier 2 as Mk3.
-                string mirrorName = string.Format("{0} Mk{1}", type.ControllerName, top.Tier + 1);
-                DroneLoot.AddMirror(top.BaseRecipeGuid, top.Guid, mirrorName);
+                string mirrorName = string.Format("{0} Mk{1}", type.ControllerName, tierVariant.Tier + 1);
+                DroneLoot.AddMirror(tierVariant.BaseRecipeGuid, tierVariant.Guid, mirrorName);
                 // Loot feeding this mirror is every turret of the same type and tier, not just the
                 // default weapon's chain; for example all Mk2 turrets of this type feed the Mk2
                 // controller.
                 var fed = new HashSet<GUIDUnion>(
-                    Variants.Values.Where(v => v.Type.Type == type.Type && v.Tier == top.Tier)
+                    Variants.Values.Where(v => v.Type.Type == type.Type && v.Tier == tierVariant.Tier)
                         .Select(v => v.BaseRecipeGuid));
-                DroneLoot.AddRule(top.Guid, string.Format("any {0} Mk{1} turret", type.Label, top.Tier + 1), fed.Contains);
-                DroneUnlocks.Offer(fabricatorLists, top.Guid, mirrorName, top.Tier);
+                DroneLoot.AddRule(tierVariant.Guid, string.Format("any {0} Mk{1} turret", type.Label, tierVariant.Tier + 1), fed.Contains);
+                DroneUnlocks.Offer(fabricatorLists, tierVariant.Guid, mirrorName, tierVariant.Tier);
             }
 
             Plugin.Log.LogInfo("Registered " + type.ControllerName + ": " + own.Count + " weapon variants (" + string.Join(", ", own.Select(r => r.Title)) + "), "
-                + upgradeChains + " upgrade chains, default " + core.Title + ", core from " + sourceCore.name);
+                + upgradeChains + " upgrade chains, default " + defaultWeapon.Title + ", core from " + sourceCore.name);
         }
 
         /// <summary>Every authored recipe for a player-controlled turret, whatever its tier.</summary>
@@ -357,17 +357,17 @@ namespace VoidDrones.Content
         {
             // Instantiate copies the turret asset, so edits below change only the variant, not the
             // authored turret.
-            var variantDef = UnityEngine.Object.Instantiate(baseDef.Asset);
-            variantDef.name = "CompositeWeapon_VoidDrones_" + type.Label + "_" + baseDef.Asset.name;
+            var variantAsset = UnityEngine.Object.Instantiate(baseDef.Asset);
+            variantAsset.name = "CompositeWeapon_VoidDrones_" + type.Label + "_" + baseDef.Asset.name;
             // Keeps the runtime clone from being freed by Unity's unused-asset cleanup while
             // nothing references it.
-            variantDef.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            variantDef.ContainerGuid = variant.Guid;
+            variantAsset.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            variantAsset.ContainerGuid = variant.Guid;
             // Only the core element is swapped; the other parts of the weapon come from the turret
             // as authored.
-            variantDef.Data.CoreElement = new WeaponCoreRef { AssetGuid = type.CoreGuid };
+            variantAsset.Data.CoreElement = new WeaponCoreRef { AssetGuid = type.CoreGuid };
 
-            VirtualResources.Add(variant.Guid, variantDef);
+            VirtualResources.Add(variant.Guid, variantAsset);
 
             // The recipe title uses Roman-style repetition of 'I': tier 0 gives "MkI", tier 2
             // gives "MkIII"; past tier 2 it keeps adding I's rather than switching to V.
