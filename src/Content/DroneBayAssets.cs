@@ -338,10 +338,9 @@ namespace VoidDrones.Content
         internal static void RegisterForSaves(GUIDUnion guid)
         {
             var goContainer = ResourceAssetContainer<GameObjectContainer, UnityEngine.GameObject, GameObjectDef>.Instance;
-            GameObjectDef existing;
             // Skips the registration when the Guid is already known, so repeated calls never add a
             // second entry.
-            if (goContainer.TryGetByGuid(guid, out existing))
+            if (goContainer.TryGetByGuid(guid, out _))
             {
                 return;
             }

@@ -112,8 +112,7 @@ internal static class DroneCockpitHud
         UpdateHorizon(camera, scale);
         UpdateFlightPath(drone, camera, scale);
 
-        float v = drone.Craft.Velocity.magnitude;
-        speed.text = $"SPD\n<size=140%>{v:0}</size>{(drone.Boosting ? "\n<size=80%>BOOST</size>" : "")}";
+        speed.text = $"SPD\n<size=140%>{drone.Craft.Velocity.magnitude:0}</size>{(drone.Boosting ? "\n<size=80%>BOOST</size>" : "")}";
         float max = drone.Craft.MaxHitPoints.Value;
         // A zero or negative maximum would divide by zero, so the hull then reads full.
         float fraction = max > 0f
@@ -311,16 +310,15 @@ internal static class DroneCockpitHud
             rung.sizeDelta = Vector2.zero;
             // The horizon line is wider and brighter than the other rungs;
             // each non-zero rung gets an end tick and a degree label.
-            int rungIndex = i;
             // The horizon line runs from 90 to 330 points out on each side. The other rungs run
             // from 70 to 110.
-            float inner = rungIndex == 0 ? LadderLimit : 110f;
-            float gapInner = rungIndex == 0 ? 90f : SwayLimit;
-            float alpha = rungIndex == 0 ? 0.6f : 0.4f;
+            float inner = i == 0 ? LadderLimit : 110f;
+            float gapInner = i == 0 ? 90f : SwayLimit;
+            float alpha = i == 0 ? 0.6f : 0.4f;
             foreach (float side in new[] { -1f, 1f })
             {
                 // Below the horizon the rungs are dashed.
-                if (rungIndex < 0)
+                if (i < 0)
                 {
                     const int segments = 3;
                     // Example: (110 - 70) / 3 gives segments of about 13.3 points. Each dash
@@ -337,12 +335,12 @@ internal static class DroneCockpitHud
                         new Vector2(side * (gapInner + inner) * 0.5f, 0f),
                         new Vector2(inner - gapInner, 2f), alpha);
                 }
-                if (rungIndex != 0)
+                if (i != 0)
                 {
                     // The end tick points toward the horizon: downward on rungs above it and
                     // upward on rungs below it.
                     Line(rung, new Vector2(0.5f, 0.5f),
-                        new Vector2(side * inner, rungIndex > 0 ? -7f : 7f),
+                        new Vector2(side * inner, i > 0 ? -7f : 7f),
                         new Vector2(2f, 14f), alpha);
                     var label = Text(rung, $"Label{(side < 0 ? -1 : 1)}",
                         new Vector2(side * (inner + 26f), 0f),

@@ -146,8 +146,7 @@ internal static class DroneFeed
         }
         else
         {
-            GameObject go = new GameObject("Line", typeof(RectTransform));
-            line = go.AddComponent<TextMeshProUGUI>();
+            line = new GameObject("Line", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             line.rectTransform.SetParent(root.transform, false);
             line.rectTransform.sizeDelta = new Vector2(450f, 24f);
             line.alignment = TextAlignmentOptions.Right;
@@ -193,8 +192,7 @@ internal static class DroneFeed
         // Scales by height only, so the feed keeps its vertical place on wide screens.
         scaler.matchWidthOrHeight = 1f;
 
-        GameObject holder = new GameObject("Lines", typeof(RectTransform));
-        RectTransform holderRt = (RectTransform)holder.transform;
+        RectTransform holderRt = (RectTransform)new GameObject("Lines", typeof(RectTransform)).transform;
         holderRt.SetParent(root.transform, false);
         // Anchored above the screen centre; with the right-edge pivot, the holder's right edge
         // sits 385 reference pixels right of centre.

@@ -244,8 +244,7 @@ namespace VoidDrones.Content
             // A match of 1 scales by height alone, so the feed keeps its size relative to a
             // 1080-line screen whatever the aspect ratio.
             s.matchWidthOrHeight = 1;
-            var hObj = new GameObject("Lines", typeof(RectTransform));
-            var h = (RectTransform)hObj.transform;
+            var h = (RectTransform)new GameObject("Lines", typeof(RectTransform)).transform;
             h.SetParent(root.transform, false);
             h.anchorMin = h.anchorMax = new Vector2(0.5f, 0.62f);    // above the screen centre
             h.pivot = new Vector2(1f, 0.5f);                          // right-aligned
