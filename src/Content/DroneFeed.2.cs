@@ -86,17 +86,17 @@ internal static class DroneFeed
         int viewId = bay.Weapon.photonView.ViewID;
         // Cleaned on the host so every client shows the same name.
         string enemy = Pretty(target.name);
-        Player drone = DroneController.ByBay.TryGetValue(viewId, out DroneController dc) && dc != null && dc.View != null
-            ? dc.View.Owner
+        Player pilot = DroneController.ByBay.TryGetValue(viewId, out DroneController drone) && drone != null && drone.View != null
+            ? drone.View.Owner
             : bay.Weapon.photonView.Owner;
         // With no owner known the kill goes to actor 0, which matches no real Photon player, so it
         // is counted but shown on no one's feed.
-        int pilot = drone?.ActorNumber ?? 0;
+        int actor = pilot?.ActorNumber ?? 0;
 
         // The host records its own copy here because the broadcast goes to Others only.
-        Record(pilot, enemy);
+        Record(actor, enemy);
         ModMessage.Send("VoidDrones", ModMessage.GetIdentifier(typeof(DroneKillMessage)), ReceiverGroup.Others,
-            new object[] { pilot, enemy }, true);
+            new object[] { actor, enemy }, true);
     }
 
     // Credits one kill to the run and sector counters; only your own drone's kills reach your feed.

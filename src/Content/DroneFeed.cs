@@ -235,22 +235,22 @@ namespace VoidDrones.Content
             // Kept across scene loads. The null checks in Status and Show recreate it only if it
             // is gone.
             UnityEngine.Object.DontDestroyOnLoad(root);
-            var c = root.AddComponent<Canvas>();
-            c.renderMode = RenderMode.ScreenSpaceOverlay;
-            c.sortingOrder = 55;
-            var s = root.AddComponent<CanvasScaler>();
-            s.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            s.referenceResolution = new Vector2(1920, 1080);
+            var canvas = root.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = 55;
+            var scaler = root.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920, 1080);
             // A match of 1 scales by height alone, so the feed keeps its size relative to a
             // 1080-line screen whatever the aspect ratio.
-            s.matchWidthOrHeight = 1;
-            var h = (RectTransform)new GameObject("Lines", typeof(RectTransform)).transform;
-            h.SetParent(root.transform, false);
-            h.anchorMin = h.anchorMax = new Vector2(0.5f, 0.62f);    // above the screen centre
-            h.pivot = new Vector2(1f, 0.5f);                          // right-aligned
-            h.anchoredPosition = new Vector2(385, 0);
-            h.sizeDelta = new Vector2(450, 160);
-            root.AddComponent<Driver>().Holder = h;
+            scaler.matchWidthOrHeight = 1;
+            var holder = (RectTransform)new GameObject("Lines", typeof(RectTransform)).transform;
+            holder.SetParent(root.transform, false);
+            holder.anchorMin = holder.anchorMax = new Vector2(0.5f, 0.62f);    // above the screen centre
+            holder.pivot = new Vector2(1f, 0.5f);                          // right-aligned
+            holder.anchoredPosition = new Vector2(385, 0);
+            holder.sizeDelta = new Vector2(450, 160);
+            root.AddComponent<Driver>().Holder = holder;
         }
 
         /// <summary>Expire old lines, fade them in their last second, and hide
