@@ -112,7 +112,7 @@ namespace VoidDrones.Content
             var carryables = ResourceAssetContainer<CarryableContainer, CarryableObject, CarryableDef>.Instance;
             if (!carryables.TryGetByGuid(baseBoxRef, out var baseBoxDef) || !(baseBoxDef.Asset is BuildBox baseBox))
             {
-                Plugin.Log.LogError($"The Auto-Mechanic's build box ({(object)baseBoxRef}) wasn't found; {DisplayName} can't be built");
+                Plugin.Log.LogError($"The Auto-Mechanic's build box ({baseBoxRef}) wasn't found; {DisplayName} can't be built");
                 return "no build box";
             }
 

@@ -116,7 +116,7 @@ internal static class DroneEquipment
         int value = -1;
         // A shared room value always wins; the local pick counts only outside a room or while the
         // room has no key for this bay.
-        if (PhotonNetwork.InRoom && ((Room)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(RoomKey(bayViewId), out var shared) && shared is int synced)
+        if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey(bayViewId), out var shared) && shared is int synced)
         {
             value = synced;
         }
