@@ -47,7 +47,7 @@ namespace VoidDrones.Content
             }
             // Toggle requests carry just the bay ID; pilot requests add the flag as a second
             // argument, which DronePilotMessage requires.
-            object[] args = flag.HasValue ? new object[1 + 1] : new object[1];
+            object[] args = flag.HasValue ? new object[2] : new object[1];
             args[0] = bayViewId;
             if (flag.HasValue) args[1] = flag.Value;
             ModMessage.Send("VoidDrones", ModMessage.GetIdentifier(message), PhotonNetwork.MasterClient, args, true);
