@@ -109,9 +109,9 @@ namespace VoidDrones.Content
             foreach (DroneBayModule bay in bays)
             {
                 if (bay == null || bay.Weapon == null || !bay.Weapon.IsPowered) continue;
-                PhotonView weapon = bay.Weapon.photonView;
-                if (weapon == null) continue;
-                int viewId = weapon.ViewID;
+                PhotonView view = bay.Weapon.photonView;
+                if (view == null) continue;
+                int viewId = view.ViewID;
                 // A bay with a drone out is not repaired; only an empty bay counts down faster.
                 if (DroneController.ByBay.ContainsKey(viewId)) continue;
                 if (!ReadyAt.TryGetValue((CooldownKind.Respawn, viewId), out double readyAt) || readyAt <= PhotonNetwork.Time) continue;
