@@ -233,10 +233,10 @@ internal static class DroneEquipment
             return;
         }
         var bay = PhotonView.Find(bayViewId)?.GetComponent<DroneBayModule>();
-        var controller = bay != null ? bay.Weapon.TakeoverChair?.photonView.Owner : null;
+        var pilot = bay != null ? bay.Weapon.TakeoverChair?.photonView.Owner : null;
         // Only the pilot of this bay's chair: the client gate is forgeable, so a request from anyone
         // else — or for a bay without a pilot — is dropped.
-        if (controller == null || requester == null || controller.ActorNumber != requester.ActorNumber)
+        if (pilot == null || requester == null || pilot.ActorNumber != requester.ActorNumber)
         {
             return;
         }
@@ -392,8 +392,8 @@ internal static class DroneEquipment
             var direction = drone.SimulatedRotation * Quaternion.Euler(Random.Range(-12f, 12f), Random.Range(-18f, 18f), 0f) * Vector3.forward;
             // Round robin over the targets: with 3 targets and 8 shots they go 0,1,2,0,1,2,0,1;
             // with none the shots fly untargeted.
-            var cone = targets.Count > 0 ? targets[i % targets.Count] : -1;
-            PlayerSyncedProjectilesShooter.Instance.FireProjectile(clusterIndex, drone.Muzzle.position + direction * 6f, direction, cone, MissileLauncherMarker);
+            var shotTarget = targets.Count > 0 ? targets[i % targets.Count] : -1;
+            PlayerSyncedProjectilesShooter.Instance.FireProjectile(clusterIndex, drone.Muzzle.position + direction * 6f, direction, shotTarget, MissileLauncherMarker);
             yield return new WaitForSeconds(0.1f);
         }
     }
