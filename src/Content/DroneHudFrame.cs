@@ -126,13 +126,13 @@ namespace VoidDrones.Content
             var aimFirst = aimFirstPerson;
             // Cinemachine's camera when its updater exists, otherwise the main camera. With
             // neither, the marker is put back.
-            var brain = CinemachineBrainUpdater.Instance != null
+            var camera = CinemachineBrainUpdater.Instance != null
                 ? CinemachineBrainUpdater.Instance.GetCamera()
                 : Camera.main;
             // The marker moves only when lag is set, or in third person with a crosshair distance.
-            var reticle = Plugin.ReticleLag.Value > 0f
+            var moveReticle = Plugin.ReticleLag.Value > 0f
                           || (!aimFirst && Plugin.CrosshairDistance.Value > 0f);
-            if (drone == null || hud == null || brain == null || !reticle)
+            if (drone == null || hud == null || camera == null || !moveReticle)
             {
                 RestoreReticle();
                 return;
@@ -147,7 +147,7 @@ namespace VoidDrones.Content
             else
             {
                 var distance = drone.Type == DroneType.Support ? Plugin.SupportCrosshairDistance.Value : Plugin.CrosshairDistance.Value;
-                screen = brain.WorldToScreenPoint(drone.Muzzle.position + drone.Muzzle.forward * distance);
+                screen = camera.WorldToScreenPoint(drone.Muzzle.position + drone.Muzzle.forward * distance);
                 if (screen.z <= 0f) return;   // aim point behind the camera: hold its place
             }
             // The marker rides the cockpit sway and lags a little behind the aim.
