@@ -50,7 +50,7 @@ namespace VoidDrones.Content
             Section("controller");
             if (layout == null) return "layout file has errors (see log)";
 
-            int bays = 0, pods = 0;
+            int bays = 0, drones = 0;
             // FindObjectsOfType returns only active objects, so a bay module on an inactive object
             // is not reshaped here.
             foreach (DroneBayModule module in UnityEngine.Object.FindObjectsOfType<DroneBayModule>())
@@ -58,14 +58,14 @@ namespace VoidDrones.Content
                 ApplyToController(module.gameObject);
                 bays++;
             }
-            foreach (DroneController bay in DroneController.ByBay.Values)
+            foreach (DroneController drone in DroneController.ByBay.Values)
             {
                 // Entries in ByBay can be destroyed objects; Unity's null check catches them.
-                if (bay == null) continue;
-                ApplyToDrone(bay.gameObject);
-                pods++;
+                if (drone == null) continue;
+                ApplyToDrone(drone.gameObject);
+                drones++;
             }
-            return "layout reloaded: " + bays + " controller(s), " + pods + " drone(s)";
+            return "layout reloaded: " + bays + " controller(s), " + drones + " drone(s)";
         }
 
         private static JObject Section(string name)
@@ -267,8 +267,8 @@ namespace VoidDrones.Content
         public static bool TryGetRecipe(GUIDUnion guid, out CompositeWeapon recipe)
         {
             recipe = null;
-            CompositeWeaponDataDef instance = CompositeWeaponDataContainer.Instance.TryGetByGuid(guid, out CompositeWeaponDataDef def) ? def : null;
-            if (instance?.Asset != null) recipe = instance.Asset.Data;
+            CompositeWeaponDataDef recipeDef = CompositeWeaponDataContainer.Instance.TryGetByGuid(guid, out CompositeWeaponDataDef def) ? def : null;
+            if (recipeDef?.Asset != null) recipe = recipeDef.Asset.Data;
             return recipe != null;
         }
 
