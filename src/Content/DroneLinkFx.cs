@@ -38,11 +38,11 @@ namespace VoidDrones.Content
         /// playing both would show its burst twice.</summary>
         private static void Play(DroneType type, string[] parts, Vector3 position, Quaternion rotation, string label)
         {
-            GameObject graph = DroneAssets.TemplateOf(type);
+            GameObject template = DroneAssets.TemplateOf(type);
             // A type without a template plays nothing and logs nothing.
-            if (graph == null) return;
+            if (template == null) return;
             var played = new System.Collections.Generic.List<string>();
-            foreach (ParticleSystem particles in graph.GetComponentsInChildren<ParticleSystem>(true))
+            foreach (ParticleSystem particles in template.GetComponentsInChildren<ParticleSystem>(true))
             {
                 if (Array.IndexOf(parts, particles.name) < 0) continue;
                 // The parent check finds a chosen particle system above this one, which will
@@ -50,8 +50,8 @@ namespace VoidDrones.Content
                 if (particles.transform.parent != null && particles.transform.parent.GetComponentInParent<ParticleSystem>(true) != null && Array.IndexOf(parts, particles.transform.parent.name) >= 0) continue;
                 // Offset and rotation are taken relative to the template's root so they can be
                 // re-applied at the given pose.
-                Vector3 local = graph.transform.InverseTransformPoint(particles.transform.position);
-                Quaternion inverse = Quaternion.Inverse(graph.transform.rotation) * particles.transform.rotation;
+                Vector3 local = template.transform.InverseTransformPoint(particles.transform.position);
+                Quaternion localRotation = Quaternion.Inverse(template.transform.rotation) * particles.transform.rotation;
                 // The copy is made under an inactive holder so it cannot start before every
                 // component other than the particle systems has been stripped; it is then
                 // unparented and the holder destroyed.
@@ -64,7 +64,7 @@ namespace VoidDrones.Content
                 // Destroy takes effect at the end of the frame, so the copy is unparented first to
                 // survive it.
                 UnityEngine.Object.Destroy(holder);
-                copy.transform.SetPositionAndRotation(position + rotation * local, rotation * inverse);
+                copy.transform.SetPositionAndRotation(position + rotation * local, rotation * localRotation);
                 // The same scale the particles have in the template.
                 copy.name = "VoidDrones_" + label + "_" + particles.name;
                 // lossyScale is used because the copy no longer has the template's parents to
