@@ -159,15 +159,15 @@ namespace VoidDrones.Content
     {
         static bool Prefix(StudioListener __instance)
         {
-            var instance = DroneAudio.ListenerOverride;
+            var listener = DroneAudio.ListenerOverride;
             // Out-of-range listener numbers fall through to the original handling.
-            if (instance == null || __instance.ListenerNumber < 0 || __instance.ListenerNumber >= FMOD.CONSTANTS.MAX_LISTENERS)
+            if (listener == null || __instance.ListenerNumber < 0 || __instance.ListenerNumber >= FMOD.CONSTANTS.MAX_LISTENERS)
             {
                 return true;
             }
 
             // Every listener is placed at the same override transform.
-            RuntimeManager.SetListenerLocation(__instance.ListenerNumber, instance.gameObject, null, Vector3.zero);
+            RuntimeManager.SetListenerLocation(__instance.ListenerNumber, listener.gameObject, null, Vector3.zero);
             return false;
         }
     }
@@ -177,15 +177,15 @@ namespace VoidDrones.Content
     {
         static bool Prefix(Vector3 position, ref float __result)
         {
-            var instance = DroneAudio.ListenerOverride;
-            if (instance == null)
+            var listener = DroneAudio.ListenerOverride;
+            if (listener == null)
             {
                 return true;
             }
 
             // Kept consistent with the listener override so culling measures from the same point
             // the sound is heard from.
-            __result = (position - instance.position).sqrMagnitude;
+            __result = (position - listener.position).sqrMagnitude;
             return false;
         }
     }
@@ -195,14 +195,14 @@ namespace VoidDrones.Content
     {
         static bool Prefix(Vector3 position, ref float __result)
         {
-            var instance = DroneAudio.ListenerOverride;
-            if (instance == null)
+            var listener = DroneAudio.ListenerOverride;
+            if (listener == null)
             {
                 return true;
             }
 
             // Unsquared counterpart of the squared override.
-            __result = Vector3.Distance(position, instance.position);
+            __result = Vector3.Distance(position, listener.position);
             return false;
         }
     }
