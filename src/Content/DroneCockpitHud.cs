@@ -449,13 +449,13 @@ internal static class DroneCockpitHud
         var turret = TurretHud.Find();
         var group = turret != null
             ? Traverse.Create(turret).Field("unpoweredGroup").GetValue<GameObject>() : null;
-        var font = group != null ? group.GetComponentInChildren<TMP_Text>(true) : null;
-        if (font == null) return;
+        var sample = group != null ? group.GetComponentInChildren<TMP_Text>(true) : null;
+        if (sample == null) return;
 
         foreach (var text in root.GetComponentsInChildren<TMP_Text>(true))
         {
-            text.font = font.font;
-            text.fontSharedMaterial = font.fontSharedMaterial;
+            text.font = sample.font;
+            text.fontSharedMaterial = sample.fontSharedMaterial;
         }
         styled = true;
     }
