@@ -64,8 +64,8 @@ namespace VoidDrones.Content
                 return;
             }
 
-            var containers = ResourceAssetContainer<CloneStarObjectContainer, AbstractCloneStarObject, CloneStarObjectDef>.Instance;
-            var sourceDef = containers.GetAssetDefById(BaseShipGuid, false);
+            var container = ResourceAssetContainer<CloneStarObjectContainer, AbstractCloneStarObject, CloneStarObjectDef>.Instance;
+            var sourceDef = container.GetAssetDefById(BaseShipGuid, false);
             var source = sourceDef?.Asset as SpaceCraft;
             // The cast also yields null when the def exists but its asset is not a SpaceCraft.
             if (source == null)
@@ -76,14 +76,14 @@ namespace VoidDrones.Content
 
             foreach (var definition in DroneTypeDef.All)
             {
-                RegisterType(definition, sourceDef, source, containers);
+                RegisterType(definition, sourceDef, source, container);
             }
 
             registered = true;
         }
 
         private static void RegisterType(DroneTypeDef type, CloneStarObjectDef sourceDef, SpaceCraft source,
-            ResourceAssetContainer<CloneStarObjectContainer, AbstractCloneStarObject, CloneStarObjectDef> containers)
+            ResourceAssetContainer<CloneStarObjectContainer, AbstractCloneStarObject, CloneStarObjectDef> container)
         {
             GUIDUnion guid = type.DroneGuid;
             // The clone carries the type's own GUID, so each drone type is a distinct asset from
@@ -131,7 +131,7 @@ namespace VoidDrones.Content
             });
 
             // Same Clone Star container as the base ship, with its own context info.
-            containers.RegisterRuntimeAsset(guid, new CloneStarObjectDef
+            container.RegisterRuntimeAsset(guid, new CloneStarObjectDef
             {
                 Ref = new CloneStarObjectRef { AssetGuid = guid },
                 ContextInfo = Client.Player.Interactions.ContextInfo.Create(sourceDef.ContextInfo?.Icon, displayName, Description)
