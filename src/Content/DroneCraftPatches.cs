@@ -68,11 +68,11 @@ namespace VoidDrones.Content
             // Placements are accepted only from the master client.
             if (sender == null || !sender.IsMasterClient) return;
             if (arguments == null || arguments.Length < 4) return;
-            if (!(arguments[0] is int index)) return;
-            if (!(arguments[1] is float[] c) || c.Length < 3) return;
-            if (!(arguments[2] is int ornament)) return;
-            if (!(arguments[3] is int part)) return;
-            DroneSupport.Launch((Equipment)index, new Vector3(c[0], c[1], c[2]), ornament, part, false);
+            if (!(arguments[0] is int kind)) return;
+            if (!(arguments[1] is float[] start) || start.Length < 3) return;
+            if (!(arguments[2] is int target)) return;
+            if (!(arguments[3] is int fromDroneViewId)) return;
+            DroneSupport.Launch((Equipment)kind, new Vector3(start[0], start[1], start[2]), target, fromDroneViewId, false);
         }
     }
 
