@@ -171,13 +171,13 @@ namespace VoidDrones.Content
                 if (parent == null) continue;
                 // An overlay canvas takes no camera; any other its own.
                 var canvas = rect.GetComponentInParent<Canvas>();
-                var bodyCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                var canvasCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? canvas.worldCamera : null;
                 // Both points are mapped into the parent's space and subtracted, so canvas scale
                 // is applied. At a scale factor of 0.5, 40 pixels right of centre become 80 local
                 // units.
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, bodyCamera, out var centreLocal);
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screen, bodyCamera, out var aimLocal);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, canvasCamera, out var centreLocal);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screen, canvasCamera, out var aimLocal);
                 rect.anchoredPosition = anchored + (aimLocal - centreLocal);
                 if (MovedScale.TryGetValue(rect, out var scale))
                     rect.localScale = drone.Type == DroneType.Support ? scale * SupportReticleScale : scale;
@@ -211,10 +211,10 @@ namespace VoidDrones.Content
                 var parent = rect.parent as RectTransform;
                 if (parent == null) continue;
                 var canvas = rect.GetComponentInParent<Canvas>();
-                var bodyCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                var canvasCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? canvas.worldCamera : null;
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, centre, bodyCamera, out var rest);
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, bodyCamera, out var swayed);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, centre, canvasCamera, out var rest);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, canvasCamera, out var swayed);
                 // Set from the saved home each frame, so sway does not accumulate.
                 rect.anchoredPosition = home + (swayed - rest);
             }
