@@ -125,8 +125,8 @@ namespace VoidDrones.Content
             // Two-way link: the box builds the Hive Mind and the cloned module points back at this
             // box. The base Auto-Mechanic keeps its own box.
             box.moduleRef = new CloneStarObjectRef { AssetGuid = AutopilotGuid };
-            var moduleDesign = moduleTemplate.GetComponent<CellModule>();
-            moduleDesign.BuildBoxRef = new CloneStarObjectRef { AssetGuid = BoxGuid };
+            var module = moduleTemplate.GetComponent<CellModule>();
+            module.BuildBoxRef = new CloneStarObjectRef { AssetGuid = BoxGuid };
 
             VirtualResources.Add(BoxGuid, template);
             RuntimeAssetsRegister.Instance.RegisterAsset(BoxGuid, template, SessionModificationEffect.AddModule,
