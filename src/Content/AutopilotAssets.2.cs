@@ -104,7 +104,7 @@ namespace VoidDrones.Content
         // Copies the Auto-Mechanic's build box as a build box for the Hive Mind, with the Auto-Mechanic's
         // purchase category and crafting rules, and offers it in the fabricator tabs.
         private static string RegisterBuildBox(CellModule baseModule, GameObject moduleTemplate,
-            List<(string Parent, int Category, CraftableDataList List)> fabricatorLists, Sprite icon)
+            List<(string label, int tier, CraftableDataList list)> fabricatorLists, Sprite icon)
         {
             // With no BuildBoxRef the default GUID is used, the lookup fails and the module is
             // left without a build box.
@@ -112,7 +112,7 @@ namespace VoidDrones.Content
             var carryables = ResourceAssetContainer<CarryableContainer, CarryableObject, CarryableDef>.Instance;
             if (!carryables.TryGetByGuid(baseBoxRef, out var baseBoxDef) || !(baseBoxDef.Asset is BuildBox baseBox))
             {
-                Plugin.Log.LogError($"The Auto-Mechanic's build box ({(object)baseBoxRef}) wasn't found; {DisplayName} can't be built");
+                Plugin.Log.LogError($"The Auto-Mechanic's build box ({baseBoxRef}) wasn't found; {DisplayName} can't be built");
                 return "no build box";
             }
 

@@ -126,13 +126,13 @@ namespace VoidDrones.Content
             var aimFirst = aimFirstPerson;
             // Cinemachine's camera when its updater exists, otherwise the main camera. With
             // neither, the marker is put back.
-            var brain = CinemachineBrainUpdater.Instance != null
+            var camera = CinemachineBrainUpdater.Instance != null
                 ? CinemachineBrainUpdater.Instance.GetCamera()
                 : Camera.main;
             // The marker moves only when lag is set, or in third person with a crosshair distance.
-            var reticle = Plugin.ReticleLag.Value > 0f
+            var moveReticle = Plugin.ReticleLag.Value > 0f
                           || (!aimFirst && Plugin.CrosshairDistance.Value > 0f);
-            if (drone == null || hud == null || brain == null || !reticle)
+            if (drone == null || hud == null || camera == null || !moveReticle)
             {
                 RestoreReticle();
                 return;
@@ -147,7 +147,7 @@ namespace VoidDrones.Content
             else
             {
                 var distance = drone.Type == DroneType.Support ? Plugin.SupportCrosshairDistance.Value : Plugin.CrosshairDistance.Value;
-                screen = brain.WorldToScreenPoint(drone.Muzzle.position + drone.Muzzle.forward * distance);
+                screen = camera.WorldToScreenPoint(drone.Muzzle.position + drone.Muzzle.forward * distance);
                 if (screen.z <= 0f) return;   // aim point behind the camera: hold its place
             }
             // The marker rides the cockpit sway and lags a little behind the aim.
@@ -171,13 +171,13 @@ namespace VoidDrones.Content
                 if (parent == null) continue;
                 // An overlay canvas takes no camera; any other its own.
                 var canvas = rect.GetComponentInParent<Canvas>();
-                var bodyCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                var canvasCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? canvas.worldCamera : null;
                 // Both points are mapped into the parent's space and subtracted, so canvas scale
                 // is applied. At a scale factor of 0.5, 40 pixels right of centre become 80 local
                 // units.
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, bodyCamera, out var centreLocal);
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screen, bodyCamera, out var aimLocal);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, canvasCamera, out var centreLocal);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screen, canvasCamera, out var aimLocal);
                 rect.anchoredPosition = anchored + (aimLocal - centreLocal);
                 if (MovedScale.TryGetValue(rect, out var scale))
                     rect.localScale = drone.Type == DroneType.Support ? scale * SupportReticleScale : scale;
@@ -211,10 +211,10 @@ namespace VoidDrones.Content
                 var parent = rect.parent as RectTransform;
                 if (parent == null) continue;
                 var canvas = rect.GetComponentInParent<Canvas>();
-                var bodyCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                var canvasCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? canvas.worldCamera : null;
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, centre, bodyCamera, out var rest);
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, bodyCamera, out var swayed);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, centre, canvasCamera, out var rest);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, hudCentre, canvasCamera, out var swayed);
                 // Set from the saved home each frame, so sway does not accumulate.
                 rect.anchoredPosition = home + (swayed - rest);
             }
