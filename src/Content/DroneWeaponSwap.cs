@@ -177,7 +177,7 @@ namespace VoidDrones.Content
 
             // If the old controller was powered, try to switch the rebuilt one back on.
             if (wasPowered)
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(PowerBackOn(rebuilt));
+                Plugin.Instance.StartCoroutine(PowerBackOn(rebuilt));
         }
 
         /// <summary>

@@ -342,7 +342,7 @@ public class HiveMindStatusScreen : MonoBehaviour
         var action = GetComponentInChildren<AutoMechanicAction>(true);
         // Falls back to focus 0 when there is no action or switch. The value is clamped so the
         // FocusNames lookup stays within indices 0 to 2.
-        int focus = action != null && action.TriSwitch != null ? Mathf.Clamp((int)action.TriSwitch.Value, 0, 2) : 0;
+        int focus = action != null && action.TriSwitch != null ? Mathf.Clamp(action.TriSwitch.Value, 0, 2) : 0;
 
         var cruise = ship != null ? ship.GetModule<CruiseControlModule>() : null;
         bool flying = cruise != null && cruise.VelocityLocked.Value;
