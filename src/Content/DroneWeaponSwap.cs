@@ -15,7 +15,6 @@ using ResourceAssets;
 using UnityEngine;
 using VoidManager.ModMessages;
 using VoidManager.Utilities;
-using View = Photon.Pun.PhotonView;
 
 namespace VoidDrones.Content
 {
@@ -88,7 +87,7 @@ namespace VoidDrones.Content
         {
             // The view ID is the one Request sent. An unknown or destroyed view gives a null bay
             // and the request is dropped with a warning.
-            var currentCell = View.Find(bayViewId)
+            var currentCell = PhotonView.Find(bayViewId)
                 ?.GetComponent<DroneBayModule>();
             var current = currentCell?.Variant;
             if (currentCell == null || current == null
