@@ -124,10 +124,9 @@ namespace VoidDrones.Content
             var ship = GameSessionManager.ActiveSector;
             if (ship == null)
                 return;
-            var t = drone.transform;
             // The mine is placed MineDropDistance behind the drone's simulated pose.
             var position = drone.SimulatedPosition - drone.SimulatedRotation * Vector3.forward * Plugin.MineDropDistance.Value;
-            var mine = (ProximityMine)ObjectFactory.InstantiateSpaceObjectByGUID(GuidFor(drone.Type), position, t.rotation, null);
+            var mine = (ProximityMine)ObjectFactory.InstantiateSpaceObjectByGUID(GuidFor(drone.Type), position, drone.transform.rotation, null);
             ship.AddOrbitObject(mine, true);
             mine.Velocity = drone.Craft.Velocity * 0.5f; // keep it a little with its parent
             // The mine records its bay's view ID, linking it to the bay that dropped it.

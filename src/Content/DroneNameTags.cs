@@ -71,8 +71,7 @@ namespace VoidDrones.Content
                 // The size goes from 22 at the camera to 14 at 2500 units, then scales by screen
                 // height. For example, 1250 units on a 1080p screen gives 18.
                 tag.fontSize = Mathf.Lerp(22f, 14f, distance / 2500f) * Screen.height / 1080f;
-                var palette = DroneTypeDef.Get(drone.Type).Palette;
-                var tint = palette.StrongTint;
+                var tint = DroneTypeDef.Get(drone.Type).Palette.StrongTint;
                 // A view with no owner is labelled "DRONE".
                 var pilot = drone.View.Owner?.NickName ?? "DRONE";
                 tag.text = $"<color=#{ColorUtility.ToHtmlStringRGB(tint)}>{pilot}</color>  <size=70%>{distance:0} m</size>";

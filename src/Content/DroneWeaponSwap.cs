@@ -87,10 +87,10 @@ namespace VoidDrones.Content
         {
             // The view ID is the one Request sent. An unknown or destroyed view gives a null bay
             // and the request is dropped with a warning.
-            var currentCell = PhotonView.Find(bayViewId)
+            var bay = PhotonView.Find(bayViewId)
                 ?.GetComponent<DroneBayModule>();
-            var current = currentCell?.Variant;
-            if (currentCell == null || current == null
+            var current = bay?.Variant;
+            if (bay == null || current == null
                 || !DroneBayAssets.TryGetVariant(targetGuid, out var target))
             {
                 Plugin.Log.LogWarning($"Weapon swap for bay {bayViewId} by {requester?.NickName}: unknown bay or variant");
@@ -99,7 +99,6 @@ namespace VoidDrones.Content
             // Picking the weapon already installed does nothing, so no rebuild is spent on it.
             if (target == current) return;
 
-            var bay = currentCell;
             // Uses the game's own upgrade rule, so a controller the game would refuse to
             // deconstruct is never swapped.
             var deconstructCheck = CG.Game.Deconstruct.CanUpgradeModule(bay.Weapon);

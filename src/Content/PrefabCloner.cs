@@ -20,8 +20,7 @@ internal static class PrefabCloner
         Object.DontDestroyOnLoad(copy);
 
         // The copy gets its own container GUID rather than the original's.
-        CG.AbstractCloneStarObject clone = copy.GetComponent<CG.AbstractCloneStarObject>();
-        clone.ContainerGuid = guid;
+        copy.GetComponent<CG.AbstractCloneStarObject>().ContainerGuid = guid;
         return copy;
     }
 }

@@ -52,8 +52,7 @@ namespace VoidDrones.Content
                 // A failing spawn is logged and skipped so the rest of the wave still comes.
                 try
                 {
-                    CloneStarObjectRef reference = new CloneStarObjectRef { AssetGuid = guid };
-                    SpawnUtils.Spawn(new SpawnSetup(reference), new SpawnHandle(sector, position, rotation));
+                    SpawnUtils.Spawn(new SpawnSetup(new CloneStarObjectRef { AssetGuid = guid }), new SpawnHandle(sector, position, rotation));
                     spawned.Add(label);
                 }
                 catch (Exception ex)
