@@ -234,11 +234,11 @@ namespace VoidDrones.Content
                 // the copy is independent of where the staging object was placed.
                 part.transform.localPosition = root.InverseTransformPoint(renderer.transform.position);
                 part.transform.localRotation = Quaternion.Inverse(root.rotation) * renderer.transform.rotation;
-                var source2 = root.lossyScale;
+                var rootScale = root.lossyScale;
                 var local = renderer.transform.lossyScale;
                 // The scale is divided per axis; this assumes the root's lossy scale has no zero
                 // component.
-                part.transform.localScale = new Vector3(local.x / source2.x, local.y / source2.y, local.z / source2.z);
+                part.transform.localScale = new Vector3(local.x / rootScale.x, local.y / rootScale.y, local.z / rootScale.z);
                 part.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var copy = part.AddComponent<MeshRenderer>();
                 copy.sharedMaterials = renderer.sharedMaterials;
@@ -295,9 +295,9 @@ namespace VoidDrones.Content
             var shader = material != null && material.shader != null ? material.shader.name : string.Empty;
             // "GlowPalette" is removed first, so the "Glow" marker does not drop ordinary meshes
             // whose material name contains it.
-            var palette = material != null ? material.name.Replace("GlowPalette", "") : string.Empty;
+            var materialName = material != null ? material.name.Replace("GlowPalette", "") : string.Empty;
             foreach (var marker in new[] { "Beam", "Shield", "Glow", "Flare", "VFX", "Particle", "Collider" })
-                if (shader.Contains(marker) || palette.Contains(marker))
+                if (shader.Contains(marker) || materialName.Contains(marker))
                     return true;
             return false;
         }
