@@ -64,22 +64,22 @@ namespace VoidDrones.Content
         private void Tune()
         {
             float speed = Mathf.Max(Plugin.MineChaseSpeed.Value, controller.startingSpeed);
-            var mind = Traverse.Create(controller);
+            var traverse = Traverse.Create(controller);
             // This snapshot is taken before any field is changed, so the log shows the game's own
             // values next to the tuned ones.
-            string game = $"speed {controller.startingSpeed}->{mind.Field<float>("maxSpeed").Value} (ramp {mind.Field<bool>("rampSpeed").Value}), " +
+            string game = $"speed {controller.startingSpeed}->{traverse.Field<float>("maxSpeed").Value} (ramp {traverse.Field<bool>("rampSpeed").Value}), " +
                           $"timer {controller.explosionTimerAfterTargetFound} s, blast {controller.blastRadius} m, damage {controller.Damage?.Value}";
             // The chase ramps from half of the chase speed up to the full speed over 1.5 s; for
             // example a chase speed of 200 m/s starts at 100 m/s. Taking the Max first means
             // tuning never lowers the mine's own starting speed.
             controller.startingSpeed = speed * 0.5f;
-            mind.Field<float>("maxSpeed").Value = speed;
-            mind.Field<bool>("rampSpeed").Value = true;
-            mind.Field<float>("speedRampTime").Value = 1.5f;
-            var ramp = mind.Field<AnimationCurve>("speedRampCurve").Value;
+            traverse.Field<float>("maxSpeed").Value = speed;
+            traverse.Field<bool>("rampSpeed").Value = true;
+            traverse.Field<float>("speedRampTime").Value = 1.5f;
+            var ramp = traverse.Field<AnimationCurve>("speedRampCurve").Value;
             // A ramp curve that is null or has no keys is replaced with a 0-to-1 ease curve, so
             // the ramp always has something to evaluate.
-            if (ramp == null || ramp.length == 0) mind.Field<AnimationCurve>("speedRampCurve").Value = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
+            if (ramp == null || ramp.length == 0) traverse.Field<AnimationCurve>("speedRampCurve").Value = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
             controller.explosionTimerAfterTargetFound = Plugin.MineChaseTime.Value;
             if (!loggedTuning)
             {
