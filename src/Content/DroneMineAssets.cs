@@ -45,14 +45,14 @@ namespace VoidDrones.Content
             Plugin.Log.LogInfo("Proximity mines: " + string.Join(", ", defs.Select(def => $"{def.Asset.name} ({def.AssetGuid})")));
             // Prefer named mines, then the shortest non-tutorial name, and fall back to the first
             // one found, so some proximity mine is always chosen.
-            var defDef = defs.FirstOrDefault(def => def.Asset.name == "Mine_HOLLOW_Proximity")
+            var sourceDef = defs.FirstOrDefault(def => def.Asset.name == "Mine_HOLLOW_Proximity")
                 ?? defs.FirstOrDefault(def => def.Asset.name == "Mine_METEM_Proximity")
                 ?? defs.Where(def => def.Asset.name.IndexOf("Tutorial", StringComparison.OrdinalIgnoreCase) < 0).OrderBy(def => def.Asset.name.Length).FirstOrDefault()
                 ?? defs[0];
-            var proximity = (ProximityMine)defDef.Asset;
+            var proximity = (ProximityMine)sourceDef.Asset;
             var levels = ResourceAssetContainer<LevelScalingObjectContainer, OrbitObject, LevelScalingObjectDef>.Instance;
             // A missing level-scaling entry is allowed; the clones then get none registered below.
-            levels.TryGetByGuid(defDef.AssetGuid, out var levelDef);
+            levels.TryGetByGuid(sourceDef.AssetGuid, out var levelDef);
 
             foreach (var type in new[] { DroneType.Energy, DroneType.Kinetic })
             {
@@ -73,7 +73,7 @@ namespace VoidDrones.Content
                 mines.RegisterRuntimeAsset(guid, new CloneStarObjectDef
                 {
                     Ref = new CloneStarObjectRef { AssetGuid = guid },
-                    ContextInfo = ContextInfo.Create(defDef.ContextInfo?.Icon, display, DescriptionFor(type)),
+                    ContextInfo = ContextInfo.Create(sourceDef.ContextInfo?.Icon, display, DescriptionFor(type)),
                 });
                 if (levelDef != null)
                     levels.RegisterRuntimeAsset(guid, new LevelScalingObjectDef { AssetGuid = guid, LevelData = levelDef.LevelData });
@@ -113,21 +113,21 @@ namespace VoidDrones.Content
                 return;
             // Only the pilot's own bay may drop, and only one he is holding right now.
             var bayView = PhotonView.Find(bayViewId);
-            var controller = bayView?.GetComponent<DroneBayModule>();
-            var owner = controller?.Weapon.TakeoverChair?.photonView.Owner;
+            var bay = bayView?.GetComponent<DroneBayModule>();
+            var owner = bay?.Weapon.TakeoverChair?.photonView.Owner;
             // The requester must be the current owner of the bay's takeover chair; a request from
             // anyone else, or for an unmanned bay, is ignored.
             if (owner == null || requester == null || owner.ActorNumber != requester.ActorNumber)
                 return;
             if (DroneCooldowns.Remaining(CooldownKind.Mine, bayViewId) > 0f)
                 return;
-            var ship = GameSessionManager.ActiveSector;
-            if (ship == null)
+            var sector = GameSessionManager.ActiveSector;
+            if (sector == null)
                 return;
             // The mine is placed MineDropDistance behind the drone's simulated pose.
             var position = drone.SimulatedPosition - drone.SimulatedRotation * Vector3.forward * Plugin.MineDropDistance.Value;
             var mine = (ProximityMine)ObjectFactory.InstantiateSpaceObjectByGUID(GuidFor(drone.Type), position, drone.transform.rotation, null);
-            ship.AddOrbitObject(mine, true);
+            sector.AddOrbitObject(mine, true);
             mine.Velocity = drone.Craft.Velocity * 0.5f; // keep it a little with its parent
             // The mine records its bay's view ID, linking it to the bay that dropped it.
             mine.GetComponent<DroneMine>().BayViewId = bayViewId;
