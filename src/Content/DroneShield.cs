@@ -234,10 +234,10 @@ namespace VoidDrones.Content
             // half-diagonal of 10 gives 21. With no renderers it is 30.
             float diameter = Mathf.Clamp(boundsSet ? localBounds.extents.magnitude * 2.1f : 30f, 10f, 80f);
             // The floor of 0.01 avoids dividing by zero on a flat mesh.
-            float source0 = Mathf.Max(0.01f, sourceFilter.sharedMesh.bounds.size.x);
+            float sourceWidth = Mathf.Max(0.01f, sourceFilter.sharedMesh.bounds.size.x);
             bubble.transform.localPosition = boundsSet ? localBounds.center : Vector3.zero;
             // E.g. a 21 diameter over a source mesh 2 wide gives a scale of 10.5.
-            bubble.transform.localScale = Vector3.one * (diameter / source0);
+            bubble.transform.localScale = Vector3.one * (diameter / sourceWidth);
 
             bubble.AddComponent<MeshFilter>().sharedMesh = sourceFilter.sharedMesh;
             var shieldRenderer = bubble.AddComponent<MeshRenderer>();
