@@ -205,10 +205,10 @@ public class HiveMindCallMessage : ModMessage
     {
         // Only the host acts, and only when the first argument is an int view id; anything else is
         // dropped silently.
-        if (!PhotonNetwork.IsMasterClient || arguments == null || arguments.Length < 1 || !(arguments[0] is int drone))
+        if (!PhotonNetwork.IsMasterClient || arguments == null || arguments.Length < 1 || !(arguments[0] is int droneViewId))
         {
             return;
         }
-        DroneAutopilot.CallTo(drone, sender?.NickName);
+        DroneAutopilot.CallTo(droneViewId, sender?.NickName);
     }
 }
