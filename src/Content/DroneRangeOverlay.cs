@@ -84,8 +84,8 @@ namespace VoidDrones.Content
             // rather than growing.
             float u = Mathf.Clamp01((distance - cap) / (max - cap));
             // Kept no lower than capAt, so the curve never drops after crossing the cap.
-            float loss = Mathf.Clamp(Plugin.NoiseMax.Value, capAt, 1f);
-            return (capAt + (loss - capAt) * u * u) * DroneRelics.StaticFactor;
+            float maxLoss = Mathf.Clamp(Plugin.NoiseMax.Value, capAt, 1f);
+            return (capAt + (maxLoss - capAt) * u * u) * DroneRelics.StaticFactor;
         }
 
         public static void Show(DroneController drone)
@@ -468,11 +468,11 @@ namespace VoidDrones.Content
             // text.
             bool offer = !ready && HiveMindJump.PrepOffer;
             bool prepping = !ready && !offer && HiveMindJump.PrepUnderway;
-            bool parked = (ready || offer || prepping) && !HudHidden;
+            bool show = (ready || offer || prepping) && !HudHidden;
             // SetActive is called only when the state changes.
-            if (jumpBanner.gameObject.activeSelf != parked)
-                jumpBanner.gameObject.SetActive(parked);
-            if (!parked) return;
+            if (jumpBanner.gameObject.activeSelf != show)
+                jumpBanner.gameObject.SetActive(show);
+            if (!show) return;
 
             float pulse = 0.55f + 0.45f * Mathf.Abs(Mathf.Sin(Time.unscaledTime * 3f));
             Color c = new Color(0.62f, 0.35f, 1f, pulse);
