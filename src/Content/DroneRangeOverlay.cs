@@ -457,7 +457,7 @@ namespace VoidDrones.Content
             {
                 // Built on first use, after Create, so it is added last among the siblings and
                 // draws above the earlier elements.
-                jumpBanner = NewText("JumpBanner", new Vector2(0.5f, 1f), new Vector2(900f, EdgeMargin), 34f);
+                jumpBanner = NewText("JumpBanner", new Vector2(0.5f, 1f), new Vector2(900f, 60f), 34f);
                 jumpBanner.rectTransform.anchoredPosition = new Vector2(0f, -90f);
                 if (panel != null) { jumpBanner.font = panel.font; jumpBanner.fontSharedMaterial = panel.fontSharedMaterial; }
             }
