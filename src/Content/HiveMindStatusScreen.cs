@@ -61,7 +61,7 @@ public class HiveMindStatusScreen : MonoBehaviour
         float tilePad = vertical * 0.06f;
         // In the along direction the screen centres on the panel box. Up and depth are chosen
         // below.
-        float panelBack = Vector3.Dot(box.center, along);
+        float panelAlong = Vector3.Dot(box.center, along);
         float screenBase = Vector3.Dot(box.center, up) + height * 0.5f + Plugin.HiveMindScreenGap.Value;
         float flush = Vector3.Dot(box.center, normal) + depth - Plugin.HiveMindScreenDepth.Value;
         if (FindIndicators(panel, box, normal, up, along, width, height, out float indicatorTop,
@@ -73,7 +73,7 @@ public class HiveMindStatusScreen : MonoBehaviour
             Plugin.Log.LogInfo($"Hive Mind status screen rests on the indicators ({indicatorNames}): "
                                + $"top {indicatorTop:0.000}, panel {indicatorFront:0.000}");
         }
-        Vector3 centre = along * panelBack + up * (screenBase + vertical * 0.5f) + normal * flush;
+        Vector3 centre = along * panelAlong + up * (screenBase + vertical * 0.5f) + normal * flush;
 
         // A strip-shaped piece above the tiles, if one exists, takes the screen instead,
         // sized to the strip's width.
@@ -136,7 +136,7 @@ public class HiveMindStatusScreen : MonoBehaviour
         float centreUp = Vector3.Dot(box.center, up) + upSize * 0.5f;
         float centreAlong = Vector3.Dot(box.center, along);
         float frontDepth = Vector3.Dot(box.center, normal);
-        var names_ = new System.Collections.Generic.List<string>();
+        var found = new System.Collections.Generic.List<string>();
         var seen = new System.Collections.Generic.List<string>();
         // Only active children are scanned. Pieces under the panel and this mod's own VoidDrones_
         // objects are skipped, so the screen and its backings are never measured.
@@ -146,7 +146,7 @@ public class HiveMindStatusScreen : MonoBehaviour
             if (filter.sharedMesh == null || renderer == null || !renderer.enabled
                 || filter.transform == decal || filter.transform.IsChildOf(decal)
                 || filter.name.StartsWith("VoidDrones_")) continue;
-            var mesh = filter.sharedMesh.bounds;
+            var bounds = filter.sharedMesh.bounds;
             var min = Vector3.positiveInfinity;
             var max = Vector3.negativeInfinity;
             // The eight corners of the mesh's local bounds are carried into panel space and
@@ -154,7 +154,7 @@ public class HiveMindStatusScreen : MonoBehaviour
             // is up, z is depth.
             for (int corner = 0; corner < 8; corner++)
             {
-                var local = mesh.center + Vector3.Scale(mesh.extents, new Vector3(
+                var local = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                     (corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                 var inDecal = decal.InverseTransformPoint(filter.transform.TransformPoint(local));
                 var coords = new Vector3(Vector3.Dot(inDecal, along), Vector3.Dot(inDecal, up),
@@ -178,14 +178,14 @@ public class HiveMindStatusScreen : MonoBehaviour
             // tile height of the front in depth. It must also be shorter than 0.8 of a tile height
             // and no wider than 1.2 of the tile width.
             if (!overIndicators || size.y > upSize * 0.8f || size.x > alongSize * 1.2f) continue;
-            names_.Add(filter.name);
+            found.Add(filter.name);
             top = Mathf.Max(top, max.y);
             back = Mathf.Min(back, min.z);
         }
-        names = string.Join(", ", names_);
+        names = string.Join(", ", found);
         Plugin.Log.LogInfo($"Hive Mind status screen: tiles top {centreUp:0.000}, front {frontDepth:0.000}; "
                            + $"meshes around the tile top: " + (seen.Count > 0 ? string.Join("; ", seen) : "none"));
-        return names_.Count > 0;
+        return found.Count > 0;
     }
 
     /// <summary>
@@ -210,12 +210,12 @@ public class HiveMindStatusScreen : MonoBehaviour
             if (filter.sharedMesh == null || renderer == null || !renderer.enabled
                 || filter.transform == decal || filter.transform.IsChildOf(decal)
                 || filter.name.StartsWith("VoidDrones_")) continue;
-            var mesh = filter.sharedMesh.bounds;
+            var bounds = filter.sharedMesh.bounds;
             var min = Vector3.positiveInfinity;
             var max = Vector3.negativeInfinity;
             for (int corner = 0; corner < 8; corner++)
             {
-                var local = mesh.center + Vector3.Scale(mesh.extents, new Vector3(
+                var local = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                     (corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                 var inDecal = decal.InverseTransformPoint(filter.transform.TransformPoint(local));
                 var coords = new Vector3(Vector3.Dot(inDecal, along), Vector3.Dot(inDecal, up),
