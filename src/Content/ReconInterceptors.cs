@@ -80,7 +80,7 @@ namespace VoidDrones.Content
             candidates = new List<(GUIDUnion guid, string label)>();
             string[] tokens = Plugin.ReconEnemies.Value.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
             ResourceAssets.CloneStarObjectContainer container = ResourceAssets.CloneStarObjectContainer.Instance;
-            List<string> rejected = new List<string>();
+            List<string> verdicts = new List<string>();
             foreach (var def in container.AssetDescriptions.ToList())
             {
                 CG.AbstractCloneStarObject asset = def?.Asset;
@@ -89,19 +89,19 @@ namespace VoidDrones.Content
                 string header = Header(def);
                 if (Contains(craft.name, "Boss") || Contains(header, "Matriarch") || !tokens.Any(t => Contains(craft.name, t) || Contains(header, t))) continue;
                 // Craft pass only if they have an NpcAI or a type name containing "Swarm".
-                bool developed = craft.GetComponent<NpcAI>() != null || craft.GetType().Name.Contains("Swarm");
+                bool hasOwnAi = craft.GetComponent<NpcAI>() != null || craft.GetType().Name.Contains("Swarm");
                 // Every matching craft is logged with its verdict, including those used.
-                rejected.Add($"{craft.name} \"{header}\" type={craft.GetType().Name} faction={craft.Faction} {(developed ? "used" : "skipped (no AI of its own)")}");
-                if (developed) candidates.Add((def.AssetGuid, string.IsNullOrEmpty(header) ? craft.name : header));
+                verdicts.Add($"{craft.name} \"{header}\" type={craft.GetType().Name} faction={craft.Faction} {(hasOwnAi ? "used" : "skipped (no AI of its own)")}");
+                if (hasOwnAi) candidates.Add((def.AssetGuid, string.IsNullOrEmpty(header) ? craft.name : header));
             }
             // Fallback: if nothing matched, send a small Swarm fighter rather than nothing.
             if (candidates.Count == 0)
             {
                 ResourceAssets.CloneStarObjectDef fallback = container.AssetDescriptions.FirstOrDefault(def => def?.Asset != null && def.Asset.name == "Swarm_HOLLOW_Fighter_Small");
                 if (fallback != null) candidates.Add((fallback.AssetGuid, fallback.Asset.name));
-                rejected.Add("no usable match; fallback Swarm_HOLLOW_Fighter_Small " + (fallback != null ? "used" : "not found"));
+                verdicts.Add("no usable match; fallback Swarm_HOLLOW_Fighter_Small " + (fallback != null ? "used" : "not found"));
             }
-            Plugin.Log.LogInfo("Recon Sweep enemies for \"" + Plugin.ReconEnemies.Value + "\": " + string.Join("; ", rejected));
+            Plugin.Log.LogInfo("Recon Sweep enemies for \"" + Plugin.ReconEnemies.Value + "\": " + string.Join("; ", verdicts));
             return candidates;
         }
 
