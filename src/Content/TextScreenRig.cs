@@ -59,9 +59,9 @@ internal sealed class TextScreenRig
         root.transform.position = new Vector3(0f, -32000f, 0f) + Vector3.right * (100f * count++);
 
         // Camera on its own layer, output straight to the texture, background cleared.
-        GameObject camera = new("Camera") { layer = Layer };
-        camera.transform.SetParent(root.transform, false);
-        Camera cam = camera.AddComponent<Camera>();
+        GameObject cameraObject = new("Camera") { layer = Layer };
+        cameraObject.transform.SetParent(root.transform, false);
+        Camera cam = cameraObject.AddComponent<Camera>();
         cam.targetTexture = Texture;
         // int.MinValue is only bit 31 set, so the camera draws layer 31 alone. It must change
         // together with Layer.
@@ -70,7 +70,7 @@ internal sealed class TextScreenRig
         cam.backgroundColor = backgroundColour;
         cam.nearClipPlane = 0.05f;
         cam.farClipPlane = 5f;
-        HDAdditionalCameraData cameraData = camera.AddComponent<HDAdditionalCameraData>();
+        HDAdditionalCameraData cameraData = cameraObject.AddComponent<HDAdditionalCameraData>();
         // HDRP takes the clear colour from its additional camera data, so the colour is set here
         // as well.
         cameraData.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
