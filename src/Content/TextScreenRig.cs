@@ -63,9 +63,8 @@ internal sealed class TextScreenRig
         cameraObject.transform.SetParent(root.transform, false);
         Camera cam = cameraObject.AddComponent<Camera>();
         cam.targetTexture = Texture;
-        // int.MinValue is only bit 31 set, so the camera draws layer 31 alone. It must change
-        // together with Layer.
-        cam.cullingMask = int.MinValue;
+        // Only the Layer bit is set, so the camera draws that layer alone.
+        cam.cullingMask = 1 << Layer;
         cam.clearFlags = CameraClearFlags.SolidColor;
         cam.backgroundColor = backgroundColour;
         cam.nearClipPlane = 0.05f;
