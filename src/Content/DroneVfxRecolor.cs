@@ -117,8 +117,8 @@ namespace VoidDrones.Content
                     else if (property.type == typeof(Vector3) && IsColourName(property.name) && effect.HasVector3(property.name))
                     {
                         Vector3 stored = effect.GetVector3(property.name);
-                        Color shifted = Desaturate(new Color(stored.x, stored.y, stored.z, 1f));
-                        effect.SetVector3(property.name, new Vector3(shifted.r, shifted.g, shifted.b));
+                        Color grey = Desaturate(new Color(stored.x, stored.y, stored.z, 1f));
+                        effect.SetVector3(property.name, new Vector3(grey.r, grey.g, grey.b));
                         whitened.Add(effect.visualEffectAsset.name + "." + property.name);
                     }
                 }
