@@ -95,9 +95,9 @@ namespace VoidDrones.Content
                 rig.Texture = new RenderTexture(640, 400, 24, RenderTextureFormat.ARGB32) { name = $"VoidDrones_DronePreview_{type}" };
                 rig.Texture.Create();
 
-                var cam = new GameObject("Camera") { layer = Layer };
-                cam.transform.SetParent(rig.Root.transform, false);
-                rig.Camera = cam.AddComponent<Camera>();
+                var cameraObject = new GameObject("Camera") { layer = Layer };
+                cameraObject.transform.SetParent(rig.Root.transform, false);
+                rig.Camera = cameraObject.AddComponent<Camera>();
                 rig.Camera.targetTexture = rig.Texture;
                 // Camera, lights, volume and model parts all share layer 31, so the camera draws
                 // only the preview and the game's cameras can leave it out.
@@ -107,7 +107,7 @@ namespace VoidDrones.Content
                 rig.Camera.fieldOfView = FieldOfView;
                 rig.Camera.nearClipPlane = 0.1f;
 
-                var hd = cam.AddComponent<HDAdditionalCameraData>();
+                var hd = cameraObject.AddComponent<HDAdditionalCameraData>();
                 hd.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
                 hd.backgroundColorHDR = new Color(0.02f, 0.06f, 0.07f, 1f);
                 // The sector sky and the game's own volumes are masked out.
