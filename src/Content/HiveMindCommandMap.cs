@@ -62,7 +62,7 @@ namespace VoidDrones.Content
             float size = alongSize * Plugin.HiveMindMapSize.Value;
             // By default the map stands above the status display.
             float along0 = Vector3.Dot(statusCentre, along);
-            float above = Vector3.Dot(statusCentre, normal);
+            float depth = Vector3.Dot(statusCentre, normal);
             // up0 is the map's bottom edge, because the centre below adds half the size on top.
             // Example: statusHeight 0.4 and upSize 0.1 put the bottom 0.2 + 0.25 = 0.45 above the
             // status display's centre.
@@ -78,7 +78,7 @@ namespace VoidDrones.Content
                 Plugin.Log.LogInfo(string.Format("Hive Mind command map above {0} (top {1:0.000})",
                     brainName, brainTop));
             }
-            Vector3 centre = along * along0 + up * (up0 + (size * 0.5f)) + normal * above;
+            Vector3 centre = along * along0 + up * (up0 + (size * 0.5f)) + normal * depth;
 
             screen = new GameObject("VoidDrones_HiveMindMapScreen") { layer = decal.gameObject.layer };
             screen.transform.SetParent(decal, false);
