@@ -95,9 +95,9 @@ namespace VoidDrones.Content
                 rig.Texture = new RenderTexture(640, 400, 24, RenderTextureFormat.ARGB32) { name = $"VoidDrones_DronePreview_{type}" };
                 rig.Texture.Create();
 
-                var cam = new GameObject("Camera") { layer = Layer };
-                cam.transform.SetParent(rig.Root.transform, false);
-                rig.Camera = cam.AddComponent<Camera>();
+                var cameraObject = new GameObject("Camera") { layer = Layer };
+                cameraObject.transform.SetParent(rig.Root.transform, false);
+                rig.Camera = cameraObject.AddComponent<Camera>();
                 rig.Camera.targetTexture = rig.Texture;
                 // Camera, lights, volume and model parts all share layer 31, so the camera draws
                 // only the preview and the game's cameras can leave it out.
@@ -107,7 +107,7 @@ namespace VoidDrones.Content
                 rig.Camera.fieldOfView = FieldOfView;
                 rig.Camera.nearClipPlane = 0.1f;
 
-                var hd = cam.AddComponent<HDAdditionalCameraData>();
+                var hd = cameraObject.AddComponent<HDAdditionalCameraData>();
                 hd.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
                 hd.backgroundColorHDR = new Color(0.02f, 0.06f, 0.07f, 1f);
                 // The sector sky and the game's own volumes are masked out.
@@ -234,11 +234,11 @@ namespace VoidDrones.Content
                 // the copy is independent of where the staging object was placed.
                 part.transform.localPosition = root.InverseTransformPoint(renderer.transform.position);
                 part.transform.localRotation = Quaternion.Inverse(root.rotation) * renderer.transform.rotation;
-                var source2 = root.lossyScale;
+                var rootScale = root.lossyScale;
                 var local = renderer.transform.lossyScale;
                 // The scale is divided per axis; this assumes the root's lossy scale has no zero
                 // component.
-                part.transform.localScale = new Vector3(local.x / source2.x, local.y / source2.y, local.z / source2.z);
+                part.transform.localScale = new Vector3(local.x / rootScale.x, local.y / rootScale.y, local.z / rootScale.z);
                 part.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var copy = part.AddComponent<MeshRenderer>();
                 copy.sharedMaterials = renderer.sharedMaterials;
@@ -295,9 +295,9 @@ namespace VoidDrones.Content
             var shader = material != null && material.shader != null ? material.shader.name : string.Empty;
             // "GlowPalette" is removed first, so the "Glow" marker does not drop ordinary meshes
             // whose material name contains it.
-            var palette = material != null ? material.name.Replace("GlowPalette", "") : string.Empty;
+            var materialName = material != null ? material.name.Replace("GlowPalette", "") : string.Empty;
             foreach (var marker in new[] { "Beam", "Shield", "Glow", "Flare", "VFX", "Particle", "Collider" })
-                if (shader.Contains(marker) || palette.Contains(marker))
+                if (shader.Contains(marker) || materialName.Contains(marker))
                     return true;
             return false;
         }

@@ -15,7 +15,6 @@ using ResourceAssets;
 using UnityEngine;
 using VoidManager.ModMessages;
 using VoidManager.Utilities;
-using View = Photon.Pun.PhotonView;
 
 namespace VoidDrones.Content
 {
@@ -88,10 +87,10 @@ namespace VoidDrones.Content
         {
             // The view ID is the one Request sent. An unknown or destroyed view gives a null bay
             // and the request is dropped with a warning.
-            var currentCell = View.Find(bayViewId)
+            var bay = PhotonView.Find(bayViewId)
                 ?.GetComponent<DroneBayModule>();
-            var current = currentCell?.Variant;
-            if (currentCell == null || current == null
+            var current = bay?.Variant;
+            if (bay == null || current == null
                 || !DroneBayAssets.TryGetVariant(targetGuid, out var target))
             {
                 Plugin.Log.LogWarning($"Weapon swap for bay {bayViewId} by {requester?.NickName}: unknown bay or variant");
@@ -100,7 +99,6 @@ namespace VoidDrones.Content
             // Picking the weapon already installed does nothing, so no rebuild is spent on it.
             if (target == current) return;
 
-            var bay = currentCell;
             // Uses the game's own upgrade rule, so a controller the game would refuse to
             // deconstruct is never swapped.
             var deconstructCheck = CG.Game.Deconstruct.CanUpgradeModule(bay.Weapon);
@@ -177,7 +175,7 @@ namespace VoidDrones.Content
 
             // If the old controller was powered, try to switch the rebuilt one back on.
             if (wasPowered)
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(PowerBackOn(rebuilt));
+                Plugin.Instance.StartCoroutine(PowerBackOn(rebuilt));
         }
 
         /// <summary>
