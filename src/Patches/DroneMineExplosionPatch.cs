@@ -23,7 +23,7 @@ namespace VoidDrones.Patches
             // or the private IsInBlastRadius method was not found.
             if (sourceOrbitObject == null ||
                 sourceOrbitObject.GetComponent<DroneMine>() == null ||
-                sourceOrbitObject.Sector == (GameSessionSector)null ||
+                sourceOrbitObject.Sector == null ||
                 IsInBlastRadius == null)
                 return true;
 

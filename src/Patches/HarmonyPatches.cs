@@ -217,7 +217,7 @@ namespace VoidDrones.Patches
             if (damageGiven <= 0f || !DroneController.IsDrone(__instance)) return;
             // Keyed by Unity instance ID. Entries are never removed, so the dictionary grows with
             // each drone that is hit.
-            int key = ((Object)__instance).GetInstanceID();
+            int key = __instance.GetInstanceID();
             if (NextLog.TryGetValue(key, out float next) && Time.time < next) return;
             NextLog[key] = Time.time + 2f;
             Plugin.Log.LogInfo($"Drone {__instance.photonView?.ViewID} hit for {damageGiven:0.#} by " +

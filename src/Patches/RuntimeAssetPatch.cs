@@ -131,9 +131,9 @@ internal static class SilverCratePatch
         }
 
         // Logged once per crate and caller.
-        if (Logged.Add($"{((UnityEngine.Object) crate).name}/{((object) caller).GetType().Name}"))
+        if (Logged.Add($"{crate.name}/{caller.GetType().Name}"))
         {
-            Plugin.Log.LogInfo($"{what} {((UnityEngine.Object) crate).name} ({((object) caller).GetType().Name}): " +
+            Plugin.Log.LogInfo($"{what} {crate.name} ({caller.GetType().Name}): " +
                 $"{count} materials painted {paintName}. Materials: {string.Join("; ", described)}");
         }
     }
