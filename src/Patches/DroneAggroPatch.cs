@@ -44,11 +44,10 @@ internal static class DroneTargetSelectionPatch
         if (owner == null || owner.GetComponent<DroneController>() != null)
             return;
 
-        const float NearEnoughForMeasuringNot = 0f;
         // The current target's distance is reduced by its signature radius and floored at zero;
         // with no target, any drone in range wins.
         float bestMeasure = __result != null
-            ? Mathf.Max(NearEnoughForMeasuringNot, Vector3.Distance(__result.WorldPosition, owner.WorldPosition) - __result.SignatureRadius)
+            ? Mathf.Max(0f, Vector3.Distance(__result.WorldPosition, owner.WorldPosition) - __result.SignatureRadius)
             : float.MaxValue;
         float range = Plugin.DroneTargetRange.Value;
 
