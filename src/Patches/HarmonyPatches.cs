@@ -92,10 +92,10 @@ namespace VoidDrones.Patches
             string what = hit == null
                 ? "something"
                 : (body != null ? body.name : hit.transform.root.name).Replace("(Clone)", "").Trim();
-            var speeds = __instance.Engine != null ? __instance.Engine.ShipMovementController : null;
-            float at = speeds != null ? speeds.Velocity.magnitude : 0f;
+            var platform = __instance.Engine != null ? __instance.Engine.ShipMovementController : null;
+            float speed = platform != null ? platform.Velocity.magnitude : 0f;
             // Unity's bool conversion on the collider also treats a destroyed collider as missing.
-            Plugin.Log.LogInfo($"Cruise mode dropped: the ship's bumper touched {what} ({(hit ? hit.name : "?")}) at {at:0.0} m/s" +
+            Plugin.Log.LogInfo($"Cruise mode dropped: the ship's bumper touched {what} ({(hit ? hit.name : "?")}) at {speed:0.0} m/s" +
                                (DroneAutopilot.AnyPoweredOn(__instance.Ship) ? " (Void Hive Mind flying)" : ""));
         }
     }

@@ -75,19 +75,19 @@ internal static class HiveMindSoundPatch
         if (NotLever.TryGetValue(component, out _))
             return false;
 
-        bool leverName = false;
+        bool candidate = false;
         for (Transform transform = component.transform; transform != null; transform = transform.parent)
         {
             // The lever is matched by a name prefix anywhere up the hierarchy, so numbered copies
             // also match.
             if (transform.name.StartsWith(LeverName))
             {
-                leverName = true;
+                candidate = true;
                 break;
             }
         }
         // Both the lever name and a parent autopilot are required.
-        bool result = leverName && component.GetComponentInParent<DroneAutopilot>() != null;
+        bool result = candidate && component.GetComponentInParent<DroneAutopilot>() != null;
         if (result)
             Lever.Add(component, null);
         else
