@@ -92,10 +92,10 @@ namespace VoidDrones.Patches
             string what = hit == null
                 ? "something"
                 : (body != null ? body.name : hit.transform.root.name).Replace("(Clone)", "").Trim();
-            var speeds = __instance.Engine != null ? __instance.Engine.ShipMovementController : null;
-            float at = speeds != null ? speeds.Velocity.magnitude : 0f;
+            var platform = __instance.Engine != null ? __instance.Engine.ShipMovementController : null;
+            float speed = platform != null ? platform.Velocity.magnitude : 0f;
             // Unity's bool conversion on the collider also treats a destroyed collider as missing.
-            Plugin.Log.LogInfo($"Cruise mode dropped: the ship's bumper touched {what} ({(hit ? hit.name : "?")}) at {at:0.0} m/s" +
+            Plugin.Log.LogInfo($"Cruise mode dropped: the ship's bumper touched {what} ({(hit ? hit.name : "?")}) at {speed:0.0} m/s" +
                                (DroneAutopilot.AnyPoweredOn(__instance.Ship) ? " (Void Hive Mind flying)" : ""));
         }
     }
@@ -217,7 +217,7 @@ namespace VoidDrones.Patches
             if (damageGiven <= 0f || !DroneController.IsDrone(__instance)) return;
             // Keyed by Unity instance ID. Entries are never removed, so the dictionary grows with
             // each drone that is hit.
-            int key = ((Object)__instance).GetInstanceID();
+            int key = __instance.GetInstanceID();
             if (NextLog.TryGetValue(key, out float next) && Time.time < next) return;
             NextLog[key] = Time.time + 2f;
             Plugin.Log.LogInfo($"Drone {__instance.photonView?.ViewID} hit for {damageGiven:0.#} by " +
