@@ -323,7 +323,7 @@ namespace VoidDrones.Content
         private static bool IsEffectMaterial(Material material)
         {
             // "GlowPalette" is removed before the "Glow" test, so that word alone does not mark a
-            // material as an effect. Line 272 handles it separately.
+            // material as an effect. ArmourShell handles it separately.
             var name = material.name.Replace("GlowPalette", "");
             var shader = material.shader != null ? material.shader.name : "";
             return name.Contains("Glow") || name.Contains("VFX") || name.Contains("Beam")
