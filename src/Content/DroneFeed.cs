@@ -247,7 +247,7 @@ namespace VoidDrones.Content
             var holder = (RectTransform)new GameObject("Lines", typeof(RectTransform)).transform;
             holder.SetParent(root.transform, false);
             holder.anchorMin = holder.anchorMax = new Vector2(0.5f, 0.62f);    // above the screen centre
-            holder.pivot = new Vector2(1f, 0.5f);                          // right-aligned
+            holder.pivot = new Vector2(1f, 0.5f);                               // right-aligned
             holder.anchoredPosition = new Vector2(385, 0);
             holder.sizeDelta = new Vector2(450, 160);
             root.AddComponent<Driver>().Holder = holder;

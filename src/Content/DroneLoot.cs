@@ -115,8 +115,8 @@ namespace VoidDrones.Content
 
             // Entries with a null reference become the default Guid, so indices in this list stay
             // aligned with table.Loot.
-            var before = table.Loot.Select(e => e?.ItemRef != null
-                ? e.ItemRef.AssetGuid : default(GUIDUnion)).ToList();
+            var before = table.Loot.Select(e => (ResourceAssets.ResourceAssetRef)e?.ItemRef != null
+                ? ((ResourceAssets.ResourceAssetRef)e.ItemRef).AssetGuid : default(GUIDUnion)).ToList();
             var have = new HashSet<GUIDUnion>(before);
             var additions = new List<(Item Item, LootTableEntry)>();
             // Clones share the name of their source table, so Sources and the log name them once.
@@ -186,8 +186,8 @@ namespace VoidDrones.Content
             // every drop.
             if (bucket?.Entries == null || Items.Count == 0 || MirroredBuckets.TryGetValue(bucket, out _)) return 0;
             MirroredBuckets.Add(bucket, null);
-            var existing = bucket.Entries.Select(e => e?.Item != null
-                ? e.Item.AssetGuid : default(GUIDUnion)).ToList();
+            var existing = bucket.Entries.Select(e => (ResourceAssets.ResourceAssetRef)e?.Item != null
+                ? ((ResourceAssets.ResourceAssetRef)e.Item).AssetGuid : default(GUIDUnion)).ToList();
             var have = new HashSet<GUIDUnion>(existing);
             var additions = new List<DropBucketEntry>();
             var log = new List<string>();

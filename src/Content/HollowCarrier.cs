@@ -138,7 +138,7 @@ namespace VoidDrones.Content
         {
             int alive = 0;
             foreach (OrbitObject orbit in sector.OrbitObjects)
-                if ((object)orbit != null && orbit.ContainerGuid == HollowCarrierAssets.WingMemberGuid
+                if ((object)orbit != null && ((CG.AbstractCloneStarObject)orbit).ContainerGuid == HollowCarrierAssets.WingMemberGuid
                     && !orbit.IsDestroyed && orbit.HitPoints > 0) alive++;
             return alive;
         }
