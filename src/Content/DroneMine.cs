@@ -208,7 +208,7 @@ namespace VoidDrones.Content
         private static bool raySearched;
         private static Gameplay.CompositeWeapons.WeaponProjectile bulletPrefab;
         private static FMODUnity.EventReference burstSound;
-        /// <summary>The firing loop of the burst under way, so an exploding mine can stop it.</summary>
+        /// <summary>The firing loop of the burst under way, so a mine that explodes or is destroyed can stop it.</summary>
         private FMOD.Studio.EventInstance burstLoop;
         private static bool bulletSearched;
         private const float ChargeTime = 0.6f;
@@ -377,6 +377,13 @@ namespace VoidDrones.Content
         {
             if (burstLoop.isValid()) { burstLoop.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT); burstLoop.release(); }
             burstLoop = default;
+        }
+
+        // A mine removed in any other way mid-burst, such as by its lifetime, stops the
+        // coroutine but not the loop, so the loop is stopped here too.
+        private void OnDestroy()
+        {
+            StopBurstSound();
         }
 
         private void FireBullet(OrbitObject target, Gameplay.CompositeWeapons.CompositeWeaponModule weapon, float damage, bool localOwned)

@@ -128,6 +128,24 @@ namespace VoidDrones.Tests
         }
 
         [Fact]
+        public void MineRemovedMidBurstStopsItsFiringLoop()
+        {
+            // The mine's lifetime runs out while its first burst, half a second after its lock, is under way.
+            using var host = new Host("[Mine]\nLifetime = 0.7\n[Internal]\nConfigVersion = 30\n", load: true);
+            Host.Launch(host.ShipWithController(DroneType.Kinetic));
+            Host.Tap(Plugin.MineDropKey.Value);
+            var mine = Object.FindObjectsOfType<ProximityMine>().Single(m => m.GetComponent<DroneMine>() != null);
+            Spawn(Reclaimer, mine.WorldPosition + Vector3.right * 400f);
+            HostLoop.Run(0.6f);
+            var loop = HarmonyLib.Traverse.Create(mine.GetComponent<DroneMineBeam>()).Field<FMOD.Studio.EventInstance>("burstLoop").Value;
+            Assert.True(loop.isValid());
+            HostLoop.Run(0.5f);
+            Assert.True(mine == null);
+            loop.getPlaybackState(out var state);
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.STOPPED, state);
+        }
+
+        [Fact]
         public void DroneMissileHitsItsTarget()
         {
             using var host = new Host(load: true);

@@ -232,6 +232,6 @@ namespace Gameplay.CompositeWeapons.Effects
 {
     public class ProjectileBarrelAudioEffects : MonoBehaviour
     {
-        private FMODUnity.StudioEventEmitter fireLoopStudioEventEmitter;
+        internal FMODUnity.StudioEventEmitter fireLoopStudioEventEmitter;
     }
 }

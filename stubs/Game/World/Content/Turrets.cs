@@ -80,7 +80,7 @@ namespace RuntimeAssets
             /// One turret family: a player-controlled core (Module_Turret_{kind}_{name}) with its takeover chair, seat, screen,
             /// lever and barrel pivot; a projectile (a charged ray for energy turrets) and a barrel; and <paramref name="tiers"/>
             /// recipes Turret_{kind}_{name}_MK1.. titled by <paramref name="title"/>, each offered at its fabricator tier.
-            /// GUIDs are Guid(id) (core), id + 1 (projectile), id + 2 (barrel), id + 4 + tier (recipes) unless the first recipe's is given.
+            /// GUIDs are Guid(id) (core), id + 1 (projectile), id + 2 (barrel), id + 3 (the barrel's firing loop), id + 4 + tier (recipes) unless the first recipe's is given.
             /// </summary>
             internal static void Turret(string kind, string name, string title, int tiers, int id, float damage, float fireRate, float range, string firstRecipe = null)
             {
@@ -102,7 +102,10 @@ namespace RuntimeAssets
                 var projectile = Projectile(kind, name, Guid(id + 1), damage, range);
                 var barrel = Prefab<WeaponBarrelBase>($"Barrel_{kind}_{name}");
                 ContentKit.Piece(barrel.transform, $"GFX_Barrel_{name}", new Vector3(0.4f, 0.4f, 3f), new Vector3(0f, 0f, 1.5f), ContentKit.Hull($"Barrel_{name}_Metal"));
-                ContentKit.Node(barrel.transform, "Audio").AddComponent<ProjectileBarrelAudioEffects>();
+                var audio = ContentKit.Node(barrel.transform, "Audio").AddComponent<ProjectileBarrelAudioEffects>();
+                audio.fireLoopStudioEventEmitter = audio.gameObject.AddComponent<FMODUnity.StudioEventEmitter>();
+                audio.fireLoopStudioEventEmitter.EventReference = new FMODUnity.EventReference
+                    { Guid = new FMOD.GUID(new System.Guid(Guid(id + 3))), Path = $"event:/Weapons/{kind}/{name}/Fire_Loop" };
                 var barrelGuid = new GUIDUnion(Guid(id + 2));
                 WeaponBarrelContainer.Instance.RegisterRuntimeAsset(barrelGuid, new WeaponBarrelDef { Asset = barrel });
 
